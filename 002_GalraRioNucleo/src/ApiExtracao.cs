@@ -234,6 +234,23 @@ public sealed class ApiExtracao
         }, ct);
 
     /// <summary>
+    /// Extrai um termo com o provedor e o modelo escolhidos; o servidor grava os campos e o
+    /// status (Extraido ou Erro) e diz quanto a ia levou.
+    /// </summary>
+    public async Task<ResultadoTermo> ProcessarTermoAsync(int termoId, OpcoesExtracao op, bool incluirErros,
+        CancellationToken ct = default)
+    {
+        var j = await Post("extrair", new JsonObject
+        {
+            ["termo_id"] = termoId,
+            ["provedor"] = op.Provedor,
+            ["modelo"] = string.IsNullOrEmpty(op.Modelo) ? null : op.Modelo,
+            ["incluir_erros"] = incluirErros,
+        }, ct).ConfigureAwait(false);
+        return new ResultadoTermo(termoId, JsonPainel.Bool(j, "ok"), Json.Str(j, "mensagem"), Json.Int(j, "ms_ia"));
+    }
+
+    /// <summary>
     /// Recalcula os contadores do livro.
     /// </summary>
     public Task AtualizarContadoresAsync(int livroId, CancellationToken ct = default)

@@ -2,19 +2,6 @@ using GalraRio.Nucleo.Pdf;
 
 namespace GalraRio.Nucleo
 {
-    /// <summary>Estado próprio do cadastro, independente das fases da fila.</summary>
-    public enum EstadoCadastro
-    {
-        /// <summary>
-        /// Rascunho is zero, so a new or unassigned cadastro starts as a draft.
-        /// </summary>
-        Rascunho,
-        Preparando,
-        Preparado,
-        Enviando,
-        Enviado
-    }
-
     /// <summary>Estado da sincronização de um cadastro.</summary>
     public enum EstadoSync
     {
@@ -37,16 +24,5 @@ namespace GalraRio.Nucleo
         PendentesErros,
         Erros,
         Tudo
-    }
-
-    /// <summary>Onde um cadastro veio de ser montado.</summary>
-    public enum OrigemCadastro
-    {
-        /// <summary>Fotografias colocadas uma a uma, cada uma é uma página.</summary>
-        Paginas,
-        /// <summary>Um PDF aberto e separado em várias páginas.</summary>
-        PdfUnico,
-        /// <summary>Criado à mão, sem nenhuma página inicial.</summary>
-        Manual
     }
 }

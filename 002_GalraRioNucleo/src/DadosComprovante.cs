@@ -9,9 +9,9 @@ namespace GalraRio.Nucleo;
 public sealed class DadosComprovante
 {
     public LotePagamento Lote { get; set; } = new();
-    public List<(string tipoLivro, string tipoCasam, string numero, string ano, int termos, double valor)> Livros { get; set; } = new();
-    public (int matriculas, double preco, double valor)? Ri { get; set; }
-    public List<(string numero, string tipo)> RiMatriculas { get; set; } = new();
+    public List<(string TipoLivro, string TipoCasamento, string NomeLivro, string AnoRef, int Termos, double ValorPago)> Livros { get; set; } = new();
+    public (int qtd, double valorUn, double total)? Ri { get; set; }
+    public List<(string Numero, string Tipo)> RiMatriculas { get; set; } = new();
     public CartorioRelatorio Cartorio { get; set; } = new("", "");
 
     public static DadosComprovante De(JsonObject d)
@@ -43,8 +43,8 @@ public sealed class DadosComprovante
 public sealed class DadosRelatorioCobranca
 {
     public Cobranca Cobranca { get; set; } = new();
-    public List<(string tipoLivro, string tipoCasam, string numero, string ano, int revisados, int novos, int termos)> Livros { get; set; } = new();
-    public List<(string numero, string tipo, double valor)> RiMatriculas { get; set; } = new();
+    public List<(string TipoLivro, string TipoCasamento, string NomeLivro, string AnoRef, int Cobrados, int Revisados, int Total)> Livros { get; set; } = new();
+    public List<(string numero, string tipo, double valorUn)> RiMatriculas { get; set; } = new();
     public CartorioRelatorio Cartorio { get; set; } = new("", "");
     public System.DateTime? PeriodoInicio { get; set; }
     public System.DateTime? PeriodoFim { get; set; }

@@ -62,6 +62,10 @@ public static class EdicaoLivro
 
     public static void Ordenar(LivroLocal l) => l.Termos = Ordenados(l.Termos);
 
+    /// <summary>As edições que ainda esperam envio, na ordem da fila.</summary>
+    public static List<OperacaoEdicao> Pendentes(LivroLocal l) =>
+        l.Edicoes.Where(e => e.Estado == EstadoSync.Pendente).ToList();
+
     /// <summary>Grava um campo no termo.</summary>
     static void Definir(TermoLocal t, string campo, string valor, LivroLocal l)
     {

@@ -450,6 +450,77 @@ public sealed partial class FilaCadastros
     }
   }
 
+  /// <summary>
+  /// Fio de tr&#225;s: envia ao V&#234;nus os cadastros j&#225; prontos. Sem conex&#227;o, o item espera
+  /// <see cref="EsperaSemConexao"/> e tenta de novo; o envio continua de onde parou.
+  /// </summary>
+  private async Task LacoEnvio(CancellationToken ct)
+  {
+    while (!ct.IsCancellationRequested)
+    {
+      var c = Proximo((i, a) => (i.Fase == FaseFila.AguardandoEnvio || i.Fase == FaseFila.SemConexao) && a.Pronto);
+      if (c is null)
+      {
+        await Esperar(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false);
+        continue;
+      }
+
+      using var cts = Registrar(c.Id, ct);
+      Atualizar(c.Id, i =>
+      {
+        i.Fase = FaseFila.Enviando;
+        i.Etapa = "Enviando ao V\u00eanus\u2026";
+        i.Mensagem = null;
+        i.ProximaTentativa = null;
+      }, avisarAgora: true);
+
+      try
+      {
+        var resultado = await _servico.EnviarAsync(c, Progresso(c.Id), cts.Token).ConfigureAwait(false);
+        ItemFila? copia = null;
+        lock (_trava)
+        {
+          var i = _itens.FirstOrDefault(x => x.Id == c.Id);
+          if (i is not null)
+          {
+            i.Fase = FaseFila.Concluido;
+            i.Etapa = "Enviado ao V\u00eanus";
+            i.Resultado = resultado;
+            i.LivroId = c.LivroId;
+            copia = i.Copia();
+          }
+        }
+        Avisar(true);
+        if (copia is not null)
+          Concluido?.Invoke(copia);
+      }
+      catch (OperationCanceledException)
+      {
+        AoInterromper(c);
+      }
+      catch (ErroApi ex) when (ex.SemConexao)
+      {
+        // No connection is not the item's fault: it waits and is picked up again on its own.
+        Atualizar(c.Id, i =>
+        {
+          i.Fase = FaseFila.SemConexao;
+          i.Etapa = "Sem conex\u00e3o \u2014 tenta de novo sozinho";
+          i.Mensagem = ex.Message;
+          i.ProximaTentativa = DateTime.Now + EsperaSemConexao;
+        }, avisarAgora: true);
+      }
+      catch (Exception ex)
+      {
+        Log.Escrever("fila", $"enviar {c.Titulo}: {ex}");
+        Falhar(c.Id, ex.Message);
+      }
+      finally
+      {
+        Desregistrar(c.Id);
+      }
+    }
+  }
+
   private void Falhar(string id, string mensagem)
   {
     ItemFila? copia = null;

@@ -24,10 +24,10 @@ public sealed class ItemFila
     public DateTime? ProximaTentativa { get; set; }       // auto-retentativa: quando terá outra chance
 
     /// <summary>
-    /// Everything except Erro, Concluido and Cancelado counts as active, including any phase added
+    /// Everything except Erro, Concluido and Pausado counts as active, including any phase added
     /// to the enum later.
     /// </summary>
-    public bool Ativo => Fase is not (FaseFila.Erro or FaseFila.Concluido or FaseFila.Cancelado);
+    public bool Ativo => Fase is not (FaseFila.Erro or FaseFila.Concluido or FaseFila.Pausado);
 
     /// <summary>Quanto do livro já andou. Enquanto sobe uma imagem grande, a
     /// fração por ela entra em vez de ficar parado em 0/N imagens.</summary>

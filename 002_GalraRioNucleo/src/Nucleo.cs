@@ -198,17 +198,6 @@ public sealed class LicencaEvvoTro
     public DateTime RenovarAte { get; init; }
 }
 
-public enum SituacaoLicenca
-{
-    Valida,
-    SoRenovar,
-    VencidaSemAcesso,
-    NaoSoftware,
-    MaquinaErrada,
-    Malformada,
-    SemLicenca,
-}
-
 /// <summary>Resultado da leitura/verificação de uma licença.</summary>
 public sealed record ResultadoLicenca(
     SituacaoLicenca Situacao,

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace GalraRio.Nucleo;
 
@@ -30,6 +31,8 @@ public sealed class OperacaoEdicao
     public int TermoId { get; set; }
     public string? Face { get; set; }
     public string? NomeImagem { get; set; }
+    /// <summary>Os bytes da imagem anexada, só em memória; vazio, a sincronização lê do disco.</summary>
+    [JsonIgnore] public byte[] Bytes { get; set; } = Array.Empty<byte>();
 
     /// <summary>Verdadeiro quando a operação exclui o termo indicado.</summary>
     public bool Exclui(int id) => Tipo == "excluir" && Ids is not null && Ids.Contains(id);

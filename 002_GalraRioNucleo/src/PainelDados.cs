@@ -152,6 +152,8 @@ public sealed class RevisorPainel
 {
     public int Id { get; set; }
     public string Nome { get; set; } = "";
+    /// <summary>O e-mail com que a pessoa entra no Vênus (a busca dos revisores procura nele).</summary>
+    public string EmailLogin { get; set; } = "";
 
     /// <summary>REVISOR / MASTER — decide a alçada e o preço da revisão de termos.</summary>
     public string Role { get; set; } = "REVISOR";
@@ -217,6 +219,7 @@ public sealed class RevisorPainel
     public static RevisorPainel De(JsonObject r) => new() {
         Id = Json.Int(r, "id"),
         Nome = Json.Str(r, "nome"),
+        EmailLogin = Json.Str(r, "email"),
         Role = Json.Str(r, "role", "REVISOR"),
         TotalRevisados = Json.Int(r, "total_revisados"),
         TotalLivros = Json.Int(r, "total_livros"),

@@ -190,7 +190,7 @@ public sealed class ServicoCadastro
             var paginas = MontarPaginas(arquivos, ordenarImagens);
             if (paginas.Count == 0)
                 throw new ErroApi("sem_paginas", "Os arquivos escolhidos não têm páginas.", 0);
-            c.Origem = OrigemCadastro.Paginas;
+            c.Origem = OrigemCadastro.PdfPorPagina;
             // Pages are grouped by file. A file that shows up twice in the list is counted as one
             // source.
             c.Fontes = paginas.GroupBy(p => p.Arquivo)
@@ -297,7 +297,7 @@ public sealed class ServicoCadastro
             m.Originais.Add(imagens[i]);
         }
         c.Manuais.Add(m);
-        c.Estado = EstadoCadastro.Preparado;
+        c.Estado = EstadoCadastro.Pronto;
         Repositorio.Salvar(c);
         return m;
     }
@@ -313,7 +313,7 @@ public sealed class ServicoCadastro
         }
         c.Manuais.Remove(t);
         // With no terms left the book goes back to Rascunho, so Enviar cannot start.
-        if (c.Manuais.Count == 0) c.Estado = EstadoCadastro.Rascunho;
+        if (c.Manuais.Count == 0) c.Estado = EstadoCadastro.Preenchendo;
         Repositorio.Salvar(c);
     }
 
@@ -414,7 +414,7 @@ public sealed class ServicoCadastro
             Repositorio.Salvar(c);
         }
 
-        if (c.Estado == EstadoCadastro.Preparando) c.Estado = EstadoCadastro.Preparado;
+        if (c.Estado == EstadoCadastro.Preparando) c.Estado = EstadoCadastro.Pronto;
         Repositorio.Salvar(c);
     }, ct);
 
@@ -510,7 +510,7 @@ public sealed class ServicoCadastro
             if (c.LivroId == 0)
             {
                 progresso?.Report(new ProgressoCadastro("Criando o livro no Vênus…", 0, 0,
-                    Etapa: "enviar"));
+                    Fase: "enviar"));
                 var erros = c.Config.Validar();
                 if (erros.Count > 0)
                     throw new ErroApi("dados_invalidos", string.Join("\n", erros), 0);
@@ -527,7 +527,7 @@ public sealed class ServicoCadastro
             using var cancelaExtracao = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var extrator = extracaoJunto
                 ? new ExtratorTermos(new ApiExtracao(_api, () => c.CartorioId),
-                    c.LivroId, c.Extracao, aoEnviar: true)
+                    c.LivroId, c.Extracao, incluirErros: true)
                 : null;
             var feijoada = extrator is not null ? extrator.RodarAsync(cancelaExtracao.Token) : null;
             try
@@ -616,7 +616,7 @@ public sealed class ServicoCadastro
             progresso?.Report(new ProgressoCadastro(
                 $"Extraindo com IA: {situacao.Feitos} de {situacao.Total} termo(s)" +
                 (situacao.Erros > 0 ? $" · {situacao.Erros} com erro" : ""),
-                situacao.Feitos, Math.Max(1, situacao.Total), Etapa: "extrair"));
+                situacao.Feitos, Math.Max(1, situacao.Total), Fase: "extrair"));
             // Progress is polled every 300 ms until the extraction task finishes.
             await Task.WhenAny(tarefa, Task.Delay(300, ct)).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
@@ -634,7 +634,7 @@ public sealed class ServicoCadastro
         progresso?.Report(new ProgressoCadastro(
             c.Origem == OrigemCadastro.PdfUnico
                 ? "Iniciando o mapeamento e a extração no servidor…"
-                : "Iniciando a extração no servidor…", 0, 0, Etapa: "extrair"));
+                : "Iniciando a extração no servidor…", 0, 0, Fase: "extrair"));
         var api = new ApiExtracao(_api, () => c.CartorioId);
         try
         {
@@ -887,7 +887,7 @@ public sealed class ServicoCadastro
                     var lidos = await pdf.ReadAsync(buffer.AsMemory(0,
                         (int)Math.Min(buffer.Length, tamanho - offset)), ct).ConfigureAwait(false);
                     progresso?.Report(new ProgressoCadastro(
-                        "Enviando o PDF…", 0, 0, offset, tamanho, Etapa: "enviar"));
+                        "Enviando o PDF…", 0, 0, offset, tamanho, Fase: "enviar"));
                     // The offset is copied into a local so the retry lambda always sends the same
                     // part, even after offset is reassigned.
                     var parteOffset = offset;
@@ -897,7 +897,7 @@ public sealed class ServicoCadastro
                 }
             }
             progresso?.Report(new ProgressoCadastro(
-                "Enviando o PDF…", 0, 0, tamanho, tamanho, Etapa: "enviar"));
+                "Enviando o PDF…", 0, 0, tamanho, tamanho, Fase: "enviar"));
             await Tentar(() =>
                 _api().PdfConcluirAsync(c.CartorioId, c.LivroId, tamanho, total,
                     c.PdfNome ?? "livro.pdf", ct), ct).ConfigureAwait(false);
@@ -942,7 +942,7 @@ public sealed class ServicoCadastro
                 SalvarTalvez(c);
                 progresso?.Report(new ProgressoCadastro(
                     $"Enviando ao Vênus: página {feitasAtuais} de {total}",
-                    feitasAtuais, total, 0, 0, Etapa: "enviar"));
+                    feitasAtuais, total, 0, 0, Fase: "enviar"));
             }).ConfigureAwait(false);
         }
         finally
@@ -980,7 +980,7 @@ public sealed class ServicoCadastro
             }
             progresso?.Report(new ProgressoCadastro(
                 $"Enviando o termo {t.Numero} ({i + 1} de {total})…{Sufixo(extrator)}",
-                i, total, Etapa: "enviar"));
+                i, total, Fase: "enviar"));
             var imgs = t.Imagens.Select(n =>
                 File.ReadAllBytes(Path.Combine(c.PastaManuais, n))).ToList();
             try
@@ -1028,12 +1028,3 @@ public sealed class ServicoCadastro
         }
     }
 }
-
-/// <summary>Andamento reportado: o que falta fazer, e os envios em bytes que a barra de velocidade usa.</summary>
-public record ProgressoCadastro(string Mensagem, int Feitas, int Total,
-                                long BytesFeitos = 0, long BytesTotais = 0,
-                                string Etapa = "preparar");
-
-public record ResultadoCadastro(int PaginasNoVenus, int TermosEnviados,
-                                int PaginasPuladas, List<string> Erros,
-                                ResumoExtracao? Extracao = null);

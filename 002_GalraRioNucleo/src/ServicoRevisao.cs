@@ -48,7 +48,7 @@ public sealed class ServicoRevisao
     {
         progresso?.Report(new ProgressoDownload("Enviando alterações…", 0, 0, 0));
         // Sem isso, reimportar por cima apagaria o que ainda não subiu.
-        await Sync.SincronizarLivroAsync(livro, soAutomatico: false, ct).ConfigureAwait(false);
+        await Sync.SincronizarLivroAsync(livro, forcar: false, ct).ConfigureAwait(false);
 
         progresso?.Report(new ProgressoDownload("Buscando o livro no Vênus…", 0, 0, 0));
         var dados = await _api().LivroAsync(livro.CartorioId, livro.Id, ct).ConfigureAwait(false);
@@ -243,7 +243,7 @@ public sealed class ServicoRevisao
     {
         // A false result means the server could not be reached; the book is kept local so nothing
         // unsent is lost.
-        if (!await Sync.SincronizarLivroAsync(livro, soAutomatico: false, ct).ConfigureAwait(false))
+        if (!await Sync.SincronizarLivroAsync(livro, forcar: false, ct).ConfigureAwait(false))
             throw new ErroApi("sem_conexao",
                 "Sem conexão com o Vênus. Para devolver, as alterações precisam ser enviadas antes.", 0);
 

@@ -181,7 +181,7 @@ public sealed class ServicoSincronizacao : IDisposable
                         try
                         {
                             var resultados = await api.SalvarLoteAsync(
-                                livro.AnoLivro, livro.NumeroLivro,
+                                livro.CartorioId, livro.Id,
                                 lote.Select(x => x.Item).ToList(), ct).ConfigureAwait(false);
                             // Results are stored after each batch, so a drop at a later batch
                             // leaves the earlier ones already saved and they are not resent.
@@ -189,7 +189,7 @@ public sealed class ServicoSincronizacao : IDisposable
                                 resultados);
                             _falhasSeguidas = 0;
                         }
-                        catch (ErroApi e) when (e.Code == "lock_lost")
+                        catch (ErroApi e) when (e.Codigo == "lock_lost")
                         {
                             _repo.Alterar(livro, l =>
                             {
@@ -226,7 +226,7 @@ public sealed class ServicoSincronizacao : IDisposable
 
             _ultimoEnvio = DateTime.Now;
             _mensagem = $"Sincronizado: {enviados.Count} enviado(s).";
-            Log.Escrever("sync", _mensagem + $" livro={livro.AnoLivro}/{livro.NumeroLivro}");
+            Log.Escrever("sync", _mensagem + $" livro={livro.Ano}/{livro.NumeroLivro}");
             Avisar();
             return true;
         }
@@ -278,12 +278,13 @@ public sealed class ServicoSincronizacao : IDisposable
             if (ct.IsCancellationRequested) break;
             // Images whose bytes were not kept in memory are reloaded from disk. A read failure
             // leaves the bytes empty, and the server call then carries no image.
-            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && !string.IsNullOrEmpty(op.Caminho)
-                && File.Exists(op.Caminho))
-            { try { op.Bytes = File.ReadAllBytes(op.Caminho); } catch { op.Bytes = Array.Empty<byte>(); } }
+            var caminho = string.IsNullOrEmpty(op.NomeImagem) ? null : _repo.CaminhoImagem(livro, "termo", op.NomeImagem);
+            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && !string.IsNullOrEmpty(caminho)
+                && File.Exists(caminho))
+            { try { op.Bytes = File.ReadAllBytes(caminho); } catch { op.Bytes = Array.Empty<byte>(); } }
             // Only with no path at all is the image marked as lost for good. A path whose file is
             // missing falls through to the send.
-            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && string.IsNullOrEmpty(op.Caminho))
+            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && string.IsNullOrEmpty(caminho))
             {
                 _repo.Alterar(livro, l =>
                 {
@@ -295,11 +296,11 @@ public sealed class ServicoSincronizacao : IDisposable
             try
             {
                 var resposta = op.Tipo == "imagem"
-                    ? await api.SalvarImagemTermoAsync(livro.AnoLivro, livro.NumeroLivro,
-                        op.TermoId, op.Incremento, op.Descricao, op.Caminho, op.Bytes, ct)
+                    ? await api.SalvarImagemTermoAsync(livro.CartorioId, livro.Id,
+                        op.TermoId, op.Face, op.Descricao, op.NomeImagem, op.Bytes, ct)
                         .ConfigureAwait(false)
-                    : await api.SalvarDetalheTermoAsync(livro.AnoLivro, livro.NumeroLivro,
-                        op.TermoId, op.Tipo, op.Payload, ct).ConfigureAwait(false);
+                    : await api.SalvarDetalheTermoAsync(livro.CartorioId, livro.Id,
+                        op.TermoId, op.Tipo, op.ParaServidor(), ct).ConfigureAwait(false);
 
                 _repo.Alterar(livro, l =>
                 {
@@ -312,7 +313,7 @@ public sealed class ServicoSincronizacao : IDisposable
                     EdicaoLivro.Reaplicar(l);
                 });
             }
-            catch (ErroApi e) when (e.Code == "lock_lost")
+            catch (ErroApi e) when (e.Codigo == "lock_lost")
             {
                 _repo.Alterar(livro, l =>
                 {

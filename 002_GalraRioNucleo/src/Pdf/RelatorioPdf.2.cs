@@ -42,7 +42,7 @@ public sealed class RelatorioPdf
     public string EmitidoPor { get; set; } = "";
     public CorPdf Destaque { get; }
     public float Y { get; set; }
-    public float Largura => A4.Largura - Margem * 2;
+    public float Largura => DocumentoPdf.A4Largura - Margem * 2;
     public float X => Margem;
     public PaginaPdf Pagina => _pagina;
 
@@ -67,7 +67,7 @@ public sealed class RelatorioPdf
 
     private void NovaPagina()
     {
-        _pagina = _doc.NovaPagina(A4.Largura, A4.Altura);
+        _pagina = _doc.NovaPagina(DocumentoPdf.A4Largura, DocumentoPdf.A4Altura);
 
         var x = Margem;
         // identificação no topo, em todas as páginas
@@ -225,7 +225,7 @@ public sealed class RelatorioPdf
     }
 
     /// <summary>Tabela de dados em pares rótulo/valor, em colunas (duas por padrão).</summary>
-    public void Dados(IReadOnlyList<(string Rotulo, string Valor)> itens, int colunas = 2)
+    public void Dados(List<(string Rotulo, string Valor)> itens, int colunas = 2)
     {
         // Each row holds up to colunas pairs in equal-width columns. Values are cut to fit their
         // column.
@@ -399,7 +399,7 @@ public sealed class RelatorioPdf
     }
 
     /// <summary>Quadro de pagamento via Pix: QR Code gerado do payload, dados e código copia e cola.</summary>
-    public void Pix(string payload, string valor, IReadOnlyList<(string Rotulo, string Valor)> dados)
+    public void Pix(string payload, string valor, List<(string Rotulo, string Valor)> dados)
     {
         // The payload wraps in the column to the right of the QR: 128 for the code plus 44 of
         // gaps.
@@ -470,7 +470,7 @@ public sealed class RelatorioPdf
             var p = _doc.Paginas[i];
             // The footer sits below LimiteInferior, so content placed through GarantirEspaco never
             // overlaps the footer rule drawn 10 points above this baseline.
-            var y = A4.Altura - 36;
+            var y = DocumentoPdf.A4Altura - 36;
             p.Linha(Margem, y - 10, Margem + Largura, y - 10, Borda, 0.6f);
             var rodape = $"Emitido em {EmitidoEm:dd/MM/yyyy} às {EmitidoEm:HH:mm}" +
                          (EmitidoPor.Length > 0 ? " por " + EmitidoPor : "") + " · EvvoTro Vênus OCR";
