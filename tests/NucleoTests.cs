@@ -12,8 +12,6 @@ namespace GalraRio.Tests;
 /// <summary>Regras do núcleo que não precisam de servidor: licença, Pix, PDF e os erros da API.</summary>
 public class NucleoTests
 {
-    static NucleoTests() => Pastas.DefinirRaiz(Path.Combine(Path.GetTempPath(), "galrario-testes-" + Environment.ProcessId));
-
     // ------------------------------------------------------------------ licença
 
     /// <summary>A licença assinada com uma chave feita pelo próprio teste (nunca a do produto).</summary>

@@ -53,7 +53,7 @@ public static class Icones
     /// <summary>Um ícone de traço. <paramref name="tamanho"/> é o lado do quadrado em pixels.</summary>
     public static Control Criar(string dados, double tamanho = 18, IBrush? cor = null, double espessura = 2)
     {
-        var caminho = new Path
+        var caminho = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse(dados),
             Width = 24, Height = 24,                       // viewbox de referência, dimensionado pela caixa externa

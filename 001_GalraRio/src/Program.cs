@@ -186,7 +186,7 @@ public static class Dialogo
         var grade = Ui.Grade("Auto,*", "Auto,Auto");
         grade.Margin = new Thickness(22, 20, 22, 18);
         grade.Children.Add(Ui.Em(marca, 0, 0, 1));
-        var corpo = Ui.Coluna(6, Ui.Titulo(titulo, 16), Ui.Texto(texto, 13, wrap: TextWrapping.Wrap));
+        var corpo = Ui.Coluna(6, Ui.Titulo(titulo, 16), Ui.Texto(texto, 13, quebra: TextWrapping.Wrap));
         corpo.Margin = new Thickness(14, 0, 0, 0);
         grade.Children.Add(Ui.Em(corpo, 1, 0, 1));
         rodape.Margin = new Thickness(0, 10, 0, 0);
@@ -222,7 +222,7 @@ public sealed class JanelaProgresso : Window
 
     public JanelaProgresso(string titulo, bool podeCancelar = true)
     {
-        _etapa = Ui.Texto("", 13, FontWeight.SemiBold, wrap: TextWrapping.Wrap);
+        _etapa = Ui.Texto("", 13, FontWeight.SemiBold, quebra: TextWrapping.Wrap);
         _detalhe = Ui.Secundario("", 12);
         _barra = new ProgressBar { Minimum = 0, Maximum = 1, IsIndeterminate = true, Height = 8 };
 

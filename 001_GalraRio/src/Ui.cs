@@ -173,7 +173,7 @@ public static class Ui
         new() { ColumnDefinitions = new ColumnDefinitions(colunas), RowDefinitions = new RowDefinitions(linhas) };
 
     /// <summary>Adiciona espaçamento entre linhas/colunas de uma grade (margem nas células > 0).</summary>
-    public static Grid Espacar(this Grid g, double colunas, double linhas)
+    public static Grid Espacar(this Grid g, double colunas, double linhas = 0)
     {
         // Only cells past the first column or row get extra left or top margin, so the outer edges
         // stay flush. The gap is added to any margin already set, so calling this twice doubles
@@ -190,7 +190,7 @@ public static class Ui
     }
 
     /// <summary>Posiciona um controle em uma célula da grade.</summary>
-    public static T Em<T>(this T c, int coluna, int linha = 0, int colSpan = 1) where T : Control
+    public static T Em<T>(this T c, int coluna = 0, int linha = 0, int colSpan = 1) where T : Control
     {
         Grid.SetColumn(c, coluna);
         Grid.SetRow(c, linha);

@@ -31,7 +31,7 @@ public sealed class ProcessadorSkia : IProcessadorImagens
             catch (Exception ex) when (ex is not IOException) { throw ErroPdf(arquivo, ex); }
         }
         // A TIFF reporting zero directories is still counted as one page.
-        if (EhTiff(arquivo)) { using var t = AbrirTiff(arquivo); return Math.Max(1, t.NumberOfDirectories()); }
+        if (EhTiff(arquivo)) { using var t = AbrirTiff(arquivo); return Math.Max(1, (int)t.NumberOfDirectories()); }
         return 1;
     }
 

@@ -15,13 +15,13 @@ public static class Acoes {
                 "Devolver e apagar", "Cancelar", false)) {
             return false;
         }
-        var espera = new JanelaProgresso("Devolvendo o livro", indeterminado: false);
+        var espera = new JanelaProgresso("Devolvendo o livro", podeCancelar: false);
         espera.Etapa("Enviando alterações e liberando a reserva…");
         // Not awaited on purpose: awaiting ShowDialog would block until the window closes, so the
         // return step below would never start.
         espera.ShowDialog(janela);
         try {
-            await janela.Ctx.Revisao.DevolverAsync(livro);
+            await janela.Ctx.Revisao.DevolverAsync(livro, CancellationToken.None);
             // The progress window is closed before any message box on both paths, so the result
             // dialog is never stacked under it.
             espera.Close();

@@ -32,7 +32,7 @@ public sealed class JanelaConferencia : Window
         var rotulos = new List<string>();
         // In quick capture each page is one item. Otherwise every record becomes an item, and a
         // page with no records is shown as a back side.
-        if (cad.Origem == OrigemCadastro.CapturaRapida)
+        if (cad.Origem == OrigemCadastro.PdfUnico)
         {
             foreach (var p in cad.Paginas)
             {
@@ -77,7 +77,7 @@ public sealed class JanelaConferencia : Window
         // cabeçalho da lista
         var info = Ui.Coluna(
             2,
-            Ui.Texto(cad.Origem == OrigemCadastro.CapturaRapida ? $"{cad.TotalPaginas} página(s)"
+            Ui.Texto(cad.Origem == OrigemCadastro.PdfUnico ? $"{cad.TotalPaginas} página(s)"
                 : $"{cad.TotalTermos} termo(s) em {cad.TotalPaginas} página(s)",
                 13, FontWeight.SemiBold),
             Ui.Secundario("Numeração e folhas como ficarão no Vênus.", 11));

@@ -55,7 +55,7 @@ public sealed class JanelaConfiguracoes : Window
             // shown read-only.
             cfg.Salvar();   // o endereço do Vênus é gravado pela tela de login, não aqui
             Close();
-        }, estilo: "primario");
+        }, classe: "primario");
         var btCancelar = Ui.Botao("Cancelar", Close);
 
         var acoes = Ui.Linha(8, btCancelar, btSalvar);
@@ -75,7 +75,7 @@ public sealed class JanelaConfiguracoes : Window
 
             Ui.Coluna(4,
                 Ui.Secundario("Endereço do Vênus", 12),
-                Ui.Texto(cfg.Servidor, 12.5, wrap: TextWrapping.Wrap),
+                Ui.Texto(cfg.Servidor, 12.5, quebra: TextWrapping.Wrap),
                 Ui.Secundario("Para trocar, saia e informe o endereço na tela de login.", 11)),
 
             Ui.Coluna(4,

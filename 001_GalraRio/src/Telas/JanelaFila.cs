@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalraRio.Nucleo;
-using GalraRio.Recursos;
 
 namespace GalraRio.Telas;
 
@@ -144,9 +143,9 @@ public sealed class JanelaFila : Window
     {
         FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
         FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-        FaseFila.PreparadoFila => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
+        FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
         FaseFila.Enviando => Ui.Pilula("Enviando", Tema.CorMarca, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
-        FaseFila.ExtraindoIA => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
+        FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
         FaseFila.SemConexao => Ui.Pilula("Sem conexão — tentando de novo", Tema.CorAviso, "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21"),
         FaseFila.Pausado => Ui.Pilula("Pausado", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
         FaseFila.Erro => Ui.Pilula("Parou com erro", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"),
@@ -180,7 +179,7 @@ public sealed class JanelaFila : Window
         // The line only appears while preparing, sending or extracting, and only when Total is
         // above zero. Example: Feitos 3, Total 12, Fracao 0.25, BytesTotal above zero gives "3 de
         // 12 · 25% · <Bytes> de <BytesTotal>".
-        detalhe.Text = i.Total > 0 && i.Fase is FaseFila.Enviando or FaseFila.ExtraindoIA or FaseFila.Preparando
+        detalhe.Text = i.Total > 0 && i.Fase is FaseFila.Enviando or FaseFila.Extraindo or FaseFila.Preparando
             ? $"{i.Feitos} de {i.Total} · {i.Fracao * 100:0}%" + (i.BytesTotal > 0 ? " · " + Ui.Tamanho(i.Bytes) + " de " + Ui.Tamanho(i.BytesTotal) : "")
             : "";
         // Hiding the empty detail keeps its row from taking space in the card.

@@ -60,8 +60,8 @@ public sealed class JanelaNovoLivro : Window
     {
         // A new marriage book starts with 2 terms per page and one sheet per term. This is the
         // first option of the "Estrutura do livro" selector.
-        if (tipo == TiposLivro.CASAMENTO)
-            return new ConfigLivro { TipoLivro = TiposLivro.CASAMENTO, TipoCasamento = TiposLivro.CIVIL, TermosPorPagina = 2, TermosPorFolha = 1 };
+        if (tipo == TiposLivro.Casamento)
+            return new ConfigLivro { TipoLivro = TiposLivro.Casamento, TipoCasamento = "CIVIL", TermosPorPagina = 2, TermosPorFolha = 1 };
         else return new ConfigLivro { TipoLivro = tipo };
     }
 
@@ -72,8 +72,8 @@ public sealed class JanelaNovoLivro : Window
         // The saved config of an existing cadastro wins over the config passed in. For an imported
         // book, cfg is only used when there was no local cadastro yet.
         _cfg = cadastro?.Config ?? cfg;
-        if (_cfg.TipoLivro == TiposLivro.CASAMENTO)
-            _cfg.TipoCasamento ??= TiposLivro.CIVIL;
+        if (_cfg.TipoLivro == TiposLivro.Casamento)
+            _cfg.TipoCasamento ??= "CIVIL";
         // The extraction options are cloned, so changing them in this window alters neither the
         // app default nor the saved cadastro until ColocarNaFila copies them back.
         _extracao = (cadastro?.Extracao ?? ctx.Config.ExtracaoPadrao).Copia();
@@ -142,7 +142,7 @@ public sealed class JanelaNovoLivro : Window
         // item shows its own message, and any other item still in the queue opens the progress
         // view.
         var item = _ctx.Fila.Item(c.Id);
-        if (item?.Fase == FaseFila.Falhou) { MostrarInterrompido("O envio parou", item.Mensagem ?? "Erro desconhecido."); return; }
+        if (item?.Fase == FaseFila.Erro) { MostrarInterrompido("O envio parou", item.Mensagem ?? "Erro desconhecido."); return; }
         // Na fila (pausado, esperando a vez de preparar, preparando, esperando a vez de enviar ou enviando): mostra o que está acontecendo e deixa pausar/continuar lá de dentro.
         if (item != null) { MostrarNaFila(); return; }
 
@@ -150,7 +150,7 @@ public sealed class JanelaNovoLivro : Window
         // error on a cadastro with nothing prepared falls through to the content screen.
         if (c.UltimoErro != null && (c.Pronto || c.PaginasProntas > 0))
             MostrarInterrompido("O envio parou", c.UltimoErro);
-        else if (c.Estado == EstadoCadastro.Cancelado)
+        else if (c.Estado == EstadoCadastro.Enviando)
             MostrarPronto("O envio foi interrompido. Continue de onde parou.", "aviso");
         else if (c.Pronto && c.Origem != OrigemCadastro.Manual)
             // Livro pronto mostra a tela de pronto ao reabrir, sem conduzir de volta para o conteúdo.
@@ -265,7 +265,7 @@ public sealed class JanelaNovoLivro : Window
         var ano = new TextBox { Text = _cfg.Ano?.ToString() ?? "", Watermark = "Ex.: 2006" };
         var descricao = new TextBox { Text = _cfg.Descricao, Watermark = "Opcional" };
 
-        var tipoCasamento = Combo(new[] { "Civil", "Religioso" }, _cfg.TipoCasamento == TiposLivro.RELIGIOSO ? 1 : 0);
+        var tipoCasamento = Combo(new[] { "Civil", "Religioso" }, _cfg.TipoCasamento == "RELIGIOSO" ? 1 : 0);
         // Cada modo é uma escolha do que o livro contém.
         string? modo = _cfg.PdfUnico ? "pdf" : (_cfg.ModoLivre ? "livre" : "normal");
 
@@ -310,7 +310,7 @@ public sealed class JanelaNovoLivro : Window
         // Mostra só os controles do modo escolhido e explica o modo.
         void ModoDivisao()
         {
-            bool casamento = tipos[Math.Max(0, tipo.SelectedIndex)] == TiposLivro.CASAMENTO;
+            bool casamento = tipos[Math.Max(0, tipo.SelectedIndex)] == TiposLivro.Casamento;
             blocoCasamento.IsVisible = casamento;
             blocoNormal.IsVisible = modo == "normal" && !casamento;
             blocoEstrutura.IsVisible = modo == "normal" && casamento;
@@ -338,8 +338,8 @@ public sealed class JanelaNovoLivro : Window
             _cfg.NumeroLivro = (numero.Text ?? "").Trim();
             _cfg.Ano = Inteiro(ano);
             _cfg.Descricao = (descricao.Text ?? "").Trim();
-            _cfg.TipoCasamento = _cfg.TipoLivro == TiposLivro.CASAMENTO
-                ? (tipoCasamento.SelectedIndex == 1 ? TiposLivro.RELIGIOSO : TiposLivro.CIVIL) : null;
+            _cfg.TipoCasamento = _cfg.TipoLivro == TiposLivro.Casamento
+                ? (tipoCasamento.SelectedIndex == 1 ? "RELIGIOSO" : "CIVIL") : null;
             _cfg.ModoLivre = modo == "livre";
             _cfg.PdfUnico = modo == "pdf";
             if (modo == "livre")
@@ -349,7 +349,7 @@ public sealed class JanelaNovoLivro : Window
             }
             else if (modo == "pdf")
                 _cfg.PaginasPorFolha = paginasFolha.SelectedIndex == 1 ? 1 : 2;
-            else if (_cfg.TipoLivro == TiposLivro.CASAMENTO)
+            else if (_cfg.TipoLivro == TiposLivro.Casamento)
                 (_cfg.TermosPorPagina, _cfg.TermosPorFolha) = estrutura.SelectedIndex switch { 0 => (2, 1), 1 => (1, 2), _ => (1, 1) };
             else
             {
@@ -513,15 +513,15 @@ public sealed class JanelaNovoLivro : Window
         var conteudo = new List<Control>();
 
         var resumo = Ui.Grade("Auto,*,Auto");
-        resumo.Children.Add(Ui.Em(Icones.Selo(Tema.IconeTipo(_cfg.TipoLivro), Tema.CorTipo(_cfg.TipoLivro), 44), column: 0));
+        resumo.Children.Add(Ui.Em(Icones.Selo(Tema.IconeTipo(_cfg.TipoLivro), Tema.CorTipo(_cfg.TipoLivro), 44), coluna: 0));
         var texto = Ui.Coluna(3, Ui.Texto(TituloLivro, 16, FontWeight.Bold),
             Ui.Secundario(_cfg.Explicacao(), 12));
         texto.Margin = new Thickness(14, 0, 8, 0);
-        resumo.Children.Add(Ui.Em(texto, column: 1));
+        resumo.Children.Add(Ui.Em(texto, coluna: 1));
         // Book data can only be edited while the book does not exist on the server yet, that is,
         // while LivroId is 0.
         if (_c == null || _c.LivroId == 0)
-            resumo.Children.Add(Ui.Em(Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Editar dados", () => MostrarDados(), "fantasma"), column: 2));
+            resumo.Children.Add(Ui.Em(Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Editar dados", () => MostrarDados(), "fantasma"), coluna: 2));
         conteudo.Add(Ui.Cartao(resumo, 14));
 
         if (_c is { LivroId: > 0 })
@@ -635,7 +635,7 @@ public sealed class JanelaNovoLivro : Window
                 var detalhes = Ui.Secundario((n > 0 ? $"{n} página(s) · " : "") + Ui.Tamanho(TamanhoArquivo(caminho)), 11);
                 var texto = Ui.Coluna(1, nome, detalhes);
                 texto.Margin = new Thickness(10, 0);
-                linha.Children.Add(Ui.Em(texto, column: 1));
+                linha.Children.Add(Ui.Em(texto, coluna: 1));
 
                 var acoes = Ui.Linha(4);
                 if (_arquivos.Count > 1)
@@ -650,7 +650,7 @@ public sealed class JanelaNovoLivro : Window
                 // Only the list entry is removed. Its page count stays cached, so adding the same
                 // file again does not count it a second time.
                 acoes.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { _arquivos.RemoveAt(indice); RenderizarConteudo(); }, "fantasma", "Tirar da lista"));
-                linha.Children.Add(Ui.Em(acoes, column: 2));
+                linha.Children.Add(Ui.Em(acoes, coluna: 2));
 
                 var card = new Border
                 {
@@ -666,7 +666,7 @@ public sealed class JanelaNovoLivro : Window
 
             var cabecalho = Ui.Grade("*,Auto");
             cabecalho.Children.Add(Ui.Em(Ui.Texto($"{_arquivos.Count} arquivo(s)", 12.5, FontWeight.SemiBold)));
-            cabecalho.Children.Add(Ui.Em(Ui.Botao("Limpar", () => { _arquivos.Clear(); RenderizarConteudo(); }, "fantasma"), column: 1));
+            cabecalho.Children.Add(Ui.Em(Ui.Botao("Limpar", () => { _arquivos.Clear(); RenderizarConteudo(); }, "fantasma"), coluna: 1));
             painel.Children.Add(cabecalho);
             painel.Children.Add(arquivosLista);
             painel.Children.Add(Previsao());
@@ -717,7 +717,7 @@ public sealed class JanelaNovoLivro : Window
         // For a marriage book with 2 terms per page, where one term is front and back, an odd page
         // count leaves the last term with no back. For example, 7 pages give 4 terms and the 4th
         // term has only a front.
-        if (_cfg.TipoLivro == TiposLivro.CASAMENTO && _cfg.TermosPorPagina == 2 && !_cfg.ModoLivre && total % 2 == 1) mensagem += " A última página fica sem verso (número de páginas ímpar).";
+        if (_cfg.TipoLivro == TiposLivro.Casamento && _cfg.TermosPorPagina == 2 && !_cfg.ModoLivre && total % 2 == 1) mensagem += " A última página fica sem verso (número de páginas ímpar).";
         return Ui.Faixa(mensagem, "info");
     }
 
@@ -811,8 +811,8 @@ public sealed class JanelaNovoLivro : Window
                 var nome = Ui.Texto((k == 0 ? "Frente: " : k == 1 ? "Verso: " : $"Extra {k - 1}: ") + Path.GetFileName(imagens[k]), 12.5, null, null, TextWrapping.NoWrap);
                 nome.TextTrimming = TextTrimming.CharacterEllipsis;
                 nome.Margin = new Thickness(8, 0);
-                linha.Children.Add(Ui.Em(nome, column: 1));
-                linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { imagens.RemoveAt(k); DesenharImagens(); }, "fantasma"), column: 2));
+                linha.Children.Add(Ui.Em(nome, coluna: 1));
+                linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { imagens.RemoveAt(k); DesenharImagens(); }, "fantasma"), coluna: 2));
                 listaImagens.Children.Add(linha);
             }
             if (imagens.Count == 0) listaImagens.Children.Add(Ui.Secundario("Nenhuma imagem escolhida.", 11.5));
@@ -885,9 +885,9 @@ public sealed class JanelaNovoLivro : Window
                     t.Enviado ? Tema.Sucesso : null, 2)));
                 var texto = Ui.Texto($"Termo {t.Numero} · folha {(t.Folha.Length > 0 ? t.Folha : "—")} · {t.Imagens.Count} imagem(ns)", 12.5);
                 texto.Margin = new Thickness(8, 0);
-                linha.Children.Add(Ui.Em(texto, column: 1));
+                linha.Children.Add(Ui.Em(texto, coluna: 1));
                 if (!t.Enviado)
-                    linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { _ctx.Cadastro.RemoverTermoManual(_c!, t); RenderizarConteudo(); }, "fantasma", "Tirar do livro"), column: 2));
+                    linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { _ctx.Cadastro.RemoverTermoManual(_c!, t); RenderizarConteudo(); }, "fantasma", "Tirar do livro"), coluna: 2));
                 lista.Children.Add(linha);
             }
             listaTermos.Children.Add(lista);
@@ -994,7 +994,7 @@ public sealed class JanelaNovoLivro : Window
                 else Close();
                 return;
             }
-            if (it.Fase == FaseFila.Falhou)
+            if (it.Fase == FaseFila.Erro)
             {
                 var aberto = _ctx.Cadastro.Repositorio.Abrir(id);
                 if (aberto != null) { _c = aberto; _cfg = aberto.Config; }
@@ -1015,18 +1015,18 @@ public sealed class JanelaNovoLivro : Window
             etapa.Text = it.Fase switch
             {
                 FaseFila.Pausado => "Pausado",
-                FaseFila.Falhou => "Parou: " + it.Mensagem,
-                FaseFila.AguardandoRede => "Sem conexão com o Vênus — tenta de novo sozinho",
+                FaseFila.Erro => "Parou: " + it.Mensagem,
+                FaseFila.SemConexao => "Sem conexão com o Vênus — tenta de novo sozinho",
                 _ => it.Etapa,
             };
-            etapa.Foreground = it.Fase == FaseFila.Falhou ? Tema.Perigo : null;
+            etapa.Foreground = it.Fase == FaseFila.Erro ? Tema.Perigo : null;
             // The bar spins only while the item waits for its turn and has no total yet. Otherwise
             // Fracao drives the bar.
-            barra.IsIndeterminate = (it.Fase == FaseFila.AguardandoPreparo || it.Fase == FaseFila.AguardandoEnvio) && it.Total == 0;
+            barra.IsIndeterminate = (it.Fase == FaseFila.Aguardando || it.Fase == FaseFila.AguardandoEnvio) && it.Total == 0;
             barra.Value = it.Fracao;
             detalhe.Text = it.Fase switch
             {
-                FaseFila.AguardandoPreparo => "Esperando a vez de preparar (outro livro está sendo preparado).",
+                FaseFila.Aguardando => "Esperando a vez de preparar (outro livro está sendo preparado).",
                 FaseFila.AguardandoEnvio => "Pronto no computador. Esperando a vez de enviar (outro livro está sendo enviado).",
                 _ => it.Total > 0
                     ? $"{it.Feitos} de {it.Total} · {it.Fracao * 100:0}%" + (it.BytesTotal > 0 ? $" · {Ui.Tamanho(it.Bytes)} de {Ui.Tamanho(it.BytesTotal)}" : "")
@@ -1061,11 +1061,11 @@ public sealed class JanelaNovoLivro : Window
         var c = _c!;
         // A cancelled upload was already past preparation, so it lights step 4; a book that is
         // only ready locally lights step 3.
-        MarcarPasso(c.Estado == EstadoCadastro.Cancelado ? 4 : 3);
+        MarcarPasso(c.Estado == EstadoCadastro.Enviando ? 4 : 3);
         var termos = c.Paginas.SelectMany(p => p.Termos).ToList();
         string origem = c.Origem switch
         {
-            OrigemCadastro.Pdf => $"PDF com {c.TotalPaginas} página(s), já com as versões de visualização e miniatura.",
+            OrigemCadastro.PdfUnico => $"PDF com {c.TotalPaginas} página(s), já com as versões de visualização e miniatura.",
             OrigemCadastro.Manual => $"{c.Manuais.Count} termo(s).",
             _ => $"{c.TotalPaginas} página(s) e {termos.Count} termo(s) recortado(s)" + (termos.Count > 0 ? $": do termo {termos[0].NumeroTermo} ao {termos[^1].NumeroTermo}, folhas {termos[0].Folha} a {termos[^1].Folha}." : "."),
         };
@@ -1076,7 +1076,7 @@ public sealed class JanelaNovoLivro : Window
             Ui.Texto(origem, 13),
             Ui.Secundario("Ocupa " + Ui.Tamanho(c.TamanhoEmDisco()) + " neste computador (apagado depois do envio).", 11.5));
         // Cancelado: deixa claro quanto já está no Vênus.
-        if (c.Estado == EstadoCadastro.Cancelado && c.PaginasEnviadas > 0)
+        if (c.Estado == EstadoCadastro.Enviando && c.PaginasEnviadas > 0)
             painel.Children.Add(Ui.Secundario($"{c.PaginasEnviadas} de {c.TotalPaginas} página(s) já estão no Vênus.", 11.5));
         if (aviso != null) painel.Children.Add(Ui.Faixa(aviso, tipoAviso ?? "info"));
 
@@ -1092,7 +1092,7 @@ public sealed class JanelaNovoLivro : Window
         if (c.Origem != OrigemCadastro.Manual)
             botoes.Add(Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Conferir recortes", async () => await new JanelaConferencia(c).ShowDialog(this)));
         // O envio segue em segundo plano.
-        botoes.Add(Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", c.Estado == EstadoCadastro.Cancelado ? "Continuar envio" : "Enviar em segundo plano", () => ColocarNaFila(true), "primario"));
+        botoes.Add(Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", c.Estado == EstadoCadastro.Enviando ? "Continuar envio" : "Enviar em segundo plano", () => ColocarNaFila(true), "primario"));
         Rodape(botoes.ToArray());
     }
 
@@ -1124,14 +1124,14 @@ public sealed class JanelaNovoLivro : Window
         var c = _c!;
         string destino = c.Origem switch
         {
-            OrigemCadastro.Pdf => $"O PDF ({r.Paginas} página(s)) está no Vênus.{(r.Extracao?.TrabalhoServidor == null ? " Agora abra o livro no Vênus para a IA mapear os termos." : " O servidor está mapeando os termos e em seguida extrai com a IA — acompanhe no cartão do livro.")}",
+            OrigemCadastro.PdfUnico => $"O PDF ({r.Paginas} página(s)) está no Vênus.{(r.Extracao?.TrabalhoServidor == null ? " Agora abra o livro no Vênus para a IA mapear os termos." : " O servidor está mapeando os termos e em seguida extrai com a IA — acompanhe no cartão do livro.")}",
             OrigemCadastro.Manual => $"{r.TermosCriados} termo(s) enviados ao Vênus.",
             _ => $"{r.Paginas} página(s) e {r.TermosCriados} termo(s) estão no Vênus.",
         };
         // For PDFs the extraction note is already part of destino. The other origins add a note
         // here depending on whether extraction was skipped, is running on the server, or already
         // ran locally.
-        if (c.Origem != OrigemCadastro.Pdf) destino += r.Extracao == null
+        if (c.Origem != OrigemCadastro.PdfUnico) destino += r.Extracao == null
             ? " Para extrair os dados, use \"Extrair com IA\" no cartão do livro (ou abra o livro no Vênus)."
             : r.Extracao.TrabalhoServidor != null
                 ? " A extração com a IA está rodando no servidor (continua mesmo com o app fechado) — acompanhe no cartão do livro."
@@ -1166,8 +1166,8 @@ public sealed class JanelaNovoLivro : Window
         if (cfg.PdfUnico) return $"{servidor}/rc-livro-pdf.php?livro={livroId}";
         string pagina = cfg.TipoLivro switch
         {
-            TiposLivro.CASAMENTO => "registro-civil-casamento.php",
-            TiposLivro.OBITO => "registro-civil-obito.php",
+            TiposLivro.Casamento => "registro-civil-casamento.php",
+            TiposLivro.Obito => "registro-civil-obito.php",
             _ => "registro-civil.php",
         };
         return $"{servidor}/{pagina}?view=termos&livro={livroId}";

@@ -25,7 +25,7 @@ public sealed class JanelaSobre : Window
         var licenca = Ui.Coluna(4);
         if (lic is not null)
         {
-            licenca.Children.Add(Ui.Texto($"Licenciado para {lic.ClienteNome}", 13, FontWeight.SemiBold, wrap: TextWrapping.Wrap));
+            licenca.Children.Add(Ui.Texto($"Licenciado para {lic.ClienteNome}", 13, FontWeight.SemiBold, quebra: TextWrapping.Wrap));
             if (!string.IsNullOrEmpty(lic.ClienteCns))
                 licenca.Children.Add(Ui.Secundario($"CNS {lic.ClienteCns}", 12));
             // Any plan other than "perpetua" is shown as a subscription; the expiry date is added
@@ -42,7 +42,7 @@ public sealed class JanelaSobre : Window
         {
             var confirmar = await Dialogo.Confirmar(this, "Liberar este computador",
                 "A licença deixa de valer aqui e a vaga fica livre para outro computador. Os livros baixados continuam guardados.",
-                "Liberar", "Cancelar", destrutivo: true);
+                "Liberar", "Cancelar", perigo: true);
             if (!confirmar) return;
 
             // The licence is cleared locally only after the server-side release succeeds; on
@@ -63,7 +63,7 @@ public sealed class JanelaSobre : Window
             }
         });
 
-        var btFechar = Ui.Botao("Fechar", Close, estilo: "primario");
+        var btFechar = Ui.Botao("Fechar", Close, classe: "primario");
         var acoes = Ui.Linha(8, btLiberar, btFechar);
         acoes.HorizontalAlignment = HorizontalAlignment.Right;
 

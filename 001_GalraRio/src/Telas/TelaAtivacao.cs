@@ -31,11 +31,11 @@ public sealed class TelaAtivacao : UserControl
             FontSize = 16,
             FontFamily = new FontFamily("Consolas, Menlo, monospace"),
         };
-        _ativar = Ui.Botao("Ativar este computador", async () => await AtivarAsync(), estilo: "primario");
+        _ativar = Ui.Botao("Ativar este computador", async () => await AtivarAsync(), classe: "primario");
         _ativar.HorizontalAlignment = HorizontalAlignment.Left;
         _ativar.HorizontalContentAlignment = HorizontalAlignment.Center;
         _ativar.Padding = new Thickness(12, 10);
-        _msg = Ui.Texto("", 12.5, wrap: TextWrapping.Wrap);
+        _msg = Ui.Texto("", 12.5, quebra: TextWrapping.Wrap);
 
         // Enter calls the same routine as the button. The button is disabled during the request,
         // but the Enter key is not.
@@ -58,7 +58,7 @@ public sealed class TelaAtivacao : UserControl
             _chave,
             _msg,
             _ativar,
-            computador), pad: 28);
+            computador), padding: 28);
         cartao.Width = 480;
         cartao.HorizontalAlignment = HorizontalAlignment.Center;
         cartao.VerticalAlignment = VerticalAlignment.Center;

@@ -267,14 +267,14 @@ public sealed class TelaLivros : UserControl
     {
         var grade = Ui.Grade("Auto,*,Auto", "Auto");
         grade.Children.Add(Ui.Em(Icones.Criar(icone!, 17, ativo ? new SolidColorBrush(cor ?? Tema.CorMarca) : null, 2), 0));
-        var nome = Ui.Texto(texto, 13.5, weight: ativo ? FontWeight.SemiBold : FontWeight.Normal);
+        var nome = Ui.Texto(texto, 13.5, peso: ativo ? FontWeight.SemiBold : FontWeight.Normal);
         nome.Margin = new Thickness(11, 0, 0, 0);
         grade.Children.Add(Ui.Em(nome, 1, 0));
 
         if (contagem != null)
         {
             var pilula = new Border { CornerRadius = new CornerRadius(9), Padding = new Thickness(7, 1),
-                Child = Ui.Texto(contagem.Value.ToString(), 11.5, weight: FontWeight.SemiBold) };
+                Child = Ui.Texto(contagem.Value.ToString(), 11.5, peso: FontWeight.SemiBold) };
             if (ativo)
             {
                 pilula.Background = Tema.Marca;
@@ -505,7 +505,7 @@ public sealed class TelaLivros : UserControl
         // Cabeçalho
         _titulo.Text = TiposLivro.Nome(_tipo);
         var nomeCartorio = _ctx.Config.CartorioAtual?.Nome ?? "";
-        _subtitulo.Text = "Livros " + TiposLivro.Letra(_tipo) + " · " + nomeCartorio;
+        _subtitulo.Text = "Livros " + TiposLivro.Letra(_tipo, null) + " · " + nomeCartorio;
 
         // Indicadores
         var termosTotal = todos.Sum(i => i.TotalTermos);
@@ -637,7 +637,7 @@ public sealed class TelaLivros : UserControl
     private static Border Indicador(string icone, string rotulo, string valor, Color cor, string? detalhe = null)
     {
         var textos = Ui.Coluna(0, Ui.Secundario(rotulo, 12),
-            Ui.Texto(valor, 22, weight: FontWeight.Bold));
+            Ui.Texto(valor, 22, peso: FontWeight.Bold));
         if (detalhe != null) textos.Children.Add(Ui.Secundario(detalhe, 11));
 
         var grade = Ui.Grade("Auto,*", "Auto");
@@ -654,7 +654,7 @@ public sealed class TelaLivros : UserControl
     {
         var cor = Tema.CorTipo(i.TipoLivro);
 
-        var titulo = Ui.Texto(i.Titulo, 16, weight: FontWeight.Bold);
+        var titulo = Ui.Texto(i.Titulo, 16, peso: FontWeight.Bold);
         // The year and a blank description are dropped when missing. If both are missing the card
         // reads "Sem descrição".
         var subtitulo = string.Join(" · ", new[] { i.Ano?.ToString(), string.IsNullOrWhiteSpace(i.Descricao) ? null : i.Descricao }.Where(x => x != null));
@@ -676,7 +676,7 @@ public sealed class TelaLivros : UserControl
 
         var progressoTopo = Ui.Grade("*,Auto", "Auto");
         progressoTopo.Children.Add(Ui.Em(Ui.Secundario($"{i.Revisados:N0} de {i.TotalTermos:N0} termos revisados", 12), 0));
-        progressoTopo.Children.Add(Ui.Em(Ui.Texto($"{pct}%", 12.5, weight: FontWeight.SemiBold), 1));
+        progressoTopo.Children.Add(Ui.Em(Ui.Texto($"{pct}%", 12.5, peso: FontWeight.SemiBold), 1));
 
         var progresso = Ui.Coluna(7, progressoTopo,
             Ui.Progresso(i.Progresso, pct >= 100 ? Tema.CorSucesso : cor, 6));
@@ -831,7 +831,7 @@ public sealed class TelaLivros : UserControl
             {
                 FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
                 FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-                FaseFila.PreparadoAguardando => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
+                FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
                 FaseFila.Enviando => Ui.Pilula("Enviando ao Vênus", Tema.CorMarca, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
                 FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
                 FaseFila.SemConexao => Ui.Pilula("Sem conexão — tentando de novo", Tema.CorAviso,
@@ -846,7 +846,7 @@ public sealed class TelaLivros : UserControl
             return Ui.Pilula("Envio parou", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17");
         return c.Estado switch
         {
-            EstadoCadastro.Vazio => Ui.Pilula("Sem conteúdo", Tema.CorNeutra, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
+            EstadoCadastro.Preenchendo => Ui.Pilula("Sem conteúdo", Tema.CorNeutra, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
             EstadoCadastro.Preparando => Ui.Pilula($"Preparando · {c.PaginasProntas} de {c.TotalPaginas} pág.", Tema.CorAviso, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
             EstadoCadastro.Enviando => Ui.Pilula($"Envio interrompido · {c.PaginasEnviadas} de {c.TotalPaginas}", Tema.CorAviso, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
             _ => Ui.Pilula("Pronto para enviar", Tema.CorInfo, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4")
@@ -857,9 +857,9 @@ public sealed class TelaLivros : UserControl
     private Control MontarCartaoCadastro(CadastroLocal c)
     {
         var cor = Tema.CorTipo(c.Config.TipoLivro);
-        var titulo = Ui.Texto(c.Titulo, 16, weight: FontWeight.Bold);
+        var titulo = Ui.Texto(c.Titulo, 16, peso: FontWeight.Bold);
         // Imagens avulsas: conta os termos preparados.
-        var quanto = c.Origem == OrigemCadastro.ImagensAvulsas
+        var quanto = c.Origem == OrigemCadastro.Manual
             ? $"{c.Manuais.Count} termo(s)"
             : (c.TotalPaginas > 0 ? $"{c.TotalPaginas} página(s) · {c.TotalTermos} termo(s)" : "Sem conteúdo ainda");
         var sub = Ui.Secundario("Cadastro neste computador · " + quanto, 12);
@@ -878,14 +878,14 @@ public sealed class TelaLivros : UserControl
         // instead. Other origins count prepared pages, and zero totals give 0.
         if (c.Estado == EstadoCadastro.Enviando && c.TotalPaginas > 0)
             { frac = (double)c.PaginasEnviadas / c.TotalPaginas; quantosTxt = $"{c.PaginasEnviadas} de {c.TotalPaginas} páginas enviadas"; }
-        else if (c.Origem == OrigemCadastro.ImagensAvulsas)
+        else if (c.Origem == OrigemCadastro.Manual)
             { frac = c.Manuais.Count > 0 ? (double)c.Manuais.Count(m => m.Enviado) / c.Manuais.Count : 0;
               quantosTxt = $"{c.Manuais.Count(m => m.Enviado)} de {c.Manuais.Count} termos enviados"; }
         else
             { frac = c.TotalPaginas > 0 ? (double)c.PaginasProntas / c.TotalPaginas : 0; quantosTxt = $"{c.PaginasProntas} de {c.TotalPaginas} páginas preparadas"; }
         var item = _ctx.Fila.Item(c.Id);
         var quanto2 = Ui.Secundario(quantosTxt, 12); quanto2.TextTrimming = TextTrimming.CharacterEllipsis; quanto2.TextWrapping = TextWrapping.NoWrap;
-        var pct = Ui.Texto($"{Math.Round(frac * 100)}%", 12.5, weight: FontWeight.SemiBold);
+        var pct = Ui.Texto($"{Math.Round(frac * 100)}%", 12.5, peso: FontWeight.SemiBold);
         var barra = new ProgressBar { Minimum = 0, Maximum = 1, Value = frac, Height = 6 };
         var topo = Ui.Grade("*,Auto", "Auto");
         topo.Children.Add(Ui.Em(quanto2, 0)); topo.Children.Add(Ui.Em(pct, 1));
@@ -950,7 +950,7 @@ public sealed class TelaLivros : UserControl
         var texto = c.LivroId > 0
             ? $"{c.Titulo}\n\nOs arquivos preparados serão apagados deste computador. O livro já existe no Vênus e continua lá (com o que já foi enviado)."
             : $"{c.Titulo}\n\nOs arquivos preparados serão apagados deste computador. Nada foi criado no Vênus.";
-        if (!await Dialogo.Confirmar(_janela, "Descartar o cadastro", texto, "Descartar", "Cancelar", consequencia: true)) return;
+        if (!await Dialogo.Confirmar(_janela, "Descartar o cadastro", texto, "Descartar", "Cancelar", perigo: true)) return;
         _ctx.Cadastro.Repositorio.Excluir(c);
         Renderizar();
     }
@@ -965,7 +965,7 @@ public sealed class TelaLivros : UserControl
 
     private async Task BaixarAsync(ItemLivro i)
     {
-        var espera = new JanelaProgresso("Baixando " + i.Titulo, cancelavel: true);
+        var espera = new JanelaProgresso("Baixando " + i.Titulo, podeCancelar: true);
         var progresso = new Progress<ProgressoDownload>(espera.Atualizar);
         // The progress dialog is not awaited, so the download runs while it is shown. Each outcome
         // closes it explicitly.
@@ -1067,7 +1067,7 @@ public sealed class TelaLivros : UserControl
         var local = _ctx.Repositorio.Abrir(_ctx.Config.UsuarioId, _ctx.Config.CartorioId, i.Id);
         if (local == null) return;
 
-        var espera = new JanelaProgresso("Atualizando " + i.Titulo, cancelavel: true);
+        var espera = new JanelaProgresso("Atualizando " + i.Titulo, podeCancelar: true);
         var progresso = new Progress<ProgressoDownload>(espera.Atualizar);
         espera.ShowDialog(_janela);
         try
@@ -1103,11 +1103,11 @@ public sealed class TelaLivros : UserControl
             ? $"ATENÇÃO: há {pendentes} termo(s) com alterações que NÃO foram enviadas ao Vênus. Apagando a cópia, esse trabalho se perde.\n\nO livro continua reservado para você no Vênus (use \"Devolver\" para liberar)."
             : "As imagens e os dados deste livro serão apagados deste computador. O livro continua reservado para você no Vênus (use \"Devolver\" para liberar).";
         // The stronger confirmation style is used only when unsent changes would be lost.
-        if (!await Dialogo.Confirmar(_janela, "Apagar a cópia local", texto, "Apagar", "Cancelar", consequencia: pendentes > 0))
+        if (!await Dialogo.Confirmar(_janela, "Apagar a cópia local", texto, "Apagar", "Cancelar", perigo: pendentes > 0))
             return;
 
         // Only the local copy is removed. The server reservation stays until the book is returned.
-        _ctx.Revisao.RemoverCopia(livro, apagarCopia: true);
+        _ctx.Revisao.RemoverCopia(livro, mesmoComPendencias: true);
         await CarregarAsync();
     }
 }

@@ -15,7 +15,7 @@ public sealed class TelaLogin : UserControl {
     private readonly TextBox _servidor = new() { Watermark = "https://servidor.example/ocr/public" };
     private readonly TextBox _email = new() { Watermark = "seu e-mail no Vênus" };
     private readonly TextBox _senha = new() { Watermark = "senha", PasswordChar = '•' };
-    private readonly TextBlock _msg = Ui.Texto("", 12.5, wrap: TextWrapping.Wrap);
+    private readonly TextBlock _msg = Ui.Texto("", 12.5, quebra: TextWrapping.Wrap);
     private readonly Button _entrar;
     private readonly Border _cartao;
 

@@ -528,7 +528,7 @@ public sealed class TelaRevisao : UserControl
         _salvar.IsEnabled = !faltante;
         _salvarProximo.IsEnabled = !faltante;
         // With no sync state there is nothing local to undo.
-        _descartar.IsEnabled = t.Estado != EstadoSync.Nenhum;
+        _descartar.IsEnabled = t.Estado != EstadoSync.Sincronizado;
         // Each term opens at the top of the form.
         _rolagemFormulario.Offset = new Avalonia.Vector(0, 0);
     }
@@ -881,7 +881,7 @@ public sealed class TelaRevisao : UserControl
     private async Task AtualizarDoServidorAsync()
     {
         if (!await ConfirmarSaidaDoTermoAsync()) return;
-        var espera = new JanelaProgresso("Atualizando do Vênus", permitirCancelar: true);
+        var espera = new JanelaProgresso("Atualizando do Vênus", podeCancelar: true);
         // Not awaited: the progress dialog stays open while the update runs and is closed by hand
         // on every path.
         _ = espera.ShowDialog(_janela);

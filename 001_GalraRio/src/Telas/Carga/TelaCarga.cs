@@ -417,9 +417,9 @@ public sealed class TelaCarga : UserControl
             cabecalho,
             PainelUi.CabecalhoCelula("Livro"),
             PainelUi.CabecalhoCelula("Revisão"),
-            PainelUi.CabecalhoCelula("Revisados", alinharDireita: true),
-            PainelUi.CabecalhoCelula("Faltantes", alinharDireita: true),
-            PainelUi.CabecalhoCelula("A revisar", alinharDireita: true),
+            PainelUi.CabecalhoCelula("Revisados", direita: true),
+            PainelUi.CabecalhoCelula("Faltantes", direita: true),
+            PainelUi.CabecalhoCelula("A revisar", direita: true),
             PainelUi.CabecalhoCelula("Última carga"),
             PainelUi.CabecalhoCelula("Situação"),
             new Border { Width = 96 });
@@ -438,7 +438,7 @@ public sealed class TelaCarga : UserControl
         {
             case SituacaoCarga.SemTermos:
                 return ("Sem termos", Tema.CorNeutra);
-            case SituacaoCarga.Vazio:
+            case SituacaoCarga.SemRevisados:
                 return ("Sem revisados", Tema.CorNeutra);
         }
 

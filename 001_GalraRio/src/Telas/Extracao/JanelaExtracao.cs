@@ -46,7 +46,7 @@ namespace GalraRio.Telas.Extracao
 
         InfoExtracao? _info;
         bool _noServidor;
-        ModoExtracao _modo = ModoExtracao.PendentesEErros;
+        ModoExtracao _modo = ModoExtracao.PendentesErros;
         string _tela = "";
 
         public JanelaExtracao(Contexto ctx, LivroServidor livro)
@@ -235,13 +235,13 @@ namespace GalraRio.Telas.Extracao
             var modos = new List<(ModoExtracao modo, string rotulo)>
             {
                 (ModoExtracao.Pendentes, $"Só os pendentes ({i.Pendentes})"),
-                (ModoExtracao.PendentesEErros, $"Pendentes e os com erro ({i.Pendentes + i.Erros})"),
-                (ModoExtracao.ApenasErros, $"Só os com erro ({i.Erros})")
+                (ModoExtracao.PendentesErros, $"Pendentes e os com erro ({i.Pendentes + i.Erros})"),
+                (ModoExtracao.Erros, $"Só os com erro ({i.Erros})")
             };
             // The full reprocess option is appended last, so the indices of the first three modes
             // stay the same whether or not it is present.
             if (i.PodeReprocessarTudo)
-                modos.Add((ModoExtracao.Reprocessar, $"Reprocessar tudo o que não foi revisado ({i.Quantos(ModoExtracao.Reprocessar)})"));
+                modos.Add((ModoExtracao.Tudo, $"Reprocessar tudo o que não foi revisado ({i.Quantos(ModoExtracao.Tudo)})"));
 
             var modo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
             foreach (var m in modos) modo.Items.Add(m.rotulo);
@@ -249,7 +249,7 @@ namespace GalraRio.Telas.Extracao
             // 0 pending and 3 errors gives ApenasErros. When both are zero it defaults to
             // PendentesEErros, and Iniciar is disabled anyway.
             if (i.Quantos(_modo) == 0)
-                _modo = i.Pendentes > 0 ? ModoExtracao.Pendentes : i.Erros > 0 ? ModoExtracao.ApenasErros : ModoExtracao.PendentesEErros;
+                _modo = i.Pendentes > 0 ? ModoExtracao.Pendentes : i.Erros > 0 ? ModoExtracao.Erros : ModoExtracao.PendentesErros;
             // FindIndex returns -1 when the mode is not in the list (Reprocessar without
             // permission), and Math.Max turns that into the first item.
             modo.SelectedIndex = Math.Max(0, modos.FindIndex(m => m.modo == _modo));
@@ -352,9 +352,9 @@ namespace GalraRio.Telas.Extracao
                     }
                     // Reprocessing overwrites earlier extractions, so it asks for confirmation
                     // first; cancelling leaves the options unsaved.
-                    if (sel == ModoExtracao.Reprocessar && !await Dialogo.Confirmar(this, "Reprocessar tudo",
+                    if (sel == ModoExtracao.Tudo && !await Dialogo.Confirmar(this, "Reprocessar tudo",
                             $"{qtd} termo(s) serão processados de novo. Os dados extraídos antes serão sobrescritos; os termos já revisados são mantidos.",
-                            "Reprocessar", "Cancelar", perigoso: true)) return;
+                            "Reprocessar", "Cancelar", perigo: true)) return;
 
                     // Server runs always record Gemini as the provider, whatever the combo shows.
                     _op.Provedor = _noServidor ? "gemini" : provs[Math.Max(0, provedor.SelectedIndex)];
@@ -374,7 +374,7 @@ namespace GalraRio.Telas.Extracao
                 }, "primario");
             // Enabled when any mode has work, even if the mode currently selected has none; the
             // click handler catches that case with a message.
-            iniciar.IsEnabled = i.Quantos(ModoExtracao.PendentesEErros) > 0 || (i.PodeReprocessarTudo && i.Quantos(ModoExtracao.Reprocessar) > 0);
+            iniciar.IsEnabled = i.Quantos(ModoExtracao.PendentesErros) > 0 || (i.PodeReprocessarTudo && i.Quantos(ModoExtracao.Tudo) > 0);
 
             Botoes(Ui.Botao("Fechar", Close), iniciar);
         }
@@ -554,7 +554,7 @@ namespace GalraRio.Telas.Extracao
                     async () =>
                     {
                         if (!await Dialogo.Confirmar(this, "Cancelar o processamento", "O que já foi processado fica no Vênus.",
-                            "Cancelar processamento", "Voltar", perigoso: true)) return;
+                            "Cancelar processamento", "Voltar", perigo: true)) return;
                         // Cancelling only sends the request; the screen changes on the next poll,
                         // when the job reports inactive.
                         await Executar(async () => await _ctx.Extracao.Api.CancelarTrabalhoAsync(job));

@@ -90,7 +90,7 @@ public sealed class PainelExtracaoCadastro : UserControl
         _detalhes.Children.Add(detSimult);
         _detalhes.Children.Add(_dicaSimult);
 
-        var titulo = Ui.Linha(8, Icones.Criar("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", size: 16, stroke: 2), Ui.Texto("Extração com IA", 14, FontWeight.SemiBold, wrap: TextWrapping.Wrap));
+        var titulo = Ui.Linha(8, Icones.Criar("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", tamanho: 16, espessura: 2), Ui.Texto("Extração com IA", 14, FontWeight.SemiBold, quebra: TextWrapping.Wrap));
 
         Content = Ui.Cartao(Ui.Coluna(10, titulo, _nenhuma, _aoEnviar, _servidor, _detalhes, _aviso), 14);
         // Runs before the settings arrive, so the first layout has no models and the model combo
@@ -102,7 +102,7 @@ public sealed class PainelExtracaoCadastro : UserControl
     static RadioButton Opcao(string titulo, string texto) => new()
     {
         GroupName = "extracao_cadastro",
-        Content = Ui.Coluna(1, Ui.Texto(titulo, 13, FontWeight.SemiBold, wrap: TextWrapping.Wrap), Ui.Secundario(texto, 11.5))
+        Content = Ui.Coluna(1, Ui.Texto(titulo, 13, FontWeight.SemiBold, quebra: TextWrapping.Wrap), Ui.Secundario(texto, 11.5))
     };
 
     static Control Rotulo(string texto, Control c) => Ui.Coluna(4, Ui.Secundario(texto, 11.5), c);

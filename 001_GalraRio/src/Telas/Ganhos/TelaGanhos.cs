@@ -51,14 +51,14 @@ public sealed class TelaGanhos : UserControl
         _api = new ApiGanhos(() => Ctx.Api, () => Ctx.Config.UsuarioId);
 
         var voltar = Ui.BotaoIcone(IconeVoltar, "Livros", () => _janela.MostrarLivros(),
-            estilo: "fantasma", dica: "Voltar à lista de livros");
+            classe: "fantasma", dica: "Voltar à lista de livros");
         var titulo = Ui.Coluna(0, Ui.Titulo("Meus ganhos", 20), _subtitulo);
         titulo.Margin = new Thickness(6, 0, 0, 0);
 
         _atualizar = Ui.BotaoIcone(IconeAtualizar, "Atualizar", async () => await CarregarAsync(),
             dica: "Busca os valores atuais no Vênus");
         _sacarTodos = Ui.BotaoIcone(IconeSaque, "Sacar de todos…", async () => await SacarVariosAsync(),
-            estilo: "primario",
+            classe: "primario",
             dica: "Pede o saque em todos os cartórios com saldo disponível, de uma vez");
         var barra = Ui.Grade("Auto,*,Auto");
         barra.Children.Add(Ui.Em(voltar, 0, 0, 1));
@@ -232,7 +232,7 @@ public sealed class TelaGanhos : UserControl
             Valor("Recebido", M(c.ValorPago), Tema.CorInfo));
 
         var sacar = Ui.BotaoIcone(IconeSaque, "Solicitar saque", async () => await SacarAsync(c),
-            estilo: "sucesso", dica: c.PodeSacar ? $"Pede o saque de {M(c.Saldo)}" : c.Motivo);
+            classe: "sucesso", dica: c.PodeSacar ? $"Pede o saque de {M(c.Saldo)}" : c.Motivo);
         // Same rule as the header button: no request while the figures are unchecked saved ones or
         // the last refresh failed.
         sacar.IsEnabled = c.PodeSacar && !_doCache && _erro is null;
@@ -293,11 +293,11 @@ public sealed class TelaGanhos : UserControl
         foreach (var l in e.Livros.OrderByDescending(l => l.AReceber).Take(60))
             livros.Children.Add(PainelUi.Linha("2*,*,*,*,1.2*,1.2*",
                 Ui.Coluna(0, PainelUi.Celula(l.Titulo, negrito: true, tamanho: 12.5), Ui.Secundario(PainelUi.TipoCurto(l.TipoLivro, l.TipoCasamento) + (l.Ano is { } a ? $" · {a}" : ""), 10.5)),
-                PainelUi.Celula(N(l.Revisados), numerico: true, tamanho: 12.5),
-                PainelUi.Celula(N(l.Pagos), numerico: true, tamanho: 12.5),
-                PainelUi.Celula(N(l.AReceber), numerico: true, negrito: l.AReceber > 0, cor: l.AReceber > 0 ? Tema.CorSucesso : null, tamanho: 12.5),
-                PainelUi.Celula(l.AReceber > 0 ? M(l.ValorAReceber) : M(l.ValorPago), numerico: true, cor: l.AReceber > 0 ? Tema.CorSucesso : Tema.CorInfo, tamanho: 12.5),
-                PainelUi.Celula(D(l.UltimaRevisao), numerico: true, tamanho: 12.5)));
+                PainelUi.Celula(N(l.Revisados), direita: true, tamanho: 12.5),
+                PainelUi.Celula(N(l.Pagos), direita: true, tamanho: 12.5),
+                PainelUi.Celula(N(l.AReceber), direita: true, negrito: l.AReceber > 0, cor: l.AReceber > 0 ? Tema.CorSucesso : null, tamanho: 12.5),
+                PainelUi.Celula(l.AReceber > 0 ? M(l.ValorAReceber) : M(l.ValorPago), direita: true, cor: l.AReceber > 0 ? Tema.CorSucesso : Tema.CorInfo, tamanho: 12.5),
+                PainelUi.Celula(D(l.UltimaRevisao), direita: true, tamanho: 12.5)));
         // The count of hidden books is Livros.Count minus 60, e.g. 75 books show 60 rows and "mais
         // 15".
         if (e.Livros.Count > 60) livros.Children.Add(Ui.Secundario($"… e mais {e.Livros.Count - 60} livro(s) já pagos.", 11));
@@ -308,7 +308,7 @@ public sealed class TelaGanhos : UserControl
         foreach (var r in e.Recebimentos.Take(15))
             recebidos.Children.Add(PainelUi.Linha("*,Auto",
                 PainelUi.Celula($"{D(r.Data)} · {N(r.Termos)} termo(s) em {N(r.Livros)} livro(s)", tamanho: 12.5),
-                PainelUi.Celula(M(r.Valor), numerico: true, negrito: true, cor: Tema.CorInfo, tamanho: 12.5)));
+                PainelUi.Celula(M(r.Valor), direita: true, negrito: true, cor: Tema.CorInfo, tamanho: 12.5)));
         if (e.Recebimentos.Count == 0) recebidos.Children.Add(Ui.Secundario("Nenhum pagamento registrado ainda.", 11.5));
 
         var saques = Ui.Coluna(4);
@@ -318,7 +318,7 @@ public sealed class TelaGanhos : UserControl
             var linha = PainelUi.Linha("*,Auto,Auto",
                 PainelUi.Celula(D(s.CriadoEm) + " · Pix " + s.PixChave, tamanho: 12.5),
                 Ui.Pilula(s.Status, cor),
-                PainelUi.Celula(M(s.Valor), numerico: true, negrito: true, tamanho: 12.5));
+                PainelUi.Celula(M(s.Valor), direita: true, negrito: true, tamanho: 12.5));
             if (s.Resposta.Length > 0) ToolTip.SetTip(linha, "Resposta: " + s.Resposta);
             saques.Children.Add(linha);
             if (s.Status == "Rejeitado" && s.Resposta.Length > 0) saques.Children.Add(Ui.Secundario("Motivo: " + s.Resposta, 11));
@@ -345,13 +345,13 @@ public sealed class TelaGanhos : UserControl
         // The saved key is stored per user as "tipo|chave", split at the first bar only, so a key
         // containing a bar stays whole. Without a saved entry both parts start empty.
         var salvo = Ctx.Config.ChavesPix.TryGetValue(Ctx.Config.UsuarioId, out var s) ? s.Split('|', 2) : ["", ""];
-        var tipo = f.Opcoes("Tipo da chave Pix", ChavePix.Tipos.Select(t => t.Titulo),
-            Math.Max(0, Array.FindIndex(ChavePix.Tipos, t => t.Tipo == salvo[0])));
+        var tipo = f.Opcoes("Tipo da chave Pix", ChavePix.Tipos.Select(t => t.Rotulo),
+            Math.Max(0, Array.FindIndex(ChavePix.Tipos, t => t.Valor == salvo[0])));
         var chave = f.Texto("Chave Pix", salvo.Length > 1 ? salvo[1] : "", "O pagamento é feito nesta chave.");
         var obs = f.Texto("Observação (opcional)", "", null, false, "Ex.: banco, nome do titular…");
         // SelectedIndex can be -1 when nothing is picked; the same clamp to 0 is used when the
         // value is read after the dialog.
-        f.Validar = () => ChavePix.Validar(ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Tipo, chave.Text ?? "");
+        f.Validar = () => ChavePix.Validar(ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Valor, chave.Text ?? "");
         return (tipo, chave, obs);
     }
 
@@ -368,7 +368,7 @@ public sealed class TelaGanhos : UserControl
             ". O pedido vai para aprovação do responsável pelo cartório.", 480);
         var (tipo, chave, obs) = CamposPix(f);
         if (!await f.Mostrar(_janela, "Pedir " + M(c.Saldo))) return;
-        var tipoPix = ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Tipo;
+        var tipoPix = ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Valor;
         // The key is saved before the request, so it is kept for next time even if the request
         // fails.
         GuardarPix(tipoPix, chave.Text ?? "");
@@ -425,7 +425,7 @@ public sealed class TelaGanhos : UserControl
         AtualizarTotal();
         if (!await f.Mostrar(_janela, "Pedir saques")) return;
 
-        var tipoPix = ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Tipo;
+        var tipoPix = ChavePix.Tipos[Math.Max(0, tipo.SelectedIndex)].Valor;
         GuardarPix(tipoPix, chave.Text ?? "");
 
         var progresso = new JanelaProgresso("Pedindo os saques", false);

@@ -10,36 +10,6 @@ namespace GalraRio.Telas.Painel;
 
 public sealed partial class TelaPainel : UserControl
 {
-    private sealed partial class AvisoVoz
-    {
-        internal async void Enviar()
-        {
-            var texto = (msg.Text ?? "").Trim();
-            if (texto.Length < 3) { await Dialogo.Mensagem(bje._janela, "Aviso por voz", "Escreva a mensagem.", "aviso"); return; }
-            // With no voices or no selection the voice is sent as an empty string.
-            var vz = vozes.Count > 0 && vozCombo.SelectedIndex >= 0 ? vozes[vozCombo.SelectedIndex].Item1 : "";
-            // Index 0 of the recipient list is the "everyone" entry, so people are offset by one
-            // and no selection sends null.
-            int? pid = para.SelectedIndex > 0 ? pessoas[para.SelectedIndex - 1].Id : null;
-            bje.Local.EnviarVoz(texto, vz, pid);
-            // The field is cleared only after the notice is queued, so a rejected short message
-            // keeps its text.
-            msg.Text = "";
-            bje.Aviso("Aviso na fila de envio.");
-        }
-    }
-
-    private sealed class TextoDoAviso
-    {
-        public string texto;
-        public AvisoVoz aviso;
-
-        internal void Aplicar()
-        {
-            aviso.msg.Text = texto;
-        }
-    }
-
     private sealed class CobrancaPorLivros
     {
         public List<(LivroDoRevisor Livro, CheckBox Caixa)> caixas;

@@ -54,7 +54,7 @@ public sealed partial class TelaPainel : UserControl
             Formulario.LerValor(desp), (obs.Text ?? "").Trim());
         Aplicado();
         // Oferece o QR do Pix; a cobrança segue pela fila em segundo plano.
-        var cobGerada = Local!.Financeiro()?.Cobrancas.FirstOrDefault(c => c.Id == id);
+        var cobGerada = Local!.Financeiro(null, null)?.Cobrancas.FirstOrDefault(c => c.Id == id);
         var r = await Dialogo.Escolher(_janela, "Cobrança gerada", "Cobrança" + (cobGerada != null ? $" de {M(cobGerada.ValorTotal)}" : "") + " registrada; o envio ao Vênus segue pela fila em segundo plano.\nO relatório (com o QR Code do Pix) fica disponível assim que ela chegar ao Vênus.",
             "sucesso", ("Fechar", null), ("Ver QR do Pix", "primario"));
         if (cobGerada != null && r == 1) MostrarPix(cobGerada);
@@ -78,7 +78,7 @@ public sealed partial class TelaPainel : UserControl
         foreach (var l in pendentes)
         {
             var cb = new CheckBox { IsChecked = true, Content = Ui.Linha(10, Ui.Texto(l.Titulo, 13, FontWeight.SemiBold),
-                Ui.Secundario((l.Situacao == SituacaoPagamento.NovosTermos ? $"complemento: {l.TermosAPagar} termo(s) novos" : $"{l.TermosAPagar} termo(s)") + $" · {M(l.TermosAPagar * f.Preco)}"
+                Ui.Secundario((l.Situacao == SituacaoPagamento.Complemento ? $"complemento: {l.TermosAPagar} termo(s) novos" : $"{l.TermosAPagar} termo(s)") + $" · {M(l.TermosAPagar * f.Preco)}"
                     + (l.PctRevisado < 100 ? $" · livro {l.PctRevisado}% revisado" : ""))) };
             cb.IsCheckedChanged += (_, _) => total.Text = M(caixas.Where(x => x.Cb.IsChecked == true).Sum(x => x.L.TermosAPagar) * f.Preco + (ri?.IsChecked == true ? f.RiValorPendente : 0));
             caixas.Add((l, cb)); lista.Children.Add(cb);

@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using GalraRio.Nucleo;
 
 namespace GalraRio.Telas.Painel;
@@ -22,10 +21,10 @@ public sealed partial class TelaPainel : UserControl
         var lista = Ui.Coluna(12);
         var cartoes = new List<(RevisorPainel r, FinanceiroRevisor f, Control c)>();
 
-        // Reviewers with the most source terms come first, with name as the tie-breaker so the
+        // Reviewers with the most reviewed terms come first, with name as the tie-breaker so the
         // order stays stable.
         foreach (var r in _painel.ListaRevisores
-                     .OrderByDescending(r => r.TotalOrigens)
+                     .OrderByDescending(r => r.TotalRevisados)
                      .ThenBy(r => r.Nome))
         {
             // Finances are computed once per card and reused by the filter, the header and the
@@ -53,8 +52,8 @@ public sealed partial class TelaPainel : UserControl
                                           || l.NumeroLivro.Contains(consulta, StringComparison.CurrentCultureIgnoreCase)))
                     && (filtro=="todos"
                         || (filtro=="pagar" && f.ValorPendente > 0.004)
-                        || (filtro=="revisor" && r.Role==Papeis.Revisor)
-                        || (filtro=="master" && r.Role==Papeis.Master));
+                        || (filtro=="revisor" && !Papeis.EhMaster(r.Role))
+                        || (filtro=="master" && Papeis.EhMaster(r.Role)));
                 c.IsVisible = ok;
             }
         }
@@ -77,28 +76,7 @@ public sealed partial class TelaPainel : UserControl
         var barra = Ui.Grade("*,Auto", "Auto");
         barra.Children.Add(Ui.Em(chips, 0, 0, 1));
         barra.Children.Add(Ui.Em(Ui.Linha(8, busca, Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17",
-            "Planilha", async () =>
-            {
-                var janela = ObterJanela();
-                if (janela is null)
-                {
-                    MostrarAviso("Não foi possível abrir a janela principal para escolher o arquivo.");
-                    return;
-                }
-                var arquivo = await ObterCaminhoParaSalvarAsync(janela, new FilePickerSaveOptions
-                {
-                    Title = "Salvar planilha de revisores",
-                    SuggestedFileName = $"EvvoTroVenus_Revisores_{DateTime.Now:yyyyMMdd}.csv",
-                    FileTypeChoices = new[] { new FilePickerFileType("Planilha CSV") { Patterns = new[] { "*.csv" } } }
-                });
-                // A null result means the user cancelled the dialog, so nothing is written.
-                if (arquivo is null) return;
-                var caminhoLocal = arquivo.Path.LocalPath;
-                // Writes synchronously on the UI thread; an IO failure here is not caught inside
-                // this handler.
-                System.IO.File.WriteAllText(caminhoLocal, Csv(), System.Text.Encoding.UTF8);
-                MostrarAviso("Planilha salva em " + caminhoLocal + ".");
-            }, null, "Exportar revisores e livros (CSV)")),
+            "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Revisores e livros", CsvPainel.Revisores(_painel), "csv"), null, "Exportar revisores e livros (CSV)")),
             1, 0, 1));
         raiz.Children.Add(barra);
 
@@ -106,7 +84,7 @@ public sealed partial class TelaPainel : UserControl
         raiz.Children.Add(Indicadores(
             PainelUi.Indicador("Custo total", M(custo), Rosa, $"valores: {M(_painel.Precos.ValorRevisor)}/termo revisor · {M(_painel.Precos.ValorMaster)}/termo master"),
             PainelUi.Indicador("Pago", M(pago), Tema.CorSucesso, $"{_lotes.Count} lote(s) registrados"),
-            PainelUi.Indicador("A pagar", M(pagar), Tema.CorAviso, $"{_painel.ListaRevisores.Count(r=>r.Financeiro(_painel.Precos).TemPendencia)} revisor(es)")));
+            PainelUi.Indicador("A pagar", M(pagar), Tema.CorAviso, $"{_painel.ListaRevisores.Count(r=>r.Financeiro(_painel.Precos).ValorPendente > 0.004)} revisor(es)")));
 
         // When no reviewer is listed, an empty-state message is shown instead; the filter never
         // reaches it because it is not in cartoes.
@@ -128,7 +106,7 @@ public sealed partial class TelaPainel : UserControl
         var livros = Ui.Coluna(6);
         livros.IsVisible = aberto;
 
-        var iconeSetas = Icones.Criar(aberto ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, padding:2);
+        var iconeSetas = Icones.Criar(aberto ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, espessura:2);
         var alternar = new Button { Content = iconeSetas, Padding = new Thickness(8,6) };
         alternar.Classes.Add("fantasma");
         ToolTip.SetTip(alternar, "Mostrar ou esconder os livros");
@@ -152,7 +130,7 @@ public sealed partial class TelaPainel : UserControl
             Valor("A pagar", M(f.ValorPendente), f.ValorPendente>0.004 ? Tema.CorAviso : Tema.CorNeutra));
 
         var pagar = Ui.BotaoIcone("M5,12.5 L10,17.5 L19,7", "Pagar…",
-            async ()=>await PagarEmLoteAsync(r),
+            async ()=>await NovoPagamentoAsync(r),
             "sucesso", "Pagar vários livros de uma vez (gera comprovante)");
         // Uses the same 0.004 threshold as the "pagar" filter, so the button is enabled exactly
         // for cards that filter shows.
@@ -202,7 +180,7 @@ public sealed partial class TelaPainel : UserControl
         {
             livros.Children.Add(PainelUi.ItemLista(PainelUi.Linha("*,Auto",
                 Ui.Texto($"Registro de Imóveis: {N(f.RiMatriculas)} matrícula(s) × {M(f.RiPreco)} = {M(f.RiValor)}",
-                    12.5, FontWeight.SemiBold, wrap:TextWrapping.Wrap),
+                    12.5, FontWeight.SemiBold, quebra:TextWrapping.Wrap),
                 Ui.Linha(14,
                     Valor("Pago", M(f.RiValorPago), Tema.CorSucesso),
                     Valor("A pagar", M(f.RiValorPendente), f.RiValorPendente>0.004 ? Tema.CorAviso : Tema.CorNeutra))), Roxo));
@@ -218,7 +196,7 @@ public sealed partial class TelaPainel : UserControl
             if (livros.IsVisible) _abertos.Add(r.Id); else _abertos.Remove(r.Id);
             // The arrow points up while open and down while closed, matching the initial choice
             // above.
-            alternar.Content = Icones.Criar(livros.IsVisible ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, padding:2);
+            alternar.Content = Icones.Criar(livros.IsVisible ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, espessura:2);
         };
 
         var conteudo = Ui.Coluna(0);
@@ -242,8 +220,8 @@ public sealed partial class TelaPainel : UserControl
         {
             SituacaoPagamento.Pago => ("Pago" + (l.PagoEm.HasValue ? $" em {l.PagoEm:dd/MM}" : ""), Tema.CorSucesso),
             SituacaoPagamento.Complemento => ("Complemento", Tema.CorAviso),
-            SituacaoPagamento.ProntoParaPagar => ("Pronto para pagar", Tema.CorMarca),
-            SituacaoPagamento.EmRevisao => ("Em revisão", Tema.CorInfo),
+            SituacaoPagamento.Total => ("Pronto para pagar", Tema.CorMarca),
+            SituacaoPagamento.Parcial => ("Em revisão", Tema.CorInfo),
             _ => ("Sem revisão", Tema.CorNeutra)
         };
 
@@ -256,10 +234,10 @@ public sealed partial class TelaPainel : UserControl
         if (l.TermosAPagar > 0)
         {
             var pagarLivro = Ui.Botao(
-                l.Situacao==SituacaoPagamento.ProntoParaPagar ? "Pagar"
+                l.Situacao==SituacaoPagamento.Total ? "Pagar"
                 : l.Situacao==SituacaoPagamento.Complemento ? "Complemento" : "Pagar parcial",
                 async ()=>await PagarLivroAsync(r, f, l),
-                l.Situacao==SituacaoPagamento.ProntoParaPagar ? "sucesso" : null);
+                l.Situacao==SituacaoPagamento.Total ? "sucesso" : null);
             pagarLivro.Padding = new Thickness(10,4);
             acoes.Children.Add(pagarLivro);
         }

@@ -49,22 +49,22 @@ public sealed partial class TelaPainel : UserControl
       void Atualizar(System.Collections.Generic.List<int> ids)
       {
         if (ids.Count == 0)
-          pessoas.Children.Add(PainelUi.Pilula("Sem revisor", Tema.CorAviso));
+          pessoas.Children.Add(Ui.Pilula("Sem revisor", Tema.CorAviso));
         foreach (var id in ids)
           if (nomes.TryGetValue(id, out var u))
-            pessoas.Children.Add(PainelUi.Pilula(u.Nome, null));
+            pessoas.Children.Add(Ui.Pilula(u.Nome, PainelUi.CorPapel(u.Role)));
       }
       Atualizar(revisoresDoLivro);
 
-      var botaoRevisores = Ui.BotaoIcone("M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", "Revisores…", () => EditarRevisoresAsync(l),
-        tip: "Escolher quem revisa este livro");
+      var botaoRevisores = Ui.BotaoIcone("M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", "Revisores…", () => RevisoresDoLivroAsync(l),
+        dica: "Escolher quem revisa este livro");
       botaoRevisores.Width = 110;
 
       var item = PainelUi.ItemLista(PainelUi.Linha("Auto,2*,1.5*,2.5*,Auto",
         marca,
         // título + tipo do livro
         Ui.Coluna(0, Ui.Linha(6, Icones.Criar(Tema.IconeTipo(l.TipoLivro), 14, new SolidColorBrush(Tema.CorTipo(l.TipoLivro)), 2),
-                 PainelUi.Celula(l.Titulo, bold: true, size: 12.5)),
+                 PainelUi.Celula(l.Titulo, negrito: true, tamanho: 12.5)),
            Ui.Secundario((l.Ano.HasValue ? $"{l.Ano} · " : "") + (string.IsNullOrEmpty(l.Descricao) ? l.Status : l.Descricao), 11)),
         PainelUi.Barra(l.Progresso, l.Progresso >= 1 ? Tema.CorSucesso : Tema.CorMarca, N(l.Revisados) + "/" + N(l.TotalTermos)),
         pessoas,
@@ -80,10 +80,10 @@ public sealed partial class TelaPainel : UserControl
         pessoas.Children.Clear();
         var ids = dados.RevisoresDo(l.Id);
         if (ids.Count == 0)
-          pessoas.Children.Add(PainelUi.Pilula("Sem revisor", Tema.CorAviso));
+          pessoas.Children.Add(Ui.Pilula("Sem revisor", Tema.CorAviso));
         foreach (var id in ids)
           if (nomes.TryGetValue(id, out var u))
-            pessoas.Children.Add(PainelUi.Pilula(u.Nome, null));
+            pessoas.Children.Add(Ui.Pilula(u.Nome, PainelUi.CorPapel(u.Role)));
       };
       linhas.Add((l, item, marca));
       lista.Children.Add(item);
@@ -129,8 +129,8 @@ public sealed partial class TelaPainel : UserControl
     conteudo.Children.Add(barraTopo);
 
     // atribuição em lote
-    barraSelecao.Children.Add(Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Atribuir a…", () => AtribuirEmLoteAsync("incluir"), "primario"));
-    barraSelecao.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", "Remover revisor…", () => AtribuirEmLoteAsync("remover")));
+    barraSelecao.Children.Add(Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Atribuir a…", () => AtribuirEmMassaAsync(selecionados.ToList(), true), "primario"));
+    barraSelecao.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", "Remover revisor…", () => AtribuirEmMassaAsync(selecionados.ToList(), false)));
     barraSelecao.Children.Add(Ui.Botao("Marcar visíveis", () =>
     {
       // Only rows visible under the current chip and search are added; books already selected but
@@ -167,7 +167,7 @@ public sealed partial class TelaPainel : UserControl
     barra.Children.Add(Ui.Em(Icones.Selo("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", Tema.CorAviso, 46), 0));
     barra.Children.Add(Ui.Em(Ui.Coluna(2,
       Ui.Texto(_painel.TermosNovos > 0 || _painel.RiNovos > 0
-        ? M(pend) + " ainda não cobrados" : "Tudo o que foi revisado já foi cobrado", 16, FontWeight.SemiBold, textWrap: TextWrapping.Wrap),
+        ? M(pend) + " ainda não cobrados" : "Tudo o que foi revisado já foi cobrado", 16, FontWeight.SemiBold, quebra: TextWrapping.Wrap),
       Ui.Secundario(N(_painel.TermosNovos) + " termo(s) × " + M(_painel.Precos.ValorCliente)
         + (_painel.RiNovos > 0 ? $" + {N(_painel.RiNovos)} matrícula(s) RI ({M(_painel.RiValorPendente)})" : "")
         + " · já cobrados: " + N(_painel.TermosJaCobrados) + " termo(s)"
@@ -192,7 +192,7 @@ public sealed partial class TelaPainel : UserControl
     var grupo = Ui.Grade("*,Auto", "Auto");
     grupo.Children.Add(Ui.Em(PainelUi.Grupo("Cobranças — " + NomePeriodo), 0));
     grupo.Children.Add(Ui.Em(Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Cobranças",
-      CsvPainel.Cobrancas(fin.Cobrancas), "csv"), tip: "Exportar (CSV)"), 1));
+      CsvPainel.Cobrancas(fin.Cobrancas), "csv"), dica: "Exportar (CSV)"), 1));
     conteudo.Children.Add(grupo);
 
     var lista = Ui.Coluna(6);
@@ -213,17 +213,17 @@ public sealed partial class TelaPainel : UserControl
       acoes.Width = 200;
       acoes.HorizontalAlignment = HorizontalAlignment.Right;
       acoes.Children.Add(Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", null,
-        async () => await RelatorioCobrancaAsync(c), tip: "Relatório da cobrança (PDF, com Pix)"));
+        async () => await RelatorioCobrancaAsync(c), dica: "Relatório da cobrança (PDF, com Pix)"));
       // Pix QR and "Recebida" are offered only while the charge is open; a paid charge instead
       // gets "Desfazer recebimento" in the menu.
       if (!c.Paga)
       {
         acoes.Children.Add(Ui.BotaoIcone("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z", null,
-          () => MostrarPix(c), tip: "QR Code do Pix"));
+          () => MostrarPix(c), dica: "QR Code do Pix"));
         acoes.Children.Add(Ui.Botao("Recebida", () => ReceberCobrancaAsync(c), "sucesso", "Registrar o recebimento"));
       }
       // The button's own action is empty because the flyout attached below supplies the actions.
-      var acoesExtra = Ui.BotaoIcone("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", null, () => { }, "fantasma", tip: "Mais ações");
+      var acoesExtra = Ui.BotaoIcone("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", null, () => { }, "fantasma", dica: "Mais ações");
       var extra = new MenuFlyout(); extra.Items.Add(Item("Editar despesas…", async () => await DespesasCobrancaAsync(c)));
       if (c.Paga) extra.Items.Add(Item("Desfazer recebimento", async () => await DesfazerRecebimentoAsync(c)));
       extra.Items.Add(Item("Excluir cobrança…", async () => await ExcluirCobrancaAsync(c)));
@@ -232,12 +232,12 @@ public sealed partial class TelaPainel : UserControl
       // A charge with a positive real id shows "#id"; otherwise it reads "na fila", highlighted in
       // the warning colour only when both its own id and the real id are negative.
       var linha = PainelUi.Linha("0.6*,1.2*,2.2*,1.2*,1.1*,1.2*,1.3*,Auto",
-        PainelUi.Celula(Local!.IdReal(c.Id) > 0 ? "#" + Local.IdReal(c.Id) : "na fila", bold: true, mono: (c.Id < 0 && Local.IdReal(c.Id) < 0) ? Tema.CorAviso : null, size: 12.5),
-        Ui.Coluna(0, PainelUi.Celula(Data(c.CriadaEm), size: 12.5), Ui.Secundario(c.CriadoPorNome, 10.5)),
-        Ui.Texto(itens, 12, textWrap: TextWrapping.Wrap),
-        PainelUi.Celula(M(c.ValorTotal), true, bold: true, size: 12.5),
-        PainelUi.Celula(M(c.Despesas), true, mono: c.Despesas > 0 ? Roxo : null, size: 12.5),
-        PainelUi.Celula(M(c.Liquido), true, bold: true, mono: Ciano, size: 12.5),
+        PainelUi.Celula(Local!.IdReal(c.Id) > 0 ? "#" + Local.IdReal(c.Id) : "na fila", negrito: true, cor: (c.Id < 0 && Local.IdReal(c.Id) < 0) ? Tema.CorAviso : null, tamanho: 12.5),
+        Ui.Coluna(0, PainelUi.Celula(Data(c.CriadaEm), tamanho: 12.5), Ui.Secundario(c.CriadoPorNome, 10.5)),
+        Ui.Texto(itens, 12, quebra: TextWrapping.Wrap),
+        PainelUi.Celula(M(c.ValorTotal), true, negrito: true, tamanho: 12.5),
+        PainelUi.Celula(M(c.Despesas), true, cor: c.Despesas > 0 ? Roxo : null, tamanho: 12.5),
+        PainelUi.Celula(M(c.Liquido), true, negrito: true, cor: Ciano, tamanho: 12.5),
         situacao, acoes);
       // The note is shown only as a row tooltip, so it adds no height to the list.
       if (!string.IsNullOrEmpty(c.Observacao))

@@ -41,15 +41,15 @@ public sealed partial class TelaPainel : UserControl
         var barra = Ui.Grade("*,Auto", "Auto");
         barra.Children.Add(Ui.Em(PainelUi.Grupo($"Pagamentos registrados — {NomePeriodo}"), 0, 0));
         barra.Children.Add(Ui.Em(Ui.Linha(8d, combo,
-            Ui.BotaoIcone(Ico.Documento, "Planilha", async () => await Arquivos.EntregarAsync(_janela,
-                "Pagamentos aos revisores", CsvPainel.Lotes(lotes), "csv"), tip: "Exportar (CSV)")), 1, 0));
+            Ui.BotaoIcone(Icones.Arquivo, "Planilha", async () => await Arquivos.EntregarAsync(_janela,
+                "Pagamentos aos revisores", CsvPainel.Lotes(lotes), "csv"), dica: "Exportar (CSV)")), 1, 0));
         corpo.Children.Add(barra);
 
         corpo.Children.Add(Indicadores(
             PainelUi.Indicador("Total pago", M(lotes.Sum(l => l.ValorTotal)), Tema.CorSucesso,
-                $"{lotes.Count} lote(s)", Ico.Selo),
+                $"{lotes.Count} lote(s)", Icones.CheckCirculo),
             PainelUi.Indicador("Termos pagos", N(lotes.Sum(l => l.QtdTermos)), Tema.CorMarca,
-                $"{N(lotes.Sum(l => l.QtdLivros))} livro(s)", Ico.Livro),
+                $"{N(lotes.Sum(l => l.QtdLivros))} livro(s)", Icones.Livro),
             PainelUi.Indicador("Revisores pagos", N(lotes.Select(l => l.UserId).Distinct().Count()), Rosa,
                 "no período", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20")));
 
@@ -64,19 +64,19 @@ public sealed partial class TelaPainel : UserControl
         foreach (var lote in lotes)
         {
             var acoes = Ui.Linha(4d,
-                Ui.BotaoIcone(Ico.Documento, "Comprovante",
-                    async () => await ComprovanteAsync(lote.Id), tip: "Comprovante de pagamento (PDF)"),
-                Ui.BotaoIcone(Ico.Lixeira, null, async () => await ExcluirLoteAsync(lote),
-                    kind: "fantasma", tip: "Excluir o registro do lote"));
+                Ui.BotaoIcone(Icones.Arquivo, "Comprovante",
+                    async () => await ComprovanteAsync(lote.Id), dica: "Comprovante de pagamento (PDF)"),
+                Ui.BotaoIcone(Icones.Lixeira, null, async () => await ExcluirLoteAsync(lote),
+                    classe: "fantasma", dica: "Excluir o registro do lote"));
             // This must match the fixed 170 width of the header's last column so the rows line up.
             acoes.Width = 170;
             acoes.HorizontalAlignment = HorizontalAlignment.Right;
             tabela.Children.Add(PainelUi.ItemLista(PainelUi.Linha("0.7*,1.3*,2*,0.8*,0.9*,1.2*,1.5*,Auto",
                 PainelUi.Celula(Local.IdReal(lote.Id) > 0 ? "#" + Local.IdReal(lote.Id) : "na fila",
-                    primaria: true, cor: lote.Id < 0 && Local.IdReal(lote.Id) < 0 ? Tema.CorAviso : null),
+                    negrito: true, cor: lote.Id < 0 && Local.IdReal(lote.Id) < 0 ? Tema.CorAviso : null),
                 PainelUi.Celula(Data(lote.CriadoEm)),
                 Ui.Linha(6d, PainelUi.Avatar(Iniciais(lote.UserNome), PainelUi.CorPapel(lote.UserRole), 24d),
-                    PainelUi.Celula(lote.UserNome, primaria: true)),
+                    PainelUi.Celula(lote.UserNome, negrito: true)),
                 PainelUi.Celula(N(lote.QtdLivros), true),
                 PainelUi.Celula(N(lote.QtdTermos), true),
                 PainelUi.Celula(M(lote.ValorTotal), true, true, Tema.CorSucesso),
@@ -84,7 +84,7 @@ public sealed partial class TelaPainel : UserControl
                 acoes)));
         }
         if (lotes.Count == 0)
-            tabela.Children.Add(PainelUi.Vazio("Nenhum pagamento em lote no período.", Ico.Check));
+            tabela.Children.Add(PainelUi.Vazio("Nenhum pagamento em lote no período.", Icones.Check));
         corpo.Children.Add(tabela);
         corpo.Children.Add(Ui.Secundario("Pagamentos feitos pelo app sempre geram um lote com comprovante. "
             + "Pagamentos individuais feitos na web aparecem nos livros de cada revisor.", 11.5d));
@@ -117,9 +117,9 @@ public sealed partial class TelaPainel : UserControl
                 pendentes.Count > 0 ? Tema.CorAviso : Tema.CorNeutra,
                 M(pendentes.Sum(s => s.Valor)), "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
             PainelUi.Indicador("Aprovados", N(historico.Count(s => s.Status == "Aprovado")),
-                Tema.CorSucesso, M(historico.Where(s => s.Status == "Aprovado").Sum(s => s.Valor)), Ico.Check),
+                Tema.CorSucesso, M(historico.Where(s => s.Status == "Aprovado").Sum(s => s.Valor)), Icones.Check),
             PainelUi.Indicador("Rejeitados", N(historico.Count(s => s.Status == "Rejeitado")),
-                Tema.CorPerigo, "no período", Ico.Fechar)));
+                Tema.CorPerigo, "no período", Icones.Fechar)));
 
         // ----- aguardando -----
         corpo.Children.Add(PainelUi.Grupo("Pedidos aguardando aprovação"));
@@ -139,14 +139,14 @@ public sealed partial class TelaPainel : UserControl
             // The copy button appears only when a Pix key exists, matching the "Sem chave Pix
             // informada" text above.
             if (!string.IsNullOrEmpty(saque.PixChave))
-                botoes.Children.Add(Ui.BotaoIcone(Ico.Documento, "Copiar Pix", async () =>
+                botoes.Children.Add(Ui.BotaoIcone(Icones.Arquivo, "Copiar Pix", async () =>
                 {
                     await Arquivos.CopiarAsync(_janela, saque.PixChave);
                     Aviso("Chave Pix copiada.");
                 }));
-            botoes.Children.Add(Ui.Botao("Rejeitar…", async () => await RejeitarSaqueAsync(saque), kind: "perigo"));
-            botoes.Children.Add(Ui.BotaoIcone(Ico.Check, "Aprovar", async () => await AprovarSaqueAsync(saque),
-                kind: "sucesso"));
+            botoes.Children.Add(Ui.Botao("Rejeitar…", async () => await RejeitarSaqueAsync(saque), classe: "perigo"));
+            botoes.Children.Add(Ui.BotaoIcone(Icones.Check, "Aprovar", async () => await AprovarSaqueAsync(saque),
+                classe: "sucesso"));
 
             var linha = Ui.Grade("Auto,*,Auto,Auto", "Auto");
             linha.Children.Add(Ui.Em(PainelUi.Avatar(Iniciais(saque.UserNome),
@@ -158,7 +158,7 @@ public sealed partial class TelaPainel : UserControl
             corpo.Children.Add(PainelUi.ItemLista(linha, Tema.CorAviso));
         }
         if (pendentes.Count == 0)
-            corpo.Children.Add(PainelUi.Vazio("Nenhum pedido de saque aguardando.", Ico.Selo));
+            corpo.Children.Add(PainelUi.Vazio("Nenhum pedido de saque aguardando.", Icones.CheckCirculo));
 
         // ----- histórico -----
         corpo.Children.Add(PainelUi.Grupo("Histórico — " + NomePeriodo));
@@ -170,7 +170,7 @@ public sealed partial class TelaPainel : UserControl
         foreach (var saque in historico)
             tabela.Children.Add(PainelUi.ItemLista(PainelUi.Linha("1.3*,2*,1.1*,1*,1.3*,2.4*",
                 PainelUi.Celula(Data(saque.AprovadoEm ?? saque.CriadoEm)),
-                PainelUi.Celula(saque.UserNome, primaria: true),
+                PainelUi.Celula(saque.UserNome, negrito: true),
                 PainelUi.Celula(M(saque.Valor), true, true),
                 Ui.Pilula(saque.Status, saque.Status == "Aprovado" ? Tema.CorSucesso : Tema.CorPerigo),
                 PainelUi.Celula(saque.AprovadoPorNome),

@@ -22,13 +22,13 @@ public sealed partial class TelaPainel : UserControl
 
         col.Children.Add(Indicadores(
             PainelUi.Indicador("Total de despesas", M(d.TotalGeral), Roxo, "manuais + uso de IA",
-                glifo: "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"),
+                icone: "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"),
             PainelUi.Indicador("Lançadas", M(d.TotalManual), Tema.CorMarca, $"{d.Despesas.Count} lançamento(s)",
-                glifo: "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
+                icone: "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
             PainelUi.Indicador("Uso de IA", M(d.IaCustoBrl), Ciano, "US$ " + d.IaCustoUsd.ToString("0.00", Br) + " · cotação " + d.Cotacao.ToString("0.00", Br),
-                glifo: "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
+                icone: "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
             PainelUi.Indicador("Chamadas de IA", N(d.IaChamadas), Tema.CorNeutra, N(d.IaTokensEntrada + d.IaTokensSaida) + " tokens",
-                glifo: "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5")));
+                icone: "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5")));
 
         // custo de IA por modelo (se houver)
         if (d.UsoIa.Count > 0)
@@ -98,7 +98,7 @@ public sealed partial class TelaPainel : UserControl
         var porDia = p.PorDia();
         // Only days with at least one review count toward the daily average, so idle days and
         // weekends do not pull it down (e.g. 90 reviews over 6 active days of 30 → 15.0).
-        var diasComRevisao = porDia.Count(x => x.Total > 0);
+        var diasComRevisao = porDia.Count(x => x.qtd > 0);
 
         var topo = Ui.Grade("*,Auto", "Auto");
         topo.Children.Add(Ui.Em(PainelUi.Grupo($"Produtividade — {p.Inicio:dd/MM/yyyy} a {p.Fim:dd/MM/yyyy}"
@@ -112,16 +112,16 @@ public sealed partial class TelaPainel : UserControl
 
         col.Children.Add(Indicadores(
             PainelUi.Indicador("Revisões no período", N(semMatricula), Tema.CorMarca, $"{N(porRev.Sum(l => l.TotalRc))} termos · {N(porRev.Sum(l => l.Ri))} matrículas",
-                glifo: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"),
+                icone: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"),
             PainelUi.Indicador("Média por dia", (diasComRevisao > 0 ? (double)semMatricula / diasComRevisao : 0).ToString("0.0", Br), Tema.CorInfo,
-                $"{diasComRevisao} dia(s) com revisão de {p.Dias}", glifo: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-            PainelUi.Indicador("Melhor dia", porDia.Count > 0 && porDia.Max(x => x.Total) > 0 ? N(porDia.Max(x => x.Total)) : "—", Tema.CorSucesso,
-                porDia.Count > 0 && porDia.Max(x => x.Total) > 0 ? porDia.OrderByDescending(x => x.Total).First().Data.ToString("dddd, dd/MM", Br) : "",
+                $"{diasComRevisao} dia(s) com revisão de {p.Dias}", icone: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
+            PainelUi.Indicador("Melhor dia", porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? N(porDia.Max(x => x.qtd)) : "—", Tema.CorSucesso,
+                porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? porDia.OrderByDescending(x => x.qtd).First().dia.ToString("dddd, dd/MM", Br) : "",
                 "M5,12.5 L10,17.5 L19,7"),
-            PainelUi.Indicador("Revisores ativos", N(porRev.Count(l => l.Total > 0)), Rosa, "com ao menos uma revisão", glifo: "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20")));
+            PainelUi.Indicador("Revisores ativos", N(porRev.Count(l => l.Total > 0)), Rosa, "com ao menos uma revisão", icone: "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20")));
 
         // revisões por dia (gráfico de barras)
-        var max = Math.Max(1, porDia.Select(x => x.Total).DefaultIfEmpty(0).Max());
+        var max = Math.Max(1, porDia.Select(x => x.qtd).DefaultIfEmpty(0).Max());
         // One equal-width column per day; the first row (130) holds the bars, the second the date
         // labels.
         var grafico = Ui.Grade(string.Join(',', porDia.Select(_ => "*")), "130,Auto");

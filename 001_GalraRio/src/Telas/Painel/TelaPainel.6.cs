@@ -88,10 +88,10 @@ namespace GalraRio.Telas.Painel
         async Task PagarLivroAsync(RevisorPainel r, FinanceiroRevisor f, LivroDoRevisor l)
         {
             // Only the still-unpaid terms are charged. Example: 7 terms at 2.50 gives 17.50. For a
-            // partial book this amount is a top-up over what was already paid.
+            // Complemento book this amount is a top-up over what was already paid.
             double valor = l.TermosAPagar * f.Preco;
             Formulario form = new("Pagar " + l.Titulo + " — " + r.Nome,
-                (l.Situacao == SituacaoPagamento.Parcial ? $"Complemento: já foram pagos {l.TermosPagos} termo(s) ({M(l.ValorPago)}). " : "")
+                (l.Situacao == SituacaoPagamento.Complemento ? $"Complemento: já foram pagos {l.TermosPagos} termo(s) ({M(l.ValorPago)}). " : "")
                 + $"Agora: {l.TermosAPagar} termo(s) × {M(f.Preco)} = {M(valor)}."
                 + (l.PctRevisado < 100 ? $"\nO livro está {l.PctRevisado}% revisado: novos termos poderão ser pagos depois como complemento." : ""),
                 500);

@@ -18,7 +18,7 @@ public sealed partial class TelaPainel : UserControl
         var dados = _livros;
         var corpo = new StackPanel { Spacing = 10, Margin = new Thickness(14, 16, 14, 20) };
         var todos = dados.Livros.OrderBy(l => l.Titulo).ToList();
-        var nomes = dados.Usuarios.ToDictionary(u => u.Id);
+        var nomes = dados.Revisores.ToDictionary(u => u.Id);
         var selecionados = new HashSet<int>();
         string filtro = _filtros.TryGetValue("livros", out var f) && f is string s ? s : "tudo";
 
@@ -30,19 +30,19 @@ public sealed partial class TelaPainel : UserControl
             // Picking a status saves it under "livros" and rebuilds the whole screen, so the marks
             // made so far are lost; the search text survives because it is stored under
             // "livros_busca".
-            filtros.Children.Add(Ui.Botao(rotulo, k == filtro ? "btn-gradient" : "btn-ghost", () =>
+            filtros.Children.Add(Ui.Botao(rotulo, () =>
             {
                 _filtros["livros"] = k;
                 Mostrar(true);
-            }));
+            }, k == filtro ? "primario" : "fantasma"));
         }
 
         var contagem = new TextBlock { FontSize = 11, Opacity = 0.5,
             VerticalAlignment = VerticalAlignment.Center };
         var barraSelecao = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children =
         {
-            Ui.Botao("Atribuir", "btn-ghost", async () => await AtribuirEmMassaAsync(selecionados.ToList(), true)),
-            Ui.Botao("Tirar", "btn-ghost", async () => await AtribuirEmMassaAsync(selecionados.ToList(), false)),
+            Ui.Botao("Atribuir", async () => await AtribuirEmMassaAsync(selecionados.ToList(), true), "fantasma"),
+            Ui.Botao("Tirar", async () => await AtribuirEmMassaAsync(selecionados.ToList(), false), "fantasma"),
             contagem,
         } };
         // Enables or disables only the first two children of the bar, the assign and remove
@@ -58,7 +58,7 @@ public sealed partial class TelaPainel : UserControl
         // Busca: filtra por nº do livro, título ou revisor dono, sem tocar
         // nas seleções.
         string buscaInicial = _filtros.TryGetValue("livros_busca", out var b0) && b0 is string sb ? sb : "";
-        var busca = CampoTexto("Achar livro, número ou nome de revisor…", buscaInicial);
+        var busca = new TextBox { Watermark = "Achar livro, número ou nome de revisor…", Text = buscaInicial, Width = 280 };
         var linhas = new List<(LivroCartorio l, Control linha, CheckBox marca)>();
         // Only toggles row visibility and never clears the marks, so a book marked earlier stays
         // in the selection while hidden and is still sent by the bulk buttons.
@@ -136,7 +136,7 @@ public sealed partial class TelaPainel : UserControl
                         },
                         pessoas,
                     } },
-                    Ui.Botao("Revisores", "btn-ghost", async () => await RevisoresDoLivroAsync(l)),
+                    Ui.Botao("Revisores", async () => await RevisoresDoLivroAsync(l), "fantasma"),
                 } } };
             // Reads the reviewers again through the current _livros, falling back to an empty list
             // when it is null. An empty list gives a thick left border in the warning colour;
@@ -165,7 +165,7 @@ public sealed partial class TelaPainel : UserControl
         var faixa = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =
         {
             busca,
-            Ui.Botao("Marcar os da busca", "btn-ghost", MarcarVisiveis),
+            Ui.Botao("Marcar os da busca", MarcarVisiveis, "fantasma"),
         } };
 
         // Sets the initial count text and disables the bulk buttons while nothing is marked;
@@ -176,12 +176,12 @@ public sealed partial class TelaPainel : UserControl
         corpo.Children.Add(new StackPanel { Spacing = 3, Children =
         {
             new SelectableTextBlock { Text = "Atribuir tarefas", FontSize = 22, FontWeight = FontWeight.Bold },
-            Ui.Frase("Distribua os livros e cartórios entre os revisores.", "Muted"),
+            Ui.Secundario("Distribua os livros e cartórios entre os revisores."),
         } });
         corpo.Children.Add(filtros);
         corpo.Children.Add(faixa);
         corpo.Children.Add(barraSelecao);
-        corpo.Children.Add(Ui.Frase($"{vagas} de {todos.Count} livro(s) sem revisor", "Muted"));
+        corpo.Children.Add(Ui.Secundario($"{vagas} de {todos.Count} livro(s) sem revisor"));
         corpo.Children.Add(lista);
 
         return new ScrollViewer

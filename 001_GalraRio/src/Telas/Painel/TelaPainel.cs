@@ -21,7 +21,7 @@ namespace GalraRio.Telas.Painel;
 /// </summary>
 public sealed partial class TelaPainel : UserControl
 {
-    private readonly Dictionary<int, Action> _linhasLivros;
+    private readonly Dictionary<int, Action> _linhasLivros = new();
     private readonly JanelaPrincipal _janela;
 
     private DadosFinanceiro? _fin;
@@ -36,14 +36,15 @@ public sealed partial class TelaPainel : UserControl
     private readonly Dictionary<string, string> _filtros = new();
     private readonly HashSet<int> _abertos = new();
 
-    private readonly ContentControl _conteudo;
+    private readonly ContentControl _conteudo = new();
     private readonly ScrollViewer _rolagem;
-    private readonly WrapPanel _abas;
-    private readonly TextBlock _subtitulo, _syncTexto;
-    private readonly Border _sync, _syncPonto;
-    private readonly ComboBox _periodoCombo;
+    private readonly WrapPanel _abas = new();
+    private readonly TextBlock _subtitulo = Ui.Secundario(""), _syncTexto = Ui.Texto("", 12);
+    private readonly Border _sync = new() { Padding = new Thickness(10, 5), CornerRadius = new CornerRadius(12), VerticalAlignment = VerticalAlignment.Center },
+        _syncPonto = new() { Width = 8, Height = 8, CornerRadius = new CornerRadius(4) };
+    private readonly ComboBox _periodoCombo = new() { VerticalAlignment = VerticalAlignment.Center };
     private readonly Button _atualizar;
-    private readonly DispatcherTimer _redesenhar;
+    private readonly DispatcherTimer _redesenhar = new() { Interval = TimeSpan.FromMilliseconds(400) };
     private bool _mudou, _voltandoPeriodo;
 
     // ============================================================ Geral ===
@@ -63,7 +64,7 @@ public sealed partial class TelaPainel : UserControl
         if (pendDestaque.Count > 0)
         {
             acoes.Children.Add(FaixaAcao($"{pendDestaque.Count} pedido(s) de saque aguardando aprovação · {M(pendDestaque.Sum(s => s.Valor))}", "Ver saques",
-                "aviso", async () => await AbrirAbaAsync("saques")));
+                "aviso", async () => await IrParaAsync("saques")));
         }
 
         // The amount to bill combines new terms priced at the client rate with the
@@ -82,13 +83,13 @@ public sealed partial class TelaPainel : UserControl
         // from double arithmetic does not show a banner for an amount that would print as R$ 0,00.
         if (custoPend > 0.004)
         {
-            acoes.Children.Add(FaixaAcao($"{M(custoPend)} a pagar aos revisores ({p.ListaRevisores.Count(x => x.CustoPendente > 0.004)} revisor(es))", "Ver revisores", "info",
-                async () => await AbrirAbaAsync("revisores")));
+            acoes.Children.Add(FaixaAcao($"{M(custoPend)} a pagar aos revisores ({p.ListaRevisores.Count(x => x.Financeiro(p.Precos).ValorPendente > 0.004)} revisor(es))", "Ver revisores", "info",
+                async () => await IrParaAsync("revisores")));
         }
 
         if (p.SemRevisor > 0)
         {
-            acoes.Children.Add(FaixaAcao($"{p.SemRevisor} livro(s) sem revisor atribuído", "Atribuir", "aviso", async () => await AbrirAbaAsync("termos")));
+            acoes.Children.Add(FaixaAcao($"{p.SemRevisor} livro(s) sem revisor atribuído", "Atribuir", "aviso", async () => { _filtros["livros"] = "sem"; await IrParaAsync("livros"); }));
         }
 
         // The action block is added only when at least one banner exists, so an empty column takes
@@ -98,11 +99,11 @@ public sealed partial class TelaPainel : UserControl
         // Revisão (acumulado)
         var gR = PainelUi.Grupo("Revisão (acumulado)", [
             Indicadores(
-                PainelUi.Indicador("Revisores", N(p.ListaRevisores.Count), Tema.CorMarca, N(p.Atribuidos) + " livro(s) atribuídos", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", () => _ = AbrirAbaAsync("revisores")),
+                PainelUi.Indicador("Revisores", N(p.ListaRevisores.Count), Tema.CorMarca, N(p.Atribuidos) + " livro(s) atribuídos", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", () => _ = IrParaAsync("revisores")),
                 PainelUi.Indicador("Termos revisados", N(p.TotalRevisadosGeral), Tema.CorInfo, N(p.RevisadosPorRevisores) + " pelos revisores", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"),
                 PainelUi.Indicador("Livros pagos", N(p.LivrosPagos), Tema.CorSucesso, N(p.LivrosPendentes) + " com valor a pagar", "M5,12.5 L10,17.5 L19,7"),
                 PainelUi.Indicador("Sem revisor", N(p.SemRevisor), p.SemRevisor > 0 ? Tema.CorAviso : Tema.CorNeutra, "livros sem ninguém",
-                    "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7", () => _ = AbrirAbaAsync("termos")),
+                    "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7", () => { _filtros["livros"] = "sem"; _ = IrParaAsync("livros"); }),
                 PainelUi.Indicador("Matrículas RI", N(p.RiTotal), Roxo, $"{N(p.RiNormais)} normais · {N(p.RiDuplicadas)} dupl. · {N(p.RiEspeciais)} esp.",
                     "M3,6 L3,19 L21,19 L21,8 L11,8 L9,6 Z"))]);
         coluna.Children.Add(gR);
@@ -112,12 +113,12 @@ public sealed partial class TelaPainel : UserControl
             Indicadores(
                 PainelUi.Indicador("Receita estimada", M(resumo.ReceitaEstimada), Tema.CorMarca, "tudo o que foi revisado × preço",
                     "M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z"),
-                PainelUi.Indicador("Recebido", M(resumo.ReceitaRecebida), Tema.CorSucesso, "cobranças pagas", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", () => _ = AbrirAbaAsync("cobrancas")),
-                PainelUi.Indicador("A receber", M(resumo.ReceitaPendente), Tema.CorAviso, "cobranças em aberto", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", () => _ = AbrirAbaAsync("cobrancas")),
-                PainelUi.Indicador("Não cobrado", M(resumo.ReceitaNaoCobrada), Tema.CorNeutra, "revisado sem cobrança", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", () => _ = AbrirAbaAsync("cobrancas"))),
+                PainelUi.Indicador("Recebido", M(resumo.ReceitaRecebida), Tema.CorSucesso, "cobranças pagas", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", () => _ = IrParaAsync("cobrancas")),
+                PainelUi.Indicador("A receber", M(resumo.ReceitaPendente), Tema.CorAviso, "cobranças em aberto", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", () => _ = IrParaAsync("cobrancas")),
+                PainelUi.Indicador("Não cobrado", M(resumo.ReceitaNaoCobrada), Tema.CorNeutra, "revisado sem cobrança", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", () => _ = IrParaAsync("cobrancas"))),
             Indicadores(
                 PainelUi.Indicador("Custo revisores", M(resumo.CustoRevisores), Rosa, M(resumo.CustoPago) + " pago · " + M(resumo.CustoPendente) + " a pagar", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20"),
-                PainelUi.Indicador("Despesas", M(resumo.DespesasCobrancas + resumo.DespesasOperacionais), Roxo, M(resumo.DespesasCobrancas) + " cobranças · " + M(resumo.DespesasOperacionais) + " operacionais", "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z", () => _ = AbrirAbaAsync("financeiro")),
+                PainelUi.Indicador("Despesas", M(resumo.DespesasCobrancas + resumo.DespesasOperacionais), Roxo, M(resumo.DespesasCobrancas) + " cobranças · " + M(resumo.DespesasOperacionais) + " operacionais", "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z", () => _ = IrParaAsync("despesas")),
                 PainelUi.Indicador("Resultado estimado", M(resumo.LucroEstimado), resumo.LucroEstimado >= 0 ? Tema.CorSucesso : Tema.CorPerigo, "receita estimada − custos", "M5,12 L19,12 M13,6 L19,12 L13,18"),
                 PainelUi.Indicador("Resultado realizado", M(resumo.LucroRealizado), resumo.LucroRealizado >= 0 ? Ciano : Tema.CorPerigo, "recebido − pago − despesas", "M5,12.5 L10,17.5 L19,7")),
             Ui.Secundario("O período vale para as cobranças; custos com revisores e despesas operacionais são acumulados (como na web). Margem estimada: " + (resumo.ReceitaEstimada > 0 ? $"{100.0 * resumo.LucroEstimado / resumo.ReceitaEstimada:0.0}%." : "—"), 11.5)]);
@@ -128,14 +129,14 @@ public sealed partial class TelaPainel : UserControl
         // Each reviewer's figures are computed once with the current prices, then only those still
         // owed above the same 0.004 cut-off are listed, largest debt first, limited to 8 rows.
         foreach (var (r, fr) in p.ListaRevisores
-            .Select(x => (r: x, fr: x.CalcFinanceiro(p.Precos)))
+            .Select(x => (r: x, fr: x.Financeiro(p.Precos)))
             .Where(t => t.fr.ValorPendente > 0.004).OrderByDescending(t => t.fr.ValorPendente).Take(8))
         {
             var linha = PainelUi.Linha("Auto,*,Auto,Auto", [
                 PainelUi.Avatar(r.Iniciais, PainelUi.CorPapel(r.Role), 30),
-                Ui.Coluna(0, PainelUi.Celula(r.Nome, qtd: 12.5), Ui.Secundario($"{r.Livros.Sum(l => l.TermosAPagar)} termo(s)" + (fr.RiValorPendente > 0 ? " + RI" : ""), 11)),
+                Ui.Coluna(0, PainelUi.Celula(r.Nome, tamanho: 12.5), Ui.Secundario($"{r.Livros.Sum(l => l.TermosAPagar)} termo(s)" + (fr.RiValorPendente > 0 ? " + RI" : ""), 11)),
                 PainelUi.Celula(M(fr.ValorPendente), true, true, Tema.CorAviso, 12.5),
-                Ui.Botao("Pagar…", () => _ = ReceberAsync("revisor", r.Id), "sucesso")]);
+                Ui.Botao("Pagar…", () => _ = NovoPagamentoAsync(r), "sucesso")]);
             apagarItens.Children.Add(PainelUi.ItemLista(linha));
         }
         // Shown instead of an empty card when no reviewer is owed more than the cut-off.
@@ -150,7 +151,7 @@ public sealed partial class TelaPainel : UserControl
         foreach (var r in topoLista)
         {
             topo.Children.Add(Ui.Coluna(3, PainelUi.Linha("*,Auto", [
-                PainelUi.Celula(r.Nome, qtd: 12.5),
+                PainelUi.Celula(r.Nome, tamanho: 12.5),
                 Ui.Secundario(N(r.TotalRevisados) + " termos" + (r.RiMatriculas > 0 ? " · " + N(r.RiMatriculas) + " RI" : ""), 11.5)]),
                 PainelUi.Barra((double)r.TotalRevisados / maxRev, PainelUi.CorPapel(r.Role))));
         }
@@ -167,9 +168,9 @@ public sealed partial class TelaPainel : UserControl
 
         // Ferramentas do Registro de Imóveis (admin)
         var ferramentas = Ui.Linha(8,
-            Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Diagnóstico", async () => await FerramentaRiAsync("Diagnóstico do RI", t => Local.DiagnosticarRegistroImoveisAsync(t))),
-            Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Recontabilizar revisões", async () => await FerramentaRiAsync("Recontabilizar revisões do RI", t => Local.RecontabilizarRevisoesRegistroImoveisAsync(t))),
-            Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", "Migrar registros antigos", async () => await FerramentaRiAsync("Migração de livros antigos", t => Local.MigrarLivrosRegistroImoveisAsync(t))));
+            Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Diagnóstico", async () => await FerramentaRiAsync("Diagnóstico do RI", t => Api.RiDiagnosticoAsync(t))),
+            Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Recontabilizar revisões", async () => await FerramentaRiAsync("Recontabilizar revisões do RI", t => Api.RiRecontabilizarAsync(t))),
+            Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", "Migrar registros antigos", async () => await FerramentaRiAsync("Migração de livros antigos", t => Api.RiMigrarLogsAsync(t))));
         coluna.Children.Add(Ui.Cartao(PainelUi.Grupo("Registro de Imóveis — ferramentas", [
             Ui.Secundario("Use quando a contagem de matrículas por revisor parecer errada.", 12), ferramentas]), 16));
 

@@ -1,0 +1,83 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using GalraRio.Nucleo;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GalraRio.Tests.Apoio))]
+
+namespace GalraRio.Tests;
+
+/// <summary>O programa sem tela (Avalonia.Headless) e o que os testes usam para mexer nele.</summary>
+public static class Apoio
+{
+    /// <summary>Pasta de dados só dos testes: nada cai na pasta do usuário.</summary>
+    public static readonly string Raiz = Path.Combine(Path.GetTempPath(), "galrario-testes-" + Environment.ProcessId);
+
+    /// <summary>As janelas abertas agora (diálogos incluídos), na ordem em que abriram.</summary>
+    public static readonly List<Window> Abertas = new();
+
+    [ModuleInitializer]
+    internal static void Iniciar() => Pastas.DefinirRaiz(Path.Combine(Raiz, "dados"));
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Abertas.Add(w));
+        Window.WindowClosedEvent.AddClassHandler<Window>((w, _) => Abertas.Remove(w));
+        return AppBuilder.Configure<App>().UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+
+    /// <summary>A janela principal como o App a cria, aberta.</summary>
+    public static JanelaPrincipal AbrirJanela()
+    {
+        var janela = new JanelaPrincipal(new Contexto());
+        janela.Show();
+        return janela;
+    }
+
+    /// <summary>Deixa a interface andar até a condição valer (ou falha depois do prazo).</summary>
+    public static async Task Esperar(Func<bool> condicao, int segundos = 20, string? oQue = null)
+    {
+        var fim = DateTime.UtcNow.AddSeconds(segundos);
+        while (!condicao())
+        {
+            if (DateTime.UtcNow > fim) throw new TimeoutException("Esperando: " + (oQue ?? "condição"));
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(25);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public static IEnumerable<T> Todos<T>(ILogical raiz) where T : ILogical =>
+        raiz.GetLogicalDescendants().OfType<T>();
+
+    public static T Achar<T>(ILogical raiz, Func<T, bool>? filtro = null) where T : ILogical =>
+        Todos<T>(raiz).First(c => filtro?.Invoke(c) ?? true);
+
+    /// <summary>O texto de um botão: o conteúdo direto ou o TextBlock de um botão com ícone.</summary>
+    public static string TextoDe(Button b) => b.Content as string
+        ?? string.Join(" ", Todos<TextBlock>(b).Select(t => t.Text));
+
+    public static Button Botao(ILogical raiz, string texto) =>
+        Todos<Button>(raiz).First(b => TextoDe(b) == texto && b.IsEffectivelyVisible);
+
+    public static void Clicar(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static bool Mostra(ILogical raiz, string texto) =>
+        Todos<TextBlock>(raiz).Any(t => t.IsEffectivelyVisible && (t.Text ?? "").Contains(texto));
+
+    /// <summary>O último diálogo aberto por cima da janela principal.</summary>
+    public static Window? Dialogo() => Abertas.LastOrDefault(w => w is not JanelaPrincipal);
+
+    /// <summary>Guarda um quadro da janela para olhar depois (pasta de saída dos testes).</summary>
+    public static void Quadro(TopLevel janela, string nome)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var pasta = Directory.CreateDirectory(Path.Combine(Raiz, "quadros")).FullName;
+        janela.CaptureRenderedFrame()?.Save(Path.Combine(pasta, nome + ".png"));
+    }
+}
