@@ -8,6 +8,8 @@ using Avalonia.Threading;
 using GalraRio.Nucleo;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GalraRio.Tests.Apoio))]
+// The tests share one data folder and one UI thread: they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GalraRio.Tests;
 
@@ -31,11 +33,46 @@ public static class Apoio
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
-    /// <summary>A janela principal como o App a cria, aberta.</summary>
+    /// <summary>A janela principal como o App a cria, aberta, sobre uma pasta de dados vazia.</summary>
     public static JanelaPrincipal AbrirJanela()
     {
+        foreach (var w in Abertas.ToList()) w.Close();
+        if (Directory.Exists(Pastas.Raiz)) Directory.Delete(Pastas.Raiz, true);
+        Pastas.Criar(Pastas.Raiz);
         var janela = new JanelaPrincipal(new Contexto());
         janela.Show();
+        return janela;
+    }
+
+    /// <summary>Um stand-in do Vênus novo (estado da semente), numa porta livre; devolve o endereço.</summary>
+    public static async Task<string> IniciarServidor()
+    {
+        var app = VenusServidor.Servidor.Construir(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return app.Urls.First();
+    }
+
+    /// <summary>
+    /// Entra pela tela de login como um usuário novo faria (atrás da licença: MostrarLogin direto)
+    /// e, havendo escolha, fica com o cartório dado. Devolve quando a lista de livros aparece.
+    /// </summary>
+    public static async Task<JanelaPrincipal> Entrar(string servidor, string email, string senha, string? cartorio = null)
+    {
+        var janela = AbrirJanela();
+        await Esperar(() => Todos<GalraRio.Telas.TelaAtivacao>(janela).Any(), oQue: "ativação");
+        janela.MostrarLogin();
+        var login = Achar<GalraRio.Telas.TelaLogin>(janela);
+        Achar<TextBox>(login, t => t.Watermark == "seu e-mail no Vênus").Text = email;
+        Achar<TextBox>(login, t => t.Watermark == "senha").Text = senha;
+        Achar<TextBox>(login, t => t.Watermark == "https://servidor.example/ocr/public").Text = servidor;
+        Clicar(Botao(login, "Entrar"));
+        await Esperar(() => Todos<GalraRio.Telas.TelaLivros>(janela).Any() || Todos<ListBox>(janela).Any(), oQue: "login");
+        if (Todos<ListBox>(janela).FirstOrDefault() is { } lista)
+        {
+            lista.SelectedItem = lista.Items.OfType<Cartorio>().First(c => cartorio is null || c.Nome.Contains(cartorio));
+            Clicar(Botao(janela, "Continuar"));
+        }
+        await Esperar(() => Todos<GalraRio.Telas.TelaLivros>(janela).Any(), oQue: "lista de livros");
         return janela;
     }
 
