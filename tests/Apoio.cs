@@ -44,11 +44,15 @@ public static class Apoio
         return janela;
     }
 
+    /// <summary>O estado do último stand-in iniciado, para preparar um caso ou conferir o que ele guardou.</summary>
+    public static VenusServidor.Estado EstadoDoServidor { get; private set; } = null!;
+
     /// <summary>Um stand-in do Vênus novo (estado da semente), numa porta livre; devolve o endereço.</summary>
     public static async Task<string> IniciarServidor()
     {
         var app = VenusServidor.Servidor.Construir(["--urls", "http://127.0.0.1:0"]);
         await app.StartAsync();
+        EstadoDoServidor = (VenusServidor.Estado)app.Services.GetService(typeof(VenusServidor.Estado))!;
         return app.Urls.First();
     }
 
