@@ -47,11 +47,15 @@ public static class Apoio
     /// <summary>O estado do último stand-in iniciado, para preparar um caso ou conferir o que ele guardou.</summary>
     public static VenusServidor.Estado EstadoDoServidor { get; private set; } = null!;
 
+    /// <summary>O último stand-in iniciado (um teste o para para ver o programa sem conexão).</summary>
+    public static Microsoft.AspNetCore.Builder.WebApplication Servidor { get; private set; } = null!;
+
     /// <summary>Um stand-in do Vênus novo (estado da semente), numa porta livre; devolve o endereço.</summary>
     public static async Task<string> IniciarServidor()
     {
         var app = VenusServidor.Servidor.Construir(["--urls", "http://127.0.0.1:0"]);
         await app.StartAsync();
+        Servidor = app;
         EstadoDoServidor = (VenusServidor.Estado)app.Services.GetService(typeof(VenusServidor.Estado))!;
         return app.Urls.First();
     }
