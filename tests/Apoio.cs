@@ -22,6 +22,8 @@ public static class Apoio
     /// <summary>As janelas abertas agora (diálogos incluídos), na ordem em que abriram.</summary>
     public static readonly List<Window> Abertas = new();
 
+    private static JanelaPrincipal? _ultima;
+
     [ModuleInitializer]
     internal static void Iniciar() => Pastas.DefinirRaiz(Path.Combine(Raiz, "dados"));
 
@@ -37,9 +39,11 @@ public static class Apoio
     public static JanelaPrincipal AbrirJanela()
     {
         foreach (var w in Abertas.ToList()) w.Close();
+        // The previous test's services stop, as the App stops them at shutdown.
+        _ultima?.Ctx.Encerrar();
         if (Directory.Exists(Pastas.Raiz)) Directory.Delete(Pastas.Raiz, true);
         Pastas.Criar(Pastas.Raiz);
-        var janela = new JanelaPrincipal(new Contexto());
+        var janela = _ultima = new JanelaPrincipal(new Contexto());
         janela.Show();
         return janela;
     }
