@@ -424,6 +424,12 @@ public sealed class ApiVenus
             if (ct.IsCancellationRequested) throw;
             throw new ErroApi("sem_conexao", "A conexão caiu no meio do download da carga.", 0);
         }
+        // A file cut short ends without the closing tag of its root: it is not kept.
+        if (!ArquivoCarga.Completo(caminho))
+        {
+            try { File.Delete(caminho); } catch { }
+            throw new ErroApi("sem_conexao", "A carga chegou incompleta. Tente de novo.", 0);
+        }
         return (caminho, Path.GetFileName(caminho), Cabecalho("X-Registros"), Cabecalho("X-Livros"));
     }
 
