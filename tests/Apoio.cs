@@ -43,6 +43,11 @@ public static class Apoio
         _ultima?.Ctx.Encerrar();
         if (Directory.Exists(Pastas.Raiz)) Directory.Delete(Pastas.Raiz, true);
         Pastas.Criar(Pastas.Raiz);
+        // A new start of the program: the book list opens on its first type and filter again.
+        var livros = typeof(GalraRio.Telas.TelaLivros);
+        var estatico = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        livros.GetField("_tipo", estatico)!.SetValue(null, TiposLivro.Nascimento);
+        livros.GetField("_filtro", estatico)!.SetValue(null, "todos");
         var janela = _ultima = new JanelaPrincipal(new Contexto());
         janela.Show();
         return janela;
