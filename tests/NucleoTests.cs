@@ -124,6 +124,7 @@ public class NucleoTests
         var texto = Encoding.Latin1.GetString(pdf);
         Assert.StartsWith("%PDF-1.4", texto);
         Assert.EndsWith("%%EOF", texto.TrimEnd());
+        Assert.Equal(texto.Split("\nstream\n").Length, texto.Split("\nendstream\nendobj\n").Length);
         // Every xref entry points at the start of its own object.
         var xref = texto.LastIndexOf("\nxref\n", StringComparison.Ordinal) + 1;
         Assert.Equal(xref, int.Parse(texto[(texto.LastIndexOf("startxref", StringComparison.Ordinal) + 10)..].Split('\n')[0]));

@@ -257,7 +257,7 @@ public sealed class DocumentoPdf
             ln($"{img.Numero} 0 obj\n<< /Type /XObject /Subtype /Image /Width {img.Largura} /Height {img.Altura} " +
                $"/ColorSpace /{(img.Cinza ? "DeviceGray" : "DeviceRGB")} /BitsPerComponent 8 /Filter /DCTDecode /Length {img.Jpeg.Length} >>\nstream\n");
             ms.Write(img.Jpeg, 0, img.Jpeg.Length);
-            ln("");
+            ln("\nendstream\nendobj\n");
         }
 
         // Páginas (com os objetos de conteúdo correspondentes)
@@ -282,7 +282,7 @@ public sealed class DocumentoPdf
             objAtual();
             ln($"{cid} 0 obj\n<< /Length {comprimido.Length} /Filter /FlateDecode >>\nstream\n");
             ms.Write(comprimido, 0, comprimido.Length);
-            ln("");
+            ln("\nendstream\nendobj\n");
         }
 
         // Metadados
