@@ -89,7 +89,8 @@ public static class Apoio
             lista.SelectedItem = lista.Items.OfType<Cartorio>().First(c => cartorio is null || c.Nome.Contains(cartorio));
             Clicar(Botao(janela, "Continuar"));
         }
-        await Esperar(() => Todos<GalraRio.Telas.TelaLivros>(janela).Any(), oQue: "lista de livros");
+        // The list has come from the server, so no load of it is still under way.
+        await Esperar(() => Todos<GalraRio.Telas.TelaLivros>(janela).Any() && Mostra(janela, "Conectado ao Vênus"), oQue: "lista de livros");
         return janela;
     }
 

@@ -252,6 +252,7 @@ public sealed class ServicoPainel {
       var a = Api;
       var erros = new List<string>();
       var semConexao = false;
+      string? semPermissao = null;
       // At most MaxSimultaneos requests run at the same time.
       using var vagas = new SemaphoreSlim(MaxSimultaneos);
 
@@ -259,6 +260,7 @@ public sealed class ServicoPainel {
          await vagas.WaitAsync(ct).ConfigureAwait(false);
          try { await buscar().ConfigureAwait(false); }
          catch (ErroApi ex) when (ex.SemConexao) { lock (erros) { semConexao = true; erros.Add(nome); } }
+         catch (ErroApi ex) when (ex.Codigo == "sem_permissao") { lock (erros) { semPermissao = ex.Message; erros.Add(nome); } }
          catch (Exception ex) when (ex is not OperationCanceledException) { lock (erros) erros.Add(nome + ": " + ex.Message); }
          finally { vagas.Release(); }
       }
@@ -295,10 +297,12 @@ public sealed class ServicoPainel {
          // the older time.
          if (erros.Count == 0) _dados.SincronizadoEm = DateTime.Now;
          _semConexao = semConexao;
+         // A refusal for lack of permission blocks the panel (the screen shows "Acesso restrito").
+         _bloqueio = semPermissao is null ? null : "sem_permissao";
       }
       _ultimaBusca = DateTime.Now;
       GravarDados();
-      Definir(false, erros.Count == 0 ? null : semConexao ? "Sem conexão com o Vênus — mostrando os dados guardados." : "Parte dos dados não veio: " + string.Join("; ", erros));
+      Definir(false, semPermissao ?? (erros.Count == 0 ? null : semConexao ? "Sem conexão com o Vênus — mostrando os dados guardados." : "Parte dos dados não veio: " + string.Join("; ", erros)));
    }
 
    public static string ChavePeriodo(DateTime? ini, DateTime? fim) => ini is null || fim is null ? "" : $"{ini:yyyy-MM-dd}_{fim:yyyy-MM-dd}";

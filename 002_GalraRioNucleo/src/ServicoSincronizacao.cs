@@ -153,6 +153,7 @@ public sealed class ServicoSincronizacao : IDisposable
             if (pendentes.Count == 0 && !forcar)
             {
                 _falhasSeguidas = 0;
+                _online = true;
                 Avisar();
                 return true;
             }
@@ -188,6 +189,7 @@ public sealed class ServicoSincronizacao : IDisposable
                             AplicarResultados(livro, lote.Select(x => (x.Id, x.Versao)).ToList(),
                                 resultados);
                             _falhasSeguidas = 0;
+                            _online = true;
                         }
                         catch (ErroApi e) when (e.Codigo == "lock_lost")
                         {
@@ -238,9 +240,11 @@ public sealed class ServicoSincronizacao : IDisposable
             return false;
         }
         catch (Exception e) when (e is System.Net.Http.HttpRequestException or TimeoutException
-                                     or OperationCanceledException { InnerException: TimeoutException })
+                                     or OperationCanceledException { InnerException: TimeoutException }
+                                     or ErroApi { SemConexao: true })
         {
             _falhasSeguidas++;
+            _online = false;
             _mensagem = "Sem conexão — os termos continuam guardados neste computador e serão "
                         + "enviados quando o servidor estiver acessível.";
             Avisar();
@@ -304,9 +308,11 @@ public sealed class ServicoSincronizacao : IDisposable
 
                 _repo.Alterar(livro, l =>
                 {
-                    // The edit leaves the queue only after the server accepted it. Reaplicar then
-                    // puts the remaining local edits back on top of the server's version of the
-                    // term.
+                    // The edit leaves the queue only after the server accepted it. AplicarResposta
+                    // renames provisional ids and takes in removidos/termos/livro (an image upload
+                    // answers only with "termo"); Reaplicar then puts the remaining local edits
+                    // back on top of the server's version of the term.
+                    EdicaoLivro.AplicarResposta(l, [op], resposta);
                     l.Edicoes.Remove(op);
                     var termo = resposta["termo"] as JsonObject;
                     if (termo != null) EdicaoLivro.AplicarTermoDoServidor(l, termo);
@@ -324,7 +330,7 @@ public sealed class ServicoSincronizacao : IDisposable
                 ReservaPerdida?.Invoke(livro, e.Message);
                 return false;
             }
-            catch (ErroApi e)
+            catch (ErroApi e) when (!e.SemConexao)
             {
                 // Any other refusal marks this edit as an error and stops. On the next round the
                 // early return at the top of the method keeps the queue frozen.
@@ -332,10 +338,11 @@ public sealed class ServicoSincronizacao : IDisposable
                 Avisar();
                 return false;
             }
-            catch (Exception e) when (e is System.Net.Http.HttpRequestException or TimeoutException)
+            catch (Exception e) when (e is System.Net.Http.HttpRequestException or TimeoutException or ErroApi { SemConexao: true })
             {
                 // No message is set here, so the screen keeps whatever text it showed before.
                 _falhasSeguidas++;
+                _online = false;
                 Avisar();
                 return false;
             }

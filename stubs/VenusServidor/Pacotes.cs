@@ -82,7 +82,7 @@ public static class Pacotes
             ["erros"] = Conta("Erro"),
             ["processando"] = Conta("Processando"),
             ["extraidos"] = Conta("Extraido"),
-            ["job"] = null, // a área de extração põe aqui o trabalho do livro (PROTOCOL §3.C.5)
+            ["job"] = RotasExtracao.Job(RotasExtracao.Ativa(e, l)), // o trabalho em andamento no servidor (§3.C.5)
         };
     }
 

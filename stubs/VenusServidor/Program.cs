@@ -31,6 +31,10 @@ namespace VenusServidor
             app.UsarEnvelopeDeErros();
             app.MapearSessao(estado);
             app.MapearRevisao(estado);
+            app.MapearPainel(estado);
+            app.MapearGanhos(estado);
+            app.MapearCadastro(estado);
+            app.MapearExtracao(estado);
             app.MapFallback((HttpContext ctx) => Apoio.Erro(404, "rota_inexistente",
                 $"O stand-in do Vênus não conhece {ctx.Request.Method} {ctx.Request.Path}."));
             app.Logger.LogInformation("Stand-in do Vênus {Versao}: {Usuarios} usuários, {Livros} livros, {Cidades} municípios.",

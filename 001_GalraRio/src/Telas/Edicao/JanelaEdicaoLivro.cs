@@ -465,7 +465,7 @@ public sealed class JanelaEdicaoLivro : Window
             || t.NumeroTermo == busca).ToList();
 
         // assinatura simples para so refazer quando algo relevante mudou
-        string cfg = string.Join(",", _visiveis.Select(t => $"{t.Id}:{t.NumeroTermo}:{t.Folha}:{t.ImagemTermo}:{t.ImagemTermoVerso}:{t.Status}:{(int)t.Estado}:{(_diag.Tem(t.Id) ? 1 : 0)}"));
+        string cfg = string.Join(",", _visiveis.Select(t => $"{t.Id}:{t.NumeroTermo}:{t.Folha}:{t.ImagemTermo}:{t.ImagemTermoVerso}:{t.Status}:{t.Campo("data_registro")}:{(int)t.Estado}:{(_diag.Tem(t.Id) ? 1 : 0)}"));
         string ext = "|" + _ordem.SelectedIndex;
         string assinatura = cfg + ext;
         if (assinatura != _assinatura)

@@ -459,6 +459,8 @@ namespace GalraRio.Telas.Extracao
             if (_tela != "app" || _area.Content is not StackPanel { Tag: "app" })
             {
                 _tela = "app";
+                // Reused controls leave the column of an earlier run before joining the new one.
+                (_textoApp.Parent as Panel)?.Children.Clear();
                 var coluna = Ui.Coluna(10, _textoApp, _barraApp, _detalheApp, _erroApp,
                     Ui.Faixa("Pode fechar esta janela: a extração continua em segundo plano e o cartão do livro mostra o andamento. " +
                              "Não feche o app até terminar.", "info"));

@@ -159,7 +159,8 @@ public sealed class PainelExtracaoCadastro : UserControl
                 ? "Até 60. Se o provedor recusar por excesso de pedidos, o servidor diminui sozinho e volta a crescer."
                 : "Até 60 termos ao mesmo tempo (sem o limite de 6 conexões do navegador). Se a IA recusar por cota, o app espera e tenta de novo.";
 
-            _aviso.Text = _cfg == null ? ""
+            // Without settings the text stays: it may hold the load failure set by CarregarAsync.
+            _aviso.Text = _cfg == null ? _aviso.Text
                 : noServidor && !_cfg.PodeServidor ? "Só administradores podem processar no servidor. Escolha \"Extrair enquanto envia\"."
                 : _cfg.Provedores.Count == 0 ? "O Vênus não tem chave de IA cadastrada para este cartório (Administração > Config IA): a extração vai dar erro."
                 : "";

@@ -54,7 +54,8 @@ public sealed partial class TelaPainel : UserControl
             Formulario.LerValor(desp), (obs.Text ?? "").Trim());
         Aplicado();
         // Oferece o QR do Pix; a cobrança segue pela fila em segundo plano.
-        var cobGerada = Local!.Financeiro(null, null)?.Cobrancas.FirstOrDefault(c => c.Id == id);
+        // Once the queue is sent and fetched again, the charge is held under its real id.
+        var cobGerada = Local!.Financeiro(null, null)?.Cobrancas.FirstOrDefault(c => c.Id == id || c.Id == Local.IdReal(id));
         var r = await Dialogo.Escolher(_janela, "Cobrança gerada", "Cobrança" + (cobGerada != null ? $" de {M(cobGerada.ValorTotal)}" : "") + " registrada; o envio ao Vênus segue pela fila em segundo plano.\nO relatório (com o QR Code do Pix) fica disponível assim que ela chegar ao Vênus.",
             "sucesso", ("Fechar", null), ("Ver QR do Pix", "primario"));
         if (cobGerada != null && r == 1) MostrarPix(cobGerada);

@@ -120,7 +120,8 @@ namespace GalraRio.Telas.Painel
         {
             // Zero is the "no batch" result of PagarLote, so there is nothing to confirm.
             if (loteId == 0) return;
-            LotePagamento lote = _lotes.FirstOrDefault(l => l.Id == loteId);
+            // Once the queue is sent and fetched again, the batch is held under its real id.
+            LotePagamento lote = _lotes.FirstOrDefault(l => l.Id == loteId || l.Id == Local.IdReal(loteId));
             int escolha = await Dialogo.Escolher(_janela, "Pagamento registrado", nome + (lote != null ? $"\n{N(lote.QtdTermos)} termo(s) em {N(lote.QtdLivros)} livro(s) · {M(lote.ValorTotal)}" : "") + "\nJá vale aqui; o envio ao Vênus segue pela fila em segundo plano.", "sucesso",
                 ("Fechar", null), ("Gerar comprovante", "primario"));
             if (escolha == 1) await ComprovanteAsync(loteId);

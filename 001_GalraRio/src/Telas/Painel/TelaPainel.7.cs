@@ -395,6 +395,9 @@ public sealed partial class TelaPainel : UserControl
         // resets it.
         var rolagem = _rolagem.Offset;
         _fin = Local.Financeiro(_inicio, _fim);
+        // Taken before drawing: the service may swap its state while the tab is built, and a
+        // signature taken afterwards would hide that change from the next silent refresh.
+        var assinatura = Assinatura();
         Control conteudo;
         try
         {
@@ -432,7 +435,7 @@ public sealed partial class TelaPainel : UserControl
         _conteudo.Content = conteudo;
         // The signature of what was just drawn is saved so that silent refreshes can detect
         // whether anything changed.
-        _assinatura = Assinatura();
+        _assinatura = assinatura;
         if (manterRolagem)
             Dispatcher.UIThread.Post(() => _rolagem.Offset = rolagem);
     }
