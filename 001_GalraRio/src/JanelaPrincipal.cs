@@ -91,11 +91,14 @@ public sealed class JanelaPrincipal : Window
         Ctx.Sync.ReservaPerdida += (l, m) => Dispatcher.UIThread.Post(async () =>
         {
             AoMudarSync(Ctx.Sync.Situacao());
+            if (!IsVisible) return;
             await Dialogo.Mensagem(this, "Reserva perdida", $"{l.Titulo}: {m}", "aviso");
         });
         Ctx.Fila.Mudou += () => Dispatcher.UIThread.Post(AoMudarFila);
         Ctx.Fila.Falhou += i => Dispatcher.UIThread.Post(async () =>
         {
+            // A notice that arrives after the window closed has no one to show it to.
+            if (!IsVisible) return;
             if (await Dialogo.Escolher(this, "Envio parou", $"{i.Titulo}: {i.Mensagem}", "perigo",
                     ("Fechar", null), ("Ver envios", "primario")) == 1)
                 await new JanelaFila(Ctx).ShowDialog(this);
@@ -104,6 +107,7 @@ public sealed class JanelaPrincipal : Window
         {
             if (_tela is TelaLivros t) await t.CarregarAsync();
             var r = i.Resultado;
+            if (!IsVisible) return;
             await Dialogo.Mensagem(this, "Livro enviado",
                 r is null ? i.Titulo : $"{i.Titulo}: {r.Paginas} página(s) e {r.TermosCriados} termo(s) no Vênus.", "sucesso");
         });
@@ -251,7 +255,7 @@ public sealed class JanelaPrincipal : Window
     /// <summary>O Vênus recusou o token (401): de volta ao login, uma vez só mesmo que vários livros avisem.</summary>
     private async Task SessaoExpiradaAsync(string mensagem)
     {
-        if (_sessaoAviso || !Ctx.Config.Logado) return;
+        if (_sessaoAviso || !Ctx.Config.Logado || !IsVisible) return;
         _sessaoAviso = true;
         PararServicos();
         Ctx.Config.Token = "";
