@@ -208,10 +208,19 @@ public class ExtracaoTests
         Clicar(Botao(w, "Preparar e enviar"));
         await Responder("Só administradores podem processar no servidor. Escolha outra opção de extração.", "OK");
         Assert.DoesNotContain(janela.Ctx.Fila.Itens, i => i.Config.NumeroLivro == "91");
+        // Trocando para "Não extrair agora", a recusa some e o livro sobe sem trabalho nem mapeamento no servidor.
+        painel = Achar<PainelExtracaoCadastro>(w);
+        Radio(painel, "Não extrair agora").IsChecked = true;
+        Assert.False(Mostra(painel, "Só administradores") || Campo<ComboBox>(painel, "Provedor").IsEffectivelyVisible);
+        Clicar(Botao(w, "Preparar e enviar"));
+        await Esperar(() => Mostra(w, "Livro enviado"), 60, "envio sem IA");
+        Assert.Equal(ExtracaoNoCadastro.Nenhuma, janela.Ctx.Config.ExtracaoPadrao.Quando);
+        lock (EstadoDoServidor.Trava)
+            Assert.Equal((1, 0), (EstadoDoServidor.Livros.Count(x => x.NumeroLivro == "91"), EstadoDoServidor.Trabalhos.Count));
         janela.Close();
 
-        // Administradora: escolhe o servidor (o provedor fica no Gemini); enviado o livro, o trabalho roda lá.
-        (janela, painel) = await PainelCadastro("Serra", ExtracaoNoCadastro.Nenhuma);
+        // Administradora: troca "enquanto envia" pelo servidor (o provedor fica no Gemini); enviado o livro, o trabalho roda lá.
+        (janela, painel) = await PainelCadastro("Serra", ExtracaoNoCadastro.AoEnviar);
         lock (EstadoDoServidor.Trava) EstadoDoServidor.MsPorTermoIa = 50;
         Assert.True(Radio(painel, "Enviar primeiro e processar no servidor").IsEnabled);
         Radio(painel, "Enviar primeiro e processar no servidor").IsChecked = true;

@@ -54,9 +54,9 @@ public sealed class PainelExtracaoCadastro : UserControl
         _aoEnviar.IsChecked = op.Quando == ExtracaoNoCadastro.AoEnviar;
         _servidor.IsChecked = op.Quando == ExtracaoNoCadastro.NoServidor;
 
-        // Only the newly checked button calls Trocar, because the one being unchecked also raises
-        // the event.
-        foreach (var r in new[] { _nenhuma, _aoEnviar, _servidor }) r.IsCheckedChanged += (_, _) => { if (r.IsChecked == true) Trocar(); };
+        // Only the newly checked button calls Trocar, and says which it is: the one being unchecked
+        // also raises the event, and only after the new one has, so both read as checked here.
+        foreach (var r in new[] { _nenhuma, _aoEnviar, _servidor }) r.IsCheckedChanged += (_, _) => { if (r.IsChecked == true) Trocar(r); };
         _provedor.SelectionChanged += (_, _) =>
         {
             if (_montando || _cfg == null || _provedor.SelectedIndex < 0) return;
@@ -95,7 +95,7 @@ public sealed class PainelExtracaoCadastro : UserControl
         Content = Ui.Cartao(Ui.Coluna(10, titulo, _nenhuma, _aoEnviar, _servidor, _detalhes, _aviso), 14);
         // Runs before the settings arrive, so the first layout has no models and the model combo
         // is disabled; CarregarAsync calls Detalhes again once it finishes.
-        Trocar();
+        Detalhes();
         _ = CarregarAsync(ctx);
     }
 
@@ -107,10 +107,10 @@ public sealed class PainelExtracaoCadastro : UserControl
 
     static Control Rotulo(string texto, Control c) => Ui.Coluna(4, Ui.Secundario(texto, 11.5), c);
 
-    void Trocar()
+    void Trocar(RadioButton marcado)
     {
-        _op.Quando = _aoEnviar.IsChecked == true ? ExtracaoNoCadastro.AoEnviar
-                     : _servidor.IsChecked == true ? ExtracaoNoCadastro.NoServidor
+        _op.Quando = marcado == _aoEnviar ? ExtracaoNoCadastro.AoEnviar
+                     : marcado == _servidor ? ExtracaoNoCadastro.NoServidor
                      : ExtracaoNoCadastro.Nenhuma;
         Detalhes();
     }
