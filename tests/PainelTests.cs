@@ -201,7 +201,13 @@ public class PainelTests
     public async Task F4_cobranca_com_pix_relatorio_recebida_desfeita_despesas_e_excluida()
     {
         var (janela, tela) = await AbrirPainel();
-        Clicar(Botao(tela, "Gerar cobrança"));
+        Aba(tela, "Cobranças");
+        await Esperar(() => Mostra(tela, "R$ 1,80 ainda não cobrados"), oQue: "aba cobranças");
+        // O título fica ao lado do ícone, não por baixo dele.
+        var titulo = Todos<TextBlock>(tela).First(t => t.Text == "R$ 1,80 ainda não cobrados");
+        var selo = ((Grid)((Control)titulo.Parent!).Parent!).Children[0];
+        Assert.True(titulo.TranslatePoint(default, selo)!.Value.X >= selo.Bounds.Width);
+        Clicar(Botao(tela, "Gerar cobrança…"));
         await Formulario("Nova cobrança", "Gerar cobrança", ("Termos do Registro Civil a cobrar", "2"), ("Observação (opcional)", "NF 12"));
         var gerada = await Janela("Cobrança gerada");
         Assert.True(Mostra(gerada, "Cobrança de R$ 1,20 registrada"));
@@ -216,9 +222,12 @@ public class PainelTests
             Assert.Equal((2, 1.20m, "NF 12", "1101,1301"), (EstadoDoServidor.Cobrancas[0].TermosCobrados,
                 EstadoDoServidor.Cobrancas[0].ValorTotal, EstadoDoServidor.Cobrancas[0].Observacao, string.Join(",", EstadoDoServidor.Cobrancas[0].Termos)));
 
-        Aba(tela, "Cobranças");
+        // Sem outra ação, a linha troca "na fila" pelo número do Vênus; os quatro botões cabem na linha.
         await Esperar(() => Mostra(tela, "#1"), oQue: "cobrança sincronizada");
         Assert.True(Mostra(tela, "R$ 0,60 ainda não cobrados"));
+        var mais = Todos<Button>(tela).First(b => ToolTip.GetTip(b) as string == "Mais ações");
+        var linha = (Control)mais.Parent!.Parent!;
+        Assert.True(mais.TranslatePoint(new Point(mais.Bounds.Width, 0), linha)!.Value.X <= linha.Bounds.Width);
         Clicar(Todos<Button>(tela).First(b => ToolTip.GetTip(b) as string == "Relatório da cobrança (PDF, com Pix)"));
         Assert.Contains("Cobrança 1", await Entregue("pdf"));
         Clicar(Botao(tela, "Recebida"));
@@ -235,6 +244,7 @@ public class PainelTests
         await Responder("Excluir a cobrança nº 1", "Excluir");
         await NoServidor(e => e.Cobrancas.Count == 0, "excluída");
         await Esperar(() => Mostra(tela, "R$ 1,80 ainda não cobrados"), oQue: "termos de volta");
+        Assert.Equal("Cobranças", TextoDe(Todos<Button>(tela).First(b => b.Classes.Contains("chip") && TextoDe(b).StartsWith("Cobranças"))));
         janela.Close();
     }
 
@@ -293,9 +303,16 @@ public class PainelTests
         Clicar(Botao(tela, "Nova despesa…"));
         var f = await Janela("Nova despesa operacional");
         Todos<ComboBox>(f).First().SelectedIndex = 1;
+        // O Vênus demora a responder: a pílula passa a "Enviando" e depois a "Sincronizado" enquanto o aviso fica os seus 5 s.
+        Monitor.Enter(EstadoDoServidor.Trava);
         await Formulario("Nova despesa operacional", "Lançar", ("Descrição", "Servidor de dezembro"), ("Valor", "80,00"));
+        await Esperar(() => Mostra(tela, "Enviando 1 ação(ões)…"), oQue: "pílula enviando");
+        Monitor.Exit(EstadoDoServidor.Trava);
         await NoServidor(e => e.Despesas.Any(d => d is { Categoria: "INFRAESTRUTURA", Descricao: "Servidor de dezembro", Valor: 80m }), "despesa");
         await Esperar(() => Mostra(tela, "R$ 91,40"), oQue: "total com a despesa");
+        await Esperar(() => Mostra(tela, "Sincronizado às"), oQue: "pílula depois do envio");
+        Assert.True(Mostra(tela, "✓ Despesa lançada."));
+        await Esperar(() => !Mostra(tela, "Despesa lançada."), 10, "aviso some");
         Quadro(janela, "f7-despesas");
         Clicar(Todos<Button>(tela).First(b => ToolTip.GetTip(b) as string == "Excluir"));
         await Responder("Excluir despesa", "Excluir");
@@ -378,6 +395,8 @@ public class PainelTests
             Menu(relatorios, item);
             var arquivo = await Entregue(tipo);
             Assert.StartsWith(nome, Path.GetFileName(arquivo));
+            // "–" é \226 no WinAnsi; um sinal que a fonte não tem sairia "?".
+            if (nome == "Resumo financeiro") Assert.Contains(@"recebido \226 pago \226 despesas", TextoPdf(arquivo));
             Assert.True(new FileInfo(arquivo).Length > 0);
         }
         Menu(relatorios, "Abrir a pasta dos relatórios");
@@ -511,6 +530,19 @@ public class PainelTests
     private static void Menu(ILogical raiz, string item) =>
         (raiz is Button { Flyout: MenuFlyout m } ? m.Items : Todos<Button>(raiz).Select(b => b.Flyout).OfType<MenuFlyout>().SelectMany(x => x.Items))
             .OfType<MenuItem>().First(i => i.Header as string == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    /// <summary>O texto dos conteúdos de página (FlateDecode) de um PDF do gerador.</summary>
+    private static string TextoPdf(string arquivo)
+    {
+        var bytes = File.ReadAllBytes(arquivo);
+        return string.Concat(System.Text.RegularExpressions.Regex.Matches(System.Text.Encoding.Latin1.GetString(bytes),
+            @"/Length (\d+) /Filter /FlateDecode >>\nstream\n").Select(m =>
+        {
+            using var z = new System.IO.Compression.ZLibStream(new MemoryStream(bytes, m.Index + m.Length, int.Parse(m.Groups[1].Value)),
+                System.IO.Compression.CompressionMode.Decompress);
+            return new StreamReader(z, System.Text.Encoding.Latin1).ReadToEnd();
+        }));
+    }
 
     /// <summary>Fecha o "Relatório pronto"/"Planilha pronta" e devolve o arquivo salvo (uma cópia fica com os quadros).</summary>
     private static async Task<string> Entregue(string tipo)

@@ -346,8 +346,8 @@ public static class RelatoriosPainel
         rel.Secao("Resultado");
         rel.Caixas(new List<CaixaPdf>
         {
-            new("Lucro estimado", R(res.LucroEstimado), "receita estimada − custos − despesas", res.LucroEstimado >= 0 ? RelatorioPdf.Indigo : RelatorioPdf.Vermelho),
-            new("Lucro realizado", R(res.LucroRealizado), "recebido − pago − despesas", res.LucroRealizado >= 0 ? RelatorioPdf.Verde : RelatorioPdf.Vermelho),
+            new("Lucro estimado", R(res.LucroEstimado), "receita estimada – custos – despesas", res.LucroEstimado >= 0 ? RelatorioPdf.Indigo : RelatorioPdf.Vermelho),
+            new("Lucro realizado", R(res.LucroRealizado), "recebido – pago – despesas", res.LucroRealizado >= 0 ? RelatorioPdf.Verde : RelatorioPdf.Vermelho),
         });
 
         rel.Secao("Cobranças ao cliente");

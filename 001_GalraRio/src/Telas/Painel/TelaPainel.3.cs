@@ -171,7 +171,7 @@ public sealed partial class TelaPainel : UserControl
       Ui.Secundario(N(_painel.TermosNovos) + " termo(s) × " + M(_painel.Precos.ValorCliente)
         + (_painel.RiNovos > 0 ? $" + {N(_painel.RiNovos)} matrícula(s) RI ({M(_painel.RiValorPendente)})" : "")
         + " · já cobrados: " + N(_painel.TermosJaCobrados) + " termo(s)"
-        + (_painel.RiJaCobradas > 0 ? ", " + N(_painel.RiJaCobradas) + " matrícula(s)" : ""), 12))));
+        + (_painel.RiJaCobradas > 0 ? ", " + N(_painel.RiJaCobradas) + " matrícula(s)" : ""), 12)), 1));
     var gerar = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Gerar cobrança…", () => NovaCobrancaAsync(), "primario");
     // With nothing new to bill the button stays disabled; the condition mirrors the headline text
     // so both agree.
@@ -200,7 +200,7 @@ public sealed partial class TelaPainel : UserControl
       PainelUi.CabecalhoCelula("Nº"), PainelUi.CabecalhoCelula("Criada"), PainelUi.CabecalhoCelula("Itens"),
       PainelUi.CabecalhoCelula("Valor", true), PainelUi.CabecalhoCelula("Despesas", true),
       PainelUi.CabecalhoCelula("Líquido", true), PainelUi.CabecalhoCelula("Situação"),
-      new Border { Width = 200 }));
+      new Border { Width = 240 }));
     // Newest first, ordered by Id; the display number still goes through Local.IdReal.
     foreach (var c in _fin.Cobrancas.OrderByDescending(c => c.Id))
     {
@@ -210,7 +210,7 @@ public sealed partial class TelaPainel : UserControl
         ? Ui.Coluna(2, Ui.Pilula("Recebida", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7"), Ui.Secundario(Data(c.PagoEm), 10.5))
         : Ui.Coluna(2, Ui.Pilula("Em aberto", Tema.CorAviso), Ui.Secundario(c.FormaPagamento == "boleto" ? "boleto" : "pix", 10.5));
       var acoes = Ui.Linha(4);
-      acoes.Width = 200;
+      acoes.Width = 240;
       acoes.HorizontalAlignment = HorizontalAlignment.Right;
       acoes.Children.Add(Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", null,
         async () => await RelatorioCobrancaAsync(c), dica: "Relatório da cobrança (PDF, com Pix)"));

@@ -443,10 +443,10 @@ public sealed partial class TelaPainel : UserControl
     /// <summary>Depois de uma ação local: redesenha mantendo a rolagem e mostra o aviso.</summary>
     private void Aplicado(string? aviso = null)
     {
-        // The tabs are rebuilt first because the action may have changed a badge count, such as a
-        // withdrawal that is no longer pending.
-        MontarAbas();
+        // The tabs are rebuilt after drawing, which reads _fin again, because the action may have
+        // changed a badge count, such as a withdrawal that is no longer pending.
         Mostrar(true);
+        MontarAbas();
         AtualizarSituacao();
         if (aviso != null) Aviso(aviso);
     }

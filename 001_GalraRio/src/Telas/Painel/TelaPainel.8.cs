@@ -42,11 +42,12 @@ public sealed partial class TelaPainel : UserControl
         var p = E.Painel;
         // With no panel loaded, the signature reflects only the block and offline flags, so two
         // empty readings compare equal until one of those changes. Decimal totals use the
-        // invariant culture so the text does not depend on the machine's locale. Batches
-        // contribute only their count and the first three ids.
+        // invariant culture so the text does not depend on the machine's locale. Charges contribute
+        // their ids, so a provisional id replaced by the real one redraws. Batches contribute only
+        // their count and the first three ids.
         return p == null
             ? $"vazio|{Local.Situacao.Bloqueio}{Local.Situacao.SemConexao}"
-            : $"{p.TotalRevisadosGeral}|{p.RevisadosPorRevisores}|{p.LivrosPagos}|{p.SemRevisor}|{p.RiTotal}|{p.TermosNovos}|{p.Precos.ValorRevisor}|{p.Precos.ValorCliente}|{string.Join(",", p.ListaRevisores.Select(r => $"{r.Id}:{r.TotalRevisados}:{r.Livros.Count}:{r.Livros.Sum(l => l.TermosPagos)}:{r.RiValorPago}"))}|{_fin?.Cobrancas.Count}|{_fin?.TotalRecebido.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{_fin?.TotalOutrosCustos.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{E.Lotes.Count}|{string.Join(",", E.Lotes.Take(3).Select(l => l.Id))}|{E.Saques.Count(s => s.Pendente)}|{E.Saques.Count}|{E.Livros?.Livros.Count}|{(E.Livros == null ? "" : string.Join(",", E.Livros.Atribuicoes.OrderBy(x => x.Key).Select(x => $"{x.Key}:{string.Join("/", x.Value)}")))}|{E.Despesas?.Despesas.Count}|{E.Despesas?.TotalGeral}|{E.Voz}|{E.Vozes.Count}|{_prod?.Rc.Count}|{_prod?.Inicio}";
+            : $"{p.TotalRevisadosGeral}|{p.RevisadosPorRevisores}|{p.LivrosPagos}|{p.SemRevisor}|{p.RiTotal}|{p.TermosNovos}|{p.Precos.ValorRevisor}|{p.Precos.ValorCliente}|{string.Join(",", p.ListaRevisores.Select(r => $"{r.Id}:{r.TotalRevisados}:{r.Livros.Count}:{r.Livros.Sum(l => l.TermosPagos)}:{r.RiValorPago}"))}|{string.Join(",", _fin?.Cobrancas.Select(c => c.Id) ?? [])}|{_fin?.TotalRecebido.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{_fin?.TotalOutrosCustos.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{E.Lotes.Count}|{string.Join(",", E.Lotes.Take(3).Select(l => l.Id))}|{E.Saques.Count(s => s.Pendente)}|{E.Saques.Count}|{E.Livros?.Livros.Count}|{(E.Livros == null ? "" : string.Join(",", E.Livros.Atribuicoes.OrderBy(x => x.Key).Select(x => $"{x.Key}:{string.Join("/", x.Value)}")))}|{E.Despesas?.Despesas.Count}|{E.Despesas?.TotalGeral}|{E.Voz}|{E.Vozes.Count}|{_prod?.Rc.Count}|{_prod?.Inicio}";
     }
     /// <summary>
     /// O subtítulo com o período e o sinal de sincronização ao lado do cabeçalho.
@@ -55,7 +56,8 @@ public sealed partial class TelaPainel : UserControl
     {
         var s = Local.Situacao;
         var periodo = _inicio == null ? "" : $" · período {_inicio:dd/MM/yyyy} a {_fim:dd/MM/yyyy}";
-        _subtitulo.Text = $"{Ctx.Config.CartorioAtual}{periodo}";
+        // A notice (Aviso) keeps the subtitle until its time is up; the sync pill below still updates.
+        if (DateTime.Now >= _avisoAte) _subtitulo.Text = $"{Ctx.Config.CartorioAtual}{periodo}";
 
         // The order of the arms sets priority. A block beats an ongoing sync, which beats offline,
         // which beats pending actions. Refused actions show only when nothing is pending, and the
@@ -328,6 +330,7 @@ public sealed partial class TelaPainel : UserControl
     private void Aviso(string texto)
     {
         _subtitulo.Text = "✓ " + texto;
+        _avisoAte = DateTime.Now.AddSeconds(5);
         // After five seconds the status text replaces the notice, which brings back the period and
         // sync state.
         DispatcherTimer.RunOnce(AtualizarSituacao, System.TimeSpan.FromSeconds(5));

@@ -46,6 +46,7 @@ public sealed partial class TelaPainel : UserControl
     private readonly Button _atualizar;
     private readonly DispatcherTimer _redesenhar = new() { Interval = TimeSpan.FromMilliseconds(400) };
     private bool _mudou, _voltandoPeriodo;
+    private DateTime _avisoAte;
 
     // ============================================================ Geral ===
     private Control AbaGeral()
