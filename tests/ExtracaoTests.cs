@@ -195,6 +195,9 @@ public class ExtracaoTests
             Assert.Equal(new[] { "Extraido", "Extraido" }, l.Termos.Select(t => t.Status));
             Assert.Equal(2, EstadoDoServidor.UsoIa.Count);
         }
+        // A mensagem "Livro enviado" da janela principal vem depois de recarregar a lista: fechada antes, não cobre o próximo diálogo.
+        await Esperar(() => Abertas.Any(x => x.Title == "Livro enviado"), oQue: "mensagem da janela principal");
+        Abertas.Single(x => x.Title == "Livro enviado").Close();
         // Outro livro, de PDF único: "enquanto envia" não cabe, e o servidor ela não pode escolher.
         Clicar(Botao(w, "Cadastrar outro livro"));
         await Esperar(() => Dialogo() is JanelaNovoLivro n && n != w, oQue: "outro livro");
