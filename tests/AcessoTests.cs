@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -52,10 +51,7 @@ public class AcessoTests
     /// <summary>Um portal de ativação na máquina que sempre recusa com o código dado.</summary>
     private static (HttpListener, string) PortalQueRecusa(string codigo, string mensagem)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var porta = PortaLivre();
         var ouvinte = new HttpListener();
         ouvinte.Prefixes.Add($"http://127.0.0.1:{porta}/");
         ouvinte.Start();
@@ -261,10 +257,7 @@ public class AcessoTests
         File.WriteAllText(Path.Combine(pasta, "versao.txt"), "1.10.0\n");
         File.WriteAllText(Path.Combine(pasta, "SHA256SUMS.txt"), $"{sha} *{nome}\n");
 
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var porta = PortaLivre();
         using var portal = new HttpListener();
         portal.Prefixes.Add($"http://127.0.0.1:{porta}/");
         portal.Start();

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
@@ -119,6 +121,16 @@ public static class Apoio
 
     public static Button Botao(ILogical raiz, string texto) =>
         Todos<Button>(raiz).First(b => TextoDe(b) == texto && b.IsEffectivelyVisible);
+
+    /// <summary>Uma porta de 127.0.0.1 em que nada escuta (aberta e fechada na hora).</summary>
+    public static int PortaLivre()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return porta;
+    }
 
     public static void Clicar(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

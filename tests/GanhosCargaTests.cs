@@ -428,10 +428,7 @@ public class GanhosCargaTests
         var reabrir = await PrepararArea(janela, area);
 
         // Sem o Vênus: os números guardados aparecem, mas nada de saque ou exportação.
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        janela.Ctx.Config.Servidor = $"http://127.0.0.1:{((System.Net.IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
+        janela.Ctx.Config.Servidor = $"http://127.0.0.1:{PortaLivre()}";
         var tela = await reabrir();
         await Esperar(() => Mostra(tela, "Sem conexão com o Vênus"), oQue: "aviso sem conexão");
         Quadro(janela, "sem-conexao-" + area);

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using GalraRio.Telas;
@@ -46,10 +44,7 @@ public class LoginTests
         var servidor = await IniciarServidor();
         Assert.Equal("E-mail ou senha incorretos.", await TentarEntrar(servidor, "ana@venus.test", "errada"));
         Assert.Equal("Informe e-mail e senha.", await TentarEntrar(servidor, "ana@venus.test", ""));
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var porta = PortaLivre();
         Assert.StartsWith("Não encontrei o Vênus nesse endereço", await TentarEntrar($"127.0.0.1:{porta}", "ana@venus.test", "ana123"));
     }
 }

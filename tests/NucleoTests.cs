@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -139,19 +138,10 @@ public class NucleoTests
 
     // ------------------------------------------------------------------ ApiVenus e os erros
 
-    private static int PortaLivre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return porta;
-    }
-
     [Fact]
     public async Task ApiVenus_traduz_as_respostas_de_erro()
     {
-        var porta = PortaLivre();
+        var porta = Apoio.PortaLivre();
         using var ouvinte = new HttpListener();
         ouvinte.Prefixes.Add($"http://127.0.0.1:{porta}/");
         ouvinte.Start();

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -643,14 +641,5 @@ public class RevisaoTests
         c.Clear(new SKColor(240, 235, 220));
         using var img = SKImage.FromBitmap(bmp);
         return img.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray();
-    }
-
-    private static int PortaLivre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return porta;
     }
 }
