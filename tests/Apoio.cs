@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using GalraRio.Nucleo;
+using Microsoft.AspNetCore.Builder;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GalraRio.Tests.Apoio))]
 // The tests share one data folder and one UI thread: they run one at a time.
@@ -61,10 +62,18 @@ public static class Apoio
     /// <summary>O último stand-in iniciado (um teste o para para ver o programa sem conexão).</summary>
     public static Microsoft.AspNetCore.Builder.WebApplication Servidor { get; private set; } = null!;
 
+    /// <summary>
+    /// Um porteiro na frente do stand-in: o teste segura, derruba ou perde respostas como uma rede ruim
+    /// (sem prender linhas de execução, ao contrário de segurar a trava do estado).
+    /// </summary>
+    public static Func<Microsoft.AspNetCore.Http.HttpContext, Func<Task>, Task>? Porteiro;
+
     /// <summary>Um stand-in do Vênus novo (estado da semente), numa porta livre; devolve o endereço.</summary>
     public static async Task<string> IniciarServidor()
     {
+        Porteiro = null;
         var app = VenusServidor.Servidor.Construir(["--urls", "http://127.0.0.1:0"]);
+        app.Use((ctx, proximo) => Porteiro?.Invoke(ctx, proximo) ?? proximo());
         await app.StartAsync();
         Servidor = app;
         EstadoDoServidor = (VenusServidor.Estado)app.Services.GetService(typeof(VenusServidor.Estado))!;

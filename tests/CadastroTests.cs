@@ -179,16 +179,8 @@ public class CadastroTests
         foreach (var w in Abertas.Where(w => w is not JanelaPrincipal && w.GetType() == typeof(Window)).ToList()) w.Close();
     }
 
-    /// <summary>O stand-in com um porteiro na frente: o teste segura, derruba ou perde respostas como uma rede ruim.</summary>
-    private static Func<HttpContext, Func<Task>, Task>? _porteiro;
-
-    private static async Task<(string Url, VenusServidor.Estado Estado)> ServidorComPorteiro()
-    {
-        var app = VenusServidor.Servidor.Construir(["--urls", "http://127.0.0.1:0"]);
-        app.Use((ctx, proximo) => _porteiro?.Invoke(ctx, proximo) ?? proximo());
-        await app.StartAsync();
-        return (app.Urls.First(), (VenusServidor.Estado)app.Services.GetService(typeof(VenusServidor.Estado))!);
-    }
+    /// <summary>O stand-in com o porteiro (<see cref="Apoio.Porteiro"/>) na frente.</summary>
+    private static async Task<(string Url, VenusServidor.Estado Estado)> ServidorComPorteiro() => (await IniciarServidor(), EstadoDoServidor);
 
     private static void ClicarMenu(Border cartao, string item) =>
         ((MenuFlyout)Todos<Button>(cartao).First(b => b.Flyout is MenuFlyout).Flyout!).Items.OfType<MenuItem>()
@@ -258,7 +250,7 @@ public class CadastroTests
         var (url, estado) = await ServidorComPorteiro();
         // A segunda parte do PDF fica presa até o envio ser pausado: ao continuar, retoma do que o Vênus tem.
         var offsets = new List<long>();
-        _porteiro = async (ctx, proximo) =>
+        Porteiro = async (ctx, proximo) =>
         {
             if (ctx.Request.Path.Value!.EndsWith("/pdf-parte"))
             {
@@ -304,7 +296,7 @@ public class CadastroTests
             Assert.Equal([1, 1, 2, 2], livro.Termos.Select(t => t.PaginaNumero ?? 0).Order());
             janela.Close();
         }
-        finally { _porteiro = null; }
+        finally { Porteiro = null; }
     }
 
     // ------------------------------------------------------------------ D5 (imagens e TIFF)
@@ -370,7 +362,7 @@ public class CadastroTests
         var (url, estado) = await ServidorComPorteiro();
         // A primeira resposta do termo 1 se perde: o termo fica no Vênus e a nova tentativa ouve "já existe".
         var perder = 1;
-        _porteiro = async (ctx, proximo) =>
+        Porteiro = async (ctx, proximo) =>
         {
             if (ctx.Request.Path.Value!.EndsWith("/termo-manual") && Interlocked.Decrement(ref perder) == 0)
             {
@@ -415,7 +407,7 @@ public class CadastroTests
             Cor(SKColors.Gray, livro.AcharImagem("termo", t2.ImagensExtras.Single())!.Bytes);
             janela.Close();
         }
-        finally { _porteiro = null; }
+        finally { Porteiro = null; }
     }
 
     // ------------------------------------------------------------------ D6
@@ -426,7 +418,7 @@ public class CadastroTests
         var (url, estado) = await ServidorComPorteiro();
         int passam = 2, recebidas = 0;
         bool segurar = true, semRede = false;
-        _porteiro = async (ctx, proximo) =>
+        Porteiro = async (ctx, proximo) =>
         {
             var rota = ctx.Request.Path.Value!;
             if (semRede && rota.StartsWith("/api/app/cadastro")) { ctx.Abort(); return; }
@@ -482,7 +474,7 @@ public class CadastroTests
             await Esperar(() => Mostra(fila, "Nenhum envio na fila."), oQue: "concluídos limpos");
             janela.Close();
         }
-        finally { _porteiro = null; }
+        finally { Porteiro = null; }
     }
 
     // ------------------------------------------------------------------ D7–D8
@@ -501,6 +493,15 @@ public class CadastroTests
         await ClicarQuandoPronto(w, "Preparar e enviar");
         await Esperar(() => Mostra(w, "Livro pronto neste computador"), 30, "preparo");
         Assert.True(Mostra(w, "1 página(s) e 3 termo(s) recortado(s): do termo 1 ao 3, folhas 1 a 1."));
+        // "Editar dados", outra divisão e "Voltar": o plano fica o de antes.
+        ComboBox Divisao() => Todos<ComboBox>(w).First(c => (string?)c.Items[0] == "1 termo por página");
+        Clicar(Botao(w, "Editar dados"));
+        Divisao().SelectedIndex = 0;
+        Clicar(Botao(w, "Voltar"));
+        await Esperar(() => Mostra(w, "Livro pronto neste computador"), oQue: "de volta");
+        Clicar(Botao(w, "Editar dados"));
+        Assert.Equal(2, Divisao().SelectedIndex);
+        Clicar(Botao(w, "Voltar"));
 
         Clicar(Botao(w, "Conferir recortes"));
         await Esperar(() => Abertas.OfType<JanelaConferencia>().Any(), oQue: "conferência");
@@ -576,7 +577,7 @@ public class CadastroTests
     {
         var (url, estado) = await ServidorComPorteiro();
         var segurar = true;
-        _porteiro = async (ctx, proximo) =>
+        Porteiro = async (ctx, proximo) =>
         {
             if (segurar && ctx.Request.Path.Value!.EndsWith("/cadastro/pagina") && ctx.Request.Form["pagina"] == "3")
             {
@@ -609,6 +610,6 @@ public class CadastroTests
             Assert.Equal(["1", "2", "3", "4"], estado.Livros.Single(l => l.NumeroLivro == "33").Termos.Select(t => t.NumeroTermo));
             janela.Close();
         }
-        finally { _porteiro = null; }
+        finally { Porteiro = null; }
     }
 }

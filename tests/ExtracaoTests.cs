@@ -29,7 +29,10 @@ public class ExtracaoTests
         Assert.False(Radio(dlg, "No servidor").IsEnabled);
         Assert.True(Mostra(dlg, "Só administradores podem processar no servidor."));
         Campo<ComboBox>(dlg, "O que processar").SelectedIndex = 0;   // Só os pendentes (1)
+        // A second click while the first start is still fetching the terms is refused.
         Clicar(Botao(dlg, "Iniciar"));
+        Clicar(Botao(dlg, "Iniciar"));
+        await Responder("Este livro já está sendo extraído pelo app.", "OK");
         await Esperar(() => Mostra(dlg, "Extraindo pelo app: 0 de 1 termo(s)"), oQue: "andamento no app");
         lock (estado.Trava) Assert.Equal("Processando", estado.AcharTermo(1103)!.Value.Termo.Status);
 

@@ -119,10 +119,13 @@ public class NucleoTests
              "cartorio":{"nome":"Cartório do 1º Ofício — São João","cns":"123456"}}
             """)!.AsObject());
         Assert.Equal(100, d.Livros[0].Termos);
-        var pdf = RelatoriosPainel.Comprovante(d, "Marta");
+        using var bmp = new SkiaSharp.SKBitmap(40, 40);
+        var logo = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 80).ToArray();
+        var pdf = RelatoriosPainel.Comprovante(d, "Marta", logo);
         var texto = Encoding.Latin1.GetString(pdf);
         Assert.StartsWith("%PDF-1.4", texto);
         Assert.EndsWith("%%EOF", texto.TrimEnd());
+        Assert.Contains("/Subtype /Image", texto);
         Assert.Equal(texto.Split("\nstream\n").Length, texto.Split("\nendstream\nendobj\n").Length);
         // Every xref entry points at the start of its own object.
         var xref = texto.LastIndexOf("\nxref\n", StringComparison.Ordinal) + 1;
@@ -134,6 +137,25 @@ public class NucleoTests
             var offset = int.Parse(linhas[2 + i][..10]);
             Assert.StartsWith($"{i} 0 obj", texto[offset..]);
         }
+    }
+
+    [Fact]
+    public void Relatorio_mostra_no_topo_a_data_de_emissao_dada()
+    {
+        var rel = new RelatorioPdf("Relatório", "RELATÓRIO", "Cartório", RelatorioPdf.Azul) { EmitidoEm = new DateTime(2026, 2, 1, 10, 0, 0) };
+        Assert.Contains("(01/02/2026 10:00) Tj", PainelTests.TextoPdf(rel.Concluir()));
+    }
+
+    /// <summary>Os números do painel vêm com ponto; o relatório da cobrança separa os termos cobrados dos revisados.</summary>
+    [Fact]
+    public void Painel_le_os_numeros_e_o_relatorio_da_cobranca_como_o_Venus_os_manda()
+    {
+        var o = JsonNode.Parse("""{"a":"12.5","b":"12,5"}""");
+        Assert.Equal((12.5, 7), (JsonPainel.Dec(o, "a", 7), JsonPainel.Dec(o, "b", 7)));
+        var r = DadosRelatorioCobranca.De(JsonNode.Parse("""
+            {"cobranca":{"id":1},"livros":[{"numero_livro":"12","termos_novos":2,"revisados":5,"total_termos":10}],"cartorio":{"nome":"C"}}
+            """)!.AsObject());
+        Assert.Equal((2, 5, 10), (r.Livros[0].Cobrados, r.Livros[0].Revisados, r.Livros[0].Total));
     }
 
     // ------------------------------------------------------------------ ApiVenus e os erros

@@ -52,6 +52,11 @@ public class PainelTests
         await Esperar(() => Mostra(tela, "Sem revisor atribuído (1)"), oQue: "aba Livros");
         Assert.True(Mostra(tela, "A-13"));
         Assert.False(Mostra(tela, "A-12"));
+        // O chip clicado passa a ser o ativo.
+        var todos = Botao(tela, "Todos (4)");
+        Clicar(todos);
+        Assert.True(Mostra(tela, "A-12"));
+        Assert.Equal([todos], ((Panel)todos.Parent!).Children.Where(c => c.Classes.Contains("ativo")));
         Aba(tela, "Visão geral");
         Clicar(Botao(tela, "Ver revisores"));
         await Esperar(() => Mostra(tela, "Rita Revisora") && Todos<TextBox>(tela).Any(t => t.Watermark == "Buscar revisor ou livro…"));
@@ -208,7 +213,12 @@ public class PainelTests
         var selo = ((Grid)((Control)titulo.Parent!).Parent!).Children[0];
         Assert.True(titulo.TranslatePoint(default, selo)!.Value.X >= selo.Bounds.Width);
         Clicar(Botao(tela, "Gerar cobrança…"));
-        await Formulario("Nova cobrança", "Gerar cobrança", ("Termos do Registro Civil a cobrar", "2"), ("Observação (opcional)", "NF 12"));
+        // Despesas que não se leem como valor não passam.
+        var nova = await Janela("Nova cobrança");
+        ((StackPanel)Todos<TextBlock>(nova).First(t => t.Text == "Despesas desta cobrança").Parent!).Children.OfType<TextBox>().First().Text = "-5";
+        Clicar(Botao(nova, "Gerar cobrança"));
+        Assert.True(Mostra(nova, "Confira o valor das despesas."));
+        await Formulario("Nova cobrança", "Gerar cobrança", ("Termos do Registro Civil a cobrar", "2"), ("Despesas desta cobrança", "0,00"), ("Observação (opcional)", "NF 12"));
         var gerada = await Janela("Cobrança gerada");
         Assert.True(Mostra(gerada, "Cobrança de R$ 1,20 registrada"));
         Clicar(Botao(gerada, "Ver QR do Pix"));
@@ -338,6 +348,16 @@ public class PainelTests
         Clicar(Botao(tela, "Planilha"));
         var csv = File.ReadAllText(await Entregue("csv"));
         Assert.Contains("Rita Revisora", csv);
+
+        // O período muda de novo enquanto o Vênus segura a busca do anterior: vem a do último.
+        var periodo = Todos<ComboBox>(tela).First();
+        var solta = new TaskCompletionSource();
+        Porteiro = async (ctx, proximo) => { if (ctx.Request.QueryString.Value!.Contains("acao=produtividade")) await solta.Task; await proximo(); };
+        periodo.SelectedIndex = 1;   // este mês
+        await Esperar(() => Mostra(tela, "Buscando a produtividade…"), oQue: "buscando");
+        periodo.SelectedIndex = 4;   // este ano
+        solta.SetResult();
+        await Esperar(() => Mostra(tela, "REVISÕES POR DIA (FINS DE SEMANA EM ROXO)"), oQue: "produtividade do ano");
         janela.Close();
     }
 
@@ -396,7 +416,7 @@ public class PainelTests
             var arquivo = await Entregue(tipo);
             Assert.StartsWith(nome, Path.GetFileName(arquivo));
             // "–" é \226 no WinAnsi; um sinal que a fonte não tem sairia "?".
-            if (nome == "Resumo financeiro") Assert.Contains(@"recebido \226 pago \226 despesas", TextoPdf(arquivo));
+            if (nome == "Resumo financeiro") Assert.Contains(@"recebido \226 pago \226 despesas", TextoPdf(File.ReadAllBytes(arquivo)));
             Assert.True(new FileInfo(arquivo).Length > 0);
         }
         Menu(relatorios, "Abrir a pasta dos relatórios");
@@ -461,6 +481,24 @@ public class PainelTests
         Assert.True(Mostra(tela, "Nenhuma despesa lançada no período."));
         periodo.SelectedIndex = 0;
         await Esperar(() => Mostra(tela, "Licença antiga"), oQue: "todo o período");
+        janela.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task F7_despesa_recusada_pela_sessao_fica_na_fila_e_vai_ao_sincronizar()
+    {
+        var (janela, tela) = await AbrirPainel();
+        janela.Ctx.Sync.Automatico = false;
+        List<Sessao> sessoes;
+        lock (EstadoDoServidor.Trava) { sessoes = [.. EstadoDoServidor.Sessoes]; EstadoDoServidor.Sessoes.Clear(); }
+        Aba(tela, "Despesas");
+        Clicar(Botao(tela, "Nova despesa…"));
+        Todos<ComboBox>(await Janela("Nova despesa operacional")).First().SelectedIndex = 1;
+        await Formulario("Nova despesa operacional", "Lançar", ("Descrição", "Luz"), ("Valor", "10,00"));
+        await Esperar(() => Mostra(tela, "Sua sessão no Vênus terminou. Entre novamente."), oQue: "sessão recusada");
+        lock (EstadoDoServidor.Trava) EstadoDoServidor.Sessoes.AddRange(sessoes);
+        Clicar(Todos<Button>(tela).First(b => ToolTip.GetTip(b) as string == "Sincronizar agora"));
+        await NoServidor(e => e.Despesas.Any(d => d.Descricao == "Luz"), "despesa enviada");
         janela.Close();
     }
 
@@ -532,9 +570,8 @@ public class PainelTests
             .OfType<MenuItem>().First(i => i.Header as string == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
     /// <summary>O texto dos conteúdos de página (FlateDecode) de um PDF do gerador.</summary>
-    private static string TextoPdf(string arquivo)
+    internal static string TextoPdf(byte[] bytes)
     {
-        var bytes = File.ReadAllBytes(arquivo);
         return string.Concat(System.Text.RegularExpressions.Regex.Matches(System.Text.Encoding.Latin1.GetString(bytes),
             @"/Length (\d+) /Filter /FlateDecode >>\nstream\n").Select(m =>
         {

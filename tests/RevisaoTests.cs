@@ -267,6 +267,12 @@ public class RevisaoTests
         Texto(tela, "Nome da Mãe").Text = "Sandra Regina de Alves";
         var cidade = Achar<AutoCompleteBox>(tela);
         Assert.Equal("Digite para buscar (ex.: Coroatá)", cidade.Watermark);
+        cidade.Text = "embu-guacu/sp";   // um nome com hífen
+        await Esperar(() => true);
+        cidade.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        await Esperar(() => true);
+        Assert.Equal("Embu-Guaçu/SP", cidade.Text);
+        Assert.True(Mostra(tela, "Código IBGE: 3590102"));
         cidade.Text = "campinas/sp";
         await Esperar(() => true);
         cidade.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
@@ -403,6 +409,9 @@ public class RevisaoTests
         var (janela, tela) = await Baixar(await Ana("Vila"), "Casamento", "Livro B-7");
         var livro = janela.Ctx.Repositorio.Abrir(3, 1, 12)!;
         var (edicao, selecionar) = await AbrirEdicao(tela);
+        // The Vênus answers only once the edits are done: until then they all stay queued here.
+        var solta = new TaskCompletionSource();
+        Porteiro = async (ctx, proximo) => { if (ctx.Request.Path.Value!.EndsWith("termos/edicao")) await solta.Task; await proximo(); };
 
         selecionar("1203");
         Clicar(Botao(edicao, "Inserir depois"));
@@ -418,6 +427,13 @@ public class RevisaoTests
         Clicar(Botao(edicao, "Ano das datas…"));
         await Formulario("Ano das datas de registro", "Aplicar", ("Novo ano", "1993"));
         Assert.True(Mostra(edicao, "20/06/1993") && Mostra(edicao, "novo · a enviar"));
+        selecionar("1301");
+        // Desfazer com o mesmo termo selecionado mostra as imagens como ficaram.
+        bool Abas() => Todos<Button>(Achar<Controles.VisualizadorImagem>(edicao)).Any(b => TextoDe(b) == "Verso");
+        Clicar(Botao(edicao, "Remover o verso"));
+        Assert.False(Abas());
+        Clicar(Botao(edicao, "Desfazer"));
+        Assert.True(Abas());
         selecionar("1303");
         typeof(TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!
             .SetValue(edicao, DispatchProxy.Create<IStorageProvider, Seletor>());
@@ -426,6 +442,7 @@ public class RevisaoTests
         await Esperar(() => Mostra(edicao, "Imagem anexada (vai para o Vênus na fila)."));
         Quadro(edicao, "c5-edicao");
         edicao.Close();
+        solta.SetResult();
 
         // The sync loop sends the queue; the server applies it and the local book follows it.
         await Esperar(() => { lock (livro) return livro.Edicoes.Count == 0; }, 30, "fila de edições");
@@ -491,6 +508,32 @@ public class RevisaoTests
         await Esperar(() => { lock (livro) return livro.Edicoes.Count == 0; }, 30, "fila de edições");
         lock (Trava) Assert.Equal("4505", Servidor(11).Termos.Last().NumeroTermo);
         Assert.Equal("Livro A-12 — nascimentos de 1985", livro.Descricao);
+        edicao.Close();
+        await Fechar(janela);
+    }
+
+    [AvaloniaFact]
+    public async Task C5_desfazer_a_insercao_que_ja_saiu_exclui_o_termo_no_Venus()
+    {
+        var (janela, tela) = await Baixar(await Ana("Vila"), "Nascimento", "Livro A-12");
+        var livro = janela.Ctx.Repositorio.Abrir(3, 1, 11)!;
+        var (edicao, selecionar) = await AbrirEdicao(tela);
+        selecionar("4504");
+        // The Vênus holds the insertion's answer: it is undone after it left.
+        var (chegou, solta) = (false, new TaskCompletionSource());
+        Porteiro = async (ctx, proximo) => { if (ctx.Request.Path.Value!.EndsWith("termos/edicao")) { chegou = true; await solta.Task; } await proximo(); };
+        Clicar(Botao(edicao, "Inserir depois"));
+        await Formulario("Inserir termos depois", "Inserir");
+        await Esperar(() => chegou, oQue: "inserção a caminho");
+        Clicar(Botao(edicao, "Desfazer"));
+        solta.SetResult();
+        await Esperar(() => { lock (Trava) lock (livro) return Servidor(11).IdsProvisorios.Count > 0 && livro.Edicoes.Count == 0; }, 30, "fila de edições");
+        lock (Trava)
+        lock (livro)
+        {
+            Assert.Equal(4, Servidor(11).Termos.Count);
+            Assert.Equal(Servidor(11).Termos.Select(t => t.Id), EdicaoLivro.Ordenados(livro.Termos).Select(t => t.Id));
+        }
         edicao.Close();
         await Fechar(janela);
     }

@@ -378,6 +378,10 @@ public static class AplicadorPainel
             {
                 e.Painel.TermosNovos += c.TermosCobrados;
                 e.Painel.TermosJaCobrados = Math.Max(0, e.Painel.TermosJaCobrados - c.TermosCobrados);
+                // The RI matrículas it charged are pending again (their split by kind comes with the next fetch).
+                e.Painel.RiNovos += c.RiMatriculasCobradas;
+                e.Painel.RiJaCobradas = Math.Max(0, e.Painel.RiJaCobradas - c.RiMatriculasCobradas);
+                e.Painel.RiValorPendente += c.RiMatriculasCobradas * c.RiValorPorMatricula;
             }
             if (c != null && e.Financeiro != null) e.Financeiro.TermosNovos += c.TermosCobrados;
         }

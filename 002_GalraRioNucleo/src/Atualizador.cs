@@ -267,8 +267,11 @@ public sealed class Atualizador
         Process.Start(psi)?.WaitForExit(5000);
     }
 
-    /// <summary>Pasta dos downloads de atualização, sob a pasta temporária.</summary>
-    public static string PastaDownloads() => Pastas.Criar(Path.Combine(Path.GetTempPath(), "GalraRio-atualizacao"));
+    /// <summary>
+    /// Pasta dos downloads de atualização, sob a pasta temporária: uma pasta nova a cada vez, só deste
+    /// usuário, para que ninguém troque o pacote ou o script antes de rodarem.
+    /// </summary>
+    public static string PastaDownloads() => Directory.CreateTempSubdirectory("GalraRio-atualizacao-").FullName;
 
     /// <summary>Depois de uma atualização, sobra o executável antigo como .antigo; apaga de leve.</summary>
     public static void LimparRestos()

@@ -216,6 +216,8 @@ public sealed class ServicoExtracao
     private readonly Func<int> _cartorio;
     private readonly object _trava = new();
     private readonly Dictionary<int, Execucao> _execucoes = [];
+    /// <summary>Livros cujo início está buscando os termos e ainda não registrou a execução.</summary>
+    private readonly HashSet<int> _iniciando = [];
 
     /// <summary>Algo mudou no livro indicado.</summary>
     public event Action<int>? Mudou;
@@ -252,14 +254,17 @@ public sealed class ServicoExtracao
     public async Task<int> IniciarAsync(int livroId, string titulo, ModoExtracao modo,
         OpcoesExtracao op, CancellationToken ct = default)
     {
-        // This check and the insertion into _execucoes happen at different moments, across an
-        // await; two concurrent calls for the same book can both get through.
-        if (Ativa(livroId))
-            throw new ErroApi("em_andamento", "Este livro já está sendo extraído pelo app.", 0);
+        // The book is held in _iniciando from this check until its run is in _execucoes, so a second
+        // call for the same book arriving across the await below is refused too.
+        lock (_trava)
+            if (Ativa(livroId) || !_iniciando.Add(livroId))
+                throw new ErroApi("em_andamento", "Este livro já está sendo extraído pelo app.", 0);
 
         var api = Api;
-        var ids = await api.TermosAsync(livroId, modo, ct).ConfigureAwait(false);
-        if (ids.Count == 0) return 0;
+        List<int> ids;
+        try { ids = await api.TermosAsync(livroId, modo, ct).ConfigureAwait(false); }
+        catch { lock (_trava) _iniciando.Remove(livroId); throw; }
+        if (ids.Count == 0) { lock (_trava) _iniciando.Remove(livroId); return 0; }
 
         var ex = new Execucao
         {
@@ -273,7 +278,7 @@ public sealed class ServicoExtracao
         ex.Extrator.Concluir();
 
         // A finished run for the same book is replaced here; Da always returns the latest one.
-        lock (_trava) _execucoes[livroId] = ex;
+        lock (_trava) { _execucoes[livroId] = ex; _iniciando.Remove(livroId); }
 
         ex.Tarefa = Task.Run(async () =>
         {

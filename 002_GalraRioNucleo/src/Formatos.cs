@@ -37,6 +37,8 @@ public static class Moeda
         {
             return "-" + Formatar(-valor);
         }
+        // What is still negative here (or a negative zero) rounds to zero and prints without a sign.
+        if (valor <= 0) valor = 0;
 
         // Three decimals only when the third digit is nonzero: 1.235 gives "R$ 1,235" and 1.230
         // gives "R$ 1,23".

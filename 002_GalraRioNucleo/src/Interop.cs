@@ -335,12 +335,12 @@ public sealed class Cidades
 
     public Municipio? Encontrar(string texto)
     {
-        // "Santos - SP" becomes "santos/sp", and index keys are compared with their spaces
-        // removed, so "Santos/SP" matches as well.
+        // "Santos - SP" becomes "santos/sp", and index keys are compared with their hyphens turned
+        // the same way and their spaces removed, so "Santos/SP" and "Embu-Guaçu/SP" match as well.
         var q = Normalizar(texto).Replace(" - ", "/").Replace("-", "/").Replace(" ", "");
         if (q.Length == 0) return null;
         // With no match, FirstOrDefault yields a default tuple, so M is null.
-        return _indice.FirstOrDefault(x => x.Chave.Replace(" ", "") == q).M;
+        return _indice.FirstOrDefault(x => x.Chave.Replace("-", "/").Replace(" ", "") == q).M;
     }
 
     public Municipio? PorCodigo(string codigo) =>

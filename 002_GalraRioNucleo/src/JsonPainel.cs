@@ -12,7 +12,7 @@ public static class JsonPainel
         // The value is read as text and parsed with the invariant culture, so "12.5" works but
         // "12,5" falls back to the default.
         var texto = Json.StrOuNull(o, chave);
-        if (texto == null || !double.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out var valor))
+        if (texto == null || !double.TryParse(texto, NumberStyles.Float, CultureInfo.InvariantCulture, out var valor))
         {
             return padrao;
         }

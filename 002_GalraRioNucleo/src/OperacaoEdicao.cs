@@ -20,6 +20,8 @@ public sealed class OperacaoEdicao
     public DateTime CriadaEm { get; set; } = DateTime.Now;
     public EstadoSync Estado { get; set; } = EstadoSync.Pendente;
     public string Mensagem { get; set; } = "";
+    /// <summary>Já saiu para o Vênus ao menos uma vez: pode estar aplicada lá sem a resposta ter voltado.</summary>
+    public bool Enviada { get; set; }
 
     // ---- Dados específicos de cada tipo ----
     public List<ItemNumeracao>? Numeracao { get; set; }

@@ -158,8 +158,12 @@ public sealed class RepositorioLocal
             if (!ApagarPasta(pasta))
             {
                 // OneDrive/Explorer pode prender o destino; marca e remove na próxima execução.
-                try { File.WriteAllText(Path.Combine(pasta, MarcaRemocao), DateTime.Now.ToString("O")); } catch { }
-                Log.Escrever("remover", "Pasta marcada para apagar depois: " + pasta);
+                try
+                {
+                    File.WriteAllText(Path.Combine(pasta, MarcaRemocao), DateTime.Now.ToString("O"));
+                    Log.Escrever("remover", "Pasta marcada para apagar depois: " + pasta);
+                }
+                catch (Exception ex) { Log.Escrever("remover", "Pasta não apagada nem marcada: " + pasta + ": " + ex.Message); }
             }
         }
         LivroAlterado?.Invoke(livroId);

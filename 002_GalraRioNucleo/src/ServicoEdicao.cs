@@ -450,8 +450,11 @@ public sealed class ServicoEdicao
                 // Only negative ids are provisional, meaning inserted locally and still unknown to
                 // the server; positive ids in the same exclusion are left for a normal delete.
                 var provisorios = new HashSet<int>((exclusao.Ids ?? new()).Where(id => id < 0));
-                // Only pending insertions are cancelled in place; an insertion already sent is
-                // kept, and its provisional ids are still dropped from this exclusion below.
+                // An insertion already sent may be on the server without its answer yet: its ids
+                // stay in this exclusion, which goes after it with the ids the answer maps them to.
+                provisorios.ExceptWith(l.Edicoes.Where(e => e.Tipo == "inserir" && e.Estado == EstadoSync.Pendente && e.Enviada)
+                    .SelectMany(e => e.Insercoes ?? new()).Select(i => i.TempId));
+                // Only pending insertions not yet sent are cancelled in place.
                 foreach (var e in l.Edicoes.Where(e => e.Tipo == "inserir" && e.Estado == EstadoSync.Pendente).ToList())
                 {
                     e.Insercoes?.RemoveAll(i => provisorios.Contains(i.TempId));

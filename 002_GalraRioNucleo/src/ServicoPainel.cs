@@ -61,9 +61,10 @@ public sealed class ServicoPainel {
    string ArqFila => Path.Combine(Pasta(_aberto.usuario, _aberto.cartorio), "fila.json");
 
    /// <summary>
-   /// Only the reference is taken under the lock, and the file is written outside it.
+   /// The data is serialized under the lock, as the fetches change it in parallel. Only the file
+   /// write happens outside the lock.
    /// </summary>
-   void GravarDados() { DadosPainelLocal d; lock (_trava) d = _dados; try { ArquivoSeguro.GravarJson(ArqDados, d); } catch (Exception ex) { Log.Escrever("painel", "gravar dados: " + ex.Message); } }
+   void GravarDados() { string? txt; lock (_trava) txt = System.Text.Json.JsonSerializer.Serialize(_dados, ArquivoSeguro.Json); try { ArquivoSeguro.GravarTexto(ArqDados, txt!); } catch (Exception ex) { Log.Escrever("painel", "gravar dados: " + ex.Message); } }
    /// <summary>
    /// The queue is serialized under the lock so the text is consistent. Only the file write happens
    /// outside the lock.
@@ -94,7 +95,7 @@ public sealed class ServicoPainel {
    public bool Aberto => _laco is not null;
 
    /// <summary>Traz do Vênus de novo, sem esperar pelo intervalo.</summary>
-   public void SincronizarAgora() { _buscarDados = true; _buscarApos = DateTime.MinValue; bool travado; lock (_trava) { _semConexao = false; travado = _bloqueio is not null; } if (travado) { _laco = null; Abrir(); return; } Acordar(); }
+   public void SincronizarAgora() { _buscarDados = true; _buscarApos = DateTime.MinValue; bool travado; lock (_trava) { _semConexao = false; travado = _bloqueio is not null; } if (travado) { Parar(); Abrir(); return; } Acordar(); }
 
    void Acordar() { lock (_trava) _acordar.TrySetResult(); }
 
@@ -154,6 +155,8 @@ public sealed class ServicoPainel {
             GravarFila();
             return enviou;
          } catch (ErroApi ex) when (ex.Codigo == "token_invalido") {
+            // The loop ends here; the block makes the next sync or opening start it again.
+            lock (_trava) _bloqueio = ex.Codigo;
             Definir(false, ex.Message);
             throw;
          } catch (Exception ex) when (ex is not OperationCanceledException) {
@@ -266,7 +269,8 @@ public sealed class ServicoPainel {
       }
 
       // Each part is stored and shown as soon as it arrives, without waiting for the slower ones.
-      void Guardar(Action<DadosPainelLocal> f) { lock (_trava) f(_dados); Reconstruir(); Avisar(); }
+      // A part arriving after the loop was stopped (another account opened) is dropped.
+      void Guardar(Action<DadosPainelLocal> f) { lock (_trava) { if (ct.IsCancellationRequested) return; f(_dados); } Reconstruir(); Avisar(); }
 
       var tarefas = new List<Task> {
          Parte("painel", async () => { var v = await a.BrutoAsync("painel", "", ct).ConfigureAwait(false); Guardar(d => d.Painel = v); }),
@@ -330,8 +334,10 @@ public sealed class ServicoPainel {
       if (!guardado && chave.Length > 0 && _laco is not null)
          _ = Task.Run(async () => {
             try {
+               DadosPainelLocal dados; lock (_trava) dados = _dados;
                var v = await Api.BrutoAsync("cobrancas", $"data_ini={ini:yyyy-MM-dd}&data_fim={fim:yyyy-MM-dd}", CancellationToken.None).ConfigureAwait(false);
-               lock (_trava) _dados.Financeiro[chave] = v;
+               // Dropped when another account's data was opened meanwhile.
+               lock (_trava) { if (dados != _dados) return; _dados.Financeiro[chave] = v; }
                Reconstruir();
                GravarDados();
                Avisar();
@@ -345,8 +351,11 @@ public sealed class ServicoPainel {
    }
 
    public async Task<DadosProdutividade> ProdutividadeAsync(DateTime ini, DateTime fim, CancellationToken ct = default) {
+      DadosPainelLocal dados; lock (_trava) dados = _dados;
       var v = await Api.BrutoAsync("app", $"acao=produtividade&data_ini={ini:yyyy-MM-dd}&data_fim={fim:yyyy-MM-dd}", ct).ConfigureAwait(false);
       lock (_trava) {
+         // Kept only in the data it was asked for, not in another account's opened meanwhile.
+         if (dados != _dados) return DadosProdutividade.De(v);
          _dados.Produtividade[ChavePeriodo(ini, fim)] = v;
          while (_dados.Produtividade.Count > 6) _dados.Produtividade.Remove(_dados.Produtividade.Keys.First());
       }

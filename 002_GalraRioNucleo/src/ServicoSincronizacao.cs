@@ -286,9 +286,9 @@ public sealed class ServicoSincronizacao : IDisposable
             if (op.Tipo == "imagem" && op.Bytes.Length == 0 && !string.IsNullOrEmpty(caminho)
                 && File.Exists(caminho))
             { try { op.Bytes = File.ReadAllBytes(caminho); } catch { op.Bytes = Array.Empty<byte>(); } }
-            // Only with no path at all is the image marked as lost for good. A path whose file is
-            // missing falls through to the send.
-            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && string.IsNullOrEmpty(caminho))
+            // With no bytes (no path, a missing file or a failed read) the image is marked as lost
+            // for good instead of being sent empty.
+            if (op.Tipo == "imagem" && op.Bytes.Length == 0)
             {
                 _repo.Alterar(livro, l =>
                 {
@@ -297,6 +297,9 @@ public sealed class ServicoSincronizacao : IDisposable
                 });
                 continue;
             }
+            // Marked under the book lock just before it leaves: an undo from here on keeps this
+            // edit (ServicoEdicao.Desfazer), and one that an undo already cancelled is not sent.
+            lock (livro) { if (!livro.Edicoes.Contains(op)) continue; op.Enviada = true; }
             try
             {
                 var resposta = op.Tipo == "imagem"

@@ -466,7 +466,8 @@ public sealed class JanelaNovoLivro : Window
             catch (Exception e) { erros.Text = e.Message; erros.IsVisible = true; }
             finally { continuar.IsEnabled = true; }
         }, "primario");
-        var cancelar = Ui.Botao(_c == null ? "Cancelar" : "Voltar", () => { if (_c == null) Close(); else Retomar(); });
+        // "Voltar" puts back the plan taken on entry: the changes on this screen were already written into _cfg.
+        var cancelar = Ui.Botao(_c == null ? "Cancelar" : "Voltar", () => { if (_c == null) Close(); else { _cfg = _c.Config = ClonarConfig(planoAntes); Retomar(); } });
         Rodape(cancelar, continuar);
 
         _area.Content = Ui.Coluna(16,

@@ -31,9 +31,9 @@ public sealed class TelaLogin : UserControl {
         _entrar.HorizontalAlignment = HorizontalAlignment.Stretch;
         _entrar.HorizontalContentAlignment = HorizontalAlignment.Center;
         _entrar.Padding = new Thickness(12, 10);
-        // Enter in the password field submits directly; Enter in the e-mail field only moves
-        // focus, so a half-filled form is not sent.
-        _senha.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await EntrarAsync(); };
+        // Enter in the password field submits directly, unless a login is already running; Enter in
+        // the e-mail field only moves focus, so a half-filled form is not sent.
+        _senha.KeyDown += async (_, e) => { if (e.Key == Key.Enter && _entrar.IsEnabled) await EntrarAsync(); };
         _email.KeyDown += (_, e) => { if (e.Key == Key.Enter) _senha.Focus(); };
 
         var avancado = new Expander {

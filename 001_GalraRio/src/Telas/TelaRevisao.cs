@@ -818,8 +818,9 @@ public sealed class TelaRevisao : UserControl
         // Revisando com o filtro "A revisar": depois de salvar, vai direto para o próximo termo ainda não
         // revisado na ordem do livro (pulando os já revisados), não para o seguinte da lista filtrada.
         if (preferirNaoRevisado && direcao > 0 && _filtro.SelectedIndex == 1)
-            return _livro.Termos.SkipWhile(x => x != _termo).Skip(1)
-                .FirstOrDefault(x => !x.Faltante && !x.Revisado) ?? itens.FirstOrDefault(x => x != _termo);
+            lock (_livro)
+                return _livro.Termos.SkipWhile(x => x != _termo).Skip(1)
+                    .FirstOrDefault(x => !x.Faltante && !x.Revisado) ?? itens.FirstOrDefault(x => x != _termo);
         var j = i + direcao;
         // Never wraps past the ends: before the first or after the last returns null and
         // navigation stays put.
@@ -901,7 +902,8 @@ public sealed class TelaRevisao : UserControl
         if (_termo is { } t)
         {
             // Mesmo id (termo continua no livro), mas o objeto na coleção é o novo (_livro foi substituído pelo AtualizarAsync).
-            var novo = _livro.Termos.FirstOrDefault(x => x.Id == t.Id);
+            TermoLocal? novo;
+            lock (_livro) novo = _livro.Termos.FirstOrDefault(x => x.Id == t.Id);
             // Skips the question because unsaved edits were already handled before the update.
             if (novo is not null) await IrParaAsync(novo, perguntar: false);
         }

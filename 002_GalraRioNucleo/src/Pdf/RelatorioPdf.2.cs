@@ -80,7 +80,6 @@ public sealed class RelatorioPdf
         _pagina.Texto(x, 35, "EvvoTro Vênus OCR", FontePdf.Negrito, 10, Escuro);
         _pagina.Texto(x, 47, MetricaPdf.Encurtar(_cartorio, FontePdf.Normal, 8, 260), FontePdf.Normal, 8, Cinza);
         _pagina.TextoAlinhado(Margem, Largura, 35, _tituloCurto, FontePdf.Negrito, 8.5f, Destaque, AlinhamentoPdf.Direita);
-        _pagina.TextoAlinhado(Margem, Largura, 47, EmitidoEm.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), FontePdf.Normal, 8, Cinza, AlinhamentoPdf.Direita);
         _pagina.Retangulo(Margem, 58, Largura, 1.6f, Destaque, null, 0.6f, 0);
 
         // Every new page restarts content below the header rule at Y 58.
@@ -405,8 +404,9 @@ public sealed class RelatorioPdf
         // gaps.
         var linhasPayload = MetricaPdf.Quebrar(payload, FontePdf.Mono, 6.4f, Largura - 128 - 44);
         // The minimum of 148 covers the 128-point QR plus 10 points of padding above and below.
-        // Beyond that, the height grows with the data pairs and the wrapped payload lines.
-        var altura = Math.Max(148f, 40 + dados.Count * 23 + linhasPayload.Count * 8.5f + 14);
+        // Beyond that, the height grows from the 52 points above the first data pair with the
+        // data pairs, the 11-point "PIX COPIA E COLA" row and the wrapped payload lines.
+        var altura = Math.Max(148f, 52 + dados.Count * 23 + 11 + linhasPayload.Count * 8.5f + 14);
         GarantirEspaco(altura + 10);
 
         var c = Verde;
@@ -462,12 +462,14 @@ public sealed class RelatorioPdf
 
     public byte[] Concluir()
     {
-        // The footer is drawn here, after all content, because "Página i de total" needs the final
-        // page count, which is only known once no more pages can be added.
+        // The footer and the date under the short title are drawn here, after all content:
+        // "Página i de total" needs the final page count, which is only known once no more pages
+        // can be added, and EmitidoEm may be set after the first page was opened.
         var total = _doc.Paginas.Count;
         for (var i = 0; i < total; i++)
         {
             var p = _doc.Paginas[i];
+            p.TextoAlinhado(Margem, Largura, 47, EmitidoEm.ToString("dd/MM/yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture), FontePdf.Normal, 8, Cinza, AlinhamentoPdf.Direita);
             // The footer sits below LimiteInferior, so content placed through GarantirEspaco never
             // overlaps the footer rule drawn 10 points above this baseline.
             var y = DocumentoPdf.A4Altura - 36;

@@ -493,13 +493,15 @@ public sealed class JanelaEdicaoLivro : Window
     private static string Faixas(List<int> nums)
     {
         var grupos = new List<string>();
-        for (int i = 0; i < nums.Count && grupos.Count < 6; i++)
+        int i = 0;
+        for (; i < nums.Count && grupos.Count < 6; i++)
         {
             int inicio = nums[i];
             while (i + 1 < nums.Count && nums[i + 1] == nums[i] + 1) i++;
             grupos.Add(inicio == nums[i] ? inicio.ToString() : $"{inicio}-{nums[i]}");
         }
-        return string.Join(", ", grupos) + (grupos.Count >= 6 ? "…" : "");
+        // The ellipsis marks numbers left out after the sixth group.
+        return string.Join(", ", grupos) + (i < nums.Count ? "…" : "");
     }
 
     /// <summary>
@@ -616,6 +618,8 @@ public sealed class JanelaEdicaoLivro : Window
         // rebuilt.
         var manter = SelecionadosIds();
         Executar(() => Edicao.Desfazer(_livro) is { } d ? "Desfeito: " + d : "Nada para desfazer.");
+        // The undo may have changed the images of the term still selected: the viewer reloads.
+        _ultimoMostrado = 0;
         Selecionar(manter);
     }
 
@@ -714,6 +718,10 @@ public sealed class JanelaEdicaoLivro : Window
         };
         if (!await form.Mostrar(this, "Inserir")) return;
 
+        // The filter is reset to all before inserting. Otherwise new terms hidden by the active
+        // filter could not be selected; Executar then redraws and keeps its message on the count line.
+        _filtro = "todos";
+        Renderizar();
         // If the insertion throws, novos stays empty and nothing ends up selected.
         var novos = new List<int>();
         Executar(() =>
@@ -723,10 +731,6 @@ public sealed class JanelaEdicaoLivro : Window
                 folha.Text ?? "", desl.IsChecked == true, (int)Formulario.LerNumero(deslFolhas));
             return $"{novos.Count} termo(s) inserido(s).";
         });
-        // The filter is reset to all before selecting. Otherwise new terms hidden by the active
-        // filter could not be selected.
-        _filtro = "todos";
-        Renderizar();
         Selecionar(novos);
     }
 

@@ -256,7 +256,9 @@ namespace GalraRio.Telas.Extracao
             coluna.Children.Add(Rotulo("O que processar", modo));
 
             // Onde processar: no app (vários termos ao mesmo tempo, com o andamento aqui) ou no
-            // servidor (rápido e sai do app; só para administradores).
+            // servidor (rápido e sai do app; só para administradores). A saved server choice that
+            // this user may not start falls back to the app.
+            if (!i.PodeServidor) _noServidor = false;
             var radioApp = new RadioButton
             {
                 GroupName = "onde_extracao",

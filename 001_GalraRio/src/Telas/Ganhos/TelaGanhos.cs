@@ -299,8 +299,8 @@ public sealed class TelaGanhos : UserControl
                 PainelUi.Celula(l.AReceber > 0 ? M(l.ValorAReceber) : M(l.ValorPago), direita: true, cor: l.AReceber > 0 ? Tema.CorSucesso : Tema.CorInfo, tamanho: 12.5),
                 PainelUi.Celula(D(l.UltimaRevisao), direita: true, tamanho: 12.5)));
         // The count of hidden books is Livros.Count minus 60, e.g. 75 books show 60 rows and "mais
-        // 15".
-        if (e.Livros.Count > 60) livros.Children.Add(Ui.Secundario($"… e mais {e.Livros.Count - 60} livro(s) já pagos.", 11));
+        // 15"; they are called paid only when no more than 60 books have something to receive.
+        if (e.Livros.Count > 60) livros.Children.Add(Ui.Secundario($"… e mais {e.Livros.Count - 60} livro(s){(e.Livros.Count(l => l.AReceber > 0) > 60 ? "" : " já pagos")}.", 11));
         if (e.Livros.Count == 0) livros.Children.Add(Ui.Secundario("Nenhum termo do Registro Civil revisado neste cartório.", 11.5));
         pilha.Children.Add(PainelUi.Grupo("Livros revisados", livros));
 

@@ -152,9 +152,9 @@ public sealed partial class TelaPainel : UserControl
             await tela.IrParaAsync("cobrancas");
         }
 
-        internal void AbrirNovaCobranca()
+        internal async void AbrirNovaCobranca()
         {
-            tela.NovaCobrancaAsync();
+            await tela.NovaCobrancaAsync();
         }
 
         internal (RevisorPainel, FinanceiroRevisor) ComFinanceiro(RevisorPainel x) => (x, x.Financeiro(p.Precos));

@@ -45,9 +45,10 @@ public sealed partial class TelaPainel : UserControl
         nTermos.TextChanged += (_, _) => Atualizar();
         desp.TextChanged += (_, _) => despAuto = true;
         Atualizar();
-        // Only the term count is checked: it must be between 1 and TermosNovos. RI items are
-        // always billed in full and cannot be partial.
-        f.Validar = () => { var t = (int)Formulario.LerNumero(nTermos); if (t <= 0) return "Informe quantos termos cobrar."; if (t > p.TermosNovos) return "A quantidade passa dos termos pendentes."; return null; };
+        // The term count must be between 1 and TermosNovos, or 0 when there are new RI items, which
+        // are always billed in full and cannot be partial; the expenses must read as a value of
+        // zero or more.
+        f.Validar = () => { var t = (int)Formulario.LerNumero(nTermos); if (t < 0 || t == 0 && p.RiNovos <= 0) return "Informe quantos termos cobrar."; if (t > p.TermosNovos) return "A quantidade passa dos termos pendentes."; return double.IsNaN(Formulario.LerValor(desp)) ? "Confira o valor das despesas." : null; };
         if (!await f.Mostrar(_janela, "Gerar cobrança", false)) return;
         var termos = (int)Formulario.LerNumero(nTermos); var doPix = forma.SelectedIndex == 0;
         int id = Local!.CriarCobranca(termos, vc, p.RiNovos, p.Precos.RiValorCliente, p.RiValorPendente, doPix ? "pix" : "boleto",

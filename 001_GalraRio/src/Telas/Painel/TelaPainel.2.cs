@@ -65,10 +65,10 @@ public sealed partial class TelaPainel : UserControl
         {
             // Copies the loop variable so each chip's lambda captures its own key.
             string chave = k;
-            // The lambda assigns the captured local filtro, so the chosen chip lasts only while
-            // this tab instance lives; it is not written back to _filtros, and the "ativo" class
-            // added below is not moved on later clicks.
-            var chip = Ui.Botao(v, () => { filtro=chave; AplicarFiltro(); }, "chip");
+            // The lambda assigns the captured local filtro and stores it in _filtros, so rebuilding
+            // the tab keeps it, and moves the "ativo" class added below to the chip clicked.
+            Button? chip = null;
+            chip = Ui.Botao(v, () => { filtro=chave; _filtros["revisores"]=chave; foreach (var c in chips.Children) c.Classes.Set("ativo", c == chip); AplicarFiltro(); }, "chip");
             if (chave==filtro) chip.Classes.Add("ativo");
             chips.Children.Add(chip);
         }

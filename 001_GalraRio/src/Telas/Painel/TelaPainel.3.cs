@@ -115,11 +115,11 @@ public sealed partial class TelaPainel : UserControl
       ("sem", $"Sem revisor atribuído ({dados.Livros.Count(l => dados.RevisoresDo(l.Id).Count == 0)})"),
       ("andamento", "Em revisão"), ("concluidos", "Concluídos") })
     {
-      // The chip changes the captured filter local and repaints; the choice is not written back to
-      // _filtros here, so rebuilding the tab starts again from the stored value.
-      var b = Ui.Botao(r, () => { filtro = k; Repintar(); }, "chip");
-      // Only the chip matching the filter at build time is styled active; clicking another chip
-      // does not move the class.
+      // The chip changes the captured filter local, stores it in _filtros so rebuilding the tab
+      // keeps it, moves the "ativo" class to itself and repaints.
+      Button? b = null;
+      b = Ui.Botao(r, () => { filtro = k; _filtros["livros"] = k; foreach (var c in chips.Children) c.Classes.Set("ativo", c == b); Repintar(); }, "chip");
+      // The chip matching the filter at build time starts active.
       if (k == filtro) b.Classes.Add("ativo");
       chips.Children.Add(b);
     }

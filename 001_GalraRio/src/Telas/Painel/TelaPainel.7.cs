@@ -349,14 +349,16 @@ public sealed partial class TelaPainel : UserControl
         var chave = ServicoPainel.ChavePeriodo(ini, fim);
         // The cached data is replaced only when the period key changes. Revisiting the same period
         // keeps what is already on screen instead of flashing empty.
-        if (_prodChave != chave)
+        var outroPeriodo = _prodChave != chave;
+        if (outroPeriodo)
         {
             _prod = Local.ProdutividadeGuardada(ini, fim);
             _prodChave = chave;
         }
-        // Only one background fetch runs at a time. Later calls during a fetch only refresh the
-        // cached view.
-        if (_prodBuscando) return;
+        // Only one background fetch runs at a time for a period. Later calls during a fetch only
+        // refresh the cached view; a new period is fetched at once, as the running fetch's result
+        // is dropped below.
+        if (_prodBuscando && !outroPeriodo) return;
         _prodBuscando = true;
         _ = Task.Run(async () =>
         {

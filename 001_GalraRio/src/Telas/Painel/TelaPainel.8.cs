@@ -40,13 +40,14 @@ public sealed partial class TelaPainel : UserControl
     private string Assinatura()
     {
         var p = E.Painel;
-        // With no panel loaded, the signature reflects only the block and offline flags, so two
-        // empty readings compare equal until one of those changes. Decimal totals use the
-        // invariant culture so the text does not depend on the machine's locale. Charges contribute
+        // With no panel loaded, the signature reflects only the block and offline flags and the
+        // message the empty screen shows, so two empty readings compare equal until one of those
+        // changes. Decimal totals use the invariant culture so the text does not depend on the
+        // machine's locale. Charges contribute
         // their ids, so a provisional id replaced by the real one redraws. Batches contribute only
         // their count and the first three ids.
         return p == null
-            ? $"vazio|{Local.Situacao.Bloqueio}{Local.Situacao.SemConexao}"
+            ? $"vazio|{Local.Situacao.Bloqueio}{Local.Situacao.SemConexao}|{Local.Situacao.Mensagem}"
             : $"{p.TotalRevisadosGeral}|{p.RevisadosPorRevisores}|{p.LivrosPagos}|{p.SemRevisor}|{p.RiTotal}|{p.TermosNovos}|{p.Precos.ValorRevisor}|{p.Precos.ValorCliente}|{string.Join(",", p.ListaRevisores.Select(r => $"{r.Id}:{r.TotalRevisados}:{r.Livros.Count}:{r.Livros.Sum(l => l.TermosPagos)}:{r.RiValorPago}"))}|{string.Join(",", _fin?.Cobrancas.Select(c => c.Id) ?? [])}|{_fin?.TotalRecebido.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{_fin?.TotalOutrosCustos.ToString(System.Globalization.CultureInfo.InvariantCulture)}|{E.Lotes.Count}|{string.Join(",", E.Lotes.Take(3).Select(l => l.Id))}|{E.Saques.Count(s => s.Pendente)}|{E.Saques.Count}|{E.Livros?.Livros.Count}|{(E.Livros == null ? "" : string.Join(",", E.Livros.Atribuicoes.OrderBy(x => x.Key).Select(x => $"{x.Key}:{string.Join("/", x.Value)}")))}|{E.Despesas?.Despesas.Count}|{E.Despesas?.TotalGeral}|{E.Voz}|{E.Vozes.Count}|{_prod?.Rc.Count}|{_prod?.Inicio}";
     }
     /// <summary>
