@@ -7,8 +7,6 @@ using GalraRio.Nucleo;
 using GalraRio.Nucleo.Pdf;
 using GalraRio.Telas;
 using SkiaSharp;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
 using Xunit;
 using static GalraRio.Tests.Apoio;
 

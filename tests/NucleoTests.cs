@@ -119,9 +119,7 @@ public class NucleoTests
              "cartorio":{"nome":"Cartório do 1º Ofício — São João","cns":"123456"}}
             """)!.AsObject());
         Assert.Equal(100, d.Livros[0].Termos);
-        using var bmp = new SkiaSharp.SKBitmap(40, 40);
-        var logo = SkiaSharp.SKImage.FromBitmap(bmp).Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 80).ToArray();
-        var pdf = RelatoriosPainel.Comprovante(d, "Marta", logo);
+        var pdf = RelatoriosPainel.Comprovante(d, "Marta", RevisaoTests.Jpeg(40, 40));
         var texto = Encoding.Latin1.GetString(pdf);
         Assert.StartsWith("%PDF-1.4", texto);
         Assert.EndsWith("%%EOF", texto.TrimEnd());

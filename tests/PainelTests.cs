@@ -215,7 +215,7 @@ public class PainelTests
         Clicar(Botao(tela, "Gerar cobrança…"));
         // Despesas que não se leem como valor não passam.
         var nova = await Janela("Nova cobrança");
-        ((StackPanel)Todos<TextBlock>(nova).First(t => t.Text == "Despesas desta cobrança").Parent!).Children.OfType<TextBox>().First().Text = "-5";
+        Campo(nova, "Despesas desta cobrança").Text = "-5";
         Clicar(Botao(nova, "Gerar cobrança"));
         Assert.True(Mostra(nova, "Confira o valor das despesas."));
         await Formulario("Nova cobrança", "Gerar cobrança", ("Termos do Registro Civil a cobrar", "2"), ("Despesas desta cobrança", "0,00"), ("Observação (opcional)", "NF 12"));
@@ -549,12 +549,16 @@ public class PainelTests
         await Esperar(() => !w.IsVisible);
     }
 
+    /// <summary>A caixa de texto de um formulário do painel, pelo rótulo.</summary>
+    private static TextBox Campo(Window f, string rotulo) =>
+        ((StackPanel)Todos<TextBlock>(f).First(t => t.Text == rotulo).Parent!).Children.OfType<TextBox>().First();
+
     /// <summary>Preenche os campos (pelo rótulo) de um formulário do painel e aperta o botão.</summary>
     private static async Task Formulario(string titulo, string botao, params (string Rotulo, string Valor)[] campos)
     {
         var f = await Janela(titulo);
         foreach (var (rotulo, valor) in campos)
-            ((StackPanel)Todos<TextBlock>(f).First(t => t.Text == rotulo).Parent!).Children.OfType<TextBox>().First().Text = valor;
+            Campo(f, rotulo).Text = valor;
         Clicar(Botao(f, botao));
         await Esperar(() => !f.IsVisible, oQue: titulo + " fechar");
     }

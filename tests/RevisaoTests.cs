@@ -677,7 +677,7 @@ public class RevisaoTests
         t.Tocar();
     }
 
-    private static byte[] Jpeg(int largura, int altura)
+    internal static byte[] Jpeg(int largura, int altura)
     {
         using var bmp = new SKBitmap(largura, altura);
         using var c = new SKCanvas(bmp);
