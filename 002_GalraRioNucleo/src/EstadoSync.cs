@@ -13,16 +13,4 @@ namespace GalraRio.Nucleo
         Conflito,
         Erro
     }
-
-    /// <summary>Quais páginas processar.</summary>
-    public enum ModoExtracao
-    {
-        /// <summary>
-        /// Pendentes is zero and is the default mode. It skips pages that previously failed.
-        /// </summary>
-        Pendentes,
-        PendentesErros,
-        Erros,
-        Tudo
-    }
 }
