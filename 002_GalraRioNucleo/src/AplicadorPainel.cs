@@ -21,7 +21,7 @@ public static class AplicadorPainel
                 // Each reviewer id is parsed from its text form, so ids that are JSON strings and
                 // ids that are JSON numbers are both accepted. A missing or non-array "user_ids"
                 // becomes an empty list, which unassigns every reviewer from the book.
-                Revisores(e, Json.Int(d, "livro_id"), d["user_ids"] is JsonArray a
+                AtribuirRevisores(e, Json.Int(d, "livro_id"), d["user_ids"] is JsonArray a
                     ? a.Select(x => int.Parse(x!.ToString())).ToList() : []);
                 break;
             case "pagar_lote":
@@ -113,7 +113,7 @@ public static class AplicadorPainel
         foreach (DadosFinanceiro p in e.FinanceiroPorPeriodo.Values) p.RecalcularTotais();
     }
 
-    private static void Revisores(EstadoPainel e, int livroId, List<int> ids)
+    private static void AtribuirRevisores(EstadoPainel e, int livroId, List<int> ids)
     {
         if (e.Livros != null) e.Livros.Atribuicoes[livroId] = [.. ids];
 
@@ -192,8 +192,8 @@ public static class AplicadorPainel
                 {
                     // An existing entry is reused when there is one, so details it already held
                     // are not rebuilt from the book.
-                    LivroSemRevisor? ex = p.LivrosSemRevisor.FirstOrDefault(y => y.Id == x.Id);
-                    return ex ?? new LivroSemRevisor
+                    LivroSemRevisor? existente = p.LivrosSemRevisor.FirstOrDefault(y => y.Id == x.Id);
+                    return existente ?? new LivroSemRevisor
                     {
                         Id = x.Id, NumeroLivro = x.NumeroLivro, Ano = x.Ano,
                         TipoLivro = x.TipoLivro, TipoCasamento = x.TipoCasamento, Status = x.Status,

@@ -22,7 +22,7 @@ public sealed class DadosComprovante
         // Ri stays null when "ri" is absent or not an object, so callers must tell "no property
         // records" from zero matrículas.
         var ri = d["ri"] as JsonObject;
-        var c = new DadosComprovante
+        return new DadosComprovante
         {
             Lote = lote,
             Livros = JsonPainel.Lista(d, "livros")
@@ -35,7 +35,6 @@ public sealed class DadosComprovante
                 .Select(m => (Json.Str(m, "numero", ""), Json.Str(m, "tipo", "normal"))).ToList(),
             Cartorio = new CartorioRelatorio(Json.Str(d["cartorio"], "nome", ""), Json.Str(d["cartorio"], "cns", "")),
         };
-        return c;
     }
 }
 

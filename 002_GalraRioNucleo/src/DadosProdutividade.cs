@@ -28,7 +28,7 @@ public sealed class DadosProdutividade
     public List<(int userId, DateTime dia, int qtd)> Ri { get; set; } = new();
     public Dictionary<int, (string nome, string role)> Usuarios { get; set; } = new();
 
-    internal static DateTime Sk(JsonNode o, string k) =>
+    internal static DateTime Dia(JsonNode o, string k) =>
         DateTime.TryParseExact(Json.Str(o, k, ""), "yyyy-MM-dd",
             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)
             ? d : DateTime.Today;
@@ -39,9 +39,9 @@ public sealed class DadosProdutividade
     /// </summary>
     public static DadosProdutividade De(JsonObject d) => new()
     {
-        Inicio = Sk(d, "data_ini"), Fim = Sk(d, "data_fim"),
-        Rc = JsonPainel.Lista(d, "rc").Select(r => (Json.Int(r, "user_id", 0), Sk(r, "dia"), Json.Str(r, "tipo_livro", ""), Json.Int(r, "qtd", 0))).ToList(),
-        Ri = JsonPainel.Lista(d, "ri").Select(r => (Json.Int(r, "user_id", 0), Sk(r, "dia"), Json.Int(r, "qtd", 0))).ToList(),
+        Inicio = Dia(d, "data_ini"), Fim = Dia(d, "data_fim"),
+        Rc = JsonPainel.Lista(d, "rc").Select(r => (Json.Int(r, "user_id", 0), Dia(r, "dia"), Json.Str(r, "tipo_livro", ""), Json.Int(r, "qtd", 0))).ToList(),
+        Ri = JsonPainel.Lista(d, "ri").Select(r => (Json.Int(r, "user_id", 0), Dia(r, "dia"), Json.Int(r, "qtd", 0))).ToList(),
         Usuarios = JsonPainel.Lista(d, "usuarios").ToDictionary(u => Json.Int(u, "id", 0), u => (Json.Str(u, "nome", ""), Json.Str(u, "role", ""))),
     };
 

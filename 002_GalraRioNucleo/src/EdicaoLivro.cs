@@ -224,8 +224,8 @@ public static class EdicaoLivro
             {
                 if (r["mapa"] is JsonObject m)
                     foreach (var (de, para) in m)
-                        if (int.TryParse(de, out var de2) && para != null && int.TryParse(para.ToString(), out var para2))
-                            mapa[de2] = para2;
+                        if (int.TryParse(de, out var idProvisorio) && para != null && int.TryParse(para.ToString(), out var idServidor))
+                            mapa[idProvisorio] = idServidor;
                 // A confirmed operation leaves the queue, so Reaplicar never applies it again on
                 // top of the server data.
                 l.Edicoes.Remove(op);
@@ -278,14 +278,14 @@ public static class EdicaoLivro
             return;
         }
         RepositorioLocal.AplicarInfoServidor(atual, tj);
-        var fs = RepositorioLocal.CamposDe(tj, l.CamposEditaveis);
-        atual.CamposServidor = fs;
+        var camposServidor = RepositorioLocal.CamposDe(tj, l.CamposEditaveis);
+        atual.CamposServidor = camposServidor;
         atual.HashBase = Json.Str(tj, "hash");
         // Only an entry with nothing pending takes the server fields. Otherwise the operator's
         // edits would be overwritten.
         if (atual.Estado == EstadoSync.Sincronizado)
         {
-            atual.Campos = new(fs);
+            atual.Campos = new(camposServidor);
             atual.NumeroTermo = atual.Campo("numero_termo");
             atual.Folha = atual.Campo("folha");
         }

@@ -6,7 +6,7 @@ namespace GalraRio.Nucleo;
 /// </summary>
 public sealed partial class FilaCadastros
 {
-  public FilaCadastros(ServicoCadastro servico, Func<(int Pastas, int Ocr)> conta)
+  public FilaCadastros(ServicoCadastro servico, Func<(int Usuario, int Cartorio)> conta)
   {
     _servico = servico;
     _conta = conta;
@@ -27,7 +27,7 @@ public sealed partial class FilaCadastros
   public event Action<ItemFila>? Falhou;
 
   private readonly ServicoCadastro _servico;
-  private readonly Func<(int Pastas, int Ocr)> _conta;
+  private readonly Func<(int Usuario, int Cartorio)> _conta;
 
   private readonly object _trava = new();
   private readonly List<ItemFila> _itens = new();
@@ -82,13 +82,13 @@ public sealed partial class FilaCadastros
     // Stops any previous run first, so the list and the in-flight table start empty and only one
     // pair of loops ever runs.
     Parar();
-    var (pastas, ocr) = _conta();
-    // Sem pastas ou sem OCR n&#227;o h&#225; o que preparar.
-    if (pastas <= 0 || ocr <= 0)
+    var (usuario, cartorio) = _conta();
+    // Sem usu&#225;rio ou sem cart&#243;rio n&#227;o h&#225; o que preparar.
+    if (usuario <= 0 || cartorio <= 0)
       return;
     // Only entries still marked as queued come back, oldest first, so the preparing order follows
     // creation time.
-    foreach (var c in _servico.Repositorio.Listar(pastas, ocr).Where(c => c.NaFila).OrderBy(c => c.CriadoEm))
+    foreach (var c in _servico.Repositorio.Listar(usuario, cartorio).Where(c => c.NaFila).OrderBy(c => c.CriadoEm))
       lock (_trava)
         _itens.Add(NovoItem(c));
 

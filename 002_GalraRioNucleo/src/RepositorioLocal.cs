@@ -141,9 +141,8 @@ public sealed class RepositorioLocal
     private void Gravar(LivroLocal l)
     {
         var pasta = PastaLivro(l.UsuarioId, l.CartorioId, l.Id);
-        var completo = l;
         var resumo = ResumoLivroLocal.De(l);
-        ArquivoSeguro.GravarJson(Path.Combine(pasta, "livro.json"), completo);
+        ArquivoSeguro.GravarJson(Path.Combine(pasta, "livro.json"), l);
         ArquivoSeguro.GravarJson(Path.Combine(pasta, "resumo.json"), resumo);
     }
 

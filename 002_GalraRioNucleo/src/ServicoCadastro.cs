@@ -529,7 +529,7 @@ public sealed class ServicoCadastro
                 ? new ExtratorTermos(new ApiExtracao(_api, () => c.CartorioId),
                     c.LivroId, c.Extracao, incluirErros: true)
                 : null;
-            var feijoada = extrator is not null ? extrator.RodarAsync(cancelaExtracao.Token) : null;
+            var tarefaExtracao = extrator is not null ? extrator.RodarAsync(cancelaExtracao.Token) : null;
             try
             {
                 ResultadoCadastro resultado;
@@ -547,11 +547,11 @@ public sealed class ServicoCadastro
                 }
                 // Extraction runs in the background while the pages go out. It is only awaited
                 // after every item has been sent.
-                if (extrator is not null && feijoada is not null)
+                if (extrator is not null && tarefaExtracao is not null)
                     resultado = resultado with
                     {
                         Extracao = await TerminarExtracaoAsync(
-                            c, extrator, feijoada, progresso, ct).ConfigureAwait(false)
+                            c, extrator, tarefaExtracao, progresso, ct).ConfigureAwait(false)
                     };
 
                 // Extração no servidor: pedida explicitamente ou, no PDF único,
@@ -574,12 +574,12 @@ public sealed class ServicoCadastro
             {
                 // Se o envio falhou na metade, a extração em andamento daqui não tem
                 // mais o que aproveitar.
-                if (extrator is not null && feijoada is not null && !feijoada.IsCompleted)
+                if (extrator is not null && tarefaExtracao is not null && !tarefaExtracao.IsCompleted)
                 {
                     cancelaExtracao.Cancel();
                     // Errors from the cancelled extraction are swallowed so that the original send
                     // error is the one that comes out.
-                    try { await feijoada.ConfigureAwait(false); } catch { }
+                    try { await tarefaExtracao.ConfigureAwait(false); } catch { }
                 }
             }
         }
@@ -931,11 +931,10 @@ public sealed class ServicoCadastro
                         ["view"] = await File.ReadAllBytesAsync(Path.Combine(c.PastaView, p.ArquivoPagina), token).ConfigureAwait(false),
                         ["mini"] = await File.ReadAllBytesAsync(Path.Combine(c.PastaMini, p.ArquivoPagina), token).ConfigureAwait(false),
                     };
-                    var it = p.Pagina;
                     // Sem resposta confirmada (queda de conexão no meio) não pode
                     // virar "pronta" — a próxima tentativa repete.
                     await Tentar(() => _api().EnviarPaginaAsync(
-                        c.CartorioId, c.LivroId, it, arquivos, null, token, null), token).ConfigureAwait(false);
+                        c.CartorioId, c.LivroId, p.Pagina, arquivos, null, token, null), token).ConfigureAwait(false);
                     p.Enviada = true;
                 }
                 var feitasAtuais = Interlocked.Increment(ref feitas);

@@ -188,7 +188,7 @@ public sealed class ServicoPainel {
    void Definir(bool sincronizando, string? mensagem) { lock (_trava) { _sincronizando = sincronizando; _mensagem = mensagem; } Avisar(); }
 
    /// <summary>O id que vale no Vênus: se foi criado na fila, é o da criação.</summary>
-   int Resolver(JsonObject d, string chave = "id") { var id = Json.Int(d, chave, 0); return IdReal(id); }
+   int Resolver(JsonObject d, string chave = "id") => IdReal(Json.Int(d, chave, 0));
 
    async Task<int> ExecutarAsync(OperacaoPainel op, CancellationToken ct) {
       var api = Api; var d = op.Dados;

@@ -160,7 +160,7 @@ public sealed class ServicoRevisao
             {
                 t.CamposServidor = new Dictionary<string, string>(t.ConflitoCampos);
                 t.HashBase = t.ConflitoHash ?? t.HashBase;
-                if (t.ConflitoStatus != null) t.Status = t.ConflitoStatus!;
+                if (t.ConflitoStatus != null) t.Status = t.ConflitoStatus;
             }
             t.Campos = new Dictionary<string, string>(t.CamposServidor);
             t.NumeroTermo = t.Campo("numero_termo");

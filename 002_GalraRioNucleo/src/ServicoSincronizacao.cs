@@ -13,7 +13,7 @@ public sealed class ServicoSincronizacao : IDisposable
 
     private readonly Func<ApiVenus> _api;
     private readonly RepositorioLocal _repo;
-    private readonly Func<(int planta, int livro)> _contexto;
+    private readonly Func<(int usuario, int cartorio)> _contexto;
 
     private CancellationTokenSource? _cts;
     private Task? _laco;
@@ -39,7 +39,7 @@ public sealed class ServicoSincronizacao : IDisposable
     public bool Automatico { get; set; } = true;
 
     public ServicoSincronizacao(
-        Func<ApiVenus> api, RepositorioLocal repo, Func<(int planta, int livro)> contexto)
+        Func<ApiVenus> api, RepositorioLocal repo, Func<(int usuario, int cartorio)> contexto)
     {
         _api = api;
         _repo = repo;
@@ -67,10 +67,10 @@ public sealed class ServicoSincronizacao : IDisposable
 
     public SituacaoSync Situacao()
     {
-        var (planta, livro) = _contexto();
+        var (usuario, cartorio) = _contexto();
         int pend = 0, conf = 0, err = 0;
-        if (planta > 0 && livro > 0)
-            foreach (var r in _repo.Listar(planta, livro))
+        if (usuario > 0 && cartorio > 0)
+            foreach (var r in _repo.Listar(usuario, cartorio))
             { pend += r.Pendentes; conf += r.Conflitos; err += r.Erros; }
         return new SituacaoSync(_online, _enviando, pend, conf, err, _ultimoEnvio, _mensagem);
     }
@@ -119,9 +119,9 @@ public sealed class ServicoSincronizacao : IDisposable
 
     public async Task SincronizarTudoAsync(CancellationToken ct = default)
     {
-        var (planta, livro) = _contexto();
-        if (planta <= 0 || livro <= 0) return;
-        foreach (var l in _repo.LivrosComPendencias(planta, livro))
+        var (usuario, cartorio) = _contexto();
+        if (usuario <= 0 || cartorio <= 0) return;
+        foreach (var l in _repo.LivrosComPendencias(usuario, cartorio))
         {
             if (!await SincronizarLivroAsync(l, false, ct).ConfigureAwait(false)) break;
         }

@@ -283,7 +283,7 @@ public sealed class RelatorioPdf
         GarantirEspaco(56);
         Cabecalho();
 
-        var i2 = 0;
+        var desenhadas = 0;
         foreach (var linha in linhas)
         {
             // The extra 18 points are reserved on every row when a total exists, so the total row
@@ -293,7 +293,7 @@ public sealed class RelatorioPdf
 
             // Odd-indexed rows (the 2nd, 4th, …) get the zebra background. The count continues
             // across page breaks.
-            if (i2 % 2 == 1) _pagina.Retangulo(X, Y, Largura, 18, Zebra, null, 0.6f, 0);
+            if (desenhadas % 2 == 1) _pagina.Retangulo(X, Y, Largura, 18, Zebra, null, 0.6f, 0);
             var cx = X;
             for (var i = 0; i < colunas.Count; i++)
             {
@@ -306,12 +306,12 @@ public sealed class RelatorioPdf
             }
             _pagina.Linha(X, Y + 18, X + Largura, Y + 18, Borda, 0.5f);
             Y += 18;
-            i2++;
+            desenhadas++;
         }
 
         // An empty sequence still gets the header and this placeholder row, so the table never
         // appears headless.
-        if (i2 == 0)
+        if (desenhadas == 0)
         {
             _pagina.TextoAlinhado(X, Largura, Y + 13, "Nenhum registro.", FontePdf.Italico, tamanho, Cinza, AlinhamentoPdf.Centro);
             Y += 18;
