@@ -88,7 +88,7 @@ public static class EdicaoLivro
         var porId = l.Termos.ToDictionary(t => t.Id);
         switch (op.Tipo)
         {
-            case "numeracao":
+            case TiposEdicao.Numeracao:
                 foreach (var it in op.Numeracao ?? new())
                     if (porId.TryGetValue(it.Id, out var t))
                     {
@@ -99,14 +99,14 @@ public static class EdicaoLivro
                     }
                 break;
 
-            case "excluir":
+            case TiposEdicao.Excluir:
                 var ids = (op.Ids ?? new()).ToHashSet();
                 l.Termos.RemoveAll(t => ids.Contains(t.Id));
                 // Sumiu o termo em que o operador estava? Larga a seleção.
                 if (ids.Contains(l.TermoAtualId)) l.TermoAtualId = 0;
                 break;
 
-            case "inserir":
+            case TiposEdicao.Inserir:
                 foreach (var it in op.Insercoes ?? new())
                 {
                     // The provisional id is already present when this insertion is applied a
@@ -137,7 +137,7 @@ public static class EdicaoLivro
                 }
                 break;
 
-            case "faces":
+            case TiposEdicao.Faces:
                 foreach (var it in op.Faces ?? new())
                 {
                     if (!porId.TryGetValue(it.Id, out var t2)) continue;
@@ -147,7 +147,7 @@ public static class EdicaoLivro
                 }
                 break;
 
-            case "campos":
+            case TiposEdicao.Campos:
                 foreach (var it in op.Campos ?? new())
                 {
                     if (!porId.TryGetValue(it.Id, out var t3)) continue;
@@ -155,7 +155,7 @@ public static class EdicaoLivro
                 }
                 break;
 
-            case "livro":
+            case TiposEdicao.Livro:
                 var dados = op.Livro ?? new();
                 if (dados.Descricao != null) l.Descricao = dados.Descricao;
                 if (dados.AlteraAno) l.Ano = dados.Ano;
@@ -164,7 +164,7 @@ public static class EdicaoLivro
                 if (dados.TermosPorFolha is { } tpf) l.TermosPorFolha = tpf;
                 break;
 
-            case "imagem":
+            case TiposEdicao.Imagem:
                 // A imagem nova do termo: frente, verso ou extra.
                 if (op.NomeImagem != null && porId.TryGetValue(op.TermoId, out var termoImg))
                 {

@@ -37,7 +37,7 @@ public sealed class OperacaoEdicao
     [JsonIgnore] public byte[] Bytes { get; set; } = Array.Empty<byte>();
 
     /// <summary>Verdadeiro quando a operação exclui o termo indicado.</summary>
-    public bool Exclui(int id) => Tipo == "excluir" && Ids is not null && Ids.Contains(id);
+    public bool Exclui(int id) => Tipo == TiposEdicao.Excluir && Ids is not null && Ids.Contains(id);
 
     /// <summary>Serialização para envio ao servidor (contrato da API).</summary>
     public JsonObject ParaServidor()
@@ -46,30 +46,30 @@ public sealed class OperacaoEdicao
         // An unknown Tipo sends only op_id and tipo, with no item data.
         switch (Tipo)
         {
-            case "numeracao":
+            case TiposEdicao.Numeracao:
                 // A null list is sent as an empty "itens" array rather than being omitted.
                 o["itens"] = new JsonArray((Numeracao ?? new()).Select(i => (JsonNode)new JsonObject
                 {
                     ["id"] = i.Id, ["numero_termo"] = i.Numero, ["folha"] = i.Folha
                 }).ToArray());
                 break;
-            case "excluir":
+            case TiposEdicao.Excluir:
                 o["ids"] = new JsonArray((Ids ?? new()).Select(i => (JsonNode)JsonValue.Create(i)).ToArray());
                 break;
-            case "inserir":
+            case TiposEdicao.Inserir:
                 o["itens"] = new JsonArray((Insercoes ?? new()).Select(i => (JsonNode)new JsonObject
                 {
                     ["temp_id"] = i.TempId, ["numero_termo"] = i.Numero,
                     ["folha"] = i.Folha, ["referencia_id"] = i.ReferenciaId
                 }).ToArray());
                 break;
-            case "faces":
+            case TiposEdicao.Faces:
                 o["itens"] = new JsonArray((Faces ?? new()).Select(i => (JsonNode)new JsonObject
                 {
                     ["id"] = i.Id, ["frente"] = i.Frente, ["verso"] = i.Verso
                 }).ToArray());
                 break;
-            case "campos":
+            case TiposEdicao.Campos:
                 o["itens"] = new JsonArray((Campos ?? new()).Select(i =>
                 {
                     var campos = new JsonObject();
@@ -79,7 +79,7 @@ public sealed class OperacaoEdicao
                     return (JsonNode)new JsonObject { ["id"] = i.Id, ["campos"] = campos };
                 }).ToArray());
                 break;
-            case "livro":
+            case TiposEdicao.Livro:
                 var d = Livro ?? new DadosLivroEdicao();
                 var dados = new JsonObject();
                 // Null fields are left out of "dados", so only the book fields that changed reach

@@ -50,7 +50,7 @@ public sealed class ServicoEdicao
         var porId = PorId(l);
         return new OperacaoEdicao
         {
-            Tipo = "numeracao",
+            Tipo = TiposEdicao.Numeracao,
             Descricao = "Desfazer: " + descricao,
             Numeracao = ids.Where(porId.ContainsKey)
                 .Select(id => new ItemNumeracao { Id = id, Numero = porId[id].NumeroTermo, Folha = porId[id].Folha })
@@ -77,7 +77,7 @@ public sealed class ServicoEdicao
         }
         // Nothing changed means nothing is queued and no undo step is added.
         if (ops.Count == 0) return 0;
-        Registrar(livro, new[] { new OperacaoEdicao { Tipo = "numeracao", Descricao = descricao, Numeracao = ops } },
+        Registrar(livro, new[] { new OperacaoEdicao { Tipo = TiposEdicao.Numeracao, Descricao = descricao, Numeracao = ops } },
             new PassoDesfazer { Descricao = descricao, Operacoes = { inverso } });
         return ops.Count;
     }
@@ -209,7 +209,7 @@ public sealed class ServicoEdicao
                 : $"Excluir {existentes.Count} termos";
         }
         if (existentes.Count == 0) return 0;
-        var ops = new List<OperacaoEdicao> { new() { Tipo = "excluir", Descricao = descricao, Ids = existentes } };
+        var ops = new List<OperacaoEdicao> { new() { Tipo = TiposEdicao.Excluir, Descricao = descricao, Ids = existentes } };
         // A deletion gets no undo step of its own.
         Registrar(livro, ops, null);
         // Os passos de Desfazer deixam de renumerar os termos excluídos.
@@ -268,7 +268,7 @@ public sealed class ServicoEdicao
                 desfazer.Operacoes.Add(InversoNumeracao(livro, seguintes.Select(i => i.Id), descricao));
                 var ajuste = new OperacaoEdicao
                 {
-                    Tipo = "numeracao",
+                    Tipo = TiposEdicao.Numeracao,
                     Descricao = descricao + " (ajuste dos seguintes)",
                     Numeracao = seguintes,
                 };
@@ -291,12 +291,12 @@ public sealed class ServicoEdicao
                     TempId = tempId, Numero = (numeroInicial + i).ToString(), Folha = folha, ReferenciaId = refId,
                 });
             }
-            novaOps.Add(new OperacaoEdicao { Tipo = "inserir", Descricao = descricao, Insercoes = insercoes });
+            novaOps.Add(new OperacaoEdicao { Tipo = TiposEdicao.Inserir, Descricao = descricao, Insercoes = insercoes });
             // The exclusion of the new terms goes first in the undo step, ahead of the restored
             // numbering, so undoing removes the inserted terms before the following terms get
             // their old numbers back.
             desfazer.Operacoes.Insert(0, new OperacaoEdicao
-            { Tipo = "excluir", Descricao = "Desfazer: " + descricao, Ids = ids.ToList() });
+            { Tipo = TiposEdicao.Excluir, Descricao = "Desfazer: " + descricao, Ids = ids.ToList() });
         }
         Registrar(livro, novaOps, desfazer);
         return ids;
@@ -319,8 +319,8 @@ public sealed class ServicoEdicao
         }
         if (faces.Count == 0) return 0;
         var descricao = faces.Count == 1 ? "Inverter frente e verso" : $"Inverter frente e verso de {faces.Count} termos";
-        Registrar(livro, new[] { new OperacaoEdicao { Tipo = "faces", Descricao = descricao, Faces = faces } },
-            new PassoDesfazer { Descricao = descricao, Operacoes = { new OperacaoEdicao { Tipo = "faces", Descricao = "Desfazer: " + descricao, Faces = reverso } } });
+        Registrar(livro, new[] { new OperacaoEdicao { Tipo = TiposEdicao.Faces, Descricao = descricao, Faces = faces } },
+            new PassoDesfazer { Descricao = descricao, Operacoes = { new OperacaoEdicao { Tipo = TiposEdicao.Faces, Descricao = "Desfazer: " + descricao, Faces = reverso } } });
         return faces.Count;
     }
 
@@ -334,8 +334,8 @@ public sealed class ServicoEdicao
             op = new ItemFaces { Id = id, Frente = t.ImagemTermo, Verso = null };
             inverso = new ItemFaces { Id = id, Frente = t.ImagemTermo, Verso = t.ImagemTermoVerso };
         }
-        Registrar(livro, new[] { new OperacaoEdicao { Tipo = "faces", Descricao = "Remover o verso", Faces = new() { op } } },
-            new PassoDesfazer { Descricao = "Remover o verso", Operacoes = { new OperacaoEdicao { Tipo = "faces", Descricao = "Desfazer: remover o verso", Faces = new() { inverso } } } });
+        Registrar(livro, new[] { new OperacaoEdicao { Tipo = TiposEdicao.Faces, Descricao = "Remover o verso", Faces = new() { op } } },
+            new PassoDesfazer { Descricao = "Remover o verso", Operacoes = { new OperacaoEdicao { Tipo = TiposEdicao.Faces, Descricao = "Desfazer: remover o verso", Faces = new() { inverso } } } });
         return true;
     }
 
@@ -372,7 +372,7 @@ public sealed class ServicoEdicao
                         + livro.Termos.FirstOrDefault(t => t.Id == termoId)?.NumeroTermo;
         Registrar(livro, new[]
         {
-            new OperacaoEdicao { Tipo = "imagem", Descricao = descricao, TermoId = termoId, Face = face, NomeImagem = nome },
+            new OperacaoEdicao { Tipo = TiposEdicao.Imagem, Descricao = descricao, TermoId = termoId, Face = face, NomeImagem = nome },
         }, null);
         return nome;
     }
@@ -395,8 +395,8 @@ public sealed class ServicoEdicao
         }
         if (itens.Count == 0) return 0;
         var descricao = $"Ano {ano} na data de registro de {itens.Count} termo(s)";
-        Registrar(livro, new[] { new OperacaoEdicao { Tipo = "campos", Descricao = descricao, Campos = itens } },
-            new PassoDesfazer { Descricao = descricao, Operacoes = { new OperacaoEdicao { Tipo = "campos", Descricao = "Desfazer: " + descricao, Campos = inverso } } });
+        Registrar(livro, new[] { new OperacaoEdicao { Tipo = TiposEdicao.Campos, Descricao = descricao, Campos = itens } },
+            new PassoDesfazer { Descricao = descricao, Operacoes = { new OperacaoEdicao { Tipo = TiposEdicao.Campos, Descricao = "Desfazer: " + descricao, Campos = inverso } } });
         return itens.Count;
     }
 
@@ -419,8 +419,8 @@ public sealed class ServicoEdicao
         // invalid year changes nothing.
         if (d.AlteraAno && d.Ano is { } an && (an < 1800 || an > 2100))
             throw new InvalidOperationException("Ano do livro inválido.");
-        Registrar(livro, new[] { new OperacaoEdicao { Tipo = "livro", Descricao = "Alterar os dados do livro", Livro = d } },
-            new PassoDesfazer { Descricao = "Alterar os dados do livro", Operacoes = { new OperacaoEdicao { Tipo = "livro", Descricao = "Desfazer: dados do livro", Livro = inverso } } });
+        Registrar(livro, new[] { new OperacaoEdicao { Tipo = TiposEdicao.Livro, Descricao = "Alterar os dados do livro", Livro = d } },
+            new PassoDesfazer { Descricao = "Alterar os dados do livro", Operacoes = { new OperacaoEdicao { Tipo = TiposEdicao.Livro, Descricao = "Desfazer: dados do livro", Livro = inverso } } });
     }
 
     public string? ProximoDesfazer(LivroLocal livro)
@@ -445,24 +445,24 @@ public sealed class ServicoEdicao
             l.Desfazer.Remove(passo);
             // Desfazer a inserção de termo(s) ainda não sincronizados cancela a inserção: remove também
             // as operações pendentes que se referem a esses registros provisórios.
-            foreach (var exclusao in ops.Where(o => o.Tipo == "excluir").ToList())
+            foreach (var exclusao in ops.Where(o => o.Tipo == TiposEdicao.Excluir).ToList())
             {
                 // Only negative ids are provisional, meaning inserted locally and still unknown to
                 // the server; positive ids in the same exclusion are left for a normal delete.
                 var provisorios = new HashSet<int>((exclusao.Ids ?? new()).Where(id => id < 0));
                 // An insertion already sent may be on the server without its answer yet: its ids
                 // stay in this exclusion, which goes after it with the ids the answer maps them to.
-                provisorios.ExceptWith(l.Edicoes.Where(e => e.Tipo == "inserir" && e.Estado == EstadoSync.Pendente && e.Enviada)
+                provisorios.ExceptWith(l.Edicoes.Where(e => e.Tipo == TiposEdicao.Inserir && e.Estado == EstadoSync.Pendente && e.Enviada)
                     .SelectMany(e => e.Insercoes ?? new()).Select(i => i.TempId));
                 // Only pending insertions not yet sent are cancelled in place.
-                foreach (var e in l.Edicoes.Where(e => e.Tipo == "inserir" && e.Estado == EstadoSync.Pendente).ToList())
+                foreach (var e in l.Edicoes.Where(e => e.Tipo == TiposEdicao.Inserir && e.Estado == EstadoSync.Pendente).ToList())
                 {
                     e.Insercoes?.RemoveAll(i => provisorios.Contains(i.TempId));
                     if (e.Insercoes is { Count: 0 }) l.Edicoes.Remove(e);
                 }
                 // Alguma operação posterior dependeu da provisória antes dessa inserção ser desfeita?
                 foreach (var e in l.Edicoes) e.Numeracao?.RemoveAll(i => provisorios.Contains(i.Id));
-                l.Edicoes.RemoveAll(e => e.Tipo == "numeracao" && e.Numeracao is { Count: 0 });
+                l.Edicoes.RemoveAll(e => e.Tipo == TiposEdicao.Numeracao && e.Numeracao is { Count: 0 });
                 exclusao.Ids?.RemoveAll(provisorios.Contains);
                 l.Termos.RemoveAll(t => provisorios.Contains(t.Id));
                 // An exclusion left with no ids is dropped; if every operation is dropped, ops is

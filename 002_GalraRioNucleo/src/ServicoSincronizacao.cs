@@ -283,12 +283,12 @@ public sealed class ServicoSincronizacao : IDisposable
             // Images whose bytes were not kept in memory are reloaded from disk. A read failure
             // leaves the bytes empty, and the server call then carries no image.
             var caminho = string.IsNullOrEmpty(op.NomeImagem) ? null : _repo.CaminhoImagem(livro, "termo", op.NomeImagem);
-            if (op.Tipo == "imagem" && op.Bytes.Length == 0 && !string.IsNullOrEmpty(caminho)
+            if (op.Tipo == TiposEdicao.Imagem && op.Bytes.Length == 0 && !string.IsNullOrEmpty(caminho)
                 && File.Exists(caminho))
             { try { op.Bytes = File.ReadAllBytes(caminho); } catch { op.Bytes = Array.Empty<byte>(); } }
             // With no bytes (no path, a missing file or a failed read) the image is marked as lost
             // for good instead of being sent empty.
-            if (op.Tipo == "imagem" && op.Bytes.Length == 0)
+            if (op.Tipo == TiposEdicao.Imagem && op.Bytes.Length == 0)
             {
                 _repo.Alterar(livro, l =>
                 {
@@ -302,7 +302,7 @@ public sealed class ServicoSincronizacao : IDisposable
             lock (livro) { if (!livro.Edicoes.Contains(op)) continue; op.Enviada = true; }
             try
             {
-                var resposta = op.Tipo == "imagem"
+                var resposta = op.Tipo == TiposEdicao.Imagem
                     ? await api.SalvarImagemTermoAsync(livro.CartorioId, livro.Id,
                         op.TermoId, op.Face, op.Descricao, op.NomeImagem, op.Bytes, ct)
                         .ConfigureAwait(false)
