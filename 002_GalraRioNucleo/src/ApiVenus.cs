@@ -140,7 +140,7 @@ public sealed class ApiVenus
         {
             Id = Json.Int(l, "id"),
             NumeroLivro = Json.Str(l, "numero_livro"),
-            TipoLivro = Json.Str(l, "tipo_livro", "NASCIMENTO"),
+            TipoLivro = Json.Str(l, "tipo_livro", TiposLivro.Nascimento),
             TipoCasamento = Json.StrOuNull(l, "tipo_casamento"),
             Descricao = Json.Str(l, "descricao"),
             Ano = Json.IntOuNull(l, "ano"),

@@ -417,7 +417,7 @@ public static class AplicadorPainel
                 continue;
             }
             // A detail without a "tipo_livro" is shown as NASCIMENTO.
-            c.Livros.Add((Json.Str(det, "tipo_livro", "NASCIMENTO"),
+            c.Livros.Add((Json.Str(det, "tipo_livro", TiposLivro.Nascimento),
                 Json.StrOuNull(det, "tipo_casamento"), Json.Str(det, "numero_livro", ""),
                 Json.IntOuNull(det, "ano")?.ToString() ?? "", Json.Int(det, "termos"),
                 JsonPainel.Dec(det, "valor")));

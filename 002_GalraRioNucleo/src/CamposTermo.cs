@@ -41,16 +41,16 @@ public static class CamposTermo
    /// </summary>
    public static IReadOnlyList<DefinicaoCampo> Para(string tipoLivro) => tipoLivro switch
    {
-      "CASAMENTO" => Casamento,
-      "OBITO" => Obito,
+      TiposLivro.Casamento => Casamento,
+      TiposLivro.Obito => Obito,
       _ => Nascimento
    };
 
    /// <summary>Posição de cada campo na grade do formulário-base, preenchida linha a linha.</summary>
    public static IReadOnlyList<LinhaFormulario> Layout(string tipoLivro) => tipoLivro switch
    {
-      "CASAMENTO" => LayoutCasamento,
-      "OBITO" => LayoutObito,
+      TiposLivro.Casamento => LayoutCasamento,
+      TiposLivro.Obito => LayoutObito,
       _ => LayoutNascimento
    };
 
@@ -165,10 +165,10 @@ public static class CamposTermo
       // so an invalid date is reported only once, by the loop above.
       DateTime? registro = Ler("data_registro");
       DateTime? nascimento = Ler("data_nascimento");
-      if (tipoLivro == "NASCIMENTO" && registro is not null && nascimento is not null
+      if (tipoLivro == TiposLivro.Nascimento && registro is not null && nascimento is not null
           && nascimento > registro)
          avisos.Add("A data de nascimento é depois da data do registro.");
-      if (tipoLivro == "OBITO")
+      if (tipoLivro == TiposLivro.Obito)
       {
          DateTime? obito = Ler("data_obito");
          if (obito is not null && registro is not null && obito > registro)
@@ -176,21 +176,21 @@ public static class CamposTermo
          if (obito is not null && nascimento is not null && nascimento > obito)
             avisos.Add("A data de nascimento é depois da data do óbito.");
       }
-      if (tipoLivro == "CASAMENTO")
+      if (tipoLivro == TiposLivro.Casamento)
       {
          DateTime? cas = Ler("data_casamento");
          // A marriage is allowed to fall one day after the registration before a warning is
          // raised.
          if (cas is not null && registro is not null && cas > registro.Value.AddDays(1)
-             && tipoLivro == "CASAMENTO")
+             && tipoLivro == TiposLivro.Casamento)
             avisos.Add("A data do casamento é depois da data do registro.");
       }
       // An unrecognised book type checks nome_registrado, matching the Nascimento fallback in
       // Para.
-      string nomeCampo = tipoLivro == "CASAMENTO" ? "conjuge1_nome" : "nome_registrado";
+      string nomeCampo = tipoLivro == TiposLivro.Casamento ? "conjuge1_nome" : "nome_registrado";
       // Whitespace alone counts as empty.
       if (!campos.TryGetValue(nomeCampo, out string? nome) || string.IsNullOrWhiteSpace(nome))
-         avisos.Add(tipoLivro == "CASAMENTO"
+         avisos.Add(tipoLivro == TiposLivro.Casamento
             ? "O nome do cônjuge 1 está vazio." : "O nome está vazio.");
       return avisos;
 

@@ -14,7 +14,7 @@ public sealed class LivroCarga
 {
     public int Id { get; set; }
     public string NumeroLivro { get; set; } = "";
-    public string TipoLivro { get; set; } = "NASCIMENTO";   // NASCIMENTO | CASAMENTO | OBITO
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;   // NASCIMENTO | CASAMENTO | OBITO
     public string? TipoCasamento { get; set; }
     public int? Ano { get; set; }
     public string Descricao { get; set; } = "";
@@ -89,7 +89,7 @@ public sealed class LivroCarga
         {
             Id = Json.Int(l, "id"),
             NumeroLivro = Json.Str(l, "numero_livro"),
-            TipoLivro = Json.Str(l, "tipo_livro", "NASCIMENTO").ToUpperInvariant(),
+            TipoLivro = Json.Str(l, "tipo_livro", TiposLivro.Nascimento).ToUpperInvariant(),
             TipoCasamento = Json.StrOuNull(l, "tipo_casamento"),
             Ano = Json.IntOuNull(l, "ano"),
             Descricao = Json.Str(l, "descricao"),
@@ -131,8 +131,8 @@ public static class ArquivoCarga
     /// </summary>
     public static string Tipo(string tipoLivro) => tipoLivro switch
     {
-        "CASAMENTO" => "casamento",
-        "OBITO" => "obito",
+        TiposLivro.Casamento => "casamento",
+        TiposLivro.Obito => "obito",
         _ => "nascimento",
     };
 

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 /// <summary>O que o cadastro de livro pede ao usuário para uma captura.</summary>
 public sealed class ConfigLivro
 {
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; } // "CIVIL" ou "RELIGIOSO"
     public string NumeroLivro { get; set; } = "";
     public string Descricao { get; set; } = "";
@@ -41,7 +41,7 @@ public sealed class ConfigLivro
         if (num.Length == 0) probs.Add("Informe o número do livro.");
         else if (!Regex.IsMatch(num, @"^[a-zA-Z0-9_\-\. ]{1,20}$"))
             probs.Add("Número do livro: use só letras, números, - e _ (até 20 caracteres).");
-        if (TipoLivro == "CASAMENTO" && TipoCasamento is not ("CIVIL" or "RELIGIOSO"))
+        if (TipoLivro == TiposLivro.Casamento && TipoCasamento is not ("CIVIL" or "RELIGIOSO"))
             probs.Add("Escolha o tipo de casamento (civil ou religioso).");
         // A null Ano matches neither pattern and passes, so the year is optional.
         if (Ano is < 1800 or > 2100) probs.Add("Ano do livro inválido.");
@@ -69,7 +69,7 @@ public sealed class ConfigLivro
         : ModoLivre
             ? $"Cada imagem vira {TermosPorPagina} termo(s) com a página inteira, para recortar depois. "
               + (TermosPorFolha == 1 ? "Cada imagem conta como 1 folha." : "Frente e verso: 2 imagens contam como 1 folha.")
-            : TipoLivro == "CASAMENTO"
+            : TipoLivro == TiposLivro.Casamento
                 ? (TermosPorPagina == 2
                     ? "Cada 2 páginas (frente e verso) formam 1 termo, com 2 imagens. Cada termo = 1 folha."
                     : TermosPorFolha == 2 ? "Cada página é 1 termo. A folha muda a cada 2 termos." : "Cada página é 1 termo e 1 folha.")

@@ -26,7 +26,7 @@ public sealed class DadosComprovante
         {
             Lote = lote,
             Livros = JsonPainel.Lista(d, "livros")
-                .Select(l => (Json.Str(l, "tipo", "NASCIMENTO"), Json.StrOuNull(l, "tipo_casamento"),
+                .Select(l => (Json.Str(l, "tipo", TiposLivro.Nascimento), Json.StrOuNull(l, "tipo_casamento"),
                     Json.Str(l, "numero", "-"), Json.Str(l, "ano", "-"),
                     Json.Int(l, "termos", 0), JsonPainel.Dec(l, "valor", 0d))).ToList(),
             Ri = ri is null ? null
@@ -56,7 +56,7 @@ public sealed class DadosRelatorioCobranca
             // Older payloads without "termos_novos" use "revisados" as the new-term count; a
             // missing "revisados" then mirrors novos, so both default together to 0.
             var novos = Json.IntOuNull(l, "termos_novos") ?? Json.Int(l, "revisados", 0);
-            return (Json.Str(l, "tipo_livro", "NASCIMENTO"), Json.StrOuNull(l, "tipo_casamento"),
+            return (Json.Str(l, "tipo_livro", TiposLivro.Nascimento), Json.StrOuNull(l, "tipo_casamento"),
                 Json.Str(l, "numero_livro", "-"), Json.Str(l, "ano", "-"),
                 novos, Json.IntOuNull(l, "revisados") ?? novos, Json.Int(l, "total_termos", 0));
         }).ToList(),

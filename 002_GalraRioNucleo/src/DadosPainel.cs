@@ -64,7 +64,7 @@ public sealed class LivroDoRevisor
     public int Id { get; set; }
     public string NumeroLivro { get; set; } = "";
     public int? Ano { get; set; }
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; }
     public string Status { get; set; } = "";
     public int TotalTermos { get; set; }
@@ -130,7 +130,7 @@ public sealed class LivroDoRevisor
         Id = Json.Int(l, "id"),
         NumeroLivro = Json.Str(l, "numero_livro"),
         Ano = Json.IntOuNull(l, "ano"),
-        TipoLivro = Json.Str(l, "tipo_livro", "NASCIMENTO"),
+        TipoLivro = Json.Str(l, "tipo_livro", TiposLivro.Nascimento),
         TipoCasamento = Json.StrOuNull(l, "tipo_casamento"),
         Status = Json.Str(l, "status"),
         TotalTermos = Json.Int(l, "total_termos"),
@@ -240,7 +240,7 @@ public sealed class LivroSemRevisor
     public int Id { get; set; }
     public string NumeroLivro { get; set; } = "";
     public int? Ano { get; set; }
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; }
     public string Status { get; set; } = "";
     public int TotalTermos { get; set; }
@@ -252,7 +252,7 @@ public sealed class LivroSemRevisor
         Id = Json.Int(l, "id"),
         NumeroLivro = Json.Str(l, "numero_livro"),
         Ano = Json.IntOuNull(l, "ano"),
-        TipoLivro = Json.Str(l, "tipo_livro", "NASCIMENTO"),
+        TipoLivro = Json.Str(l, "tipo_livro", TiposLivro.Nascimento),
         TipoCasamento = Json.StrOuNull(l, "tipo_casamento"),
         Status = Json.Str(l, "status"),
         TotalTermos = Json.Int(l, "total_termos"),

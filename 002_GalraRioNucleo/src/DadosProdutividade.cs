@@ -72,9 +72,9 @@ public sealed class DadosProdutividade
             var (nome, role) = Usuarios.TryGetValue(id, out var u) ? u : ($"Usuário {id}", "REVISOR");
             return new LinhaRevisor(
                 id, nome, role,
-                rc.Where(r => r.tipoLivro == "NASCIMENTO").Sum(r => r.qtd),
-                rc.Where(r => r.tipoLivro == "CASAMENTO").Sum(r => r.qtd),
-                rc.Where(r => r.tipoLivro == "OBITO").Sum(r => r.qtd),
+                rc.Where(r => r.tipoLivro == TiposLivro.Nascimento).Sum(r => r.qtd),
+                rc.Where(r => r.tipoLivro == TiposLivro.Casamento).Sum(r => r.qtd),
+                rc.Where(r => r.tipoLivro == TiposLivro.Obito).Sum(r => r.qtd),
                 ri.Sum(r => r.qtd),
                 porDia.Count,
                 porDia.Count > 0 ? porDia.Values.Max() : 0);

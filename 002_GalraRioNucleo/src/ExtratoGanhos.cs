@@ -28,7 +28,7 @@ public sealed class ExtratoGanhos
                 .Select(l => new LivroGanho(
                     Json.Int(l, "id"),
                     Json.Str(l, "numero_livro"),
-                    Json.Str(l, "tipo_livro", "NASCIMENTO"),
+                    Json.Str(l, "tipo_livro", TiposLivro.Nascimento),
                     Json.StrOuNull(l, "tipo_casamento"),
                     Json.IntOuNull(l, "ano"),
                     Json.Int(l, "revisados"),

@@ -14,7 +14,7 @@ public sealed class ItemFila
     public long BytesTotal { get; set; }
     public string? Mensagem { get; set; }
     public string Titulo { get; set; } = "";
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public ConfigLivro Config { get; set; } = new();
     public string Etapa { get; set; } = "";
     public ResultadoCadastro? Resultado { get; set; }

@@ -8,7 +8,7 @@ public sealed class ItemLivro
 {
     public int Id { get; init; }
     public string NumeroLivro { get; init; } = "";
-    public string TipoLivro { get; init; } = "NASCIMENTO";
+    public string TipoLivro { get; init; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; init; }
     public string Descricao { get; init; } = "";
     public int? Ano { get; init; }

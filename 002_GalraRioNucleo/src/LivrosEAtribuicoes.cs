@@ -61,7 +61,7 @@ public sealed class LivroCartorio
   public string NumeroLivro { get; set; } = "";
   public int? Ano { get; set; }
   public string Descricao { get; set; } = "";
-  public string TipoLivro { get; set; } = "NASCIMENTO";
+  public string TipoLivro { get; set; } = TiposLivro.Nascimento;
   public string? TipoCasamento { get; set; }
   public string Status { get; set; } = "";
   public int TotalTermos { get; set; }
@@ -135,7 +135,7 @@ public sealed class LivrosEAtribuicoes
         NumeroLivro = Json.Str(l, "numero_livro"),
         Ano = Json.IntOuNull(l, "ano"),
         Descricao = Json.Str(l, "descricao"),
-        TipoLivro = Json.Str(l, "tipo_livro", "NASCIMENTO"),
+        TipoLivro = Json.Str(l, "tipo_livro", TiposLivro.Nascimento),
         TipoCasamento = Json.StrOuNull(l, "tipo_casamento"),
         Status = Json.Str(l, "status"),
         TotalTermos = Json.Int(l, "total_termos"),

@@ -54,7 +54,7 @@ public sealed class LivroServidor
 {
     public int Id { get; set; }
     public string NumeroLivro { get; set; } = "";
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; }
     public string Descricao { get; set; } = "";
     public int? Ano { get; set; }
@@ -153,7 +153,7 @@ public sealed class TermoLocal
     /// <summary>Nome do registrado; no casamento, os dois cônjuges unidos por " & ".</summary>
     public string NomePrincipal(string tipoLivro)
     {
-        if (tipoLivro != "CASAMENTO")
+        if (tipoLivro != TiposLivro.Casamento)
         {
             return Campo("nome_registrado");
         }
@@ -179,7 +179,7 @@ public sealed class LivroLocal
     public int CartorioId { get; set; }
     public int UsuarioId { get; set; }
     public string NumeroLivro { get; set; } = "";
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; }
     public string Descricao { get; set; } = "";
     public int? Ano { get; set; }
@@ -244,7 +244,7 @@ public sealed class ResumoLivroLocal
     public int Id { get; set; }
     public int CartorioId { get; set; }
     public string NumeroLivro { get; set; } = "";
-    public string TipoLivro { get; set; } = "NASCIMENTO";
+    public string TipoLivro { get; set; } = TiposLivro.Nascimento;
     public string? TipoCasamento { get; set; }
     public string Descricao { get; set; } = "";
     public int? Ano { get; set; }

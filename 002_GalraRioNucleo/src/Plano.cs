@@ -42,7 +42,7 @@ public static class PlanoCadastro
             return new PlanoPagina(pagina, termos, null);
         }
 
-        if (c.TipoLivro == "CASAMENTO" && tpp == 2)
+        if (c.TipoLivro == TiposLivro.Casamento && tpp == 2)
         {
             if (pagina % 2 == 0) return new PlanoPagina(pagina, termos, null); // a página par é o verso da anterior: nada a ler
             // Pages 1, 3 and 5 map to terms 0, 1 and 2; each term is also one sheet.
@@ -56,7 +56,7 @@ public static class PlanoCadastro
             return new PlanoPagina(pagina, termos, verso);
         }
 
-        if (c.TipoLivro == "CASAMENTO")
+        if (c.TipoLivro == TiposLivro.Casamento)
         {
             // uma página por termo (páginas não pareadas na captura): sem imagem de verso
             int termoIdx = pagina - 1;

@@ -219,7 +219,7 @@ public sealed class RepositorioLocal
         lock (atual)
         {
         atual.NumeroLivro = Json.Str(lj, "numero_livro");
-        atual.TipoLivro = Json.Str(lj, "tipo_livro", "NASCIMENTO");
+        atual.TipoLivro = Json.Str(lj, "tipo_livro", TiposLivro.Nascimento);
         atual.TipoCasamento = Json.StrOuNull(lj, "tipo_casamento");
         atual.Descricao = Json.Str(lj, "descricao");
         atual.Ano = Json.IntOuNull(lj, "ano");

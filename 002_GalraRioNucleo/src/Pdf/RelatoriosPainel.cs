@@ -27,10 +27,10 @@ public static class RelatoriosPainel
     /// </summary>
     static string TipoLivro(string? tipo, string? tipoCasamento) => (tipo, tipoCasamento) switch
     {
-        ("OBITO", _) => "Óbito",
-        ("CASAMENTO", "RELIGIOSO") => "Cas. religioso",
-        ("CASAMENTO", "CIVIL") => "Cas. civil",
-        ("CASAMENTO", _) => "Casamento",
+        (TiposLivro.Obito, _) => "Óbito",
+        (TiposLivro.Casamento, "RELIGIOSO") => "Cas. religioso",
+        (TiposLivro.Casamento, "CIVIL") => "Cas. civil",
+        (TiposLivro.Casamento, _) => "Casamento",
         _ => "Nascimento",
     };
 
