@@ -873,7 +873,7 @@ public sealed class ServicoCadastro
             // The part size leaves 256 KB of headroom under the server's upload limit and is kept
             // between 512 KB and 8 MB. A limit of 4 MB, for example, gives parts of 3.75 MB.
             var partePdf = resumo.LimiteEnvio > 0
-                ? (int)Math.Clamp(resumo.LimiteEnvio - 256 * 1024, 524_288L, 8_388_608L)
+                ? (int)Math.Clamp(resumo.LimiteEnvio - 256 * 1024, 524_288L, TamanhoPartePdf)
                 : TamanhoPartePdf;
             var buffer = new byte[partePdf];
             await using (var pdf = File.OpenRead(c.CaminhoPdf))

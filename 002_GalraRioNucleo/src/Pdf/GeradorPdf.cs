@@ -287,7 +287,7 @@ public sealed class DocumentoPdf
 
         // Metadados
         objAtual();
-        ln($"{infoId} 0 obj\n<< /Title {TextoUnicode(Titulo)} /Author {TextoUnicode(Autor)} /Producer {TextoUnicode("EvvoTro Vênus OCR")} " +
+        ln($"{infoId} 0 obj\n<< /Title {TextoUnicode(Titulo)} /Author {TextoUnicode(Autor)} /Producer {TextoUnicode(AppInfo.Nome)} " +
            $"/CreationDate (D:{DateTime.Now:yyyyMMddHHmmss}) >>\nendobj\n");
 
         // xref + trailer (offsets reais medidos no corpo acima)

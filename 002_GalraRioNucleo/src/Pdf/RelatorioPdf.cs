@@ -52,7 +52,7 @@ public sealed class RelatorioPdf
         _tituloCurto = tituloCurto;
         _cartorio = cartorio;
         _doc.Titulo = titulo;
-        _doc.Autor = "EvvoTro Vênus OCR";
+        _doc.Autor = AppInfo.Nome;
 
         // An empty or unreadable logo is dropped silently, and the header is laid out without it.
         if (logoJpeg is { Length: > 0 })
@@ -77,7 +77,7 @@ public sealed class RelatorioPdf
             // The text shifts right past the 26-point logo plus an 8-point gap.
             x += 34;
         }
-        _pagina.Texto(x, 35, "EvvoTro Vênus OCR", FontePdf.Negrito, 10, Escuro);
+        _pagina.Texto(x, 35, AppInfo.Nome, FontePdf.Negrito, 10, Escuro);
         _pagina.Texto(x, 47, MetricaPdf.Encurtar(_cartorio, FontePdf.Normal, 8, 260), FontePdf.Normal, 8, Cinza);
         _pagina.TextoAlinhado(Margem, Largura, 35, _tituloCurto, FontePdf.Negrito, 8.5f, Destaque, AlinhamentoPdf.Direita);
         _pagina.Retangulo(Margem, 58, Largura, 1.6f, Destaque, null, 0.6f, 0);
@@ -475,7 +475,7 @@ public sealed class RelatorioPdf
             var y = DocumentoPdf.A4Altura - 36;
             p.Linha(Margem, y - 10, Margem + Largura, y - 10, Borda, 0.6f);
             var rodape = $"Emitido em {EmitidoEm:dd/MM/yyyy} às {EmitidoEm:HH:mm}" +
-                         (EmitidoPor.Length > 0 ? " por " + EmitidoPor : "") + " · EvvoTro Vênus OCR";
+                         (EmitidoPor.Length > 0 ? " por " + EmitidoPor : "") + " · " + AppInfo.Nome;
             p.Texto(Margem, y, MetricaPdf.Encurtar(rodape, FontePdf.Normal, 7.2f, Largura - 80), FontePdf.Normal, 7.2f, CinzaClaro);
             p.TextoAlinhado(Margem, Largura, y, $"Página {i + 1} de {total}", FontePdf.Negrito, 7.2f, Cinza, AlinhamentoPdf.Direita);
         }
