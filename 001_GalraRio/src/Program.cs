@@ -1,281 +1,219 @@
 using System;
-using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
+using SkiaSharp;
+using GalraRio.Nucleo;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
-using GalraRio.Cadastro;
-using GalraRio.Nucleo;
 
-namespace GalraRio;
-
-public sealed class App : Application
+namespace GalraRio
 {
-    public override void Initialize()
+    internal static class Program
     {
-        Styles.Add(new FluentTheme());
-        Tema.Aplicar(this);
-        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Default;
-    }
-
-    public override void OnFrameworkInitializationCompleted()
-    {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d)
+        /// <summary>
+        /// Avalonia on Windows needs the UI thread in a single-threaded apartment for clipboard,
+        /// drag and drop and file dialogs.
+        /// </summary>
+        [STAThread]
+        public static void Main(string[] args)
         {
-            var contexto = new Contexto();
-            d.MainWindow = new JanelaPrincipal(contexto);
-            // Shutdown saves settings and stops background work through Encerrar.
-            d.ShutdownRequested += (_, _) => contexto.Encerrar();
+            // Registered before anything else runs, so a crash during cleanup or Avalonia start-up
+            // still reaches the log. ExceptionObject can be null, hence the fallback text.
+            AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+                Log.Escrever("fatal", e.ExceptionObject?.ToString() ?? "erro desconhecido");
+            TaskScheduler.UnobservedTaskException += (_, e) =>
+            {
+                Log.Escrever("tarefa", e.Exception.ToString());
+                // Marking the exception observed stops the runtime from escalating an unobserved
+                // task fault; once logged, such a fault never ends the process.
+                e.SetObserved();
+            };
+            // Runs before the UI is built, so leftover update files are cleared before any window
+            // can use them.
+            Atualizador.LimparRestos();
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
-        base.OnFrameworkInitializationCompleted();
-    }
-}
 
-/// <summary>Estado compartilhado do programa: configurações, API, sincronização e os caches de trabalho.
-/// Entregue às telas na construção, como um contêiner de serviços.</summary>
-public sealed class Contexto
-{
-    public Configuracoes Config { get; }
-    public RepositorioLocal Repositorio { get; } = new();
-    public GalraRio.Nucleo.Cidades Cidades { get; } = new();
-    public AtivacaoEvvoTro Ativacao { get; } = new("venusocr", "VOC");
-    public LicencaEvvoTro? Licenca { get; set; }
-    public bool EhMaster => string.Equals(Config.UsuarioPerfil, "MASTER", StringComparison.OrdinalIgnoreCase);
-    public bool TemGanhos
-    {
-        get
-        {
-            var p = Config.UsuarioPerfil.ToUpperInvariant();
-            // An empty profile counts as having no earnings, same as OFICIAL and ESCREVENTE; any
-            // other profile, including unknown ones, returns true.
-            return p is not ("OFICIAL" or "ESCREVENTE" or "");
-        }
+        public static AppBuilder BuildAvaloniaApp()
+            => AppBuilder.Configure<App>()
+                .UsePlatformDetect()
+                .WithInterFont()
+                .LogToTrace();
     }
-    /// <summary>Carga com XML: só Admin e Master.</summary>
-    public bool PodeCargaXml
-    {
-        get
-        {
-            var p = Config.UsuarioPerfil.ToUpperInvariant();
-            return p is "ADMIN" or "MASTER";
-        }
-    }
-    public Contexto()
-    {
-        Config = Configuracoes.Carregar();
-        Log.Limpar();
-        Cidades.CarregarDoDisco();
-        Repositorio.LimparRemocoesPendentes();
-        // Sync, queue, panel and extraction services receive getters instead of values, so they
-        // always see the current Api, user and office after a login or office change without being
-        // rebuilt.
-        Sync = new ServicoSincronizacao(() => Api, Repositorio,
-            () => (Config.UsuarioId, Config.CartorioId)) { Automatico = Config.SincronizarAutomaticamente };
-        Revisao = new ServicoRevisao(() => Api, Config, Repositorio, Sync);
-        Edicao = new ServicoEdicao(Repositorio, Sync);
-        Cadastro = new ServicoCadastro(() => Api, new ProcessadorSkia(), new RepositorioCadastros());
-        Painel = new ApiPainel(() => Api, () => Config.CartorioId);
-        PainelLocal = new ServicoPainel(() => Api, () => (Config.UsuarioId, Config.CartorioId, Config.UsuarioNome ?? ""));
-        Extracao = new ServicoExtracao(() => Api, () => Config.CartorioId);
-        Fila = new FilaCadastros(Cadastro, () => (Config.UsuarioId, Config.CartorioId));
-    }
-    public ServicoSincronizacao Sync { get; }
-    public ServicoRevisao Revisao { get; }
-    public ServicoEdicao Edicao { get; }
-    public ServicoCadastro Cadastro { get; }
-    public FilaCadastros Fila { get; }
-    public ApiPainel Painel { get; }
-    public ServicoPainel PainelLocal { get; }
-    public ServicoExtracao Extracao { get; }
-
-    private ApiVenus? _api;
-    public ApiVenus Api
-    {
-        get
-        {
-            // The server address is normalized before comparing, so a stored address that differs
-            // only in form does not rebuild the client; a changed server or token always yields a
-            // new ApiVenus on the next read.
-            var servidor = ApiVenus.NormalizarServidor(Config.Servidor);
-            if (_api == null || _api.Servidor != servidor || _api.Token != Config.Token)
-                _api = new ApiVenus(servidor, Config.Token);
-            return _api;
-        }
-    }
-
-    public void AplicarLogin(SessaoLogin s, string email)
-    {
-        Config.Token = s.Token;
-        Config.UsuarioId = s.UsuarioId;
-        Config.UsuarioNome = s.Nome;
-        Config.UsuarioPerfil = s.Perfil;
-        Config.PodeCadastrar = s.PodeCadastrar;
-        Config.UltimoEmail = email;
-        Config.Cartorios = s.Cartorios;
-        // If the saved office is not among the ones granted at login, it is replaced: the only
-        // office when there is exactly one, otherwise 0 so the user must choose.
-        if (s.Cartorios.All(c => c.Id != Config.CartorioId)) Config.CartorioId = s.Cartorios.Count == 1 ? s.Cartorios[0].Id : 0;
-        Config.Salvar();
-    }
-
-    public async Task SairAsync()
-    {
-        // Background services are stopped before logout so none of them issues a request with the
-        // token about to be invalidated.
-        Sync.Parar(); Fila.Parar(); Extracao.PararTodas(); PainelLocal.Parar();
-        await Api.LogoutAsync();
-        // Config.Sair runs only after LogoutAsync completes; if the logout call throws, local
-        // credentials are kept.
-        Config.Sair();
-    }
-
-    public void Encerrar()
-    {
-        // Saving may fail during shutdown; the error is swallowed so the services below are still
-        // stopped.
-        try { Config.Salvar(); } catch { }
-        Sync.Parar(); Fila.Parar(); Extracao.PararTodas(); PainelLocal.Parar();
-    }
-}
-
-public static class Dialogo
-{
-    private static Window CriarJanela(string titulo, double largura = 460)
-    {
-        var w = new Window
-        {
-            Title = titulo,
-            Width = largura,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-        };
-        Tema.Recurso(w, Window.BackgroundProperty, "Painel");
-        return w;
-    }
-
-    /// <summary>Diálogo modal. Retorna o índice do botão escolhido, ou -1 se a janela for fechada sem escolha.</summary>
-    public static async Task<int> Escolher(Window dono, string titulo, string texto, string tipo, params (string Texto, string? Estilo)[] botoes)
-    {
-        // Width estimate: about 8.2 px per character plus 44 px per button and 60 px margin; two
-        // buttons "Cancelar" and "Sim" give 65.6+44+24.6+44+60 ≈ 238, clamped up to 460. The cap
-        // of 720 lets long rows wrap in the WrapPanel.
-        double espacoBotoes = botoes.Sum(b => b.Texto.Length * 8.2 + 44) + 60;
-        var w = CriarJanela(titulo, Math.Clamp(espacoBotoes, 460, 720));
-        // Stays -1 when the window closes by Escape or the title bar, because only a button click
-        // assigns it.
-        int resultado = -1;
-        var (icone, cor) = tipo switch { "perigo" => ("✖", Tema.Perigo), "aviso" => ("!", Tema.Aviso), "sucesso" => ("✓", Tema.Sucesso), _ => ("i", Tema.Marca) };
-        var marca = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(20), Background = cor, Child = Ui.Texto(icone, 20, FontWeight.Bold, Brushes.White), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
-        ((TextBlock)marca.Child!).HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-        var rodape = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
-        for (int i = 0; i < botoes.Length; i++)
-        {
-            // Copy of the loop variable so each click handler records its own index.
-            int indice = i;
-            var b = Ui.Botao(botoes[i].Texto, () => { resultado = indice; w.Close(); }, botoes[i].Estilo);
-            b.MinWidth = 90;
-            b.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-            b.Margin = new Thickness(8, 8, 0, 0);
-            rodape.Children.Add(b);
-        }
-        var grade = Ui.Grade("Auto,*", "Auto,Auto");
-        grade.Margin = new Thickness(22, 20, 22, 18);
-        grade.Children.Add(Ui.Em(marca, 0, 0, 1));
-        var corpo = Ui.Coluna(6, Ui.Titulo(titulo, 16), Ui.Texto(texto, 13, quebra: TextWrapping.Wrap));
-        corpo.Margin = new Thickness(14, 0, 0, 0);
-        grade.Children.Add(Ui.Em(corpo, 1, 0, 1));
-        rodape.Margin = new Thickness(0, 10, 0, 0);
-        grade.Children.Add(Ui.Em(rodape, 0, 1, 2));
-        w.Content = grade;
-        w.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) w.Close(); };
-        await w.ShowDialog(dono);
-        return resultado;
-    }
-
-    public static Task Mensagem(Window dono, string titulo, string texto, string tipo = "info")
-        => Escolher(dono, titulo, texto, tipo, ("OK", "primario"));
 
     /// <summary>
-    /// The cancel button comes first, so index 1 is the confirm button; closing without choosing
-    /// gives -1 and therefore false.
+    /// Paleta (claro/escuro), cores e ícones por tipo de registro e estilos de botão.
     /// </summary>
-    public static async Task<bool> Confirmar(Window dono, string titulo, string texto, string sim = "Sim", string nao = "Cancelar", bool perigo = false)
-        => await Escolher(dono, titulo, texto, perigo ? "perigo" : "aviso", (nao, null), (sim, perigo ? "perigo" : "primario")) == 1;
-
-    /// <summary>Mensagem de erro traduzida: distingue falta de conexão de uma recusa do servidor.</summary>
-    public static Task Erro(Window dono, Exception e)
-        => Mensagem(dono, e is ErroApi { SemConexao: true } ? "Sem conexão" : "Não foi possível concluir", e.Message, "perigo");
-}
-
-/// <summary>Janela de progresso para operações lentas.</summary>
-public sealed class JanelaProgresso : Window
-{
-    public CancellationTokenSource Cancelamento { get; } = new();
-    private readonly TextBlock _etapa;
-    private readonly TextBlock _detalhe;
-    private readonly ProgressBar _barra;
-
-    public JanelaProgresso(string titulo, bool podeCancelar = true)
+    public static class Tema
     {
-        _etapa = Ui.Texto("", 13, FontWeight.SemiBold, quebra: TextWrapping.Wrap);
-        _detalhe = Ui.Secundario("", 12);
-        _barra = new ProgressBar { Minimum = 0, Maximum = 1, IsIndeterminate = true, Height = 8 };
+        // marca + semáforo + neutros
+        public static readonly Color CorMarca      = Color.Parse("#6366F1");
+        public static readonly Color CorMarcaEscura= Color.Parse("#4F46E5");
+        public static readonly Color CorSucesso    = Color.Parse("#10B981");
+        public static readonly Color CorAviso      = Color.Parse("#F59E0B");
+        public static readonly Color CorPerigo     = Color.Parse("#EF4444");
+        public static readonly Color CorInfo       = Color.Parse("#0EA5E9");
+        public static readonly Color CorNeutra     = Color.Parse("#8B90A7");
 
-        Title = titulo;
-        Width = 440;
-        SizeToContent = SizeToContent.Height;
-        CanResize = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        ShowInTaskbar = false;
-        Tema.Recurso(this, BackgroundProperty, "Painel");
+        public static readonly IBrush Marca        = new SolidColorBrush(CorMarca);
+        public static readonly IBrush MarcaEscura  = new SolidColorBrush(CorMarcaEscura);
+        /// <summary>
+        /// Repeats the hex values of CorSucesso, CorAviso, CorPerigo and CorInfo instead of
+        /// building on those fields; changing a colour means editing both places.
+        /// </summary>
+        public static readonly IBrush Sucesso      = new SolidColorBrush(Color.Parse("#10B981"));
+        public static readonly IBrush Aviso        = new SolidColorBrush(Color.Parse("#F59E0B"));
+        public static readonly IBrush Perigo       = new SolidColorBrush(Color.Parse("#EF4444"));
+        public static readonly IBrush Info         = new SolidColorBrush(Color.Parse("#0EA5E9"));
+        public static readonly IBrush Branco       = Brushes.White;
 
-        var cancelar = Ui.Botao("Cancelar", () => Cancelamento.Cancel());
-        cancelar.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
-        cancelar.IsVisible = podeCancelar;
-
-        var coluna = Ui.Coluna(10, Ui.Titulo(titulo, 16), _etapa, _barra, _detalhe, cancelar);
-        coluna.Margin = new Thickness(22);
-        Content = coluna;
-        // Closing the window by any route also cancels, so a running operation observing this
-        // token stops.
-        Closing += (_, _) => Cancelamento.Cancel();
-    }
-
-    public void Atualizar(ProgressoDownload p)
-    {
-        _etapa.Text = p.Etapa;
-        // With no known total the bar goes indeterminate and the detail text is cleared.
-        if (p.Total > 0)
+        /// <summary>
+        /// Matching is exact and case-sensitive: any other value, including null or lower case,
+        /// falls back to the brand colour, which doubles as the colour for births.
+        /// </summary>
+        public static Color CorTipo(string tipo) => tipo switch
         {
-            _barra.IsIndeterminate = false;
-            _barra.Maximum = p.Total;
-            _barra.Value = p.Feitos;
-            _detalhe.Text = $"{p.Feitos} de {p.Total} imagem(ns) · {Ui.Tamanho(p.Bytes)}";
-        }
-        else { _barra.IsIndeterminate = true; _detalhe.Text = ""; }
-    }
+            "CASAMENTO" => Color.Parse("#EC4899"),
+            "OBITO"     => Color.Parse("#64748B"),
+            _           => CorMarca,
+        };
 
-    /// <summary>Progresso de bytes, para downloads com tamanho conhecido antecipadamente.</summary>
-    public void Bytes(string etapa, long baixados, long total)
-    {
-        _etapa.Text = etapa;
-        if (total > 0)
+        /// <summary>
+        /// Path data assumes a 24 by 24 box. Unknown types, including null, get the book shape, so
+        /// the caller never receives null.
+        /// </summary>
+        public static string IconeTipo(string tipo) => tipo switch
         {
-            _barra.IsIndeterminate = false;
-            _barra.Maximum = total;
-            _barra.Value = baixados;
-            // Percentage is only computed when total is above zero, which avoids division by zero;
-            // e.g. 512 of 2048 bytes shows 25%.
-            _detalhe.Text = $"{Ui.Tamanho(baixados)} de {Ui.Tamanho(total)} · {100.0 * baixados / total:0}%";
-        }
-        else { _barra.IsIndeterminate = true; _detalhe.Text = Ui.Tamanho(baixados); }
-    }
+            "CASAMENTO" => "M3,14 A5,5 0 1,0 13,14 A5,5 0 1,0 3,14 M11,10 A5,5 0 1,0 21,10 A5,5 0 1,0 11,10",
+            "OBITO"     => "M12,3 L12,21 M7,8 L17,8",
+            _           => "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7",
+        };
 
-    /// <summary>Troca o texto da etapa e deixa a barra indeterminada, sem detalhe.</summary>
-    public void Etapa(string texto) { _etapa.Text = texto; _barra.IsIndeterminate = true; _detalhe.Text = ""; }
+        public static void Aplicar(Application app)
+        {
+            // theme variants (claro/escuro)
+            var clr = new ResourceDictionary
+            {
+                ["Fundo"] = new SolidColorBrush(Color.Parse("#F4F5FB")),
+                ["Painel"] = new SolidColorBrush(Color.Parse("#FFFFFF")),
+                ["PainelAlt"] = new SolidColorBrush(Color.Parse("#F8F9FD")),
+                ["Borda"] = new SolidColorBrush(Color.Parse("#E3E5F0")),
+                ["TextoSecundario"] = new SolidColorBrush(Color.Parse("#6B7085")),
+                ["Realce"] = new SolidColorBrush(Color.Parse("#EEF0FF")),
+                ["FundoAviso"] = new SolidColorBrush(Color.Parse("#FFF7E6")),
+                ["FundoPerigo"] = new SolidColorBrush(Color.Parse("#FEECEC")),
+                ["FundoInfo"] = new SolidColorBrush(Color.Parse("#E8F6FD")),
+                ["FundoImagem"] = new SolidColorBrush(Color.Parse("#E7E9F2")),
+                ["Texto"] = new SolidColorBrush(Color.Parse("#1E2235")),
+                ["Hover"] = new SolidColorBrush(Color.Parse("#F1F2FA")),
+                ["Trilho"] = new SolidColorBrush(Color.Parse("#E6E8F2")),
+                ["Lateral"] = new SolidColorBrush(Color.Parse("#FBFBFE")),
+            };
+            var escuro = new ResourceDictionary
+            {
+                ["Fundo"] = new SolidColorBrush(Color.Parse("#0F1222")),
+                ["Painel"] = new SolidColorBrush(Color.Parse("#171B2E")),
+                ["PainelAlt"] = new SolidColorBrush(Color.Parse("#1C2136")),
+                ["Borda"] = new SolidColorBrush(Color.Parse("#2A3050")),
+                ["TextoSecundario"] = new SolidColorBrush(Color.Parse("#9AA0B8")),
+                ["Realce"] = new SolidColorBrush(Color.Parse("#262B52")),
+                ["FundoAviso"] = new SolidColorBrush(Color.Parse("#3A2E12")),
+                ["FundoPerigo"] = new SolidColorBrush(Color.Parse("#3B1A1F")),
+                ["FundoInfo"] = new SolidColorBrush(Color.Parse("#12303F")),
+                ["FundoImagem"] = new SolidColorBrush(Color.Parse("#0B0D18")),
+                ["Texto"] = new SolidColorBrush(Color.Parse("#E8EAF6")),
+                ["Hover"] = new SolidColorBrush(Color.Parse("#1F2440")),
+                ["Trilho"] = new SolidColorBrush(Color.Parse("#262B45")),
+                ["Lateral"] = new SolidColorBrush(Color.Parse("#131729")),
+            };
+            // Brushes looked up by key through Recurso or a dynamic resource switch between these
+            // two dictionaries when the theme variant changes; both must keep the same set of
+            // keys, or a key present in only one stays unresolved in the other variant.
+            app.Resources.ThemeDictionaries[ThemeVariant.Light] = clr;
+            app.Resources.ThemeDictionaries[ThemeVariant.Dark] = escuro;
+
+            // cores de botão
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("primario"))
+            {
+                Setters = { new Setter(TemplatedControl.BackgroundProperty, Marca),
+                            new Setter(TemplatedControl.ForegroundProperty, Branco),
+                            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold) },
+            });
+            // hover: marca escurecida com texto branco
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("primario").Class(":pointerover")
+                .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
+            { Setters = { new Setter(ContentPresenter.BackgroundProperty, MarcaEscura),
+                          new Setter(ContentPresenter.ForegroundProperty, Branco) } });
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("perigo"))
+            {
+                Setters = { new Setter(TemplatedControl.BackgroundProperty, Perigo),
+                            new Setter(TemplatedControl.ForegroundProperty, Branco) },
+            });
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("sucesso"))
+            {
+                Setters = { new Setter(TemplatedControl.BackgroundProperty, Sucesso),
+                            new Setter(TemplatedControl.ForegroundProperty, Branco),
+                            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold) },
+            });
+            // Later styles win over earlier ones when specificity is equal, so this base Button
+            // style fixes only corner radius and padding; it sets no colours that could override
+            // the primario, perigo or sucesso classes.
+            app.Styles.Add(new Style(x => x.OfType<Button>())
+            {
+                Setters = { new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(7)),
+                            new Setter(TemplatedControl.PaddingProperty, new Avalonia.Thickness(12, 6)) },
+            });
+            // fantasma: face flat, sem fundo e sem borda
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("fantasma"))
+            {
+                Setters = { new Setter(TemplatedControl.BackgroundProperty, Brushes.Transparent),
+                            new Setter(TemplatedControl.BorderThicknessProperty, new Avalonia.Thickness(0)) },
+            });
+
+            // chip: pílula; chip.ativo preenche em Marca, texto Branco
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("chip"))
+            {
+                Setters = { new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(16)),
+                            new Setter(TemplatedControl.PaddingProperty, new Avalonia.Thickness(14,5)),
+                            new Setter(TemplatedControl.FontSizeProperty, 12.5) },
+            });
+            // Two classes make this selector more specific than the plain chip style, so it wins
+            // whatever order they are added in.
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("chip").Class("ativo"))
+            {
+                Setters = { new Setter(TemplatedControl.BackgroundProperty, Marca),
+                            new Setter(TemplatedControl.ForegroundProperty, Branco) },
+            });
+            // Fluent's pointerover state paints the inner ContentPresenter, not the Button itself,
+            // so a setter on Button.Background would be hidden on hover; aiming at
+            // PART_ContentPresenter keeps an active chip filled with MarcaEscura and white text
+            // while hovered.
+            app.Styles.Add(new Style(x => x.OfType<Button>().Class("chip").Class("ativo").Class(":pointerover")
+                .Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"))
+            { Setters = { new Setter(ContentPresenter.BackgroundProperty, MarcaEscura),
+                          new Setter(ContentPresenter.ForegroundProperty, Branco) } });
+
+            app.Styles.Add(new Style(x => x.OfType<TextBox>())
+            {
+                Setters = { new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(6)) },
+            });
+        }
+
+        /// <summary>
+        /// Binds to the resource observable instead of reading the value once, so the control picks
+        /// up the new brush when the theme variant or the resource dictionary changes. Returns the
+        /// same control so calls can be chained while building a tree in code.
+        /// </summary>
+        public static T Recurso<T>(this T controle, AvaloniaProperty propriedade, string chave)
+            where T : Control
+        {
+            controle.Bind(propriedade, controle.GetResourceObservable(chave));
+            return controle;
+        }
+    }
 }
