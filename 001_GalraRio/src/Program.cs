@@ -89,9 +89,9 @@ namespace GalraRio
         /// </summary>
         public static string IconeTipo(string tipo) => tipo switch
         {
-            "CASAMENTO" => "M3,14 A5,5 0 1,0 13,14 A5,5 0 1,0 3,14 M11,10 A5,5 0 1,0 21,10 A5,5 0 1,0 11,10",
-            "OBITO"     => "M12,3 L12,21 M7,8 L17,8",
-            _           => "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7",
+            "CASAMENTO" => Icones.Aliancas,
+            "OBITO"     => Icones.Cruz,
+            _           => Icones.Livro,
         };
 
         public static void Aplicar(Application app)

@@ -86,7 +86,7 @@ public sealed class JanelaFila : Window
         if (itens.Count == 0)
         {
             var vazio = Ui.Coluna(8,
-                Icones.Selo("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", Tema.CorSucesso, 48),
+                Icones.Selo(Icones.CheckCirculo, Tema.CorSucesso, 48),
                 Ui.Secundario("Nenhum envio na fila."));
             vazio.HorizontalAlignment = HorizontalAlignment.Center;
             // Each child is centered too, so the icon and the text line up under the centered
@@ -116,20 +116,20 @@ public sealed class JanelaFila : Window
             cabec.Children.Add(Ui.Em(textos, 1, 0, 1));
             var acoes = Ui.Linha(4);
             if (i.Ativo)
-                acoes.Children.Add(Ui.BotaoIcone("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", "Pausar", () => _ctx.Fila.Pausar(id)));
+                acoes.Children.Add(Ui.BotaoIcone(Icones.Relogio, "Pausar", () => _ctx.Fila.Pausar(id)));
             // Continue and remove are offered only for paused or failed items, and pause only
             // while the item is active.
             if (i.Fase is FaseFila.Pausado or FaseFila.Erro)
-                acoes.Children.Add(Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Continuar", () => _ctx.Fila.Continuar(id)));
+                acoes.Children.Add(Ui.BotaoIcone(Icones.Atualizar, "Continuar", () => _ctx.Fila.Continuar(id)));
             if (i.Fase is FaseFila.Pausado or FaseFila.Erro)
-                acoes.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => _ctx.Fila.Remover(id), "fantasma",
+                acoes.Children.Add(Ui.BotaoIcone(Icones.Fechar, null, () => _ctx.Fila.Remover(id), "fantasma",
                     "Tirar da fila (o cadastro continua guardado neste computador)"));
             // A finished item without a positive LivroId gets no open button, since no web address
             // can be built for it.
             if (i.Fase == FaseFila.Concluido && i.LivroId > 0)
             {
                 var item = i;
-                acoes.Children.Add(Ui.BotaoIcone("M14,4 L20,4 L20,10 M20,4 L11,13 M18,14 L18,20 L4,20 L4,6 L10,6",
+                acoes.Children.Add(Ui.BotaoIcone(Icones.Externo,
                     "Abrir no Vênus", () => JanelaPrincipal.AbrirNavegador(
                         JanelaNovoLivro.UrlWeb(ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), item.Config, item.LivroId))));
             }
@@ -141,15 +141,15 @@ public sealed class JanelaFila : Window
 
     private static Border Pilula(ItemFila i) => i.Fase switch
     {
-        FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-        FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-        FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-        FaseFila.Enviando => Ui.Pilula("Enviando", Tema.CorMarca, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
-        FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-        FaseFila.SemConexao => Ui.Pilula("Sem conexão — tentando de novo", Tema.CorAviso, "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21"),
-        FaseFila.Pausado => Ui.Pilula("Pausado", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-        FaseFila.Erro => Ui.Pilula("Parou com erro", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"),
-        _ => Ui.Pilula("Enviado", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7"),
+        FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, Icones.Relogio),
+        FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, Icones.Computador),
+        FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, Icones.Relogio),
+        FaseFila.Enviando => Ui.Pilula("Enviando", Tema.CorMarca, Icones.Enviar),
+        FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), Icones.Computador),
+        FaseFila.SemConexao => Ui.Pilula("Sem conexão — tentando de novo", Tema.CorAviso, Icones.SemConexao),
+        FaseFila.Pausado => Ui.Pilula("Pausado", Tema.CorNeutra, Icones.Relogio),
+        FaseFila.Erro => Ui.Pilula("Parou com erro", Tema.CorPerigo, Icones.Alerta),
+        _ => Ui.Pilula("Enviado", Tema.CorSucesso, Icones.Check),
     };
 
     /// <summary>Atualiza barra, etapa e detalhe de uma linha.</summary>

@@ -179,7 +179,7 @@ public sealed class JanelaNovoLivro : Window
                 Background = new SolidColorBrush(feito || atual ? cor : Color.FromArgb(51, cor.R, cor.G, cor.B)),
                 Child = feito
                     // Concluído: check — sem número por cima do verde.
-                    ? Icones.Criar("M5,12.5 L10,17.5 L19,7", 14, Tema.Branco, 3)
+                    ? Icones.Criar(Icones.Check, 14, Tema.Branco, 3)
                     : Ui.Texto(numero.ToString(), 12, FontWeight.Bold, atual ? Tema.Branco : new SolidColorBrush(cor), TextWrapping.NoWrap),
             };
             if (bolha.Child is TextBlock tb) tb.HorizontalAlignment = HorizontalAlignment.Center;
@@ -368,9 +368,9 @@ public sealed class JanelaNovoLivro : Window
             // Um cartão clicável por modo.
             foreach (var (id, rotulo, caminho) in new[]
             {
-                ("normal", "Normal", "M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z"),
-                ("livre", "Modo livre", "M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51"),
-                ("pdf", "PDF único", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
+                ("normal", "Normal", Icones.Grade),
+                ("livre", "Modo livre", Icones.Imagem),
+                ("pdf", "PDF único", Icones.Arquivo),
             })
             {
                 var b = Ui.BotaoIcone(caminho, rotulo, () => { modo = id; DesenharModos(); },
@@ -397,7 +397,7 @@ public sealed class JanelaNovoLivro : Window
         var continuar = new Button();
         // The button is reassigned so the lambda captures the real button and can disable it while
         // the work runs.
-        continuar = Ui.BotaoIcone("M5,12 L19,12 M13,6 L19,12 L13,18", "Continuar", async () =>
+        continuar = Ui.BotaoIcone(Icones.Seta, "Continuar", async () =>
         {
             ConfigurarExtracao();
             var problemas = _cfg.Validar();
@@ -522,7 +522,7 @@ public sealed class JanelaNovoLivro : Window
         // Book data can only be edited while the book does not exist on the server yet, that is,
         // while LivroId is 0.
         if (_c == null || _c.LivroId == 0)
-            resumo.Children.Add(Ui.Em(Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Editar dados", () => MostrarDados(), "fantasma"), coluna: 2));
+            resumo.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Voltar, "Editar dados", () => MostrarDados(), "fantasma"), coluna: 2));
         conteudo.Add(Ui.Cartao(resumo, 14));
 
         if (_c is { LivroId: > 0 })
@@ -534,9 +534,9 @@ public sealed class JanelaNovoLivro : Window
             var trilho = new UniformGrid { Columns = 3 };
             foreach (var (id, rotulo, caminho) in new (string, string, string)[]
                      {
-                         ("pdf", "PDF", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
-                         ("imagens", "Imagens", "M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51"),
-                         ("manual", "Termo a termo", "M12,5 L12,19 M5,12 L19,12"),
+                         ("pdf", "PDF", Icones.Arquivo),
+                         ("imagens", "Imagens", Icones.Imagem),
+                         ("manual", "Termo a termo", Icones.Mais),
                      })
             {
                 var botao = Ui.BotaoIcone(caminho, rotulo, async () =>
@@ -577,7 +577,7 @@ public sealed class JanelaNovoLivro : Window
         string rotulo = _cfg.PdfUnico ? "Um único PDF com o livro inteiro."
             : (pdf ? "Um ou mais PDFs — são juntados na ordem da lista, como na web."
                    : "JPG, PNG, WEBP, BMP ou TIFF (TIFF com várias páginas conta cada uma). Ficam em ordem natural do nome (pag2 antes de pag10); dá para reordenar.");
-        var icone = pdf ? "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17" : "M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51";
+        var icone = pdf ? Icones.Arquivo : Icones.Imagem;
 
         var soltar = new Border
         {
@@ -588,7 +588,7 @@ public sealed class JanelaNovoLivro : Window
                 Icones.Selo(icone, Tema.CorMarca, 48),
                 Ui.Texto(pdf ? "Arraste o PDF aqui" : "Arraste as imagens aqui", 14, FontWeight.SemiBold),
                 Ui.Secundario(rotulo, 11.5),
-                Ui.BotaoIcone("M3,6 L3,19 L21,19 L21,8 L11,8 L9,6 Z", "Escolher arquivos…", () => EscolherArquivosAsync(pdf))),
+                Ui.BotaoIcone(Icones.Pasta, "Escolher arquivos…", () => EscolherArquivosAsync(pdf))),
         };
         foreach (Control c in ((StackPanel)soltar.Child).Children)
         {
@@ -629,8 +629,8 @@ public sealed class JanelaNovoLivro : Window
                 // size.
                 _paginasPorArquivo.TryGetValue(caminho, out int n);
                 var linha = Ui.Grade("Auto,*,Auto");
-                linha.Children.Add(Ui.Em(Icones.Criar(ServicoCadastro.EhPdf(caminho) ? "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"
-                    : "M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51", 18, null, 2)));
+                linha.Children.Add(Ui.Em(Icones.Criar(ServicoCadastro.EhPdf(caminho) ? Icones.Arquivo
+                    : Icones.Imagem, 18, null, 2)));
                 var nome = Ui.Texto(Path.GetFileName(caminho), 13, null, null, TextWrapping.NoWrap);
                 nome.TextTrimming = TextTrimming.CharacterEllipsis;
                 var detalhes = Ui.Secundario((n > 0 ? $"{n} página(s) · " : "") + Ui.Tamanho(TamanhoArquivo(caminho)), 11);
@@ -641,16 +641,16 @@ public sealed class JanelaNovoLivro : Window
                 var acoes = Ui.Linha(4);
                 if (_arquivos.Count > 1)
                 {
-                    var acima = Ui.BotaoIcone("M6,15 L12,9 L18,15", null, () => Mover(indice, -1), "fantasma", "Mover para cima");
+                    var acima = Ui.BotaoIcone(Icones.Cima, null, () => Mover(indice, -1), "fantasma", "Mover para cima");
                     acima.IsEnabled = indice > 0;
-                    var abaixo = Ui.BotaoIcone("M6,9 L12,15 L18,9", null, () => Mover(indice, +1), "fantasma", "Mover para baixo");
+                    var abaixo = Ui.BotaoIcone(Icones.Baixo, null, () => Mover(indice, +1), "fantasma", "Mover para baixo");
                     abaixo.IsEnabled = indice < _arquivos.Count - 1;
                     acoes.Children.Add(acima);
                     acoes.Children.Add(abaixo);
                 }
                 // Only the list entry is removed. Its page count stays cached, so adding the same
                 // file again does not count it a second time.
-                acoes.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { _arquivos.RemoveAt(indice); RenderizarConteudo(); }, "fantasma", "Tirar da lista"));
+                acoes.Children.Add(Ui.BotaoIcone(Icones.Fechar, null, () => { _arquivos.RemoveAt(indice); RenderizarConteudo(); }, "fantasma", "Tirar da lista"));
                 linha.Children.Add(Ui.Em(acoes, coluna: 2));
 
                 var card = new Border
@@ -682,7 +682,7 @@ public sealed class JanelaNovoLivro : Window
         painel.Children.Add(Ui.Secundario("A preparação (conversão e recorte) é feita neste computador e o envio só começa com o livro inteiro pronto — tudo em segundo plano: pode fechar esta janela e cadastrar o próximo livro.", 11));
 
         var sair = Ui.Botao("Fechar", Close);
-        var preparar = Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", "Preparar e enviar", () => PrepararAsync(), "primario",
+        var preparar = Ui.BotaoIcone(Icones.Enviar, "Preparar e enviar", () => PrepararAsync(), "primario",
             "Prepara no computador e envia ao Vênus em segundo plano");
         // Preparing is allowed only once every file in the list has a page count, so the
         // background counting must finish first.
@@ -808,12 +808,12 @@ public sealed class JanelaNovoLivro : Window
             {
                 int k = i;
                 var linha = Ui.Grade("Auto,*,Auto");
-                linha.Children.Add(Ui.Em(Icones.Criar("M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51", 16, null, 2)));
+                linha.Children.Add(Ui.Em(Icones.Criar(Icones.Imagem, 16, null, 2)));
                 var nome = Ui.Texto((k == 0 ? "Frente: " : k == 1 ? "Verso: " : $"Extra {k - 1}: ") + Path.GetFileName(imagens[k]), 12.5, null, null, TextWrapping.NoWrap);
                 nome.TextTrimming = TextTrimming.CharacterEllipsis;
                 nome.Margin = new Thickness(8, 0);
                 linha.Children.Add(Ui.Em(nome, coluna: 1));
-                linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { imagens.RemoveAt(k); DesenharImagens(); }, "fantasma"), coluna: 2));
+                linha.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Fechar, null, () => { imagens.RemoveAt(k); DesenharImagens(); }, "fantasma"), coluna: 2));
                 listaImagens.Children.Add(linha);
             }
             if (imagens.Count == 0) listaImagens.Children.Add(Ui.Secundario("Nenhuma imagem escolhida.", 11.5));
@@ -842,7 +842,7 @@ public sealed class JanelaNovoLivro : Window
         var folha = new TextBox { Text = _ultimaFolhaManual ?? (enviados.Count > 0 ? enviados[^1].Folha : _cfg.FolhaInicial.ToString()) };
 
         var adicionar = new Button();
-        adicionar = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Adicionar termo", async () =>
+        adicionar = Ui.BotaoIcone(Icones.Mais, "Adicionar termo", async () =>
         {
             erro.IsVisible = false;
             adicionar.IsEnabled = false;
@@ -868,7 +868,7 @@ public sealed class JanelaNovoLivro : Window
         DesenharImagens();
         var painel = Ui.Coluna(12,
             Par(Campo("Número do termo *", numero), Campo("Folha", folha)),
-            Campo("Imagens *", Ui.Coluna(6, listaImagens, Ui.BotaoIcone("M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51", "Escolher imagens…", () => EscolherAsync())),
+            Campo("Imagens *", Ui.Coluna(6, listaImagens, Ui.BotaoIcone(Icones.Imagem, "Escolher imagens…", () => EscolherAsync())),
                 "A primeira é a frente; a segunda, o verso; as demais ficam como extras."),
             erro,
             adicionar);
@@ -882,13 +882,13 @@ public sealed class JanelaNovoLivro : Window
             foreach (var t in enviados.AsEnumerable().Reverse().ToList())
             {
                 var linha = Ui.Grade("Auto,*,Auto");
-                linha.Children.Add(Ui.Em(Icones.Criar(t.Enviado ? "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9" : "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", 15,
+                linha.Children.Add(Ui.Em(Icones.Criar(t.Enviado ? Icones.CheckCirculo : Icones.Computador, 15,
                     t.Enviado ? Tema.Sucesso : null, 2)));
                 var texto = Ui.Texto($"Termo {t.Numero} · folha {(t.Folha.Length > 0 ? t.Folha : "—")} · {t.Imagens.Count} imagem(ns)", 12.5);
                 texto.Margin = new Thickness(8, 0);
                 linha.Children.Add(Ui.Em(texto, coluna: 1));
                 if (!t.Enviado)
-                    linha.Children.Add(Ui.Em(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", null, () => { _ctx.Cadastro.RemoverTermoManual(_c!, t); RenderizarConteudo(); }, "fantasma", "Tirar do livro"), coluna: 2));
+                    linha.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Fechar, null, () => { _ctx.Cadastro.RemoverTermoManual(_c!, t); RenderizarConteudo(); }, "fantasma", "Tirar do livro"), coluna: 2));
                 lista.Children.Add(linha);
             }
             listaTermos.Children.Add(lista);
@@ -896,7 +896,7 @@ public sealed class JanelaNovoLivro : Window
         if (enviados.Count > 0) listaTermos.Children.Add(PainelExtracao());
 
         var sair = Ui.Botao("Fechar", Close);
-        var concluir = Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", enviados.Count > 0 ? $"Enviar ao Vênus ({enviados.Count})" : "Enviar ao Vênus", () => ColocarNaFila(true), "primario");
+        var concluir = Ui.BotaoIcone(Icones.Enviar, enviados.Count > 0 ? $"Enviar ao Vênus ({enviados.Count})" : "Enviar ao Vênus", () => ColocarNaFila(true), "primario");
         concluir.IsEnabled = enviados.Count > 0;
         Rodape(sair, concluir);
         return listaTermos;
@@ -972,13 +972,13 @@ public sealed class JanelaNovoLivro : Window
         var etapa = Ui.Texto("", 14, FontWeight.SemiBold);
         var barra = new ProgressBar { Minimum = 0, Maximum = 1, Height = 8 };
         var detalhe = Ui.Secundario("");
-        var pausar = Ui.BotaoIcone("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", "Pausar", () => _ctx.Fila.Pausar(id));
-        var continuar = Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Continuar", () => _ctx.Fila.Continuar(id), "primario");
-        var cadastrarOutro = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Cadastrar outro livro", () => { AbrirOutro = true; Close(); }, "primario");
+        var pausar = Ui.BotaoIcone(Icones.Relogio, "Pausar", () => _ctx.Fila.Pausar(id));
+        var continuar = Ui.BotaoIcone(Icones.Atualizar, "Continuar", () => _ctx.Fila.Continuar(id), "primario");
+        var cadastrarOutro = Ui.BotaoIcone(Icones.Mais, "Cadastrar outro livro", () => { AbrirOutro = true; Close(); }, "primario");
         var sair = Ui.Botao("Fechar", Close);
 
         _area.Content = Ui.Cartao(Ui.Coluna(12,
-            Ui.Linha(12, Icones.Selo("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", Tema.CorMarca, 44), Ui.Coluna(2, Ui.Texto(TituloLivro, 16, FontWeight.Bold), Ui.Secundario("Na fila de envio em segundo plano"))),
+            Ui.Linha(12, Icones.Selo(Icones.Enviar, Tema.CorMarca, 44), Ui.Coluna(2, Ui.Texto(TituloLivro, 16, FontWeight.Bold), Ui.Secundario("Na fila de envio em segundo plano"))),
             etapa, barra, detalhe,
             Ui.Faixa("Pode fechar esta janela e cadastrar o próximo livro: a preparação e o envio continuam em segundo plano. O andamento fica no botão de envios no topo e no cartão do livro. Se fechar o app, continua quando abrir de novo.", "info")), 20);
 
@@ -1072,7 +1072,7 @@ public sealed class JanelaNovoLivro : Window
         };
 
         var painel = Ui.Coluna(12,
-            Ui.Linha(12, Icones.Selo("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", Tema.CorSucesso, 48),
+            Ui.Linha(12, Icones.Selo(Icones.CheckCirculo, Tema.CorSucesso, 48),
                 Ui.Coluna(2, Ui.Texto("Livro pronto neste computador", 18, FontWeight.Bold), Ui.Secundario(TituloLivro, 12.5))),
             Ui.Texto(origem, 13),
             Ui.Secundario("Ocupa " + Ui.Tamanho(c.TamanhoEmDisco()) + " neste computador (apagado depois do envio).", 11.5));
@@ -1088,12 +1088,12 @@ public sealed class JanelaNovoLivro : Window
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
         };
         var botoes = new List<Button> { Ui.Botao("Fechar", Close) };
-        if (c.LivroId == 0) botoes.Add(Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Editar dados", () => MostrarDados()));
+        if (c.LivroId == 0) botoes.Add(Ui.BotaoIcone(Icones.Voltar, "Editar dados", () => MostrarDados()));
         // Conferência dos recortes para o que não foi cadastrado termo a termo.
         if (c.Origem != OrigemCadastro.Manual)
-            botoes.Add(Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Conferir recortes", async () => await new JanelaConferencia(c).ShowDialog(this)));
+            botoes.Add(Ui.BotaoIcone(Icones.Busca, "Conferir recortes", async () => await new JanelaConferencia(c).ShowDialog(this)));
         // O envio segue em segundo plano.
-        botoes.Add(Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", c.Estado == EstadoCadastro.Enviando ? "Continuar envio" : "Enviar em segundo plano", () => ColocarNaFila(true), "primario"));
+        botoes.Add(Ui.BotaoIcone(Icones.Enviar, c.Estado == EstadoCadastro.Enviando ? "Continuar envio" : "Enviar em segundo plano", () => ColocarNaFila(true), "primario"));
         Rodape(botoes.ToArray());
     }
 
@@ -1104,16 +1104,16 @@ public sealed class JanelaNovoLivro : Window
         var c = _c!;
         MarcarPasso(c.Pronto ? 4 : 3);
         var painel = Ui.Coluna(12,
-            Ui.Linha(12, Icones.Selo("M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17", Tema.CorAviso, 44), Ui.Texto(titulo, 16, FontWeight.Bold)),
+            Ui.Linha(12, Icones.Selo(Icones.Alerta, Tema.CorAviso, 44), Ui.Texto(titulo, 16, FontWeight.Bold)),
             Ui.Texto(texto, 13),
             Ui.Secundario("Nada se perde: o cadastro fica guardado neste computador e aparece na lista de livros para continuar depois.", 11.5));
         _area.Content = Ui.Cartao(painel, 20);
         var botoes = new List<Button> { Ui.Botao("Fechar", Close) };
         // Só há o que trocar quando nada foi enviado e a origem aceita outros arquivos.
         if (c.PaginasEnviadas == 0 && c.Origem != OrigemCadastro.Manual) botoes.Add(Ui.Botao("Trocar arquivos", () => MostrarConteudo()));
-        if (c.LivroId == 0) botoes.Add(Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Editar dados", () => MostrarDados()));
-        if (c.Origem != OrigemCadastro.Manual && c.Pronto) botoes.Add(Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Conferir recortes", async () => await new JanelaConferencia(c).ShowDialog(this)));
-        botoes.Add(Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Continuar em segundo plano", () => ColocarNaFila(true), "primario"));
+        if (c.LivroId == 0) botoes.Add(Ui.BotaoIcone(Icones.Voltar, "Editar dados", () => MostrarDados()));
+        if (c.Origem != OrigemCadastro.Manual && c.Pronto) botoes.Add(Ui.BotaoIcone(Icones.Busca, "Conferir recortes", async () => await new JanelaConferencia(c).ShowDialog(this)));
+        botoes.Add(Ui.BotaoIcone(Icones.Atualizar, "Continuar em segundo plano", () => ColocarNaFila(true), "primario"));
         Rodape(botoes.ToArray());
     }
 
@@ -1141,7 +1141,7 @@ public sealed class JanelaNovoLivro : Window
                     : " Para extrair os dados, use \"Extrair com IA\" no cartão do livro (ou abra o livro no Vênus).");
 
         var painel = Ui.Coluna(12,
-            Ui.Linha(12, Icones.Selo("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", Tema.CorSucesso, 48), Ui.Texto("Livro enviado", 18, FontWeight.Bold)),
+            Ui.Linha(12, Icones.Selo(Icones.CheckCirculo, Tema.CorSucesso, 48), Ui.Texto("Livro enviado", 18, FontWeight.Bold)),
             Ui.Texto(TituloLivro, 14, FontWeight.SemiBold),
             Ui.Texto(destino, 13),
             Ui.Secundario("Os arquivos preparados foram apagados deste computador.", 11.5));
@@ -1152,8 +1152,8 @@ public sealed class JanelaNovoLivro : Window
         _area.Content = Ui.Cartao(painel, 20);
         Rodape(
             Ui.Botao("Concluir", Close),
-            Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Cadastrar outro livro", () => { AbrirOutro = true; Close(); }),
-            Ui.BotaoIcone("M14,4 L20,4 L20,10 M20,4 L11,13 M18,14 L18,20 L4,20 L4,6 L10,6", "Abrir no Vênus", () => { AbrirNoVenus(); Close(); }, "primario"));
+            Ui.BotaoIcone(Icones.Mais, "Cadastrar outro livro", () => { AbrirOutro = true; Close(); }),
+            Ui.BotaoIcone(Icones.Externo, "Abrir no Vênus", () => { AbrirNoVenus(); Close(); }, "primario"));
     }
 
     /// <summary>Abre o livro no Vênus, na página certa para o tipo do livro.</summary>

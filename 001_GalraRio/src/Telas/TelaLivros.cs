@@ -91,12 +91,12 @@ public sealed class TelaLivros : UserControl
         _busca = new TextBox { Watermark = "Buscar por número, ano ou descrição…", MinWidth = 220 };
         _busca.InnerLeftContent = new Border {
             Padding = new Thickness(10, 0, 0, 0),
-            Child = Icones.Criar("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", 16, null, 2)
+            Child = Icones.Criar(Icones.Busca, 16, null, 2)
         };
         _busca.TextChanged += (_, _) => Renderizar();
-        var atualizar = Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Atualizar", async () => await CarregarAsync(), null,
+        var atualizar = Ui.BotaoIcone(Icones.Atualizar, "Atualizar", async () => await CarregarAsync(), null,
             "Busca a lista de livros no Vênus");
-        _novoLivro = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Novo livro", async () => await NovoLivroAsync(), "primario",
+        _novoLivro = Ui.BotaoIcone(Icones.Mais, "Novo livro", async () => await NovoLivroAsync(), "primario",
             "Cadastra um livro no Vênus a partir de PDF ou imagens (só administradores)");
         _novoLivro.IsVisible = false;
 
@@ -213,7 +213,7 @@ public sealed class TelaLivros : UserControl
         {
             var p = local.Extrator.Situacao;
             return Ui.Pilula($"Extraindo pelo app · {p.Feitos} de {p.Total}", Color.Parse("#8B5CF6"),
-                "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19");
+                Icones.Computador);
         }
 
         // Senão, o estado que veio do Vênus.
@@ -224,15 +224,15 @@ public sealed class TelaLivros : UserControl
                         // Fracao is a 0 to 1 value, so 0.42 appears as "42%". The label depends on
                         // whether the server job is a mapping or an extraction.
                         return Ui.Pilula($"{(tr.Tipo == "mapeamento" ? "Mapeando" : "Extraindo")} no servidor · {tr.Fracao * 100:0}%",
-                Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19");
+                Color.Parse("#8B5CF6"), Icones.Computador);
         }
 
         // Terminou com falhas e não há nada mais a fazer (sem pendentes).
         if (e.Erros > 0 && e.Pendentes == 0)
             return Ui.Pilula($"{e.Erros} termo(s) com erro na IA", Tema.CorPerigo,
-                "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17");
+                Icones.Alerta);
         if (e.AProcessar > 0)
-            return Ui.Pilula($"{e.AProcessar} termo(s) a extrair", Tema.CorAviso, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19");
+            return Ui.Pilula($"{e.AProcessar} termo(s) a extrair", Tema.CorAviso, Icones.Computador);
         return null;
     }
 
@@ -253,7 +253,7 @@ public sealed class TelaLivros : UserControl
         var exportacaoTitulo = Ui.Texto("EXPORTAÇÃO", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
         exportacaoTitulo.Margin = new Thickness(12, 16, 0, 4);
         _menuExportacao.Children.Add(exportacaoTitulo);
-        _menuExportacao.Children.Add(ItemMenu("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", "Carga XML", null, false,
+        _menuExportacao.Children.Add(ItemMenu(Icones.Arquivo, "Carga XML", null, false,
             () => _janela.MostrarCarga(), Tema.CorMarca));
         _menuExportacao.IsVisible = _ctx.PodeCargaXml;
         cabecaLocal.Children.Add(Ui.Coluna(0, cab, _menuTipos, cab2, _menuLocal, _menuExportacao));
@@ -316,15 +316,15 @@ public sealed class TelaLivros : UserControl
         var pendentes = locais.Sum(l => l.Pendentes);
         var conflitos = locais.Sum(l => l.Conflitos);
         _menuLocal.Children.Clear();
-        _menuLocal.Children.Add(ItemMenu("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", "Livros baixados", baixados, _filtro == "baixados",
+        _menuLocal.Children.Add(ItemMenu(Icones.Computador, "Livros baixados", baixados, _filtro == "baixados",
             () => { _filtro = _filtro == "baixados" ? "todos" : "baixados"; Renderizar(); }, Tema.CorInfo));
-        _menuLocal.Children.Add(ItemMenu("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", "Aguardando envio", pendentes, false,
+        _menuLocal.Children.Add(ItemMenu(Icones.Enviar, "Aguardando envio", pendentes, false,
             async () => await _janela.EnviarAgoraAsync()));
         if (conflitos > 0)
-            _menuLocal.Children.Add(ItemMenu("M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17", "Conflitos", conflitos, false,
+            _menuLocal.Children.Add(ItemMenu(Icones.Alerta, "Conflitos", conflitos, false,
                 () => { _filtro = "baixados"; Renderizar(); }, Tema.CorPerigo));
         if (_cadastros.Count > 0)
-            _menuLocal.Children.Add(ItemMenu("M12,5 L12,19 M5,12 L19,12", "Cadastros a enviar", _cadastros.Count, _filtro == "cadastros",
+            _menuLocal.Children.Add(ItemMenu(Icones.Mais, "Cadastros a enviar", _cadastros.Count, _filtro == "cadastros",
                 () => { _filtro = _filtro == "cadastros" ? "todos" : "cadastros";
                     // Opening the registrations filter switches to the type of the first
                     // registration when the current type has none. Otherwise the list would be
@@ -340,8 +340,8 @@ public sealed class TelaLivros : UserControl
         var statusCor = conectado ? Tema.CorSucesso : atualizando ? Tema.CorInfo : Tema.CorAviso;
         _cartaoConexao.Child = Ui.Coluna(6,
             Ui.Linha(8, Icones.Criar(conectado || atualizando
-                    ? "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5"
-                    : "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21",
+                    ? Icones.Conexao
+                    : Icones.SemConexao,
                     18, new SolidColorBrush(statusCor), 2),
                 Ui.Texto(conectado ? "Conectado ao Vênus" : atualizando ? "Atualizando do Vênus…" : "Trabalhando offline", 13, FontWeight.SemiBold)),
             Ui.Secundario(situacao.Texto(), 11.5));
@@ -515,12 +515,12 @@ public sealed class TelaLivros : UserControl
 
         _indicadores.Children.Clear();
         _indicadores.Children.Add(Indicador(Tema.IconeTipo(_tipo), "Livros", todos.Count.ToString(), Tema.CorTipo(_tipo)));
-        _indicadores.Children.Add(Indicador("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", "Neste computador", todos.Count(i => i.Baixado).ToString(), Tema.CorInfo));
-        _indicadores.Children.Add(Indicador("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", "Termos revisados",
+        _indicadores.Children.Add(Indicador(Icones.Computador, "Neste computador", todos.Count(i => i.Baixado).ToString(), Tema.CorInfo));
+        _indicadores.Children.Add(Indicador(Icones.CheckCirculo, "Termos revisados",
             termosTotal > 0 ? $"{Math.Round(100.0 * termosRevisados / termosTotal)}%" : "—", Tema.CorSucesso,
             termosTotal > 0 ? $"{termosRevisados:N0} de {termosTotal:N0}" : null));
         var aguardando = todos.Sum(i => i.Local?.Pendentes ?? 0);
-        _indicadores.Children.Add(Indicador("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", "Aguardando envio", aguardando.ToString(),
+        _indicadores.Children.Add(Indicador(Icones.Enviar, "Aguardando envio", aguardando.ToString(),
             aguardando > 0 ? Tema.CorAviso : Tema.CorNeutra));
         foreach (Control cx in _indicadores.Children) cx.Margin = new Thickness(0, 0, 12, 12);
 
@@ -626,7 +626,7 @@ public sealed class TelaLivros : UserControl
                     : _ctx.Config.PodeCadastrar ? "Nenhum livro nesta lista. Use \"Novo livro\" para cadastrar um."
                     : "Nenhum livro nesta lista.";
         var coluna = Ui.Coluna(10,
-            Icones.Selo(porBusca ? "M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21" : Tema.IconeTipo(_tipo), Tema.CorNeutra, 56),
+            Icones.Selo(porBusca ? Icones.Busca : Tema.IconeTipo(_tipo), Tema.CorNeutra, 56),
             Ui.Secundario(texto, 14));
         coluna.HorizontalAlignment = HorizontalAlignment.Center;
         foreach (var c in coluna.Children) ((Control)c).HorizontalAlignment = HorizontalAlignment.Center;
@@ -687,10 +687,10 @@ public sealed class TelaLivros : UserControl
         // user, empty book the user may fill, empty book, offline, downloadable.
         if (i.Baixado)
         {
-            abrir = Ui.BotaoIcone("M5,12 L19,12 M13,6 L19,12 L13,18", "Abrir revisão", async () => await AbrirAsync(i), "primario");
+            abrir = Ui.BotaoIcone(Icones.Seta, "Abrir revisão", async () => await AbrirAsync(i), "primario");
             var outras = new Button
             {
-                Content = Icones.Criar("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", 18, null, 3),
+                Content = Icones.Criar(Icones.Pontos, 18, null, 3),
                 Padding = new Thickness(10, 7),
                 Margin = new Thickness(8, 0, 0, 0)
             };
@@ -709,7 +709,7 @@ public sealed class TelaLivros : UserControl
         {
             // A book reserved by another user is expected to carry its server reservation with a
             // user name, which is used directly here.
-            abrir = Ui.BotaoIcone("M5,11 L19,11 L19,21 L5,21 Z M8,11 L8,7 A4,4 0 0,1 16,7 L16,11", "Em revisão com " + i.Servidor!.Reserva!.Usuario, () => { });
+            abrir = Ui.BotaoIcone(Icones.Cadeado, "Em revisão com " + i.Servidor!.Reserva!.Usuario, () => { });
             abrir.IsEnabled = false;
         }
         else if (i.Servidor != null && i.TotalTermos == 0 && _ctx.Config.PodeCadastrar)
@@ -719,13 +719,13 @@ public sealed class TelaLivros : UserControl
             // An existing local registration for this server book turns the button into "Continuar
             // cadastro" and hides server-side mapping below.
             var iniciado = _cadastros.FirstOrDefault(c => c.LivroId == livro.Id); // retomar de onde parou
-            abrir = Ui.BotaoIcone(iniciado != null ? "M5,12 L19,12 M13,6 L19,12 L13,18" : "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4",
+            abrir = Ui.BotaoIcone(iniciado != null ? Icones.Seta : Icones.Enviar,
                 iniciado != null ? "Continuar cadastro" : "Enviar conteúdo", async () => await EnviarConteudoAsync(livro), "primario",
                 "Prepara o PDF ou as imagens neste computador e envia ao Vênus (continua de onde parou)");
 
             var outras = new Button
             {
-                Content = Icones.Criar("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", 18, null, 3),
+                Content = Icones.Criar(Icones.Pontos, 18, null, 3),
                 Padding = new Thickness(10, 7),
                 Margin = new Thickness(8, 0, 0, 0)
             };
@@ -742,18 +742,18 @@ public sealed class TelaLivros : UserControl
         }
         else if (i.Servidor != null && i.TotalTermos == 0)
         {
-            abrir = Ui.BotaoIcone("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", "Aguardando conteúdo", () => { });
+            abrir = Ui.BotaoIcone(Icones.Relogio, "Aguardando conteúdo", () => { });
             abrir.IsEnabled = false;
         }
         else if (_servidor == null)
         {
-            abrir = Ui.BotaoIcone("M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21",
+            abrir = Ui.BotaoIcone(Icones.SemConexao,
                 "Precisa de conexão para baixar", () => { });
             abrir.IsEnabled = false;
         }
         else
         {
-            abrir = Ui.BotaoIcone("M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20", "Baixar para revisão", async () => await BaixarAsync(i), "primario",
+            abrir = Ui.BotaoIcone(Icones.Baixar, "Baixar para revisão", async () => await BaixarAsync(i), "primario",
                 "Reserva o livro para você e baixa termos e imagens para revisar sem internet");
 
             // Atalho para extrair com IA sem precisar baixar o livro.
@@ -761,7 +761,7 @@ public sealed class TelaLivros : UserControl
             {
                 var ia = new Button
                 {
-                    Content = Icones.Criar("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", 18, null, 2),
+                    Content = Icones.Criar(Icones.Computador, 18, null, 2),
                     Padding = new Thickness(10, 7),
                     Margin = new Thickness(8, 0, 0, 0)
                 };
@@ -797,25 +797,25 @@ public sealed class TelaLivros : UserControl
         // conflicts, then pending changes, then missing images.
         if (i.Local is { } local)
         {
-            if (local.ReservaPerdida) return Ui.Pilula("Reserva perdida", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17");
-            if (local.Conflitos > 0) return Ui.Pilula($"{local.Conflitos} conflito(s)", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17");
-            if (local.Pendentes > 0) return Ui.Pilula($"{local.Pendentes} a enviar", Tema.CorAviso, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4");
-            if (local.ImagensFaltando > 0) return Ui.Pilula($"Faltam {local.ImagensFaltando} imagem(ns)", Tema.CorAviso, "M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20");
-            return Ui.Pilula("Neste computador", Tema.CorInfo, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19");
+            if (local.ReservaPerdida) return Ui.Pilula("Reserva perdida", Tema.CorPerigo, Icones.Alerta);
+            if (local.Conflitos > 0) return Ui.Pilula($"{local.Conflitos} conflito(s)", Tema.CorPerigo, Icones.Alerta);
+            if (local.Pendentes > 0) return Ui.Pilula($"{local.Pendentes} a enviar", Tema.CorAviso, Icones.Enviar);
+            if (local.ImagensFaltando > 0) return Ui.Pilula($"Faltam {local.ImagensFaltando} imagem(ns)", Tema.CorAviso, Icones.Baixar);
+            return Ui.Pilula("Neste computador", Tema.CorInfo, Icones.Computador);
         }
-        if (i.ReservadoPorOutro) return Ui.Pilula("Com " + i.Servidor!.Reserva!.Usuario, Tema.CorNeutra, "M5,11 L19,11 L19,21 L5,21 Z M8,11 L8,7 A4,4 0 0,1 16,7 L16,11");
-        if (i.ReservadoPorMim) return Ui.Pilula("Reservado para você", Tema.CorInfo, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14");
+        if (i.ReservadoPorOutro) return Ui.Pilula("Com " + i.Servidor!.Reserva!.Usuario, Tema.CorNeutra, Icones.Cadeado);
+        if (i.ReservadoPorMim) return Ui.Pilula("Reservado para você", Tema.CorInfo, Icones.Relogio);
         // Extraction status outranks "Concluído", so a finished book with extraction errors or
         // pending items still shows them.
         if (PilulaExtracao(i) is { } px) return px;
-        if (i.TotalTermos > 0 && i.Progresso >= 1) return Ui.Pilula("Concluído", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7");
+        if (i.TotalTermos > 0 && i.Progresso >= 1) return Ui.Pilula("Concluído", Tema.CorSucesso, Icones.Check);
         // Livro que ninguém começou a preencher: mostra o cadastro iniciado neste computador, se houver.
         if (i.Servidor != null && i.TotalTermos == 0 && CadastroDe(i.Id) is { } pc) return PilulaCadastro(pc);
         // Livro sem termos: o PDF já está no servidor (faltam os termos) ou ainda não há conteúdo.
         if (i.Servidor != null && i.TotalTermos == 0)
             return i.Servidor.PdfUnico && i.Servidor.TotalPaginas > 0
-                ? Ui.Pilula($"PDF com {i.Servidor.TotalPaginas} pág. · termos a mapear", Tema.CorAviso, "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17")
-                : Ui.Pilula("Sem conteúdo", Tema.CorNeutra, "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17");
+                ? Ui.Pilula($"PDF com {i.Servidor.TotalPaginas} pág. · termos a mapear", Tema.CorAviso, Icones.Arquivo)
+                : Ui.Pilula("Sem conteúdo", Tema.CorNeutra, Icones.Arquivo);
         return Ui.Pilula("Disponível", Tema.CorMarca, null);
     }
 
@@ -829,27 +829,27 @@ public sealed class TelaLivros : UserControl
         if (item != null)
             return item.Fase switch
             {
-                FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-                FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-                FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-                FaseFila.Enviando => Ui.Pilula("Enviando ao Vênus", Tema.CorMarca, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
-                FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
+                FaseFila.Aguardando => Ui.Pilula("Na fila para preparar", Tema.CorNeutra, Icones.Relogio),
+                FaseFila.Preparando => Ui.Pilula("Preparando no computador", Tema.CorInfo, Icones.Computador),
+                FaseFila.AguardandoEnvio => Ui.Pilula("Pronto — na fila para enviar", Tema.CorNeutra, Icones.Relogio),
+                FaseFila.Enviando => Ui.Pilula("Enviando ao Vênus", Tema.CorMarca, Icones.Enviar),
+                FaseFila.Extraindo => Ui.Pilula("Extraindo com IA", Color.Parse("#8B5CF6"), Icones.Computador),
                 FaseFila.SemConexao => Ui.Pilula("Sem conexão — tentando de novo", Tema.CorAviso,
-                    "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21"),
-                FaseFila.Pausado => Ui.Pilula("Envio pausado", Tema.CorNeutra, "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-                FaseFila.Erro => Ui.Pilula("Envio parou", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"),
-                _ => Ui.Pilula("Enviado", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7")
+                    Icones.SemConexao),
+                FaseFila.Pausado => Ui.Pilula("Envio pausado", Tema.CorNeutra, Icones.Relogio),
+                FaseFila.Erro => Ui.Pilula("Envio parou", Tema.CorPerigo, Icones.Alerta),
+                _ => Ui.Pilula("Enviado", Tema.CorSucesso, Icones.Check)
             };
         // A stored error matters only in the sending or ready states. In other states the normal
         // state pill is shown.
         if (c.UltimoErro != null && (c.Estado == EstadoCadastro.Enviando || c.Estado == EstadoCadastro.Pronto))
-            return Ui.Pilula("Envio parou", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17");
+            return Ui.Pilula("Envio parou", Tema.CorPerigo, Icones.Alerta);
         return c.Estado switch
         {
-            EstadoCadastro.Preenchendo => Ui.Pilula("Sem conteúdo", Tema.CorNeutra, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-            EstadoCadastro.Preparando => Ui.Pilula($"Preparando · {c.PaginasProntas} de {c.TotalPaginas} pág.", Tema.CorAviso, "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
-            EstadoCadastro.Enviando => Ui.Pilula($"Envio interrompido · {c.PaginasEnviadas} de {c.TotalPaginas}", Tema.CorAviso, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
-            _ => Ui.Pilula("Pronto para enviar", Tema.CorInfo, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4")
+            EstadoCadastro.Preenchendo => Ui.Pilula("Sem conteúdo", Tema.CorNeutra, Icones.Computador),
+            EstadoCadastro.Preparando => Ui.Pilula($"Preparando · {c.PaginasProntas} de {c.TotalPaginas} pág.", Tema.CorAviso, Icones.Computador),
+            EstadoCadastro.Enviando => Ui.Pilula($"Envio interrompido · {c.PaginasEnviadas} de {c.TotalPaginas}", Tema.CorAviso, Icones.Enviar),
+            _ => Ui.Pilula("Pronto para enviar", Tema.CorInfo, Icones.Enviar)
         };
     }
 
@@ -866,7 +866,7 @@ public sealed class TelaLivros : UserControl
         sub.TextWrapping = TextWrapping.NoWrap;
         sub.TextTrimming = TextTrimming.CharacterEllipsis;
         var grade = Ui.Grade("Auto,*", "Auto");
-        grade.Children.Add(Ui.Em(Icones.Selo("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", cor, 42), 0));
+        grade.Children.Add(Ui.Em(Icones.Selo(Icones.Computador, cor, 42), 0));
         var textos = Ui.Coluna(1, titulo, sub);
         textos.Margin = new Thickness(12, 0, 0, 0);
         textos.VerticalAlignment = VerticalAlignment.Center;
@@ -899,8 +899,8 @@ public sealed class TelaLivros : UserControl
         var acoes = Ui.Grade("*,Auto", "Auto");
         // Ativo na fila: o botão só acompanha. Senão reabre a janela do cadastro para continuar.
         var emFila = item is { Ativo: true };
-        var botao = Ui.BotaoIcone(emFila ? "M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21"
-                : (c.Pronto ? "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4" : "M5,12 L19,12 M13,6 L19,12 L13,18"),
+        var botao = Ui.BotaoIcone(emFila ? Icones.Busca
+                : (c.Pronto ? Icones.Enviar : Icones.Seta),
             emFila ? "Acompanhar" : (item?.Fase is FaseFila.Pausado or FaseFila.Erro ? "Ver e continuar" : (c.Pronto ? "Continuar e enviar" : "Continuar cadastro")), async () => await AbrirCadastroAsync(c), "primario");
         botao.HorizontalAlignment = HorizontalAlignment.Stretch;
         botao.HorizontalContentAlignment = HorizontalAlignment.Center;
@@ -909,7 +909,7 @@ public sealed class TelaLivros : UserControl
 
         var mais = new Button
         {
-            Content = Icones.Criar("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", 18, null, 3),
+            Content = Icones.Criar(Icones.Pontos, 18, null, 3),
             Padding = new Thickness(10, 7),
             Margin = new Thickness(8, 0, 0, 0)
         };

@@ -75,17 +75,17 @@ public sealed class TelaRevisao : UserControl
         _progressoLivro = new ContentControl();
 
         var cabecalho = Ui.Grade("Auto,Auto,*,Auto", "Auto")!;
-        var voltar = BotaoCab("M19,12 L5,12 M11,6 L5,12 L11,18", "Livros", async () => await VoltarAsync(), null, "Voltar para a lista de livros");
-        var btnLista = Ui.BotaoIcone("M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", null, AlternarLista,
+        var voltar = BotaoCab(Icones.Voltar, "Livros", async () => await VoltarAsync(), null, "Voltar para a lista de livros");
+        var btnLista = Ui.BotaoIcone(Icones.Painel, null, AlternarLista,
             dica: "Mostrar ou ocultar a lista de termos");
-        var enviar = BotaoCab("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", "Enviar agora", async () => await _janela.EnviarAgoraAsync(),
+        var enviar = BotaoCab(Icones.Enviar, "Enviar agora", async () => await _janela.EnviarAgoraAsync(),
             null, "Envia ao Vênus o que foi salvo neste computador");
-        var atualizar = BotaoCab("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Atualizar", async () => await AtualizarDoServidorAsync(),
+        var atualizar = BotaoCab(Icones.Atualizar, "Atualizar", async () => await AtualizarDoServidorAsync(),
             null, "Baixa a versão atual do livro sem perder o que você ainda não enviou");
-        var infoLivro = BotaoCab("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z",
+        var infoLivro = BotaoCab(Icones.Grade,
             "Editar livro", async () => await EditarLivroAsync(),
             null, "Corrige a sequência: número e folha dos termos, inserir, excluir, mover, frente/verso e dados do livro");
-        var devolver = BotaoCab("M9,14 L4,9 L9,4 M4,9 L14,9 A6,6 0 0,1 14,21 L11,21", "Devolver livro",
+        var devolver = BotaoCab(Icones.Devolver, "Devolver livro",
             async () =>
             {
                 if (!await ConfirmarSaidaDoTermoAsync()) return;
@@ -147,15 +147,15 @@ public sealed class TelaRevisao : UserControl
         Tema.Recurso(Tema.Recurso(bordaLista, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
 
         // ── Barra de ações: página a página, descartar, salvar ──
-        _salvar = Ui.BotaoIcone("M5,4 L16,4 L20,8 L20,20 L5,20 Z M8,4 L8,9 L15,9 M8,20 L8,14 L16,14 L16,20", "Salvar",
+        _salvar = Ui.BotaoIcone(Icones.Salvar, "Salvar",
             async () => await SalvarAsync(false), dica: "Salvar (Ctrl+S)");
-        _salvarProximo = Ui.BotaoIcone("M5,12.5 L10,17.5 L19,7", "Salvar e próximo", async () => await SalvarAsync(true), "primario",
+        _salvarProximo = Ui.BotaoIcone(Icones.Check, "Salvar e próximo", async () => await SalvarAsync(true), "primario",
             "Salvar e ir para o próximo (Ctrl+Enter)");
-        _descartar = Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", null,
+        _descartar = Ui.BotaoIcone(Icones.Desfazer, null,
             async () => await DescartarAsync(), dica: "Desfazer: volta o termo para o que está no Vênus");
         var barra = Ui.Grade("Auto,Auto,*,Auto,Auto,Auto", "Auto")!;
-        barra.Children.Add(Ui.Em(Ui.BotaoIcone("M15,6 L9,12 L15,18", null, async () => await NavegarAsync(-1), dica: "Termo anterior (Page Up)"), 0, 0, 1));
-        barra.Children.Add(Ui.Em(Ui.BotaoIcone("M9,6 L15,12 L9,18", null, async () => await NavegarAsync(1), dica: "Próximo termo (Page Down)"), 1, 0, 1));
+        barra.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Anterior, null, async () => await NavegarAsync(-1), dica: "Termo anterior (Page Up)"), 0, 0, 1));
+        barra.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Proximo, null, async () => await NavegarAsync(1), dica: "Próximo termo (Page Down)"), 1, 0, 1));
         barra.Children.Add(Ui.Em(_descartar, 3, 0, 1));
         barra.Children.Add(Ui.Em(_salvar, 4, 0, 1));
         barra.Children.Add(Ui.Em(_salvarProximo, 5, 0, 1));
@@ -359,11 +359,11 @@ public sealed class TelaRevisao : UserControl
     {
         var (icone, cor, path) = t.Estado switch
         {
-            EstadoSync.Conflito => ("conflito", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"),
-            EstadoSync.Erro => ("recusado", Tema.CorPerigo, "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"),
-            EstadoSync.Pendente => ("a enviar", Tema.CorAviso, "M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4"),
+            EstadoSync.Conflito => ("conflito", Tema.CorPerigo, Icones.Alerta),
+            EstadoSync.Erro => ("recusado", Tema.CorPerigo, Icones.Alerta),
+            EstadoSync.Pendente => ("a enviar", Tema.CorAviso, Icones.Enviar),
             _ when t.Faltante => ("faltante", Tema.CorNeutra, (string?)null),
-            _ when t.Revisado => ("revisado", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7"),
+            _ when t.Revisado => ("revisado", Tema.CorSucesso, Icones.Check),
             _ => ("", Tema.CorMarca, (string?)null),
         };
         var topo = Ui.Grade("*,Auto", "Auto")!;

@@ -77,17 +77,17 @@ public sealed class TelaCarga : UserControl
         _janela = janela;
         _api = new ApiCarga(() => Ctx.Api, () => Ctx.Config.CartorioId, () => Ctx.Config.UsuarioId);
 
-        var voltar = Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Livros", () => _janela.MostrarLivros(), "fantasma",
+        var voltar = Ui.BotaoIcone(Icones.Voltar, "Livros", () => _janela.MostrarLivros(), "fantasma",
             "Voltar à lista de livros");
         var titulo = Ui.Coluna(0, Ui.Titulo("Carga XML", 20), _subtitulo);
         titulo.Margin = new Thickness(6, 0, 0, 0);
 
-        _atualizar = Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Atualizar", async () => await CarregarAsync(), null,
+        _atualizar = Ui.BotaoIcone(Icones.Atualizar, "Atualizar", async () => await CarregarAsync(), null,
             "Busca a situação atual dos livros no Vênus");
-        var pastas = Ui.BotaoIcone("M3,6 L3,19 L21,19 L21,8 L11,8 L9,6 Z", "Cargas salvas",
+        var pastas = Ui.BotaoIcone(Icones.Pasta, "Cargas salvas",
             () => JanelaPrincipal.AbrirNavegador(ApiCarga.Pasta), "fantasma",
             "Abre a pasta onde as cargas exportadas ficam guardadas neste computador");
-        _exportar = new Button { Content = Ui.Linha(7, Icones.Criar("M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20", 15, Brushes.White, 2), _exportarTexto), };
+        _exportar = new Button { Content = Ui.Linha(7, Icones.Criar(Icones.Baixar, 15, Brushes.White, 2), _exportarTexto), };
         _exportar.Classes.Add("primario");
         _exportar.Click += async (_, _) => await ExportarSelecionadosAsync();
         ToolTip.SetTip(_exportar, "Gera um único arquivo de carga com todos os livros marcados");
@@ -108,7 +108,7 @@ public sealed class TelaCarga : UserControl
         _busca.InnerLeftContent = new Border
         {
             Padding = new Thickness(10, 0, 0, 0),
-            Child = Icones.Criar("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", 16, null, 2),
+            Child = Icones.Criar(Icones.Busca, 16, null, 2),
         };
         _busca.TextChanged += (_, _) => Mostrar();
         var limpar = Ui.Botao("Limpar seleção", () =>
@@ -116,9 +116,9 @@ public sealed class TelaCarga : UserControl
             _selecionados.Clear();
             Mostrar(true);
         }, "fantasma");
-        var exportar = Ui.BotaoIcone("M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20", "Exportar carga", async () => await ExportarSelecionadosAsync(), "primario");
+        var exportar = Ui.BotaoIcone(Icones.Baixar, "Exportar carga", async () => await ExportarSelecionadosAsync(), "primario");
         var barraSelecao = Ui.Grade("Auto,*,Auto", "Auto");
-        barraSelecao.Children.Add(Ui.Em(Icones.Criar("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", 18, new SolidColorBrush(Tema.CorMarca), 2), 0, 0));
+        barraSelecao.Children.Add(Ui.Em(Icones.Criar(Icones.CheckCirculo, 18, new SolidColorBrush(Tema.CorMarca), 2), 0, 0));
         _resumoSelecao.Margin = new Thickness(10, 0, 0, 0);
         _resumoSelecao.VerticalAlignment = VerticalAlignment.Center;
         barraSelecao.Children.Add(Ui.Em(_resumoSelecao, 1, 0));
@@ -283,8 +283,8 @@ public sealed class TelaCarga : UserControl
         if (_lista == null)
         {
             conteudo.Children.Add(_erro != null
-                ? PainelUi.Vazio("Não foi possível buscar os livros. Tente de novo quando estiver conectado.", "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21")
-                : PainelUi.Vazio("Buscando os livros e a situação da revisão…", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"));
+                ? PainelUi.Vazio("Não foi possível buscar os livros. Tente de novo quando estiver conectado.", Icones.SemConexao)
+                : PainelUi.Vazio("Buscando os livros e a situação da revisão…", Icones.Relogio));
             _conteudo.Content = conteudo;
             return;
         }
@@ -298,16 +298,16 @@ public sealed class TelaCarga : UserControl
         foreach (var indicador in new[]
         {
             PainelUi.Indicador("Livros prontos", N(completos), Tema.CorSucesso, "de " + N(doTipo.Count) + " com a revisão completa",
-                "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", () => Filtrar("completos")),
+                Icones.CheckCirculo, () => Filtrar("completos")),
             PainelUi.Indicador("Podem ir para a carga", N(comRevisados), Tema.CorMarca,
                 N(doTipo.Sum(l => l.Revisados)) + " termo(s) revisado(s)",
-                "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", () => Filtrar("revisados")),
+                Icones.Arquivo, () => Filtrar("revisados")),
             PainelUi.Indicador("Com novidades", N(comNovidade.Count), Tema.CorAviso,
                 N(comNovidade.Sum(l => l.UltimaCarga?.Novos ?? l.Revisados)) + " revisado(s) fora de carga",
-                "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", () => Filtrar("novidades")),
+                Icones.Relogio, () => Filtrar("novidades")),
             PainelUi.Indicador("A revisar", N(doTipo.Sum(l => l.ARevisar)), Tema.CorNeutra,
                 "termo(s) ainda não revisados",
-                "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7", null),
+                Icones.Livro, null),
         })
         {
             indicador.Width = 250;
@@ -322,7 +322,7 @@ public sealed class TelaCarga : UserControl
         }
         else if (visiveis.Count == 0)
         {
-            conteudo.Children.Add(PainelUi.Vazio("Nenhum livro com esse filtro.", "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"));
+            conteudo.Children.Add(PainelUi.Vazio("Nenhum livro com esse filtro.", Icones.Filtro));
         }
         else
         {
@@ -509,7 +509,7 @@ public sealed class TelaCarga : UserControl
             : Ui.Secundario("Nunca exportada", 11.5);
 
         var (rotuloSit, corSit) = Situacao(l);
-        var exportar = Ui.BotaoIcone("M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20", "Exportar", async () =>
+        var exportar = Ui.BotaoIcone(Icones.Baixar, "Exportar", async () =>
             await ExportarAsync(new List<LivroCarga> { l }), null,
             l.Exportavel ? $"Gera a carga só deste livro ({N(l.Revisados)} registro(s))" : "Sem termos revisados");
         exportar.IsEnabled = l.Exportavel && PodeExportar;

@@ -98,13 +98,13 @@ public sealed class JanelaEdicaoLivro : Window
         _detalhe = Ui.Coluna(8);
         _selecaoTexto = Ui.Texto("", 12.5, FontWeight.SemiBold, null, TextWrapping.NoWrap);
 
-        _desfazer = Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", "Desfazer", Desfazer, null, "Desfaz a última edição (Ctrl+Z)");
-        var btRenumerar = Ui.BotaoIcone("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z",
+        _desfazer = Ui.BotaoIcone(Icones.Desfazer, "Desfazer", Desfazer, null, "Desfaz a última edição (Ctrl+Z)");
+        var btRenumerar = Ui.BotaoIcone(Icones.Grade,
             "Renumerar sequência…", async () => await RenumerarSequenciaAsync(null), "primario",
             "Numera termos e folhas em ordem, do começo do livro (ou a partir do termo selecionado)");
-        var btInserir = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Inserir termos…", async () => await InserirAsync(true), null, "Insere termos em branco depois do selecionado");
-        var btAno = Ui.BotaoIcone("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", "Ano das datas…", async () => await AnoDatasAsync(), null, "Troca o ano da data de registro de vários termos");
-        var btDados = Ui.BotaoIcone("M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7",
+        var btInserir = Ui.BotaoIcone(Icones.Mais, "Inserir termos…", async () => await InserirAsync(true), null, "Insere termos em branco depois do selecionado");
+        var btAno = Ui.BotaoIcone(Icones.Relogio, "Ano das datas…", async () => await AnoDatasAsync(), null, "Troca o ano da data de registro de vários termos");
+        var btDados = Ui.BotaoIcone(Icones.Livro,
             "Dados do livro…", async () => await DadosLivroAsync(), null, "Termo e folha iniciais, termos por folha, descrição e ano");
 
         // ---- cabeçalho ----
@@ -128,7 +128,7 @@ public sealed class JanelaEdicaoLivro : Window
         _busca.InnerLeftContent = new Border
         {
             Padding = new(10, 0, 0, 0),
-            Child = Icones.Criar("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", 15, null, 2)
+            Child = Icones.Criar(Icones.Busca, 15, null, 2)
         };
         _busca.TextChanged += (_, _) => Renderizar();
 
@@ -165,27 +165,27 @@ public sealed class JanelaEdicaoLivro : Window
         var acoes = Ui.Coluna(8);
 
         var guias = Ui.Grade("*,*", "Auto");
-        guias.Children.Add(Ui.Em(Marca("M6,15 L12,9 L18,15", "Subir", () => Mover(-1), "Troca número e folha com o termo de cima (Alt+↑)", false), 0, 0));
-        guias.Children.Add(Ui.Em(Marca("M6,9 L12,15 L18,9", "Descer", () => Mover(1), "Troca número e folha com o termo de baixo (Alt+↓)", false), 1, 0));
+        guias.Children.Add(Ui.Em(Marca(Icones.Cima, "Subir", () => Mover(-1), "Troca número e folha com o termo de cima (Alt+↑)", false), 0, 0));
+        guias.Children.Add(Ui.Em(Marca(Icones.Baixo, "Descer", () => Mover(1), "Troca número e folha com o termo de baixo (Alt+↓)", false), 1, 0));
         Ui.Espacar(guias, 6);
 
         var inserir = Ui.Grade("*,*", "Auto");
-        inserir.Children.Add(Ui.Em(Marca("M12,5 L12,19 M5,12 L19,12", "Inserir antes", async () => await InserirAsync(false), "Insere termos em branco antes deste", false), 0, 0));
-        inserir.Children.Add(Ui.Em(Marca("M12,5 L12,19 M5,12 L19,12", "Inserir depois", async () => await InserirAsync(true), "Insere termos em branco depois deste", false), 1, 0));
+        inserir.Children.Add(Ui.Em(Marca(Icones.Mais, "Inserir antes", async () => await InserirAsync(false), "Insere termos em branco antes deste", false), 0, 0));
+        inserir.Children.Add(Ui.Em(Marca(Icones.Mais, "Inserir depois", async () => await InserirAsync(true), "Insere termos em branco depois deste", false), 1, 0));
         Ui.Espacar(inserir, 6);
 
         acoes.Children.Add(guias);
-        acoes.Children.Add(Marca("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z",
+        acoes.Children.Add(Marca(Icones.Grade,
             "Renumerar a partir daqui…", async () => await RenumerarSequenciaAsync(Selecionado()?.Id),
             "Numera em ordem deste termo até o fim", false));
         acoes.Children.Add(inserir);
-        acoes.Children.Add(Marca("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Inverter frente e verso",
+        acoes.Children.Add(Marca(Icones.Atualizar, "Inverter frente e verso",
             InverterFaces, "Troca a frente com o verso (vale para todos os selecionados)", true));
-        acoes.Children.Add(Marca("M6,6 L18,18 M18,6 L6,18", "Remover o verso", RemoverVerso,
+        acoes.Children.Add(Marca(Icones.Fechar, "Remover o verso", RemoverVerso,
             "O verso deixa de fazer parte do termo (a imagem continua no Vênus)", false));
-        acoes.Children.Add(Marca("M4,5 L20,5 L20,19 L4,19 Z M4,16 L9,11 L13,15 L16,12 L20,16 M15,8.5 L15,8.51", "Anexar imagem…", async () => await AnexarImagemAsync(),
+        acoes.Children.Add(Marca(Icones.Imagem, "Anexar imagem…", async () => await AnexarImagemAsync(),
             "Põe uma imagem neste termo (frente, verso ou extra)", false));
-        acoes.Children.Add(Marca("M4,7 L20,7 M9,7 L9,4 L15,4 L15,7 M6,7 L7,20 L17,20 L18,7", "Excluir", async () => await ExcluirAsync(), "Exclui os termos selecionados (Delete)", true, "perigo"));
+        acoes.Children.Add(Marca(Icones.Lixeira, "Excluir", async () => await ExcluirAsync(), "Exclui os termos selecionados (Delete)", true, "perigo"));
 
         _visualizador.MinHeight = 260;
         var direita = Ui.Grade("*", "*,Auto");

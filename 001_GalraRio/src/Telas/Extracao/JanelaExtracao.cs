@@ -67,7 +67,7 @@ namespace GalraRio.Telas.Extracao
             Tema.Recurso(this, BackgroundProperty, "Painel");
 
             var titulo = Ui.Linha(12,
-                Icones.Selo("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", Roxo, 44),
+                Icones.Selo(Icones.Computador, Roxo, 44),
                 Ui.Coluna(2,
                     Ui.Titulo("Extração com IA", 18),
                     Ui.Secundario(_titulo + " · a IA roda no Vênus, com a chave do cartório", 12)));
@@ -205,7 +205,7 @@ namespace GalraRio.Telas.Extracao
                 coluna.Children.Add(extrairJunto);
                 _area.Content = coluna;
 
-                var mapear = Ui.BotaoIcone("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z", "Mapear no servidor",
+                var mapear = Ui.BotaoIcone(Icones.Grade, "Mapear no servidor",
                     async () =>
                     {
                         // A blank or non-numeric entry falls back to 60 here. LerSimult clamps any
@@ -339,7 +339,7 @@ namespace GalraRio.Telas.Extracao
 
             _area.Content = coluna;
 
-            var iniciar = Ui.BotaoIcone("M5,12 L19,12 M13,6 L19,12 L13,18", "Iniciar",
+            var iniciar = Ui.BotaoIcone(Icones.Seta, "Iniciar",
                 async () =>
                 {
                     // A negative SelectedIndex falls back to the first mode, keeping the list
@@ -469,7 +469,7 @@ namespace GalraRio.Telas.Extracao
                 coluna.Tag = "app";
                 _area.Content = coluna;
                 Botoes(Ui.Botao("Fechar", Close),
-                    Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", "Parar", () => _ctx.Extracao.Parar(_livro.Id), "perigo", "O que já foi extraído fica no Vênus"));
+                    Ui.BotaoIcone(Icones.Fechar, "Parar", () => _ctx.Extracao.Parar(_livro.Id), "perigo", "O que já foi extraído fica no Vênus"));
             }
 
             _textoApp.Text = $"Extraindo pelo app: {prog.Feitos} de {prog.Total} termo(s)";
@@ -492,8 +492,8 @@ namespace GalraRio.Telas.Extracao
             var ok = r.Erros == 0 && ex.Erro == null;
             var coluna = Ui.Coluna(12,
                 Ui.Linha(10,
-                    Icones.Selo(ok ? "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"
-                                   : "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17", ok ? Tema.CorSucesso : Tema.CorAviso, 40),
+                    Icones.Selo(ok ? Icones.CheckCirculo
+                                   : Icones.Alerta, ok ? Tema.CorSucesso : Tema.CorAviso, 40),
                     Ui.Texto(ok ? "Extração concluída" : ex.Erro != null ? "Extração interrompida" : "Extração concluída com erros",
                         16, FontWeight.Bold, null, TextWrapping.Wrap)),
                 Ui.Texto($"{r.Extraidos} de {r.Total} termo(s) extraído(s)" + (r.Erros > 0 ? $"; {r.Erros} com erro." : "."), 13, null, null, TextWrapping.Wrap));
@@ -501,7 +501,7 @@ namespace GalraRio.Telas.Extracao
             if (r.Erros > 0) coluna.Children.Add(Ui.Secundario("Os termos com erro podem ser processados de novo (\"Só os com erro\").", 11.5));
             _area.Content = coluna;
             Botoes(Ui.Botao("Fechar", Close),
-                Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Processar de novo…",
+                Ui.BotaoIcone(Icones.Atualizar, "Processar de novo…",
                     async () => { _tela = "form"; await CarregarAsync(); }, "primario"));
         }
 
@@ -543,7 +543,7 @@ namespace GalraRio.Telas.Extracao
                 coluna.Children.Add(Contadores());
                 _area.Content = coluna;
                 Botoes(Ui.Botao("Fechar", Close),
-                    Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Processar de novo…",
+                    Ui.BotaoIcone(Icones.Atualizar, "Processar de novo…",
                         MostrarFormulario, "primario"));
                 _timer.Stop();
                 return;
@@ -554,7 +554,7 @@ namespace GalraRio.Telas.Extracao
             // is replaced by polling.
             var job = t.Id;
             Botoes(Ui.Botao("Fechar", Close),
-                Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", "Cancelar no servidor",
+                Ui.BotaoIcone(Icones.Fechar, "Cancelar no servidor",
                     async () =>
                     {
                         if (!await Dialogo.Confirmar(this, "Cancelar o processamento", "O que já foi processado fica no Vênus.",

@@ -90,7 +90,7 @@ public sealed class PainelExtracaoCadastro : UserControl
         _detalhes.Children.Add(detSimult);
         _detalhes.Children.Add(_dicaSimult);
 
-        var titulo = Ui.Linha(8, Icones.Criar("M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19", tamanho: 16, espessura: 2), Ui.Texto("Extração com IA", 14, FontWeight.SemiBold, quebra: TextWrapping.Wrap));
+        var titulo = Ui.Linha(8, Icones.Criar(Icones.Computador, tamanho: 16, espessura: 2), Ui.Texto("Extração com IA", 14, FontWeight.SemiBold, quebra: TextWrapping.Wrap));
 
         Content = Ui.Cartao(Ui.Coluna(10, titulo, _nenhuma, _aoEnviar, _servidor, _detalhes, _aviso), 14);
         // Runs before the settings arrive, so the first layout has no models and the model combo

@@ -19,15 +19,15 @@ public sealed class TelaGanhos : UserControl
     private static readonly CultureInfo Br = CultureInfo.GetCultureInfo("pt-BR");
     private static readonly Color Roxo = Color.Parse("#8B5CF6");
 
-    private const string IconeVoltar = "M19,12 L5,12 M11,6 L5,12 L11,18";
-    private const string IconeAtualizar = "M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11";
-    private const string IconeSaque = "M3,7 L19,7 L19,20 L3,20 Z M3,7 L15,3 L16,7 M14,12 L19,12 L19,16 L14,16 Z";
-    private const string IconeRelogio = "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14";
-    private const string IconeSemConexao = "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5 M3,3 L21,21";
-    private const string IconeRecebido = "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9";
-    private const string IconeGrade = "M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z";
-    private const string IconeCima = "M6,15 L12,9 L18,15";
-    private const string IconeBaixo = "M6,9 L12,15 L18,9";
+    private const string IconeVoltar = Icones.Voltar;
+    private const string IconeAtualizar = Icones.Atualizar;
+    private const string IconeSaque = Icones.Carteira;
+    private const string IconeRelogio = Icones.Relogio;
+    private const string IconeSemConexao = Icones.SemConexao;
+    private const string IconeRecebido = Icones.CheckCirculo;
+    private const string IconeGrade = Icones.Grade;
+    private const string IconeCima = Icones.Cima;
+    private const string IconeBaixo = Icones.Baixo;
 
     private readonly JanelaPrincipal _janela;
     private readonly ApiGanhos _api;

@@ -25,7 +25,7 @@ public sealed class JanelaPix : Window
 
         var caixa = new TextBox { Text = payload, IsReadOnly = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 11, FontFamily = new FontFamily("Consolas, Menlo, monospace") };
         var copiadoMsg = Ui.Texto("", 12, FontWeight.SemiBold, Tema.Sucesso);
-        var botaoCopiar = Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", "Copiar código Pix", async () =>
+        var botaoCopiar = Ui.BotaoIcone(Icones.Arquivo, "Copiar código Pix", async () =>
         {
             // The message is set only after the copy finishes; if it fails, the message never
             // appears.

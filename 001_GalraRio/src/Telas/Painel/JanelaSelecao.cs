@@ -49,9 +49,9 @@ public sealed class JanelaSelecao : Window
         }
         // With no items the list shows only the empty-state message; Save then returns an empty
         // list, not null.
-        if (_linhas.Count == 0) lista.Children.Add(PainelUi.Vazio(vazio, "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"));
+        if (_linhas.Count == 0) lista.Children.Add(PainelUi.Vazio(vazio, Icones.Filtro));
 
-        var busca = new TextBox { Watermark = "Buscar…", InnerLeftContent = Icones.Criar("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", 14) };
+        var busca = new TextBox { Watermark = "Buscar…", InnerLeftContent = Icones.Criar(Icones.Busca, 14) };
         ((Control)busca.InnerLeftContent!).Margin = new(8, 0, 0, 0);
         busca.TextChanged += (_, _) =>
         {

@@ -169,7 +169,7 @@ public sealed partial class TelaPainel : UserControl
     {
         _janela = janela;
 
-        var voltar = Ui.BotaoIcone("M19,12 L5,12 M11,6 L5,12 L11,18", "Livros",
+        var voltar = Ui.BotaoIcone(Icones.Voltar, "Livros",
             () => _janela.MostrarLivros(), "fantasma", "Voltar à lista de livros");
         var textos = Ui.Coluna(0, Ui.Titulo("Painel dos revisores", 20), _subtitulo);
         textos.Margin = new Avalonia.Thickness(6, 0, 0, 0);
@@ -190,20 +190,20 @@ public sealed partial class TelaPainel : UserControl
         _sync.PointerPressed += async (_, _) => await MostrarFilaAsync();
         ToolTip.SetTip(_sync, "Sincronização com o Vênus — clique para ver as ações na fila");
 
-        _atualizar = Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", null,
+        _atualizar = Ui.BotaoIcone(Icones.Atualizar, null,
             () =>
             {
                 Local.SincronizarAgora();
             }, null, "Sincronizar agora");
-        var relatorios = Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17",
+        var relatorios = Ui.BotaoIcone(Icones.Arquivo,
             "Relatórios", () => { }, "primario", null);
         relatorios.Flyout = MenuRelatorios();
-        var config = Ui.BotaoIcone("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", null,
+        var config = Ui.BotaoIcone(Icones.Pontos, null,
             () => { }, null, "Valores e dados de recebimento");
         config.Flyout = MenuConfig();
 
         var comandos = Ui.Linha(8, _sync,
-            Icones.Criar("M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", 15, null, 2),
+            Icones.Criar(Icones.Relogio, 15, null, 2),
             _periodoCombo, _atualizar, relatorios, config);
 
         var grade = Ui.Grade("Auto,*,Auto", "Auto");

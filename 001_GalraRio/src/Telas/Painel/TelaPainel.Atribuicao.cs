@@ -121,7 +121,7 @@ public sealed partial class TelaPainel : UserControl
                 }
                 if (quem.Count == 0)
                     pessoas.Children.Add(Ui.Pilula("Sem revisor", Tema.CorAviso,
-                        "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17"));
+                        Icones.Alerta));
             }
             var item = new Border { Padding = new Thickness(8, 6), CornerRadius = new CornerRadius(6),
                 Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =

@@ -22,13 +22,13 @@ public sealed partial class TelaPainel : UserControl
 
         col.Children.Add(Indicadores(
             PainelUi.Indicador("Total de despesas", M(d.TotalGeral), Roxo, "manuais + uso de IA",
-                icone: "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"),
+                icone: Icones.Filtro),
             PainelUi.Indicador("Lançadas", M(d.TotalManual), Tema.CorMarca, $"{d.Despesas.Count} lançamento(s)",
-                icone: "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
+                icone: Icones.Arquivo),
             PainelUi.Indicador("Uso de IA", M(d.IaCustoBrl), Ciano, "US$ " + d.IaCustoUsd.ToString("0.00", Br) + " · cotação " + d.Cotacao.ToString("0.00", Br),
-                icone: "M4,5 L20,5 L20,15 L4,15 Z M2,19 L22,19"),
+                icone: Icones.Computador),
             PainelUi.Indicador("Chamadas de IA", N(d.IaChamadas), Tema.CorNeutra, N(d.IaTokensEntrada + d.IaTokensSaida) + " tokens",
-                icone: "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5")));
+                icone: Icones.Conexao)));
 
         // custo de IA por modelo (se houver)
         if (d.UsoIa.Count > 0)
@@ -53,7 +53,7 @@ public sealed partial class TelaPainel : UserControl
         topo.Children.Add(Ui.Em(PainelUi.Grupo("Despesas lançadas — " + NomePeriodo), 0));
         // The button is placed in the Auto column, so it keeps its natural width while the title
         // takes the remaining space.
-        topo.Children.Add(Ui.Em(Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Nova despesa…", async () => await NovaDespesaAsync(), "primario"), 1));
+        topo.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Mais, "Nova despesa…", async () => await NovaDespesaAsync(), "primario"), 1));
         col.Children.Add(topo);
 
         // Entries are grouped by category name, so two categories with the same name add into one
@@ -79,7 +79,7 @@ public sealed partial class TelaPainel : UserControl
             lista.Children.Add(PainelUi.ItemLista(PainelUi.Linha("1.1*,1.4*,3*,1.1*,Auto",
                 PainelUi.Celula(Data(desp.CriadaEm, false)), Ui.Pilula(desp.NomeCategoria, Roxo),
                 PainelUi.Celula(desp.Descricao), PainelUi.Celula(M(desp.Valor), true, true),
-                Ui.BotaoIcone("M4,7 L20,7 M9,7 L9,4 L15,4 L15,7 M6,7 L7,20 L17,20 L18,7", null, async () => await ExcluirDespesaAsync(desp), "fantasma", "Excluir"))));
+                Ui.BotaoIcone(Icones.Lixeira, null, async () => await ExcluirDespesaAsync(desp), "fantasma", "Excluir"))));
         // The header row is always shown; this message only adds to it when the period has no
         // entries.
         if (do_.Count == 0) lista.Children.Add(Ui.Secundario("Nenhuma despesa lançada no período.", 12));
@@ -104,21 +104,21 @@ public sealed partial class TelaPainel : UserControl
         topo.Children.Add(Ui.Em(PainelUi.Grupo($"Produtividade — {p.Inicio:dd/MM/yyyy} a {p.Fim:dd/MM/yyyy}"
             + (_inicio.HasValue ? "" : " (últimos 30 dias; escolha outro período no alto)")), 0));
         topo.Children.Add(Ui.Em(Ui.Linha(8,
-            Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17",
+            Ui.BotaoIcone(Icones.Arquivo,
                 "PDF", () => RelatorioProdutividadeAsync(), "primario", "Relatório de produtividade"),
-            Ui.BotaoIcone("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z",
+            Ui.BotaoIcone(Icones.Grade,
                 "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Produtividade", CsvPainel.Produtividade(p), "csv"))), 1));
         col.Children.Add(topo);
 
         col.Children.Add(Indicadores(
             PainelUi.Indicador("Revisões no período", N(semMatricula), Tema.CorMarca, $"{N(porRev.Sum(l => l.TotalRc))} termos · {N(porRev.Sum(l => l.Ri))} matrículas",
-                icone: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"),
+                icone: Icones.CheckCirculo),
             PainelUi.Indicador("Média por dia", (diasComRevisao > 0 ? (double)semMatricula / diasComRevisao : 0).ToString("0.0", Br), Tema.CorInfo,
-                $"{diasComRevisao} dia(s) com revisão de {p.Dias}", icone: "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
+                $"{diasComRevisao} dia(s) com revisão de {p.Dias}", icone: Icones.Relogio),
             PainelUi.Indicador("Melhor dia", porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? N(porDia.Max(x => x.qtd)) : "—", Tema.CorSucesso,
                 porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? porDia.OrderByDescending(x => x.qtd).First().dia.ToString("dddd, dd/MM", Br) : "",
-                "M5,12.5 L10,17.5 L19,7"),
-            PainelUi.Indicador("Revisores ativos", N(porRev.Count(l => l.Total > 0)), Rosa, "com ao menos uma revisão", icone: "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20")));
+                Icones.Check),
+            PainelUi.Indicador("Revisores ativos", N(porRev.Count(l => l.Total > 0)), Rosa, "com ao menos uma revisão", icone: Icones.Painel)));
 
         // revisões por dia (gráfico de barras)
         var max = Math.Max(1, porDia.Select(x => x.qtd).DefaultIfEmpty(0).Max());
@@ -162,7 +162,7 @@ public sealed partial class TelaPainel : UserControl
                 PainelUi.Celula(N(l.Ri), true), PainelUi.Celula(N(l.Total), true, true),
                 PainelUi.Celula(l.DiasAtivos > 0 ? ((double)l.Total / l.DiasAtivos).ToString("0.0", Br) : "—", true),
                 PainelUi.Barra(semMatricula > 0 ? (double)l.Total / semMatricula : 0, PainelUi.CorPapel(l.Role), semMatricula > 0 ? $"{100.0 * l.Total / semMatricula:0}%" : ""))));
-        if (porRev.Count == 0) tabela.Children.Add(PainelUi.Vazio("Nenhuma revisão registrada no período.", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"));
+        if (porRev.Count == 0) tabela.Children.Add(PainelUi.Vazio("Nenhuma revisão registrada no período.", Icones.Relogio));
         col.Children.Add(tabela);
         return col;
     }

@@ -56,7 +56,7 @@ public sealed partial class TelaPainel : UserControl
       }
       Atualizar(revisoresDoLivro);
 
-      var botaoRevisores = Ui.BotaoIcone("M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", "Revisores…", () => RevisoresDoLivroAsync(l),
+      var botaoRevisores = Ui.BotaoIcone(Icones.Painel, "Revisores…", () => RevisoresDoLivroAsync(l),
         dica: "Escolher quem revisa este livro");
       botaoRevisores.Width = 110;
 
@@ -129,8 +129,8 @@ public sealed partial class TelaPainel : UserControl
     conteudo.Children.Add(barraTopo);
 
     // atribuição em lote
-    barraSelecao.Children.Add(Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Atribuir a…", () => AtribuirEmMassaAsync(selecionados.ToList(), true), "primario"));
-    barraSelecao.Children.Add(Ui.BotaoIcone("M6,6 L18,18 M18,6 L6,18", "Remover revisor…", () => AtribuirEmMassaAsync(selecionados.ToList(), false)));
+    barraSelecao.Children.Add(Ui.BotaoIcone(Icones.Mais, "Atribuir a…", () => AtribuirEmMassaAsync(selecionados.ToList(), true), "primario"));
+    barraSelecao.Children.Add(Ui.BotaoIcone(Icones.Fechar, "Remover revisor…", () => AtribuirEmMassaAsync(selecionados.ToList(), false)));
     barraSelecao.Children.Add(Ui.Botao("Marcar visíveis", () =>
     {
       // Only rows visible under the current chip and search are added; books already selected but
@@ -146,7 +146,7 @@ public sealed partial class TelaPainel : UserControl
 
     if (dados.Livros.Count == 0) lista.Children.Add(PainelUi.Vazio(
       "Nenhum livro cadastrado neste cartório.",
-      "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7"));
+      Icones.Livro));
     conteudo.Children.Add(lista);
     // First paint applies the stored filter and search before the tab is shown, so rows never
     // flash unfiltered.
@@ -164,7 +164,7 @@ public sealed partial class TelaPainel : UserControl
     var pend = _painel!.TermosNovos * _painel.Precos.ValorCliente + _painel.RiValorPendente;
 
     var barra = Ui.Grade("Auto,*,Auto", "Auto");
-    barra.Children.Add(Ui.Em(Icones.Selo("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", Tema.CorAviso, 46), 0));
+    barra.Children.Add(Ui.Em(Icones.Selo(Icones.Arquivo, Tema.CorAviso, 46), 0));
     barra.Children.Add(Ui.Em(Ui.Coluna(2,
       Ui.Texto(_painel.TermosNovos > 0 || _painel.RiNovos > 0
         ? M(pend) + " ainda não cobrados" : "Tudo o que foi revisado já foi cobrado", 16, FontWeight.SemiBold, quebra: TextWrapping.Wrap),
@@ -172,7 +172,7 @@ public sealed partial class TelaPainel : UserControl
         + (_painel.RiNovos > 0 ? $" + {N(_painel.RiNovos)} matrícula(s) RI ({M(_painel.RiValorPendente)})" : "")
         + " · já cobrados: " + N(_painel.TermosJaCobrados) + " termo(s)"
         + (_painel.RiJaCobradas > 0 ? ", " + N(_painel.RiJaCobradas) + " matrícula(s)" : ""), 12)), 1));
-    var gerar = Ui.BotaoIcone("M12,5 L12,19 M5,12 L19,12", "Gerar cobrança…", () => NovaCobrancaAsync(), "primario");
+    var gerar = Ui.BotaoIcone(Icones.Mais, "Gerar cobrança…", () => NovaCobrancaAsync(), "primario");
     // With nothing new to bill the button stays disabled; the condition mirrors the headline text
     // so both agree.
     gerar.IsEnabled = _painel.TermosNovos > 0 || _painel.RiNovos > 0;
@@ -191,7 +191,7 @@ public sealed partial class TelaPainel : UserControl
 
     var grupo = Ui.Grade("*,Auto", "Auto");
     grupo.Children.Add(Ui.Em(PainelUi.Grupo("Cobranças — " + NomePeriodo), 0));
-    grupo.Children.Add(Ui.Em(Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Cobranças",
+    grupo.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Arquivo, "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Cobranças",
       CsvPainel.Cobrancas(fin.Cobrancas), "csv"), dica: "Exportar (CSV)"), 1));
     conteudo.Children.Add(grupo);
 
@@ -207,23 +207,23 @@ public sealed partial class TelaPainel : UserControl
       var itens = N(c.TermosCobrados) + " termo(s) × " + M(c.ValorPorTermo)
         + (c.RiMatriculasCobradas > 0 ? "\n+ " + N(c.RiMatriculasCobradas) + " matrícula(s) RI" : "");
       var situacao = c.Paga
-        ? Ui.Coluna(2, Ui.Pilula("Recebida", Tema.CorSucesso, "M5,12.5 L10,17.5 L19,7"), Ui.Secundario(Data(c.PagoEm), 10.5))
+        ? Ui.Coluna(2, Ui.Pilula("Recebida", Tema.CorSucesso, Icones.Check), Ui.Secundario(Data(c.PagoEm), 10.5))
         : Ui.Coluna(2, Ui.Pilula("Em aberto", Tema.CorAviso), Ui.Secundario(c.FormaPagamento == "boleto" ? "boleto" : "pix", 10.5));
       var acoes = Ui.Linha(4);
       acoes.Width = 240;
       acoes.HorizontalAlignment = HorizontalAlignment.Right;
-      acoes.Children.Add(Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", null,
+      acoes.Children.Add(Ui.BotaoIcone(Icones.Arquivo, null,
         async () => await RelatorioCobrancaAsync(c), dica: "Relatório da cobrança (PDF, com Pix)"));
       // Pix QR and "Recebida" are offered only while the charge is open; a paid charge instead
       // gets "Desfazer recebimento" in the menu.
       if (!c.Paga)
       {
-        acoes.Children.Add(Ui.BotaoIcone("M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z", null,
+        acoes.Children.Add(Ui.BotaoIcone(Icones.Grade, null,
           () => MostrarPix(c), dica: "QR Code do Pix"));
         acoes.Children.Add(Ui.Botao("Recebida", () => ReceberCobrancaAsync(c), "sucesso", "Registrar o recebimento"));
       }
       // The button's own action is empty because the flyout attached below supplies the actions.
-      var acoesExtra = Ui.BotaoIcone("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", null, () => { }, "fantasma", dica: "Mais ações");
+      var acoesExtra = Ui.BotaoIcone(Icones.Pontos, null, () => { }, "fantasma", dica: "Mais ações");
       var extra = new MenuFlyout(); extra.Items.Add(Item("Editar despesas…", async () => await DespesasCobrancaAsync(c)));
       if (c.Paga) extra.Items.Add(Item("Desfazer recebimento", async () => await DesfazerRecebimentoAsync(c)));
       extra.Items.Add(Item("Excluir cobrança…", async () => await ExcluirCobrancaAsync(c)));
@@ -245,7 +245,7 @@ public sealed partial class TelaPainel : UserControl
       lista.Children.Add(PainelUi.ItemLista(linha, c.Paga ? Tema.CorSucesso : Tema.CorAviso));
     }
     if (_fin.Cobrancas.Count == 0) lista.Children.Add(PainelUi.Vazio(
-      "Nenhuma cobrança no período.", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"));
+      "Nenhuma cobrança no período.", Icones.Arquivo));
     conteudo.Children.Add(lista);
     return conteudo;
   }

@@ -51,7 +51,7 @@ public sealed partial class TelaPainel : UserControl
             PainelUi.Indicador("Termos pagos", N(lotes.Sum(l => l.QtdTermos)), Tema.CorMarca,
                 $"{N(lotes.Sum(l => l.QtdLivros))} livro(s)", Icones.Livro),
             PainelUi.Indicador("Revisores pagos", N(lotes.Select(l => l.UserId).Distinct().Count()), Rosa,
-                "no período", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20")));
+                "no período", Icones.Painel)));
 
         // Histórico
         // a coluna de ações tem largura fixa de 170, no cabeçalho e em cada linha
@@ -115,7 +115,7 @@ public sealed partial class TelaPainel : UserControl
         corpo.Children.Add(Indicadores(
             PainelUi.Indicador("Aguardando", N(pendentes.Count),
                 pendentes.Count > 0 ? Tema.CorAviso : Tema.CorNeutra,
-                M(pendentes.Sum(s => s.Valor)), "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
+                M(pendentes.Sum(s => s.Valor)), Icones.Relogio),
             PainelUi.Indicador("Aprovados", N(historico.Count(s => s.Status == "Aprovado")),
                 Tema.CorSucesso, M(historico.Where(s => s.Status == "Aprovado").Sum(s => s.Valor)), Icones.Check),
             PainelUi.Indicador("Rejeitados", N(historico.Count(s => s.Status == "Rejeitado")),

@@ -75,7 +75,7 @@ public sealed partial class TelaPainel : UserControl
 
         var barra = Ui.Grade("*,Auto", "Auto");
         barra.Children.Add(Ui.Em(chips, 0, 0, 1));
-        barra.Children.Add(Ui.Em(Ui.Linha(8, busca, Ui.BotaoIcone("M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17",
+        barra.Children.Add(Ui.Em(Ui.Linha(8, busca, Ui.BotaoIcone(Icones.Arquivo,
             "Planilha", async () => await Arquivos.EntregarAsync(_janela, "Revisores e livros", CsvPainel.Revisores(_painel), "csv"), null, "Exportar revisores e livros (CSV)")),
             1, 0, 1));
         raiz.Children.Add(barra);
@@ -90,7 +90,7 @@ public sealed partial class TelaPainel : UserControl
         // reaches it because it is not in cartoes.
         if (cartoes.Count==0)
             lista.Children.Add(PainelUi.Vazio("Nenhum revisor com livros atribuídos. Atribua livros na aba Livros.",
-                "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20"));
+                Icones.Painel));
         raiz.Children.Add(lista);
         // Applies the initial filter after all cards exist so a saved search or filter takes
         // effect on first render.
@@ -106,7 +106,7 @@ public sealed partial class TelaPainel : UserControl
         var livros = Ui.Coluna(6);
         livros.IsVisible = aberto;
 
-        var iconeSetas = Icones.Criar(aberto ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, espessura:2);
+        var iconeSetas = Icones.Criar(aberto ? Icones.Cima : Icones.Baixo, 14, espessura:2);
         var alternar = new Button { Content = iconeSetas, Padding = new Thickness(8,6) };
         alternar.Classes.Add("fantasma");
         ToolTip.SetTip(alternar, "Mostrar ou esconder os livros");
@@ -129,7 +129,7 @@ public sealed partial class TelaPainel : UserControl
             Valor("Pago", M(f.ValorPago), Tema.CorSucesso),
             Valor("A pagar", M(f.ValorPendente), f.ValorPendente>0.004 ? Tema.CorAviso : Tema.CorNeutra));
 
-        var pagar = Ui.BotaoIcone("M5,12.5 L10,17.5 L19,7", "Pagar…",
+        var pagar = Ui.BotaoIcone(Icones.Check, "Pagar…",
             async ()=>await NovoPagamentoAsync(r),
             "sucesso", "Pagar vários livros de uma vez (gera comprovante)");
         // Uses the same 0.004 threshold as the "pagar" filter, so the button is enabled exactly
@@ -137,7 +137,7 @@ public sealed partial class TelaPainel : UserControl
         pagar.IsEnabled = f.ValorPendente > 0.004;
 
         // The button's action is empty; the actions live in the attached flyout.
-        var mais = Ui.BotaoIcone("M5,12 L5,12.01 M12,12 L12,12.01 M19,12 L19,12.01", null,
+        var mais = Ui.BotaoIcone(Icones.Pontos, null,
             () => { }, null, "Mais ações");
         var menuAcoes = new MenuFlyout();
         menuAcoes.Items.Add(Item("Extrato do revisor (PDF)", async () => await ExtratoAsync(r)));
@@ -196,7 +196,7 @@ public sealed partial class TelaPainel : UserControl
             if (livros.IsVisible) _abertos.Add(r.Id); else _abertos.Remove(r.Id);
             // The arrow points up while open and down while closed, matching the initial choice
             // above.
-            alternar.Content = Icones.Criar(livros.IsVisible ? "M6,15 L12,9 L18,15" : "M6,9 L12,15 L18,9", 14, espessura:2);
+            alternar.Content = Icones.Criar(livros.IsVisible ? Icones.Cima : Icones.Baixo, 14, espessura:2);
         };
 
         var conteudo = Ui.Coluna(0);
@@ -245,7 +245,7 @@ public sealed partial class TelaPainel : UserControl
         // still owed.
         if (l.TermosPagos > 0)
         {
-            var desfazer = Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", null,
+            var desfazer = Ui.BotaoIcone(Icones.Desfazer, null,
                 async ()=>await DesfazerLivroAsync(r, l), "fantasma", "Desfazer o pagamento deste livro");
             acoes.Children.Add(desfazer);
         }

@@ -25,15 +25,15 @@ public sealed partial class TelaPainel : UserControl
     private static readonly CultureInfo Br = CultureInfo.GetCultureInfo("pt-BR");
     private static readonly (string id, string titulo, string icone)[] Abas =
     {
-        ("geral", "Visão geral", "M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z"),
-        ("revisores", "Revisores", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20"),
-        ("livros", "Livros", "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7"),
-        ("cobrancas", "Cobranças", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17"),
-        ("pagamentos", "Pagamentos", "M5,12.5 L10,17.5 L19,7"),
-        ("saques", "Saques", "M12,3 L12,15 M7,10 L12,15 L17,10 M5,20 L19,20"),
-        ("despesas", "Despesas", "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z"),
-        ("produtividade", "Produtividade", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14"),
-        ("voz", "Avisos por voz", "M2,8.5 A15,15 0 0,1 22,8.5 M5,12 A10,10 0 0,1 19,12 M8.5,15.5 A5,5 0 0,1 15.5,15.5 M12,19 L12,19.5"),
+        ("geral", "Visão geral", Icones.Grade),
+        ("revisores", "Revisores", Icones.Painel),
+        ("livros", "Livros", Icones.Livro),
+        ("cobrancas", "Cobranças", Icones.Arquivo),
+        ("pagamentos", "Pagamentos", Icones.Check),
+        ("saques", "Saques", Icones.Baixar),
+        ("despesas", "Despesas", Icones.Filtro),
+        ("produtividade", "Produtividade", Icones.Relogio),
+        ("voz", "Avisos por voz", Icones.Conexao),
     };
 
     /// <summary>Resumo em texto do que o painel mostra, para comparar duas leituras.</summary>
@@ -356,13 +356,13 @@ public sealed partial class TelaPainel : UserControl
         bool semPermissao = e is ErroApi { Codigo: "sem_permissao" };
         var coluna = Ui.Coluna(12,
             Icones.Selo(semPermissao
-                ? "M5,11 L19,11 L19,21 L5,21 Z M8,11 L8,7 A4,4 0 0,1 16,7 L16,11"
-                : "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17",
+                ? Icones.Cadeado
+                : Icones.Alerta,
                 semPermissao ? Tema.CorAviso : Tema.CorPerigo, 52),
             Ui.Titulo(semPermissao ? "Acesso restrito" : "Não foi possível carregar o painel", 17),
             Ui.Secundario(e.Message, 13),
             Ui.Linha(8,
-                Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Tentar de novo", () =>
+                Ui.BotaoIcone(Icones.Atualizar, "Tentar de novo", () =>
                 {
                     // The loading indicator replaces the error at once. The panel is rebuilt
                     // later, when the sync reports a change.

@@ -57,7 +57,7 @@ namespace GalraRio.Telas.Painel
                 ToolTip.SetTip(chip, atalho);
                 atalhos.Children.Add(chip);
             }
-            Button enviar = Ui.BotaoIcone("M12,20 L12,8 M7,13 L12,8 L17,13 M5,4 L19,4", "Enviar aviso", async () =>
+            Button enviar = Ui.BotaoIcone(Icones.Enviar, "Enviar aviso", async () =>
             {
                 string texto = (msg.Text ?? "").Trim();
                 // Messages shorter than 3 characters after trimming are rejected before anything

@@ -100,28 +100,28 @@ public sealed partial class TelaPainel : UserControl
         // Revisão (acumulado)
         var gR = PainelUi.Grupo("Revisão (acumulado)", [
             Indicadores(
-                PainelUi.Indicador("Revisores", N(p.ListaRevisores.Count), Tema.CorMarca, N(p.Atribuidos) + " livro(s) atribuídos", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20", () => _ = IrParaAsync("revisores")),
-                PainelUi.Indicador("Termos revisados", N(p.TotalRevisadosGeral), Tema.CorInfo, N(p.RevisadosPorRevisores) + " pelos revisores", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9"),
-                PainelUi.Indicador("Livros pagos", N(p.LivrosPagos), Tema.CorSucesso, N(p.LivrosPendentes) + " com valor a pagar", "M5,12.5 L10,17.5 L19,7"),
+                PainelUi.Indicador("Revisores", N(p.ListaRevisores.Count), Tema.CorMarca, N(p.Atribuidos) + " livro(s) atribuídos", Icones.Painel, () => _ = IrParaAsync("revisores")),
+                PainelUi.Indicador("Termos revisados", N(p.TotalRevisadosGeral), Tema.CorInfo, N(p.RevisadosPorRevisores) + " pelos revisores", Icones.CheckCirculo),
+                PainelUi.Indicador("Livros pagos", N(p.LivrosPagos), Tema.CorSucesso, N(p.LivrosPendentes) + " com valor a pagar", Icones.Check),
                 PainelUi.Indicador("Sem revisor", N(p.SemRevisor), p.SemRevisor > 0 ? Tema.CorAviso : Tema.CorNeutra, "livros sem ninguém",
-                    "M5,4.5 C5,3.7 5.7,3 6.5,3 L19,3 L19,17 L6.5,17 C5.7,17 5,17.7 5,18.5 Z M5,18.5 C5,19.3 5.7,20 6.5,20 L19,20 L19,17 M9,7 L15,7", () => { _filtros["livros"] = "sem"; _ = IrParaAsync("livros"); }),
+                    Icones.Livro, () => { _filtros["livros"] = "sem"; _ = IrParaAsync("livros"); }),
                 PainelUi.Indicador("Matrículas RI", N(p.RiTotal), Roxo, $"{N(p.RiNormais)} normais · {N(p.RiDuplicadas)} dupl. · {N(p.RiEspeciais)} esp.",
-                    "M3,6 L3,19 L21,19 L21,8 L11,8 L9,6 Z"))]);
+                    Icones.Pasta))]);
         coluna.Children.Add(gR);
 
         // Financeiro no período
         var gF = PainelUi.Grupo("Financeiro — cobranças de " + NomePeriodo, [
             Indicadores(
                 PainelUi.Indicador("Receita estimada", M(resumo.ReceitaEstimada), Tema.CorMarca, "tudo o que foi revisado × preço",
-                    "M4,4 L10,4 L10,10 L4,10 Z M14,4 L20,4 L20,10 L14,10 Z M4,14 L10,14 L10,20 L4,20 Z M14,14 L20,14 L20,20 L14,20 Z"),
-                PainelUi.Indicador("Recebido", M(resumo.ReceitaRecebida), Tema.CorSucesso, "cobranças pagas", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M8,12.5 L11,15.5 L16,9", () => _ = IrParaAsync("cobrancas")),
-                PainelUi.Indicador("A receber", M(resumo.ReceitaPendente), Tema.CorAviso, "cobranças em aberto", "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", () => _ = IrParaAsync("cobrancas")),
-                PainelUi.Indicador("Não cobrado", M(resumo.ReceitaNaoCobrada), Tema.CorNeutra, "revisado sem cobrança", "M6,3 L14,3 L19,8 L19,21 L6,21 Z M14,3 L14,8 L19,8 M9,13 L16,13 M9,17 L14,17", () => _ = IrParaAsync("cobrancas"))),
+                    Icones.Grade),
+                PainelUi.Indicador("Recebido", M(resumo.ReceitaRecebida), Tema.CorSucesso, "cobranças pagas", Icones.CheckCirculo, () => _ = IrParaAsync("cobrancas")),
+                PainelUi.Indicador("A receber", M(resumo.ReceitaPendente), Tema.CorAviso, "cobranças em aberto", Icones.Relogio, () => _ = IrParaAsync("cobrancas")),
+                PainelUi.Indicador("Não cobrado", M(resumo.ReceitaNaoCobrada), Tema.CorNeutra, "revisado sem cobrança", Icones.Arquivo, () => _ = IrParaAsync("cobrancas"))),
             Indicadores(
-                PainelUi.Indicador("Custo revisores", M(resumo.CustoRevisores), Rosa, M(resumo.CustoPago) + " pago · " + M(resumo.CustoPendente) + " a pagar", "M4,4 L20,4 L20,20 L4,20 Z M9,4 L9,20"),
-                PainelUi.Indicador("Despesas", M(resumo.DespesasCobrancas + resumo.DespesasOperacionais), Roxo, M(resumo.DespesasCobrancas) + " cobranças · " + M(resumo.DespesasOperacionais) + " operacionais", "M4,5 L20,5 L14,12 L14,19 L10,17 L10,12 Z", () => _ = IrParaAsync("despesas")),
-                PainelUi.Indicador("Resultado estimado", M(resumo.LucroEstimado), resumo.LucroEstimado >= 0 ? Tema.CorSucesso : Tema.CorPerigo, "receita estimada − custos", "M5,12 L19,12 M13,6 L19,12 L13,18"),
-                PainelUi.Indicador("Resultado realizado", M(resumo.LucroRealizado), resumo.LucroRealizado >= 0 ? Ciano : Tema.CorPerigo, "recebido − pago − despesas", "M5,12.5 L10,17.5 L19,7")),
+                PainelUi.Indicador("Custo revisores", M(resumo.CustoRevisores), Rosa, M(resumo.CustoPago) + " pago · " + M(resumo.CustoPendente) + " a pagar", Icones.Painel),
+                PainelUi.Indicador("Despesas", M(resumo.DespesasCobrancas + resumo.DespesasOperacionais), Roxo, M(resumo.DespesasCobrancas) + " cobranças · " + M(resumo.DespesasOperacionais) + " operacionais", Icones.Filtro, () => _ = IrParaAsync("despesas")),
+                PainelUi.Indicador("Resultado estimado", M(resumo.LucroEstimado), resumo.LucroEstimado >= 0 ? Tema.CorSucesso : Tema.CorPerigo, "receita estimada − custos", Icones.Seta),
+                PainelUi.Indicador("Resultado realizado", M(resumo.LucroRealizado), resumo.LucroRealizado >= 0 ? Ciano : Tema.CorPerigo, "recebido − pago − despesas", Icones.Check)),
             Ui.Secundario("O período vale para as cobranças; custos com revisores e despesas operacionais são acumulados (como na web). Margem estimada: " + (resumo.ReceitaEstimada > 0 ? $"{100.0 * resumo.LucroEstimado / resumo.ReceitaEstimada:0.0}%." : "—"), 11.5)]);
         coluna.Children.Add(gF);
 
@@ -169,9 +169,9 @@ public sealed partial class TelaPainel : UserControl
 
         // Ferramentas do Registro de Imóveis (admin)
         var ferramentas = Ui.Linha(8,
-            Ui.BotaoIcone("M4,11 A7,7 0 1,0 18,11 A7,7 0 1,0 4,11 M16,16 L21,21", "Diagnóstico", async () => await FerramentaRiAsync("Diagnóstico do RI", t => Api.RiDiagnosticoAsync(t))),
-            Ui.BotaoIcone("M20,11 A8,8 0 1,0 18,17 M20,4 L20,11 L13,11", "Recontabilizar revisões", async () => await FerramentaRiAsync("Recontabilizar revisões do RI", t => Api.RiRecontabilizarAsync(t))),
-            Ui.BotaoIcone("M9,14 L4,9 L9,4 M4,9 L15,9 A5,5 0 0,1 15,19 L9,19", "Migrar registros antigos", async () => await FerramentaRiAsync("Migração de livros antigos", t => Api.RiMigrarLogsAsync(t))));
+            Ui.BotaoIcone(Icones.Busca, "Diagnóstico", async () => await FerramentaRiAsync("Diagnóstico do RI", t => Api.RiDiagnosticoAsync(t))),
+            Ui.BotaoIcone(Icones.Atualizar, "Recontabilizar revisões", async () => await FerramentaRiAsync("Recontabilizar revisões do RI", t => Api.RiRecontabilizarAsync(t))),
+            Ui.BotaoIcone(Icones.Desfazer, "Migrar registros antigos", async () => await FerramentaRiAsync("Migração de livros antigos", t => Api.RiMigrarLogsAsync(t))));
         coluna.Children.Add(Ui.Cartao(PainelUi.Grupo("Registro de Imóveis — ferramentas", [
             Ui.Secundario("Use quando a contagem de matrículas por revisor parecer errada.", 12), ferramentas]), 16));
 
@@ -186,7 +186,7 @@ public sealed partial class TelaPainel : UserControl
     {
         var f = Ui.Faixa("", tipo);
         var grade = Ui.Grade("Auto,*,Auto", "Auto");
-        grade.Children.Add(Ui.Em(Icones.Criar(tipo == "aviso" ? "M12,3 L22,20 L2,20 Z M12,9 L12,13 M12,16.5 L12,17" : "M3,12 A9,9 0 1,0 21,12 A9,9 0 1,0 3,12 M12,7 L12,12 L15,14", 16, tipo == "aviso" ? Tema.Aviso : Tema.Info), 0, 0));
+        grade.Children.Add(Ui.Em(Icones.Criar(tipo == "aviso" ? Icones.Alerta : Icones.Relogio, 16, tipo == "aviso" ? Tema.Aviso : Tema.Info), 0, 0));
         grade.Children.Add(Ui.Em(Ui.Texto(texto, 13, FontWeight.SemiBold, null, TextWrapping.Wrap), 1, 0));
         // The caller's task is awaited inside the click handler.
         var b = Ui.Botao(botao, async () => await acao(), "fantasma");
