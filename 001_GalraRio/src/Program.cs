@@ -62,14 +62,10 @@ namespace GalraRio
 
         public static readonly IBrush Marca        = new SolidColorBrush(CorMarca);
         public static readonly IBrush MarcaEscura  = new SolidColorBrush(CorMarcaEscura);
-        /// <summary>
-        /// Repeats the hex values of CorSucesso, CorAviso, CorPerigo and CorInfo instead of
-        /// building on those fields; changing a colour means editing both places.
-        /// </summary>
-        public static readonly IBrush Sucesso      = new SolidColorBrush(Color.Parse("#10B981"));
-        public static readonly IBrush Aviso        = new SolidColorBrush(Color.Parse("#F59E0B"));
-        public static readonly IBrush Perigo       = new SolidColorBrush(Color.Parse("#EF4444"));
-        public static readonly IBrush Info         = new SolidColorBrush(Color.Parse("#0EA5E9"));
+        public static readonly IBrush Sucesso      = new SolidColorBrush(CorSucesso);
+        public static readonly IBrush Aviso        = new SolidColorBrush(CorAviso);
+        public static readonly IBrush Perigo       = new SolidColorBrush(CorPerigo);
+        public static readonly IBrush Info         = new SolidColorBrush(CorInfo);
         public static readonly IBrush Branco       = Brushes.White;
 
         /// <summary>
@@ -78,9 +74,9 @@ namespace GalraRio
         /// </summary>
         public static Color CorTipo(string tipo) => tipo switch
         {
-            "CASAMENTO" => Color.Parse("#EC4899"),
-            "OBITO"     => Color.Parse("#64748B"),
-            _           => CorMarca,
+            TiposLivro.Casamento => Color.Parse("#EC4899"),
+            TiposLivro.Obito     => Color.Parse("#64748B"),
+            _                    => CorMarca,
         };
 
         /// <summary>
@@ -89,15 +85,15 @@ namespace GalraRio
         /// </summary>
         public static string IconeTipo(string tipo) => tipo switch
         {
-            "CASAMENTO" => Icones.Aliancas,
-            "OBITO"     => Icones.Cruz,
-            _           => Icones.Livro,
+            TiposLivro.Casamento => Icones.Aliancas,
+            TiposLivro.Obito     => Icones.Cruz,
+            _                    => Icones.Livro,
         };
 
         public static void Aplicar(Application app)
         {
             // theme variants (claro/escuro)
-            var clr = new ResourceDictionary
+            var claro = new ResourceDictionary
             {
                 ["Fundo"] = new SolidColorBrush(Color.Parse("#F4F5FB")),
                 ["Painel"] = new SolidColorBrush(Color.Parse("#FFFFFF")),
@@ -134,7 +130,7 @@ namespace GalraRio
             // Brushes looked up by key through Recurso or a dynamic resource switch between these
             // two dictionaries when the theme variant changes; both must keep the same set of
             // keys, or a key present in only one stays unresolved in the other variant.
-            app.Resources.ThemeDictionaries[ThemeVariant.Light] = clr;
+            app.Resources.ThemeDictionaries[ThemeVariant.Light] = claro;
             app.Resources.ThemeDictionaries[ThemeVariant.Dark] = escuro;
 
             // cores de botão

@@ -59,7 +59,7 @@ public sealed class TelaLivros : UserControl
     private readonly Dictionary<string, (ProgressBar Barra, TextBlock Texto, TextBlock Pct)> _progressoCadastros = new();
 
     // Tipo e filtro ficam guardados entre aberturas da tela.
-    private static string _tipo = "NASCIMENTO";
+    private static string _tipo = TiposLivro.Nascimento;
     private static string _filtro = "todos";
 
     private static readonly (string, string)[] Filtros =

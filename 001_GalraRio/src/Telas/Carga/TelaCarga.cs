@@ -39,7 +39,7 @@ public sealed class TelaCarga : UserControl
     /// Static, so the chosen type and filter carry over when the screen is opened again, even
     /// though each TelaCarga instance starts with an empty selection.
     /// </summary>
-    private static string _tipo = "NASCIMENTO";
+    private static string _tipo = TiposLivro.Nascimento;
     /// <summary>
     /// Also static. It must be one of the ids in Filtros; any other value falls through to "show
     /// all" in Visiveis.

@@ -131,8 +131,8 @@ public static class PainelUi
     /// <summary>Rótulo curto do tipo — para as linhas densas dos relatórios.</summary>
     public static string TipoCurto(string tipo, string casamento) => tipo switch
     {
-        "CASAMENTO" => casamento == "RELIGIOSO" ? "Cas. rel." : "Cas.",
-        "OBITO" => "Óbito",
+        TiposLivro.Casamento => casamento == "RELIGIOSO" ? "Cas. rel." : "Cas.",
+        TiposLivro.Obito => "Óbito",
         _ => "Nasc."
     };
 
