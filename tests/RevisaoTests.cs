@@ -178,7 +178,7 @@ public class RevisaoTests
         await Tipo(janela, "Nascimento");
         var cartao = Cartao(janela, "Livro A-13");
         Assert.Contains("Abrir no Vênus (web)", Todos<Button>(cartao).Select(b => b.Flyout).OfType<MenuFlyout>().SelectMany(m => m.Items.OfType<MenuItem>()).Select(m => m.Header));
-        // The address the flyout hands to AbrirNavegador (no browser is started here).
+        // The address the flyout hands to AbrirNoSistema (no browser is started here).
         var raiz = ApiVenus.NormalizarServidor(janela.Ctx.Config.Servidor).TrimEnd('/');
         var livro = (await janela.Ctx.Api.LivrosAsync(1)).First(l => l.Id == 14);
         Assert.Equal($"{servidor}/registro-civil.php?view=termos&livro=14", JanelaNovoLivro.UrlWeb(raiz, ConfigLivro.De(livro), livro.Id));

@@ -154,7 +154,7 @@ public static class Dialogo
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false,
         };
-        Tema.Recurso(w, Window.BackgroundProperty, "Painel");
+        w.Recurso(Window.BackgroundProperty, "Painel");
         return w;
     }
 
@@ -232,7 +232,7 @@ public sealed class JanelaProgresso : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        Tema.Recurso(this, BackgroundProperty, "Painel");
+        this.Recurso(BackgroundProperty, "Painel");
 
         var cancelar = Ui.Botao("Cancelar", () => Cancelamento.Cancel());
         cancelar.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;

@@ -64,7 +64,7 @@ public static class Icones
         // Without an explicit colour the stroke follows the theme resource "Texto", so the icon
         // changes with the theme.
         if (cor != null) caminho.Stroke = cor;
-        else Tema.Recurso(caminho, Shape.StrokeProperty, "Texto");
+        else caminho.Recurso(Shape.StrokeProperty, "Texto");
         return new Viewbox { Width = tamanho, Height = tamanho, Child = caminho };
     }
 

@@ -203,7 +203,7 @@ public sealed class JanelaPrincipal : Window
     }
 
     /// <summary>Abre um endereço, uma pasta ou um arquivo com o programa padrão do sistema. Nunca lança.</summary>
-    public static void AbrirNavegador(string alvo)
+    public static void AbrirNoSistema(string alvo)
     {
         try
         {

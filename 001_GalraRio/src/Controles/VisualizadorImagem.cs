@@ -54,7 +54,7 @@ public sealed class VisualizadorImagem : UserControl
         _transformacao.HorizontalAlignment = HorizontalAlignment.Center;
         _transformacao.VerticalAlignment = VerticalAlignment.Top;
         _rolagem.Content = _transformacao;
-        Tema.Recurso(_rolagem, Avalonia.Controls.Primitives.TemplatedControl.BackgroundProperty, "FundoImagem");
+        _rolagem.Recurso(Avalonia.Controls.Primitives.TemplatedControl.BackgroundProperty, "FundoImagem");
         // O aviso fica numa grade POR CIMA da rolagem.
         _aviso.HorizontalAlignment = HorizontalAlignment.Center;
         _aviso.VerticalAlignment = VerticalAlignment.Center;
@@ -70,7 +70,7 @@ public sealed class VisualizadorImagem : UserControl
         barra.Children.Add(Ui.Em(_abasImagens, 0, 0));
         barra.Children.Add(Ui.Em(controles, 1, 0));
         var topo = new Avalonia.Controls.Border { Child = barra, Padding = new Avalonia.Thickness(8, 6), BorderThickness = new Avalonia.Thickness(0, 0, 0, 1) };
-        Tema.Recurso(Tema.Recurso(topo, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        topo.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
         var area = new Grid();
         area.Children.Add(_rolagem);
         // Added after the ScrollViewer so it draws on top of it in the same Grid cell.

@@ -43,7 +43,7 @@ public sealed class JanelaConfiguracoes : Window
 
         var pasta = new SelectableTextBlock { Text = Pastas.Raiz, FontSize = 12, TextWrapping = TextWrapping.Wrap };
 
-        var btAbrir = Ui.Botao("Abrir a pasta", () => JanelaPrincipal.AbrirNavegador(Pastas.Raiz));
+        var btAbrir = Ui.Botao("Abrir a pasta", () => JanelaPrincipal.AbrirNoSistema(Pastas.Raiz));
         var btSalvar = Ui.Botao("Salvar", () =>
         {
             // The combo order must match the two stored strings: index 1 is "otimizada" and

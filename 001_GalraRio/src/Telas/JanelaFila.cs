@@ -21,7 +21,7 @@ public sealed class JanelaFila : Window
         Width = 640; Height = 560; MinWidth = 420; MinHeight = 320;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        Tema.Recurso<JanelaFila>(this, BackgroundProperty, "Fundo");
+        this.Recurso(BackgroundProperty, "Fundo");
 
         var topo = Ui.Coluna(4,
             Ui.Titulo("Envios em segundo plano"),
@@ -91,7 +91,7 @@ public sealed class JanelaFila : Window
             vazio.HorizontalAlignment = HorizontalAlignment.Center;
             // Each child is centered too, so the icon and the text line up under the centered
             // column.
-            foreach (var ch in vazio.Children) ((Avalonia.Layout.Layoutable)ch).HorizontalAlignment = HorizontalAlignment.Center;
+            foreach (var ch in vazio.Children) ch.HorizontalAlignment = HorizontalAlignment.Center;
             vazio.Margin = new Thickness(0, 40);
             _lista.Children.Add(vazio);
             return;
@@ -128,10 +128,9 @@ public sealed class JanelaFila : Window
             // can be built for it.
             if (i.Fase == FaseFila.Concluido && i.LivroId > 0)
             {
-                var item = i;
                 acoes.Children.Add(Ui.BotaoIcone(Icones.Externo,
-                    "Abrir no Vênus", () => JanelaPrincipal.AbrirNavegador(
-                        JanelaNovoLivro.UrlWeb(ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), item.Config, item.LivroId))));
+                    "Abrir no Vênus", () => JanelaPrincipal.AbrirNoSistema(
+                        JanelaNovoLivro.UrlWeb(ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), i.Config, i.LivroId))));
             }
             cabec.Children.Add(Ui.Em(acoes, 2, 0, 1));
 

@@ -222,8 +222,8 @@ public sealed class JanelaNovoLivro : Window
             g.Columns = estreita ? 1 : 2;
             if (g.Children.Count == 2)
             {
-                ((Control)g.Children[0]).Margin = estreita ? new Thickness(0, 0, 0, 12) : new Thickness(0, 0, 8, 0);
-                ((Control)g.Children[1]).Margin = estreita ? new Thickness(0) : new Thickness(8, 0, 0, 0);
+                g.Children[0].Margin = estreita ? new Thickness(0, 0, 0, 12) : new Thickness(0, 0, 8, 0);
+                g.Children[1].Margin = estreita ? new Thickness(0) : new Thickness(8, 0, 0, 0);
             }
         }
     }
@@ -328,7 +328,7 @@ public sealed class JanelaNovoLivro : Window
         var erros = Ui.Texto("", 12.5, null, Tema.Perigo);
         erros.IsVisible = false;
 
-        void ConfigurarExtracao()
+        void GravarConfig()
         {
             int k = tppNormal.SelectedIndex + 1;
             // The sheet step is derived from k. For example, with 3 terms per page, front-and-back
@@ -384,14 +384,14 @@ public sealed class JanelaNovoLivro : Window
             ModoDivisao();
             // The config is rewritten on every change, so the explanation banner always describes
             // the plan currently chosen on screen.
-            ConfigurarExtracao();
+            GravarConfig();
             ((TextBlock)explicacao.Child!).Text = _cfg.Explicacao();
         }
 
         tipo.SelectionChanged += (_, _) => DesenharModos();
         // Saving first lets AjustarFolhaNormal read the terms-per-sheet value just derived for the
         // new k, so the sheet option stays consistent after terms per page changes.
-        tppNormal.SelectionChanged += (_, _) => { ConfigurarExtracao(); AjustarFolhaNormal(); DesenharModos(); };
+        tppNormal.SelectionChanged += (_, _) => { GravarConfig(); AjustarFolhaNormal(); DesenharModos(); };
         foreach (var c in new[] { folhaNormal, estrutura, tppLivre, folhaLivre, paginasFolha, tipoCasamento }) c.SelectionChanged += (_, _) => DesenharModos();
 
         var continuar = new Button();
@@ -399,9 +399,9 @@ public sealed class JanelaNovoLivro : Window
         // the work runs.
         continuar = Ui.BotaoIcone(Icones.Seta, "Continuar", async () =>
         {
-            ConfigurarExtracao();
+            GravarConfig();
             var problemas = _cfg.Validar();
-            // Start numbers are checked against the raw text, because ConfigurarExtracao already
+            // Start numbers are checked against the raw text, because GravarConfig already
             // turned invalid input into 0.
             if (Inteiro(termoInicial) == null || Inteiro(folhaInicial) == null) problemas.Add("Termo e folha iniciais devem ser números.");
             // A non-empty year that did not parse leaves Ano null. That is the only way to tell
@@ -433,7 +433,7 @@ public sealed class JanelaNovoLivro : Window
                     {
                         // Cancelling restores a deep copy of the plan taken when the screen
                         // opened. The edits made on this screen were already written into _cfg by
-                        // ConfigurarExtracao, so without the restore they would stay in place even
+                        // GravarConfig, so without the restore they would stay in place even
                         // though the user refused them.
                         _cfg = ClonarConfig(planoAntes);
                         // _c.Config is set again because _cfg was replaced by a new object.
@@ -833,13 +833,13 @@ public sealed class JanelaNovoLivro : Window
             DesenharImagens();
         }
 
-        var enviados = _c != null && _c.Origem == OrigemCadastro.Manual ? _c.Manuais : new List<TermoManualPreparado>();
+        var manuais = _c != null && _c.Origem == OrigemCadastro.Manual ? _c.Manuais : new List<TermoManualPreparado>();
         // The next term number is the last manual number plus 1 when it parses as an integer.
         // Otherwise it falls back to the book's starting term.
-        var numero = new TextBox { Text = enviados.Count > 0 && int.TryParse(enviados[^1].Numero, out var n) ? (n + 1).ToString() : _cfg.TermoInicial.ToString() };
+        var numero = new TextBox { Text = manuais.Count > 0 && int.TryParse(manuais[^1].Numero, out var n) ? (n + 1).ToString() : _cfg.TermoInicial.ToString() };
 
         // A folha sugerida é a do último termo adicionado, e continua podendo ser editada.
-        var folha = new TextBox { Text = _ultimaFolhaManual ?? (enviados.Count > 0 ? enviados[^1].Folha : _cfg.FolhaInicial.ToString()) };
+        var folha = new TextBox { Text = _ultimaFolhaManual ?? (manuais.Count > 0 ? manuais[^1].Folha : _cfg.FolhaInicial.ToString()) };
 
         var adicionar = new Button();
         adicionar = Ui.BotaoIcone(Icones.Mais, "Adicionar termo", async () =>
@@ -873,13 +873,13 @@ public sealed class JanelaNovoLivro : Window
             erro,
             adicionar);
 
-        var listaTermos = Ui.Coluna(12,
+        var colunaManual = Ui.Coluna(12,
             Ui.Cartao(painel, 16),
             Ui.Secundario("Os termos ficam guardados neste computador. Adicione todos e depois envie o livro de uma vez.", 11));
-        if (enviados.Count > 0)
+        if (manuais.Count > 0)
         {
-            var lista = Ui.Coluna(6, Ui.Texto($"Termos prontos neste computador: {enviados.Count}", 12.5, FontWeight.SemiBold));
-            foreach (var t in enviados.AsEnumerable().Reverse().ToList())
+            var lista = Ui.Coluna(6, Ui.Texto($"Termos prontos neste computador: {manuais.Count}", 12.5, FontWeight.SemiBold));
+            foreach (var t in manuais.AsEnumerable().Reverse().ToList())
             {
                 var linha = Ui.Grade("Auto,*,Auto");
                 linha.Children.Add(Ui.Em(Icones.Criar(t.Enviado ? Icones.CheckCirculo : Icones.Computador, 15,
@@ -891,18 +891,18 @@ public sealed class JanelaNovoLivro : Window
                     linha.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Fechar, null, () => { _ctx.Cadastro.RemoverTermoManual(_c!, t); RenderizarConteudo(); }, "fantasma", "Tirar do livro"), coluna: 2));
                 lista.Children.Add(linha);
             }
-            listaTermos.Children.Add(lista);
+            colunaManual.Children.Add(lista);
         }
-        if (enviados.Count > 0) listaTermos.Children.Add(PainelExtracao());
+        if (manuais.Count > 0) colunaManual.Children.Add(PainelExtracao());
 
         var sair = Ui.Botao("Fechar", Close);
-        var concluir = Ui.BotaoIcone(Icones.Enviar, enviados.Count > 0 ? $"Enviar ao Vênus ({enviados.Count})" : "Enviar ao Vênus", () => ColocarNaFila(true), "primario");
-        concluir.IsEnabled = enviados.Count > 0;
+        var concluir = Ui.BotaoIcone(Icones.Enviar, manuais.Count > 0 ? $"Enviar ao Vênus ({manuais.Count})" : "Enviar ao Vênus", () => ColocarNaFila(true), "primario");
+        concluir.IsEnabled = manuais.Count > 0;
         Rodape(sair, concluir);
-        return listaTermos;
+        return colunaManual;
     }
 
-    /// <summary>Define os arquivos do cadastro e envia o livro para a fila — a entrega em si é feita pela <see cref="FilaEnvios"/>, em segundo plano.</summary>
+    /// <summary>Define os arquivos do cadastro e envia o livro para a fila — a entrega em si é feita pela <see cref="FilaCadastros"/>, em segundo plano.</summary>
     private async Task PrepararAsync()
     {
         if (_arquivos.Count == 0) return;
@@ -1157,7 +1157,7 @@ public sealed class JanelaNovoLivro : Window
     }
 
     /// <summary>Abre o livro no Vênus, na página certa para o tipo do livro.</summary>
-    private void AbrirNoVenus() => JanelaPrincipal.AbrirNavegador(UrlWeb(ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), _cfg, _c?.LivroId ?? 0));
+    private void AbrirNoVenus() => JanelaPrincipal.AbrirNoSistema(UrlWeb(ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), _cfg, _c?.LivroId ?? 0));
 
     /// <summary>URL da página do livro no Vênus: PDF único, casamento, óbito ou registro civil.</summary>
     public static string UrlWeb(string servidor, ConfigLivro cfg, int livroId)

@@ -241,14 +241,14 @@ public sealed class TelaLivros : UserControl
     /// <summary>Painel lateral. No modo compacto fica oculto e as abas horizontais tomam o lugar dele.</summary>
     private void MontarLateral()
     {
-        var cab = Ui.Texto("REGISTRO CIVIL", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
-        cab.Margin = new Thickness(12, 0, 0, 4);
-        var cab2 = Ui.Texto("NESTE COMPUTADOR", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
-        cab2.Margin = new Thickness(12, 16, 0, 4);
+        var tiposTitulo = Ui.Texto("REGISTRO CIVIL", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
+        tiposTitulo.Margin = new Thickness(12, 0, 0, 4);
+        var localTitulo = Ui.Texto("NESTE COMPUTADOR", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
+        localTitulo.Margin = new Thickness(12, 16, 0, 4);
 
-        var cabecaLocal = new DockPanel { Margin = new Thickness(14, 20, 14, 16) };
+        var conteudoLateral = new DockPanel { Margin = new Thickness(14, 20, 14, 16) };
         DockPanel.SetDock(_cartaoConexao, Dock.Bottom);
-        cabecaLocal.Children.Add(_cartaoConexao);
+        conteudoLateral.Children.Add(_cartaoConexao);
 
         var exportacaoTitulo = Ui.Texto("EXPORTAÇÃO", 11, FontWeight.SemiBold, null, TextWrapping.Wrap).Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
         exportacaoTitulo.Margin = new Thickness(12, 16, 0, 4);
@@ -256,8 +256,8 @@ public sealed class TelaLivros : UserControl
         _menuExportacao.Children.Add(ItemMenu(Icones.Arquivo, "Carga XML", null, false,
             () => _janela.MostrarCarga(), Tema.CorMarca));
         _menuExportacao.IsVisible = _ctx.PodeCargaXml;
-        cabecaLocal.Children.Add(Ui.Coluna(0, cab, _menuTipos, cab2, _menuLocal, _menuExportacao));
-        _lateral.Child = cabecaLocal;
+        conteudoLateral.Children.Add(Ui.Coluna(0, tiposTitulo, _menuTipos, localTitulo, _menuLocal, _menuExportacao));
+        _lateral.Child = conteudoLateral;
         _lateral.BorderThickness = new Thickness(0, 0, 1, 0);
         _lateral.Recurso(Border.BackgroundProperty, "Lateral").Recurso(Border.BorderBrushProperty, "Borda");
     }
@@ -304,11 +304,10 @@ public sealed class TelaLivros : UserControl
         foreach (var tipo in TiposLivro.Todos)
         {
             var total = ItemLivro.Montar(_servidor, locais, tipo).Count;
-            var t = tipo;
             _menuTipos.Children.Add(ItemMenu(Tema.IconeTipo(tipo), TiposLivro.Nome(tipo), total, tipo == _tipo,
-                () => { _tipo = t; Renderizar(); }, Tema.CorTipo(tipo)));
+                () => { _tipo = tipo; Renderizar(); }, Tema.CorTipo(tipo)));
             var aba = Ui.BotaoIcone(Tema.IconeTipo(tipo), $"{TiposLivro.Nome(tipo)} ({total})",
-                () => { _tipo = t; Renderizar(); }, tipo == _tipo ? "chip ativo" : "chip");
+                () => { _tipo = tipo; Renderizar(); }, tipo == _tipo ? "chip ativo" : "chip");
             _abasCompactas.Children.Add(aba);
         }
 
@@ -629,7 +628,7 @@ public sealed class TelaLivros : UserControl
             Icones.Selo(porBusca ? Icones.Busca : Tema.IconeTipo(_tipo), Tema.CorNeutra, 56),
             Ui.Secundario(texto, 14));
         coluna.HorizontalAlignment = HorizontalAlignment.Center;
-        foreach (var c in coluna.Children) ((Control)c).HorizontalAlignment = HorizontalAlignment.Center;
+        foreach (var c in coluna.Children) c.HorizontalAlignment = HorizontalAlignment.Center;
         coluna.Margin = new Thickness(0, 40);
         return coluna;
     }
@@ -735,7 +734,7 @@ public sealed class TelaLivros : UserControl
             if (livro.PdfUnico && livro.TotalPaginas > 0 && iniciado == null)
                 menu.Items.Add(ItemMenuFlyout("Mapear e extrair com IA…", async () => await ExtrairAsync(livro)));
             menu.Items.Add(ItemMenuFlyout("Abrir no Vênus (web)",
-                () => { JanelaPrincipal.AbrirNavegador(JanelaNovoLivro.UrlWeb(
+                () => { JanelaPrincipal.AbrirNoSistema(JanelaNovoLivro.UrlWeb(
                     ApiVenus.NormalizarServidor(_ctx.Config.Servidor).TrimEnd('/'), ConfigLivro.De(livro), livro.Id)); return Task.CompletedTask; }));
             outras.Flyout = menu;
             acoes.Children.Add(Ui.Em(outras, 1));
@@ -884,16 +883,16 @@ public sealed class TelaLivros : UserControl
         else
             { frac = c.TotalPaginas > 0 ? (double)c.PaginasProntas / c.TotalPaginas : 0; quantosTxt = $"{c.PaginasProntas} de {c.TotalPaginas} páginas preparadas"; }
         var item = _ctx.Fila.Item(c.Id);
-        var quanto2 = Ui.Secundario(quantosTxt, 12); quanto2.TextTrimming = TextTrimming.CharacterEllipsis; quanto2.TextWrapping = TextWrapping.NoWrap;
+        var textoProgresso = Ui.Secundario(quantosTxt, 12); textoProgresso.TextTrimming = TextTrimming.CharacterEllipsis; textoProgresso.TextWrapping = TextWrapping.NoWrap;
         var pct = Ui.Texto($"{Math.Round(frac * 100)}%", 12.5, peso: FontWeight.SemiBold);
         var barra = new ProgressBar { Minimum = 0, Maximum = 1, Value = frac, Height = 6 };
         var topo = Ui.Grade("*,Auto", "Auto");
-        topo.Children.Add(Ui.Em(quanto2, 0)); topo.Children.Add(Ui.Em(pct, 1));
+        topo.Children.Add(Ui.Em(textoProgresso, 0)); topo.Children.Add(Ui.Em(pct, 1));
         var progresso = Ui.Coluna(7, topo, barra);
         // The bar and texts are registered by id so AtualizarFila can update them in place. If the
         // item is already queued, the live queue numbers replace the stored ones right away.
-        _progressoCadastros[c.Id] = (barra, quanto2, pct);
-        if (item != null) PreencherProgresso(item, barra, quanto2, pct);
+        _progressoCadastros[c.Id] = (barra, textoProgresso, pct);
+        if (item != null) PreencherProgresso(item, barra, textoProgresso, pct);
 
         // Ações
         var acoes = Ui.Grade("*,Auto", "Auto");

@@ -74,7 +74,7 @@ public sealed class TelaRevisao : UserControl
         _principal = new Grid();
         _progressoLivro = new ContentControl();
 
-        var cabecalho = Ui.Grade("Auto,Auto,*,Auto", "Auto")!;
+        var cabecalho = Ui.Grade("Auto,Auto,*,Auto", "Auto");
         var voltar = BotaoCab(Icones.Voltar, "Livros", async () => await VoltarAsync(), null, "Voltar para a lista de livros");
         var btnLista = Ui.BotaoIcone(Icones.Painel, null, AlternarLista,
             dica: "Mostrar ou ocultar a lista de termos");
@@ -82,7 +82,7 @@ public sealed class TelaRevisao : UserControl
             null, "Envia ao Vênus o que foi salvo neste computador");
         var atualizar = BotaoCab(Icones.Atualizar, "Atualizar", async () => await AtualizarDoServidorAsync(),
             null, "Baixa a versão atual do livro sem perder o que você ainda não enviou");
-        var infoLivro = BotaoCab(Icones.Grade,
+        var editarLivro = BotaoCab(Icones.Grade,
             "Editar livro", async () => await EditarLivroAsync(),
             null, "Corrige a sequência: número e folha dos termos, inserir, excluir, mover, frente/verso e dados do livro");
         var devolver = BotaoCab(Icones.Devolver, "Devolver livro",
@@ -92,9 +92,9 @@ public sealed class TelaRevisao : UserControl
                 if (await Acoes.DevolverAsync(_janela, _livro)) _janela.MostrarLivros();
             }, null, "Envia tudo e libera o livro no Vênus");
 
-        var propriedadesLivro = Icones.Selo(Tema.IconeTipo(_livro.TipoLivro), Tema.CorTipo(_livro.TipoLivro), 40);
-        var textosLivro = Ui.Grade("Auto,*", "Auto")!;
-        textosLivro.Children.Add(Ui.Em(propriedadesLivro, 0, 0, 1));
+        var seloTipo = Icones.Selo(Tema.IconeTipo(_livro.TipoLivro), Tema.CorTipo(_livro.TipoLivro), 40);
+        var textosLivro = Ui.Grade("Auto,*", "Auto");
+        textosLivro.Children.Add(Ui.Em(seloTipo, 0, 0, 1));
         var coluna = Ui.Coluna(4, _titulo, _estatisticas, _progressoLivro);
         coluna.Margin = new Avalonia.Thickness(12, 0, 0, 0);
         coluna.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
@@ -104,7 +104,7 @@ public sealed class TelaRevisao : UserControl
         cabecalho.Children.Add(Ui.Em(voltar, 0, 0, 1));
         cabecalho.Children.Add(Ui.Em(btnLista, 1, 0, 1));
         cabecalho.Children.Add(Ui.Em(textosLivro, 2, 0, 1));
-        cabecalho.Children.Add(Ui.Em(Ui.Linha(8, infoLivro, enviar, atualizar, devolver), 3, 0, 1));
+        cabecalho.Children.Add(Ui.Em(Ui.Linha(8, editarLivro, enviar, atualizar, devolver), 3, 0, 1));
         Ui.Espacar(cabecalho, 10, 0);
         foreach (var c in cabecalho.Children)
             if (c is Control ctl) ctl.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
@@ -113,7 +113,7 @@ public sealed class TelaRevisao : UserControl
         {
             Child = cabecalho, Padding = new Thickness(16, 12), BorderThickness = new Thickness(0, 0, 0, 1),
         };
-        Tema.Recurso(Tema.Recurso(topo, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        topo.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         // Faixa de aviso em destaque: aparece quando a reserva foi perdida (o livro voltou para a lista).
         var faixaReserva = new Border
@@ -122,7 +122,7 @@ public sealed class TelaRevisao : UserControl
             BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Tema.Perigo,
         };
         _faixaReserva = faixaReserva;
-        Tema.Recurso(_faixaReserva, Border.BackgroundProperty, "FundoPerigo");
+        _faixaReserva.Recurso(Border.BackgroundProperty, "FundoPerigo");
 
         // ── Lista de termos (à esquerda) ──
         foreach (var f in Filtros) _filtro.Items.Add(f);
@@ -136,7 +136,7 @@ public sealed class TelaRevisao : UserControl
             if (_ignorarSelecao) return;
             if (_lista.SelectedItem is TermoLocal t && t != _termo) await IrParaAsync(t);
         };
-        var painelLista = Ui.Grade("*", "Auto,Auto,Auto,*")!;
+        var painelLista = Ui.Grade("*", "Auto,Auto,Auto,*");
         painelLista.Margin = new Thickness(10);
         painelLista.Children.Add(Ui.Em(_busca, 0, 0, 1));
         painelLista.Children.Add(Ui.Em(_filtro, 0, 1, 1));
@@ -144,7 +144,7 @@ public sealed class TelaRevisao : UserControl
         painelLista.Children.Add(Ui.Em(_lista, 0, 3, 1));
         Ui.Espacar(painelLista, 0, 6);
         var bordaLista = new Border { Child = painelLista, BorderThickness = new Thickness(0, 0, 1, 0) };
-        Tema.Recurso(Tema.Recurso(bordaLista, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        bordaLista.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         // ── Barra de ações: página a página, descartar, salvar ──
         _salvar = Ui.BotaoIcone(Icones.Salvar, "Salvar",
@@ -153,7 +153,7 @@ public sealed class TelaRevisao : UserControl
             "Salvar e ir para o próximo (Ctrl+Enter)");
         _descartar = Ui.BotaoIcone(Icones.Desfazer, null,
             async () => await DescartarAsync(), dica: "Desfazer: volta o termo para o que está no Vênus");
-        var barra = Ui.Grade("Auto,Auto,*,Auto,Auto,Auto", "Auto")!;
+        var barra = Ui.Grade("Auto,Auto,*,Auto,Auto,Auto", "Auto");
         barra.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Anterior, null, async () => await NavegarAsync(-1), dica: "Termo anterior (Page Up)"), 0, 0, 1));
         barra.Children.Add(Ui.Em(Ui.BotaoIcone(Icones.Proximo, null, async () => await NavegarAsync(1), dica: "Próximo termo (Page Down)"), 1, 0, 1));
         barra.Children.Add(Ui.Em(_descartar, 3, 0, 1));
@@ -167,20 +167,20 @@ public sealed class TelaRevisao : UserControl
         {
             Child = areaAcoes, Padding = new Thickness(12, 10), BorderThickness = new Thickness(0, 1, 0, 0),
         };
-        Tema.Recurso(Tema.Recurso(bordaAcoes, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        bordaAcoes.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         _formulario.Margin = new Thickness(14, 12, 18, 12);
         _rolagemFormulario.Content = _formulario;
-        var coluna2 = new DockPanel();
+        var colunaFormulario = new DockPanel();
         DockPanel.SetDock(bordaAcoes, Dock.Bottom);
-        coluna2.Children.Add(bordaAcoes);
-        coluna2.Children.Add(_rolagemFormulario);
-        var coluna2d = new Border
+        colunaFormulario.Children.Add(bordaAcoes);
+        colunaFormulario.Children.Add(_rolagemFormulario);
+        var bordaFormulario = new Border
         {
-            Child = coluna2,
+            Child = colunaFormulario,
             BorderThickness = new Thickness(1, 0, 0, 0),
         };
-        Tema.Recurso(Tema.Recurso(coluna2d, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        bordaFormulario.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         // Lista, imagem e campos em colunas; o divisor entre imagem e campos pode ser arrastado e a
         // largura do formulário fica guardada na configuração.
@@ -208,7 +208,7 @@ public sealed class TelaRevisao : UserControl
             _ctx.Config.Salvar();
         };
         principal.Children.Add(Ui.Em(divisorForm, 3, 0, 1));
-        principal.Children.Add(Ui.Em(coluna2d, 4, 0, 1));
+        principal.Children.Add(Ui.Em(bordaFormulario, 4, 0, 1));
 
         var raiz = new DockPanel();
         DockPanel.SetDock(topo, Dock.Top);
@@ -319,7 +319,7 @@ public sealed class TelaRevisao : UserControl
         // reads it; the filter and the search run on this copy.
         lock (_livro) lista = [.. _livro.Termos];
 
-        IEnumerable<TermoLocal> por = _filtro.SelectedIndex switch
+        IEnumerable<TermoLocal> termos = _filtro.SelectedIndex switch
         {
             1 => lista.Where(t => !t.Faltante && !t.Revisado),
             2 => lista.Where(t => !t.Faltante && t.Revisado),
@@ -331,12 +331,12 @@ public sealed class TelaRevisao : UserControl
 
         var busca = Cidades.Normalizar(_busca.Text);
         if (busca.Length > 0)
-            por = por.Where(t => Cidades.Normalizar($"{t.NumeroTermo} fl {t.Folha} {t.NomePrincipal(_livro.TipoLivro)}").Contains(busca)
+            termos = termos.Where(t => Cidades.Normalizar($"{t.NumeroTermo} fl {t.Folha} {t.NomePrincipal(_livro.TipoLivro)}").Contains(busca)
                 || t.NumeroTermo == busca);
         // Filtering is lazy: it runs on the snapshot taken under the lock, so callers can
         // enumerate it while the book changes without an exception, but they see the terms as they
         // were at the snapshot.
-        return por;
+        return termos;
     }
 
     /// <summary>Lista da esquerda, conforme o filtro e a busca.</summary>
@@ -357,7 +357,7 @@ public sealed class TelaRevisao : UserControl
 
     private Control MontarItemLista(TermoLocal t)
     {
-        var (icone, cor, path) = t.Estado switch
+        var (rotulo, cor, icone) = t.Estado switch
         {
             EstadoSync.Conflito => ("conflito", Tema.CorPerigo, Icones.Alerta),
             EstadoSync.Erro => ("recusado", Tema.CorPerigo, Icones.Alerta),
@@ -366,10 +366,10 @@ public sealed class TelaRevisao : UserControl
             _ when t.Revisado => ("revisado", Tema.CorSucesso, Icones.Check),
             _ => ("", Tema.CorMarca, (string?)null),
         };
-        var topo = Ui.Grade("*,Auto", "Auto")!;
+        var topo = Ui.Grade("*,Auto", "Auto");
         topo.Children.Add(Ui.Em(Ui.Texto("Termo " + t.NumeroTermo + (string.IsNullOrEmpty(t.Folha) ? "" : " · fl. " + t.Folha), 13, FontWeight.SemiBold, null, TextWrapping.NoWrap), 0, 0, 1));
-        if (icone.Length > 0)
-            topo.Children.Add(Ui.Em(Ui.Pilula(icone, cor, path), 1, 0, 1));
+        if (rotulo.Length > 0)
+            topo.Children.Add(Ui.Em(Ui.Pilula(rotulo, cor, icone), 1, 0, 1));
         var nome = t.NomePrincipal(_livro.TipoLivro);
         var sub = Ui.Secundario(string.IsNullOrWhiteSpace(nome) ? "(sem nome)" : nome, 11.5);
         sub.TextWrapping = Avalonia.Media.TextWrapping.NoWrap;
@@ -431,7 +431,7 @@ public sealed class TelaRevisao : UserControl
         var t = _termo;
         if (t is null) return;
 
-        var cabecalho = Ui.Grade("*,Auto", "Auto")!;
+        var cabecalho = Ui.Grade("*,Auto", "Auto");
         cabecalho.Children.Add(Ui.Em(Ui.Coluna(2,
             Ui.Titulo("Termo " + t.NumeroTermo + (string.IsNullOrEmpty(t.Folha) ? "" : "  ·  Folha " + t.Folha), 18),
             Ui.Secundario(string.IsNullOrEmpty(t.MatriculaCnj) ? "Matrícula CNJ: gerada ao enviar" : "Matrícula CNJ: " + t.MatriculaCnj, 11.5)), 0, 0, 1));
@@ -474,8 +474,8 @@ public sealed class TelaRevisao : UserControl
                 var c = celulas[i];
                 Control bloco = c.Campo switch
                 {
-                    "_livro" => BlocoCampo("Livro", CampoSomenteLeitura(_livro.NumeroLivro)),
-                    "_tipo_casamento" => BlocoCampo("Tipo Casamento", CampoSomenteLeitura(NomeTipoCasamento(_livro.TipoCasamento))),
+                    CamposTermo.CampoLivro => BlocoCampo("Livro", CampoSomenteLeitura(_livro.NumeroLivro)),
+                    CamposTermo.CampoTipoCasamento => BlocoCampo("Tipo Casamento", CampoSomenteLeitura(NomeTipoCasamento(_livro.TipoCasamento))),
                     _ => BlocoCampo(defs[c.Campo].Rotulo, CriarCampo(defs[c.Campo], t)),
                 };
                 grade.Children.Add(Ui.Em(bloco, i, 0, 1));
@@ -500,7 +500,7 @@ public sealed class TelaRevisao : UserControl
                         Padding = new Thickness(12, 8, 12, 12),
                         Margin = new Thickness(0, 4, 0, 0),
                     };
-                    Tema.Recurso(caixa, Border.BorderBrushProperty, "Borda");
+                    caixa.Recurso(Border.BorderBrushProperty, "Borda");
                     _formulario.Children.Add(caixa);
                 }
             }
@@ -592,12 +592,12 @@ public sealed class TelaRevisao : UserControl
         // 'NOME (IBGE)': o nome vai em destaque e a parte entre parênteses, menor, ao lado.
         var abre = rotulo.IndexOf(" (", StringComparison.Ordinal);
         var rotuloPrincipal = Ui.Texto((abre > 0 ? rotulo[..abre] : rotulo).ToUpperInvariant(), 11.5, FontWeight.SemiBold, null, TextWrapping.NoWrap);
-        Tema.Recurso(rotuloPrincipal, TextBlock.ForegroundProperty, "TextoSecundario");
+        rotuloPrincipal.Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
         Control topo = rotuloPrincipal;
         if (abre > 0)
         {
             var sufixo = Ui.Texto(rotulo[(abre + 1)..].ToUpperInvariant(), 9.5, null, null, TextWrapping.NoWrap);
-            Tema.Recurso(sufixo, TextBlock.ForegroundProperty, "TextoSecundario");
+            sufixo.Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
             sufixo.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom;
             topo = Ui.Linha(4, rotuloPrincipal, sufixo);
         }
@@ -725,10 +725,10 @@ public sealed class TelaRevisao : UserControl
 
     private Dictionary<string, string> LerFormulario()
     {
-        var afinal = new Dictionary<string, string>();
+        var valores = new Dictionary<string, string>();
         foreach (var (chave, leitura) in _leitores)
-            afinal[chave] = leitura();
-        return afinal;
+            valores[chave] = leitura();
+        return valores;
     }
 
     private bool TemAlteracao()

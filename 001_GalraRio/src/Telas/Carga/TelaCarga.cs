@@ -85,7 +85,7 @@ public sealed class TelaCarga : UserControl
         _atualizar = Ui.BotaoIcone(Icones.Atualizar, "Atualizar", async () => await CarregarAsync(), null,
             "Busca a situação atual dos livros no Vênus");
         var pastas = Ui.BotaoIcone(Icones.Pasta, "Cargas salvas",
-            () => JanelaPrincipal.AbrirNavegador(ApiCarga.Pasta), "fantasma",
+            () => JanelaPrincipal.AbrirNoSistema(ApiCarga.Pasta), "fantasma",
             "Abre a pasta onde as cargas exportadas ficam guardadas neste computador");
         _exportar = new Button { Content = Ui.Linha(7, Icones.Criar(Icones.Baixar, 15, Brushes.White, 2), _exportarTexto), };
         _exportar.Classes.Add("primario");
@@ -129,9 +129,9 @@ public sealed class TelaCarga : UserControl
         _barraSelecao.Recurso(Border.BackgroundProperty, "Realce").Recurso(Border.BorderBrushProperty, "Borda");
 
         var busca = Ui.Grade("*,Auto", "Auto");
-        busca.Children.Add(Ui.Em<WrapPanel>(_filtros, 0, 0));
+        busca.Children.Add(Ui.Em(_filtros, 0, 0));
         _busca.VerticalAlignment = VerticalAlignment.Top;
-        busca.Children.Add(Ui.Em<TextBox>(_busca, 1, 0));
+        busca.Children.Add(Ui.Em(_busca, 1, 0));
         Ui.Espacar(busca, 12, 0);
         var controles = new Border
         {
@@ -673,7 +673,7 @@ public sealed class TelaCarga : UserControl
         switch (escolha)
         {
             case 1:
-                JanelaPrincipal.AbrirNavegador(Path.GetDirectoryName(resultado.Caminho)!);
+                JanelaPrincipal.AbrirNoSistema(Path.GetDirectoryName(resultado.Caminho)!);
                 break;
             case 2:
                 var provedor = _janela.StorageProvider;

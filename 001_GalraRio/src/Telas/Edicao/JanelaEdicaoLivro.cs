@@ -83,7 +83,7 @@ public sealed class JanelaEdicaoLivro : Window
         Width = 1320; Height = 860; MinWidth = 960; MinHeight = 600;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowState = WindowState.Maximized;
-        Tema.Recurso<JanelaEdicaoLivro>(this, BackgroundProperty, "Fundo");
+        this.Recurso(BackgroundProperty, "Fundo");
 
         _titulo = Ui.Titulo("", 17);
         _subtitulo = Ui.Secundario("", 12);
@@ -122,7 +122,7 @@ public sealed class JanelaEdicaoLivro : Window
         {
             Child = cabec, Padding = new(16, 12), BorderThickness = new(0, 0, 0, 1)
         };
-        Tema.Recurso<Border>(Tema.Recurso<Border>(faixaCabec, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        faixaCabec.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         // ---- lista de termos ----
         _busca.InnerLeftContent = new Border
@@ -165,27 +165,27 @@ public sealed class JanelaEdicaoLivro : Window
         var acoes = Ui.Coluna(8);
 
         var guias = Ui.Grade("*,*", "Auto");
-        guias.Children.Add(Ui.Em(Marca(Icones.Cima, "Subir", () => Mover(-1), "Troca número e folha com o termo de cima (Alt+↑)", false), 0, 0));
-        guias.Children.Add(Ui.Em(Marca(Icones.Baixo, "Descer", () => Mover(1), "Troca número e folha com o termo de baixo (Alt+↓)", false), 1, 0));
+        guias.Children.Add(Ui.Em(BotaoAcao(Icones.Cima, "Subir", () => Mover(-1), "Troca número e folha com o termo de cima (Alt+↑)", false), 0, 0));
+        guias.Children.Add(Ui.Em(BotaoAcao(Icones.Baixo, "Descer", () => Mover(1), "Troca número e folha com o termo de baixo (Alt+↓)", false), 1, 0));
         Ui.Espacar(guias, 6);
 
         var inserir = Ui.Grade("*,*", "Auto");
-        inserir.Children.Add(Ui.Em(Marca(Icones.Mais, "Inserir antes", async () => await InserirAsync(false), "Insere termos em branco antes deste", false), 0, 0));
-        inserir.Children.Add(Ui.Em(Marca(Icones.Mais, "Inserir depois", async () => await InserirAsync(true), "Insere termos em branco depois deste", false), 1, 0));
+        inserir.Children.Add(Ui.Em(BotaoAcao(Icones.Mais, "Inserir antes", async () => await InserirAsync(false), "Insere termos em branco antes deste", false), 0, 0));
+        inserir.Children.Add(Ui.Em(BotaoAcao(Icones.Mais, "Inserir depois", async () => await InserirAsync(true), "Insere termos em branco depois deste", false), 1, 0));
         Ui.Espacar(inserir, 6);
 
         acoes.Children.Add(guias);
-        acoes.Children.Add(Marca(Icones.Grade,
+        acoes.Children.Add(BotaoAcao(Icones.Grade,
             "Renumerar a partir daqui…", async () => await RenumerarSequenciaAsync(Selecionado()?.Id),
             "Numera em ordem deste termo até o fim", false));
         acoes.Children.Add(inserir);
-        acoes.Children.Add(Marca(Icones.Atualizar, "Inverter frente e verso",
+        acoes.Children.Add(BotaoAcao(Icones.Atualizar, "Inverter frente e verso",
             InverterFaces, "Troca a frente com o verso (vale para todos os selecionados)", true));
-        acoes.Children.Add(Marca(Icones.Fechar, "Remover o verso", RemoverVerso,
+        acoes.Children.Add(BotaoAcao(Icones.Fechar, "Remover o verso", RemoverVerso,
             "O verso deixa de fazer parte do termo (a imagem continua no Vênus)", false));
-        acoes.Children.Add(Marca(Icones.Imagem, "Anexar imagem…", async () => await AnexarImagemAsync(),
+        acoes.Children.Add(BotaoAcao(Icones.Imagem, "Anexar imagem…", async () => await AnexarImagemAsync(),
             "Põe uma imagem neste termo (frente, verso ou extra)", false));
-        acoes.Children.Add(Marca(Icones.Lixeira, "Excluir", async () => await ExcluirAsync(), "Exclui os termos selecionados (Delete)", true, "perigo"));
+        acoes.Children.Add(BotaoAcao(Icones.Lixeira, "Excluir", async () => await ExcluirAsync(), "Exclui os termos selecionados (Delete)", true, "perigo"));
 
         _visualizador.MinHeight = 260;
         var direita = Ui.Grade("*", "*,Auto");
@@ -198,7 +198,7 @@ public sealed class JanelaEdicaoLivro : Window
             MaxHeight = 430
         }, 0, 1));
         var direitaBorda = new Border { Child = direita, BorderThickness = new(1, 0, 0, 0) };
-        Tema.Recurso<Border>(Tema.Recurso<Border>(direitaBorda, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        direitaBorda.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
 
         var meio = Ui.Grade("*,Auto,420", "*");
         meio.Children.Add(Ui.Em(listaArea, 0, 0));
@@ -254,7 +254,7 @@ public sealed class JanelaEdicaoLivro : Window
     private static TextBlock Cab(string t) => PainelUi.CabecalhoCelula(t);
 
     /// <summary>Botão do painel de detalhe, habilitado conforme a seleção (um termo ou vários).</summary>
-    private Button Marca(string icone, string texto, Action acao, string dica, bool varios, string? classe = null)
+    private Button BotaoAcao(string icone, string texto, Action acao, string dica, bool varios, string? classe = null)
     {
         var b = Ui.BotaoIcone(icone, texto, acao, classe, dica);
         b.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -334,8 +334,8 @@ public sealed class JanelaEdicaoLivro : Window
             : (string.IsNullOrEmpty(t.Status) ? "pendente" : t.Status.ToLowerInvariant(), Tema.CorMarca);
         string desc = _diag.Descrever(t.Id);
         bool problema = _diag.Tem(t.Id);
-        var cCue = PainelUi.Celula(desc, false, false, problema ? Tema.CorPerigo : Tema.CorNeutra, 11.5);
-        if (desc.Length > 0) ToolTip.SetTip(cCue, desc);
+        var celulaConferir = PainelUi.Celula(desc, false, false, problema ? Tema.CorPerigo : Tema.CorNeutra, 11.5);
+        if (desc.Length > 0) ToolTip.SetTip(celulaConferir, desc);
         var linha = LinhaGrade(
             PainelUi.Celula(posicao.ToString(), false, false, Tema.CorNeutra, 11.5),
             PainelUi.Celula(t.PaginaNumero?.ToString() ?? "—", false, false, null, 12),
@@ -344,7 +344,7 @@ public sealed class JanelaEdicaoLivro : Window
             PainelUi.Celula(string.IsNullOrWhiteSpace(nome) ? (t.Id < 0 ? "(termo inserido)" : "(sem nome)") : nome, false, false, null, 12.5),
             PainelUi.Celula(reg.Length > 0 ? reg : "—", false, false, null, 12),
             Ui.Pilula(status, cor, null),
-            cCue);
+            celulaConferir);
         var borda = new Border
         {
             Child = linha, Padding = new(4, 3), BorderThickness = new(3, 0, 0, 0)
@@ -445,12 +445,11 @@ public sealed class JanelaEdicaoLivro : Window
 
         // filtros
         _filtros.Children.Clear();
-        foreach (var (Id, Rotulo) in FiltrosDef)
+        foreach (var (id, rotulo) in FiltrosDef)
         {
-            int n = ContarFiltro(Id, todos);
-            if (Id != "todos" && Id != "problemas" && n == 0 && _filtro != Id) continue; // esconde os que não se aplicam
-            string id = Id;
-            var chip = Ui.Botao($"{Rotulo} ({n})", () => { _filtro = id; Renderizar(); }, "chip");
+            int n = ContarFiltro(id, todos);
+            if (id != "todos" && id != "problemas" && n == 0 && _filtro != id) continue; // esconde os que não se aplicam
+            var chip = Ui.Botao($"{rotulo} ({n})", () => { _filtro = id; Renderizar(); }, "chip");
             if (id == _filtro) chip.Classes.Add("ativo");
             chip.Margin = new(0, 0, 6, 6);
             _filtros.Children.Add(chip);
@@ -465,9 +464,9 @@ public sealed class JanelaEdicaoLivro : Window
             || t.NumeroTermo == busca).ToList();
 
         // assinatura simples para so refazer quando algo relevante mudou
-        string cfg = string.Join(",", _visiveis.Select(t => $"{t.Id}:{t.NumeroTermo}:{t.Folha}:{t.ImagemTermo}:{t.ImagemTermoVerso}:{t.Status}:{t.Campo("data_registro")}:{(int)t.Estado}:{(_diag.Tem(t.Id) ? 1 : 0)}"));
+        string assinaturaLinhas = string.Join(",", _visiveis.Select(t => $"{t.Id}:{t.NumeroTermo}:{t.Folha}:{t.ImagemTermo}:{t.ImagemTermoVerso}:{t.Status}:{t.Campo("data_registro")}:{(int)t.Estado}:{(_diag.Tem(t.Id) ? 1 : 0)}"));
         string ext = "|" + _ordem.SelectedIndex;
-        string assinatura = cfg + ext;
+        string assinatura = assinaturaLinhas + ext;
         if (assinatura != _assinatura)
         {
             // Selected ids are read before the swap, because replacing ItemsSource clears the
@@ -601,10 +600,10 @@ public sealed class JanelaEdicaoLivro : Window
     {
         try
         {
-            string? ok = acao();
+            string? mensagem = acao();
             Alterou = true;
             Renderizar();
-            if (ok != null) Avisar(ok);
+            if (mensagem != null) Avisar(mensagem);
         }
         catch (Exception ex)
         {
@@ -662,12 +661,12 @@ public sealed class JanelaEdicaoLivro : Window
         if (sel.Count == 0) return;
         // Reviewed terms and terms with unsent review are counted only for the warning text.
         // Neither count blocks the deletion.
-        int recebidos = sel.Count(t => t.Revisado);
+        int revisados = sel.Count(t => t.Revisado);
         int naoEnviadas = sel.Count(t => t.Estado == EstadoSync.Pendente);
         string msg = (sel.Count == 1
             ? $"Excluir o termo {sel[0].NumeroTermo}" + (string.IsNullOrEmpty(sel[0].Folha) ? "" : " (folha " + sel[0].Folha + ")") + "?"
             : $"Excluir {sel.Count} termos (do {sel[0].NumeroTermo} ao {sel[^1].NumeroTermo})?") +
-                   (recebidos > 0 ? $"\n\n{recebidos} deles já foi(ram) revisado(s)." : "") +
+                   (revisados > 0 ? $"\n\n{revisados} deles já foi(ram) revisado(s)." : "") +
                    (naoEnviadas > 0 ? $"\n{naoEnviadas} tem revisão ainda não enviada, que será perdida." : "") +
                    "\n\nOs números dos outros termos não mudam (use \"Renumerar\" se precisar). A exclusão não pode ser desfeita.";
         if (!await Dialogo.Confirmar(this, "Excluir termos", msg, "Excluir", "Cancelar", true)) return;

@@ -64,7 +64,7 @@ namespace GalraRio.Telas.Extracao
             CanResize = false;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ShowInTaskbar = false;
-            Tema.Recurso(this, BackgroundProperty, "Painel");
+            this.Recurso(BackgroundProperty, "Painel");
 
             var titulo = Ui.Linha(12,
                 Icones.Selo(Icones.Computador, Roxo, 44),
@@ -160,7 +160,7 @@ namespace GalraRio.Telas.Extracao
                     Ui.Texto(n.ToString("N0"), 20, FontWeight.Bold, new SolidColorBrush(cor), TextWrapping.NoWrap),
                     Ui.Secundario(rotulo, 11))
             };
-            Tema.Recurso(b, Border.BackgroundProperty, "PainelAlt");
+            b.Recurso(Border.BackgroundProperty, "PainelAlt");
             return b;
         }
 

@@ -16,7 +16,7 @@ public sealed class JanelaPix : Window
     {
         Title = "Pagar com Pix"; Width = 440; SizeToContent = SizeToContent.Height; CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
-        Tema.Recurso<JanelaPix>(this, BackgroundProperty, "Painel");
+        this.Recurso(BackgroundProperty, "Painel");
 
         var qr = new QrVisual(payload, 250) { HorizontalAlignment = HorizontalAlignment.Center };
         // The white frame with padding keeps a light margin around the code whatever the theme

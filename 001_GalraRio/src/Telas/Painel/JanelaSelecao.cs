@@ -30,7 +30,7 @@ public sealed class JanelaSelecao : Window
     {
         Title = titulo; Width = 520; Height = 620; MinHeight = 360;
         WindowStartupLocation = WindowStartupLocation.CenterOwner; ShowInTaskbar = false;
-        Tema.Recurso<JanelaSelecao>(this, BackgroundProperty, "Painel");
+        this.Recurso(BackgroundProperty, "Painel");
 
         var lista = Ui.Coluna(4);
         foreach (var it in itens)
@@ -43,7 +43,7 @@ public sealed class JanelaSelecao : Window
             // Every checkbox change, including the bulk buttons, refreshes the counter.
             cb.IsCheckedChanged += (_, _) => Contar();
             var linha = new Border { Child = cb, Padding = new(10, 4), CornerRadius = new(8) };
-            Tema.Recurso<Border>(linha, Border.BackgroundProperty, "PainelAlt");
+            linha.Recurso(Border.BackgroundProperty, "PainelAlt");
             _linhas.Add((it, cb, linha));
             lista.Children.Add(linha);
         }

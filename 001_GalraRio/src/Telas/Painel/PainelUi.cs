@@ -82,7 +82,7 @@ public static class PainelUi
     public static Control Grupo(string titulo, params Control[] itens)
     {
         var cabeca = Ui.Texto(titulo.ToUpperInvariant(), 11, FontWeight.SemiBold, null, TextWrapping.Wrap);
-        Tema.Recurso(cabeca, TextBlock.ForegroundProperty, "TextoSecundario");
+        cabeca.Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
         var pilha = Ui.Coluna(8, cabeca);
         foreach (var c in itens) pilha.Children.Add(c);
         return pilha;
@@ -167,7 +167,7 @@ public static class PainelUi
     public static TextBlock CabecalhoCelula(string texto, bool direita = false)
     {
         var t = Ui.Texto(texto.ToUpperInvariant(), 10.5, FontWeight.SemiBold);
-        Tema.Recurso(t, TextBlock.ForegroundProperty, "TextoSecundario");
+        t.Recurso(TextBlock.ForegroundProperty, "TextoSecundario");
         if (direita) t.TextAlignment = TextAlignment.Right;
         return t;
     }
@@ -184,7 +184,7 @@ public static class PainelUi
         };
         // Theme resources give the default fill and border; a side colour replaces the border
         // brush on all four sides, with the left side made thicker.
-        Tema.Recurso(Tema.Recurso(cartao, Border.BackgroundProperty, "Painel"), Border.BorderBrushProperty, "Borda");
+        cartao.Recurso(Border.BackgroundProperty, "Painel").Recurso(Border.BorderBrushProperty, "Borda");
         if (corLateral is { } cor)
         {
             cartao.BorderThickness = new Thickness(3, 1, 1, 1);
@@ -269,7 +269,7 @@ public static class Arquivos
         switch (escolha)
         {
             case 1:
-                JanelaPrincipal.AbrirNavegador(Pasta);
+                JanelaPrincipal.AbrirNoSistema(Pasta);
                 break;
             case 2:
                 var dest = await dono.StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
@@ -296,7 +296,7 @@ public static class Arquivos
                 }
                 break;
             case 3:
-                JanelaPrincipal.AbrirNavegador(arquivo);
+                JanelaPrincipal.AbrirNoSistema(arquivo);
                 break;
         }
     }
@@ -352,7 +352,7 @@ public sealed class Formulario : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
-        Tema.Recurso(this, BackgroundProperty, "Painel");
+        this.Recurso(BackgroundProperty, "Painel");
         _campos.Children.Add(Ui.Titulo(titulo, 17));
         if (!string.IsNullOrEmpty(subtitulo)) _campos.Children.Add(Ui.Secundario(subtitulo, 12.5));
 

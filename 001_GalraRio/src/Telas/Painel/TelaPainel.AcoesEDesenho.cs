@@ -185,7 +185,7 @@ public sealed partial class TelaPainel : UserControl
         ToolTip.SetTip(_periodoCombo, "Período das cobranças, pagamentos, despesas e da produtividade");
 
         _sync.Child = Ui.Linha(7, _syncPonto, _syncTexto);
-        Tema.Recurso<Border>(_sync, Border.BackgroundProperty, "Realce");
+        _sync.Recurso(Border.BackgroundProperty, "Realce");
         _sync.Cursor = new Cursor(StandardCursorType.Hand);
         _sync.PointerPressed += async (_, _) => await MostrarFilaAsync();
         ToolTip.SetTip(_sync, "Sincronização com o Vênus — clique para ver as ações na fila");
@@ -218,8 +218,8 @@ public sealed partial class TelaPainel : UserControl
             BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
             Child = Ui.Coluna(0, grade, _abas),
         };
-        Tema.Recurso<Border>(topo, Border.BackgroundProperty, "Lateral");
-        Tema.Recurso<Border>(topo, Border.BorderBrushProperty, "Borda");
+        topo.Recurso(Border.BackgroundProperty, "Lateral");
+        topo.Recurso(Border.BorderBrushProperty, "Borda");
 
         _conteudo.Margin = new Avalonia.Thickness(20, 16, 20, 24);
         _rolagem = new ScrollViewer { Content = _conteudo, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };

@@ -51,8 +51,8 @@ public sealed partial class TelaPainel : UserControl
         {
             contagem.Text = selecionados.Count == 0 ? "Marque livros para atribuir vários de uma vez."
                 : $"{selecionados.Count} livro(s) marcado(s)";
-            foreach (var c in ((Panel)barraSelecao).Children.Take(2))
-                ((InputElement)c).IsEnabled = selecionados.Count > 0;
+            foreach (var c in barraSelecao.Children.Take(2))
+                c.IsEnabled = selecionados.Count > 0;
         }
 
         // Busca: filtra por nº do livro, título ou revisor dono, sem tocar
@@ -152,7 +152,7 @@ public sealed partial class TelaPainel : UserControl
                     return;
                 }
                 item.BorderThickness = new Thickness(1);
-                Tema.Recurso<Border>(item, Border.BorderBrushProperty, "Borda");
+                item.Recurso(Border.BorderBrushProperty, "Borda");
             }
             Vaga();
             lista.Children.Add(item);

@@ -66,7 +66,7 @@ public sealed partial class TelaPainel : UserControl
             // The typed term count is clamped to 0..TermosNovos before pricing, so the preview
             // never charges more terms than are new; pending RI value is always added. Example: 12
             // typed with 10 new at vc 2.5 and RI 5 gives 10*2.5+5 = 30.
-            double cobranca = Math.Clamp(Formulario.LerNumero(termos), 0L, (long)p.TermosNovos) * vc + p.RiValorPendente;
+            double cobranca = Math.Clamp(Formulario.LerNumero(termos), 0L, p.TermosNovos) * vc + p.RiValorPendente;
             double desp = Formulario.LerValor(despesas);
             // An unreadable expense counts as zero in the preview; Validar still rejects it.
             if (double.IsNaN(desp)) desp = 0;

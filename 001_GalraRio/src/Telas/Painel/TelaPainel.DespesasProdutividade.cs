@@ -18,7 +18,7 @@ public sealed partial class TelaPainel : UserControl
         var col = Ui.Coluna(16);
         // Only expenses inside the chosen period, newest first; the list and the per-category bars
         // use this set, while the indicators above use the totals for all expenses.
-        var do_ = d.Despesas.Where(x => NoPeriodo(x.CriadaEm)).OrderByDescending(x => x.CriadaEm).ToList();
+        var despesasPeriodo = d.Despesas.Where(x => NoPeriodo(x.CriadaEm)).OrderByDescending(x => x.CriadaEm).ToList();
 
         col.Children.Add(Indicadores(
             PainelUi.Indicador("Total de despesas", M(d.TotalGeral), Roxo, "manuais + uso de IA",
@@ -58,7 +58,7 @@ public sealed partial class TelaPainel : UserControl
 
         // Entries are grouped by category name, so two categories with the same name add into one
         // bar.
-        var porCategoria = do_.GroupBy(x => x.NomeCategoria)
+        var porCategoria = despesasPeriodo.GroupBy(x => x.NomeCategoria)
             .Select(g => (Nome: g.Key, Total: g.Sum(x => x.Valor))).OrderByDescending(x => x.Total).ToList();
         if (porCategoria.Count > 0)
         {
@@ -75,14 +75,14 @@ public sealed partial class TelaPainel : UserControl
         var lista = Ui.Coluna(6, PainelUi.Linha("1.1*,1.4*,3*,1.1*,Auto",
             PainelUi.CabecalhoCelula("Data", false), PainelUi.CabecalhoCelula("Categoria", false),
             PainelUi.CabecalhoCelula("Descrição", false), PainelUi.CabecalhoCelula("Valor", true), new Border { Width = 40 }));
-        foreach (var desp in do_)
+        foreach (var desp in despesasPeriodo)
             lista.Children.Add(PainelUi.ItemLista(PainelUi.Linha("1.1*,1.4*,3*,1.1*,Auto",
                 PainelUi.Celula(Data(desp.CriadaEm, false)), Ui.Pilula(desp.NomeCategoria, Roxo),
                 PainelUi.Celula(desp.Descricao), PainelUi.Celula(M(desp.Valor), true, true),
                 Ui.BotaoIcone(Icones.Lixeira, null, async () => await ExcluirDespesaAsync(desp), "fantasma", "Excluir"))));
         // The header row is always shown; this message only adds to it when the period has no
         // entries.
-        if (do_.Count == 0) lista.Children.Add(Ui.Secundario("Nenhuma despesa lançada no período.", 12));
+        if (despesasPeriodo.Count == 0) lista.Children.Add(Ui.Secundario("Nenhuma despesa lançada no período.", 12));
         col.Children.Add(lista);
         return col;
     }
@@ -92,9 +92,9 @@ public sealed partial class TelaPainel : UserControl
         var p = _prod!;
         var col = Ui.Coluna(16);
         var porRev = p.PorRevisor();
-        // Despite its name, this holds the total across all reviewers, and it is the base for the
-        // daily average and for each reviewer's share.
-        var semMatricula = porRev.Sum(l => l.Total);
+        // The total across all reviewers is the base for the daily average and for each reviewer's
+        // share.
+        var totalRevisoes = porRev.Sum(l => l.Total);
         var porDia = p.PorDia();
         // Only days with at least one review count toward the daily average, so idle days and
         // weekends do not pull it down (e.g. 90 reviews over 6 active days of 30 → 15.0).
@@ -111,9 +111,9 @@ public sealed partial class TelaPainel : UserControl
         col.Children.Add(topo);
 
         col.Children.Add(Indicadores(
-            PainelUi.Indicador("Revisões no período", N(semMatricula), Tema.CorMarca, $"{N(porRev.Sum(l => l.TotalRc))} termos · {N(porRev.Sum(l => l.Ri))} matrículas",
+            PainelUi.Indicador("Revisões no período", N(totalRevisoes), Tema.CorMarca, $"{N(porRev.Sum(l => l.TotalRc))} termos · {N(porRev.Sum(l => l.Ri))} matrículas",
                 icone: Icones.CheckCirculo),
-            PainelUi.Indicador("Média por dia", (diasComRevisao > 0 ? (double)semMatricula / diasComRevisao : 0).ToString("0.0", Br), Tema.CorInfo,
+            PainelUi.Indicador("Média por dia", (diasComRevisao > 0 ? (double)totalRevisoes / diasComRevisao : 0).ToString("0.0", Br), Tema.CorInfo,
                 $"{diasComRevisao} dia(s) com revisão de {p.Dias}", icone: Icones.Relogio),
             PainelUi.Indicador("Melhor dia", porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? N(porDia.Max(x => x.qtd)) : "—", Tema.CorSucesso,
                 porDia.Count > 0 && porDia.Max(x => x.qtd) > 0 ? porDia.OrderByDescending(x => x.qtd).First().dia.ToString("dddd, dd/MM", Br) : "",
@@ -161,7 +161,7 @@ public sealed partial class TelaPainel : UserControl
                 PainelUi.Celula(N(l.Nascimento), true), PainelUi.Celula(N(l.Casamento), true), PainelUi.Celula(N(l.Obito), true),
                 PainelUi.Celula(N(l.Ri), true), PainelUi.Celula(N(l.Total), true, true),
                 PainelUi.Celula(l.DiasAtivos > 0 ? ((double)l.Total / l.DiasAtivos).ToString("0.0", Br) : "—", true),
-                PainelUi.Barra(semMatricula > 0 ? (double)l.Total / semMatricula : 0, PainelUi.CorPapel(l.Role), semMatricula > 0 ? $"{100.0 * l.Total / semMatricula:0}%" : ""))));
+                PainelUi.Barra(totalRevisoes > 0 ? (double)l.Total / totalRevisoes : 0, PainelUi.CorPapel(l.Role), totalRevisoes > 0 ? $"{100.0 * l.Total / totalRevisoes:0}%" : ""))));
         if (porRev.Count == 0) tabela.Children.Add(PainelUi.Vazio("Nenhuma revisão registrada no período.", Icones.Relogio));
         col.Children.Add(tabela);
         return col;

@@ -232,7 +232,7 @@ public sealed partial class TelaPainel : UserControl
       // A charge with a positive real id shows "#id"; otherwise it reads "na fila", highlighted in
       // the warning colour only when both its own id and the real id are negative.
       var linha = PainelUi.Linha("0.6*,1.2*,2.2*,1.2*,1.1*,1.2*,1.3*,Auto",
-        PainelUi.Celula(Local!.IdReal(c.Id) > 0 ? "#" + Local.IdReal(c.Id) : "na fila", negrito: true, cor: (c.Id < 0 && Local.IdReal(c.Id) < 0) ? Tema.CorAviso : null, tamanho: 12.5),
+        PainelUi.Celula(Local.IdReal(c.Id) > 0 ? "#" + Local.IdReal(c.Id) : "na fila", negrito: true, cor: (c.Id < 0 && Local.IdReal(c.Id) < 0) ? Tema.CorAviso : null, tamanho: 12.5),
         Ui.Coluna(0, PainelUi.Celula(Data(c.CriadaEm), tamanho: 12.5), Ui.Secundario(c.CriadoPorNome, 10.5)),
         Ui.Texto(itens, 12, quebra: TextWrapping.Wrap),
         PainelUi.Celula(M(c.ValorTotal), true, negrito: true, tamanho: 12.5),

@@ -51,15 +51,15 @@ public sealed partial class TelaPainel : UserControl
         f.Validar = () => { var t = (int)Formulario.LerNumero(nTermos); if (t < 0 || t == 0 && p.RiNovos <= 0) return "Informe quantos termos cobrar."; if (t > p.TermosNovos) return "A quantidade passa dos termos pendentes."; return double.IsNaN(Formulario.LerValor(desp)) ? "Confira o valor das despesas." : null; };
         if (!await f.Mostrar(_janela, "Gerar cobrança", false)) return;
         var termos = (int)Formulario.LerNumero(nTermos); var doPix = forma.SelectedIndex == 0;
-        int id = Local!.CriarCobranca(termos, vc, p.RiNovos, p.Precos.RiValorCliente, p.RiValorPendente, doPix ? "pix" : "boleto",
+        int id = Local.CriarCobranca(termos, vc, p.RiNovos, p.Precos.RiValorCliente, p.RiValorPendente, doPix ? "pix" : "boleto",
             Formulario.LerValor(desp), (obs.Text ?? "").Trim());
         Aplicado();
         // Oferece o QR do Pix; a cobrança segue pela fila em segundo plano.
         // Once the queue is sent and fetched again, the charge is held under its real id.
-        var cobGerada = Local!.Financeiro(null, null)?.Cobrancas.FirstOrDefault(c => c.Id == id || c.Id == Local.IdReal(id));
-        var r = await Dialogo.Escolher(_janela, "Cobrança gerada", "Cobrança" + (cobGerada != null ? $" de {M(cobGerada.ValorTotal)}" : "") + " registrada; o envio ao Vênus segue pela fila em segundo plano.\nO relatório (com o QR Code do Pix) fica disponível assim que ela chegar ao Vênus.",
+        var cobGerada = Local.Financeiro(null, null)?.Cobrancas.FirstOrDefault(c => c.Id == id || c.Id == Local.IdReal(id));
+        var escolha = await Dialogo.Escolher(_janela, "Cobrança gerada", "Cobrança" + (cobGerada != null ? $" de {M(cobGerada.ValorTotal)}" : "") + " registrada; o envio ao Vênus segue pela fila em segundo plano.\nO relatório (com o QR Code do Pix) fica disponível assim que ela chegar ao Vênus.",
             "sucesso", ("Fechar", null), ("Ver QR do Pix", "primario"));
-        if (cobGerada != null && r == 1) MostrarPix(cobGerada);
+        if (cobGerada != null && escolha == 1) MostrarPix(cobGerada);
     }
 
     async Task NovoPagamentoAsync(RevisorPainel r)
@@ -114,7 +114,7 @@ public sealed partial class TelaPainel : UserControl
         // Only the checked book ids are sent; RI goes as a single flag for the whole pending
         // amount.
         var ids = caixas.Where(x => x.Cb.IsChecked == true).Select(x => x.L.Id).ToList();
-        int pid = Local!.PagarLote(r, ids, ri?.IsChecked == true, (obs.Text ?? "").Trim());
+        int pid = Local.PagarLote(r, ids, ri?.IsChecked == true, (obs.Text ?? "").Trim());
         Aplicado();
         await OferecerComprovanteAsync(pid, r.Nome);
     }

@@ -250,7 +250,7 @@ public sealed partial class TelaPainel : UserControl
             acoes.Children.Add(desfazer);
         }
 
-        var qtd = Ui.Coluna(0,
+        var colunaLivro = Ui.Coluna(0,
             PainelUi.Celula(l.Titulo, false, true),
             Ui.Secundario(l.Ano.HasValue ? $"{PainelUi.TipoCurto(l.TipoLivro,l.TipoCasamento)} · {l.Ano}"
                                          : PainelUi.TipoCurto(l.TipoLivro,l.TipoCasamento), 11));
@@ -264,7 +264,7 @@ public sealed partial class TelaPainel : UserControl
         foreach (var tb in porLivro.Children.OfType<TextBlock>()) tb.TextAlignment = TextAlignment.Right;
 
         var linha = PainelUi.Linha(colunas,
-            qtd, Ui.Pilula(rotuloSit, corSit),
+            colunaLivro, Ui.Pilula(rotuloSit, corSit),
             PainelUi.Barra(l.PctRevisado/100.0, l.PctRevisado>=100?Tema.CorSucesso:Tema.CorMarca, $"{l.PctRevisado}%"),
             PainelUi.Celula(N(l.RevisadosRevisor), true),
             PainelUi.Celula(N(l.TermosPagos), true),
@@ -272,8 +272,8 @@ public sealed partial class TelaPainel : UserControl
             porLivro,
             acoes);
         if (!string.IsNullOrEmpty(l.Observacao)) ToolTip.SetTip(linha, "Observação: "+l.Observacao);
-        var cor = new Border { Child=linha, Padding=new Thickness(8,6), CornerRadius=new CornerRadius(8) };
-        Tema.Recurso(cor, Border.BackgroundProperty, "PainelAlt");
-        return cor;
+        var fundo = new Border { Child=linha, Padding=new Thickness(8,6), CornerRadius=new CornerRadius(8) };
+        fundo.Recurso(Border.BackgroundProperty, "PainelAlt");
+        return fundo;
     }
 }

@@ -237,7 +237,7 @@ public sealed partial class TelaPainel : UserControl
         m.Items.Add(new Separator());
         m.Items.Add(Item("Abrir a pasta dos relatórios", () =>
         {
-            JanelaPrincipal.AbrirNavegador(Arquivos.Pasta);
+            JanelaPrincipal.AbrirNoSistema(Arquivos.Pasta);
             return Task.CompletedTask;
         }));
         return m;
